@@ -1,0 +1,245 @@
+using System;
+using System.Collections;
+using System.Drawing;
+using System.Windows.Forms;
+
+namespace ExtControls {
+	/// <summary>
+	/// Grid that shows a tree by flattening its expanded nodes into one visible row per node.
+	/// </summary>
+	public class VirtualTree : DrawGrid {
+	    private VirtualTreeNode rootNode;
+		private int indentSize;
+		
+		/** currently visible items */
+		private ArrayList visibleItems = new ArrayList();
+		
+		/** fonts for drawing labels */
+		protected readonly Font textFont = new Font(FontFamily.GenericSansSerif, 9, FontStyle.Regular);
+		protected readonly Font textBoldFont = new Font(FontFamily.GenericSansSerif, 9, FontStyle.Bold);
+		protected readonly Brush textBrush = new SolidBrush(Color.Black);
+
+		public VirtualTree() {
+			rootNode = new VirtualTreeNode(this);
+			// Row height is 12/10 of the "#" text height, rounded to the nearest pixel: for a
+			// height of 10 it gives 12.
+			configureRowHeight(12, 10);
+			indentSize = DefaultRowHeight/2;
+		}
+
+        public void addNode(VirtualTreeNode root, VirtualTreeNode node) {
+            // A null parent means the hidden root node, so the node shows at level 0.
+            if (root == null)
+                root = rootNode;
+            root.add(node);
+        }
+
+        public VirtualTreeNode createAndAddNode(VirtualTreeNode root, object data) {
+            VirtualTreeNode res = new VirtualTreeNode(this, data);
+            addNode(root, res);
+            return res;
+        }
+		
+		/// <summary>
+		/// Must be called after adding or removing nodes; only Expanded changes rebuild by
+		/// themselves.
+		/// </summary>
+		public void buildTree() {
+			visibleItems.Clear();
+			buildTree(rootNode, 0);
+		    RowCount = visibleItems.Count;
+		    Invalidate();
+		}
+
+		protected VirtualTreeNode getVisibleItem(int row) {
+            return (VirtualTreeNode)visibleItems[row];
+		}
+
+		protected int getVisibleItemsCount() {
+		    return visibleItems.Count;
+		}
+
+		protected void configureRowHeight(int c1, int c2) {
+            DefaultRowHeight = (int)((c1 * CreateGraphics().MeasureString("#", textFont).Height) / (c2)+0.5);
+        }
+		#region private
+
+
+		/// <summary>
+		/// Depth-first, so children follow their parent row; collapsed subtrees add no rows.
+		/// </summary>
+		private void buildTree(VirtualTreeNode root, int level) {
+			for (int i = 0, cnt = root.Count; i < cnt; i++) {
+				VirtualTreeNode child = (VirtualTreeNode)root[i];
+				child.Level = level;
+				visibleItems.Add(child);
+				if (child.Expanded)
+					buildTree(child, level+1);
+			}
+		}
+		
+		#endregion
+        #region drawing methods
+
+        /// <summary>
+        /// only to be overriden.
+        /// </summary>
+        protected virtual bool OnDrawTreeItem(int col, object data, Graphics g, Rectangle rect) {
+            return false;
+        }
+
+        protected virtual void OnGetVTCellText(int col, object data, ref string text, ref bool boldText) {
+        }
+
+        /// <summary>
+        /// called when a cell is clicked. only to be overriden.
+        /// </summary>
+        protected virtual void OnCellClicked(int col, int row, int x, int y) {
+        }
+        /// <summary>
+        /// Any click on a row with children toggles it, and the toggle rebuilds rows before the
+        /// override runs, so row may then point at another node.
+        /// </summary>
+        protected override void cellClicked(int col, int row, int x, int y) {
+            VirtualTreeNode item = (VirtualTreeNode)visibleItems[row];
+            if (item.Count!=0)
+                item.Expanded = !item.Expanded;
+            OnCellClicked(col, row, x, y);
+        }
+	    protected override void drawCell(Graphics g, int col, int row, Rectangle rect) {
+			VirtualTreeNode cur = (VirtualTreeNode)visibleItems[row];
+			int textRectX = rect.Left + DefaultRowHeight/6;
+
+			// first col only
+			if (col == 0) {
+				textRectX += cur.Level * indentSize;
+
+				// draw [+] or [-]
+				if (cur.Count != 0) {
+					// Box size is 3/5 of row height rounded up to even; with row height 12, bw is
+					// 8 and the sign arms are 2 pixels long.
+					int bw = 3*DefaultRowHeight/5;
+					if (bw%2 == 1)
+						bw++;
+
+					int left = textRectX;
+					int right = left+bw;
+					int top = (rect.Top + rect.Bottom - bw)/2;
+					int bottom = top+bw;
+					g.DrawRectangle(ExtGraphics.grayPen, left, top, right-left, bottom-top);
+
+					int sw = bw/3;
+					int midx = (left+right)/2;
+					int midy = (top+bottom)/2;
+					g.DrawLine(ExtGraphics.grayPen, midx-sw, midy, midx+sw, midy);
+					if (!cur.Expanded)
+						g.DrawLine(ExtGraphics.grayPen, midx, midy-sw, midx, midy+sw);
+
+					textRectX += bw + DefaultRowHeight/4;
+				}
+			} else {
+                // Only columns other than the first can be drawn by the override; returning true
+                // skips the text.
+                bool res = OnDrawTreeItem(col, cur.Data, g, rect);
+                if (res)
+                    return;
+            }
+
+            string text = null;
+            bool boldText = false;
+
+            OnGetVTCellText(col, cur.Data, ref text, ref boldText);
+
+			// draw the text
+			if (text != null && text!= null && text.Length != 0) {
+                Font font = boldText ? textBoldFont : textFont;
+			    int height = (int)(g.MeasureString(text, font).Height+0.5);
+                Rectangle rt = new Rectangle();
+                rt.X = textRectX;
+				rt.Y = (rect.Top + rect.Bottom - height)/2;
+				rt.Width = rect.Right-rt.Left;
+				rt.Height = rect.Bottom-rt.Y;
+				g.DrawString(text, font, textBrush, rt);
+			}
+		}
+		
+		#endregion
+	}
+
+    public class VirtualTreeNode {
+        ArrayList subitems;
+        object data;
+        bool expanded;
+        VirtualTree owner;
+        public int Level;
+
+        public VirtualTreeNode(VirtualTree owner) {
+            this.owner = owner;
+        }
+
+        public VirtualTreeNode(VirtualTree owner, object data) {
+            this.owner = owner;
+            this.data = data;
+        }
+
+        public object Data {
+            get { return data; }
+            set { data = value; }
+        }
+
+        public void add(VirtualTreeNode node) {
+            if (subitems == null)
+                subitems = new ArrayList();
+            subitems.Add(node);
+        }
+
+        public void remove(VirtualTreeNode node) {
+            if (subitems == null)
+                return;
+            subitems.Remove(node);
+        }
+
+        public bool Expanded {
+            get { return expanded; }
+            set {
+                // Setting the same value does not rebuild, avoiding an extra repaint.
+                if (expanded == value)
+                    return;
+                expanded = value;
+                owner.buildTree();
+            }
+        }
+
+        public int Count {
+            get { return subitems == null ? 0 : subitems.Count; }
+        }
+
+        public VirtualTreeNode this[int index] {
+            get { return (VirtualTreeNode) subitems[index]; }
+        }
+    }
+
+    public abstract class PTProperty {
+        string caption;
+	    PropertyTree tree;
+
+        public PTProperty(string caption, PropertyTree tree) {
+            this.caption = caption;
+            this.tree = tree;
+        }
+
+        public string Caption {
+            get { return caption; }
+        }
+
+        public virtual String getText() { return null; }
+        public virtual bool haveBoldText() { return false; }
+        public virtual void setText(string text) { }
+        public virtual bool drawTreeItem(Graphics g, Rectangle rect) { return false; }
+        public virtual bool ClickReaction(bool realClicked) { return true; }
+
+        protected void invalidateValue() {
+            tree.InvalidateValue(this);
+        }
+    }
+}

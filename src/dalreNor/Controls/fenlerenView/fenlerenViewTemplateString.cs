@@ -1,0 +1,349 @@
+namespace dalreNor.Controls.fenlerenView
+{
+    using System;
+    using System.Collections.Generic;
+    using System.Drawing;
+
+    public class fenlerenViewTemplateString : fenlerenViewTemplate
+    {
+        private int AddBlock(ImgsViewBlockCollection coll, string lb, int modleft, int modtop, int maxh, int width)
+        {
+            fenlerenViewBlock block = new fenlerenViewBlock();
+            block.BackColor = this.BackColor;
+            block.ForeColor = this.ForeColor;
+            block.ClientRectangle = new Rectangle(modleft, modtop, width, maxh);
+            block.Text = lb;
+            block.Type = fenlerenViewBlockType.Text;
+            block.HOffset = maxh;
+            block.Font = this.DefaultFontID;
+            coll.Add(block);
+            return (coll.Count - 1);
+        }
+
+        protected string TagProcess(string param)
+        {
+            // Spaces around each tag let Split treat tags as separate words; doubled spaces are
+            // then reduced once.
+            string str = param.Replace("<b>", " <b> ");
+            str = str.Replace("</b>", " </b> ");
+            str = str.Replace("<i>", " <i> ");
+            str = str.Replace("</i>", " </i> ");
+            str = str.Replace("<u>", " <u> ");
+            str = str.Replace("</u>", " </u> ");
+            str = str.Replace("<s>", " <s> ");
+            str = str.Replace("</s>", " </s> ");
+            return str.Replace("  ", " ");
+        }
+
+        /// <summary>
+        /// Returns the font ID for a style tag, or -1 if the word is not a tag or the base style
+        /// needs no change.
+        /// </summary>
+        protected int CheckTag(string word, ref fenlerenViewFontCollection fonts)
+        {
+            int num = -1;
+            if (word == "<b>")
+            {
+                if (this._basefont.Style != FontStyle.Bold)
+                {
+                    // XOR toggles only the bold bit, keeping any other base style bits.
+                    num = fonts.Add(this._basefont.Name, this._basefont.Size, this._basefont.Style ^ FontStyle.Bold);
+                }
+                return num;
+            }
+            if (word == "</b>")
+            {
+                // A closing tag adds a font only when the base font already has that style.
+                if ((this._basefont.Style & FontStyle.Bold) == FontStyle.Bold)
+                {
+                    num = fonts.Add(this._basefont.Name, this._basefont.Size, this._basefont.Style ^ FontStyle.Bold);
+                }
+                return num;
+            }
+            if (word == "<i>")
+            {
+                if (this._basefont.Style != FontStyle.Italic)
+                {
+                    num = fonts.Add(this._basefont.Name, this._basefont.Size, this._basefont.Style ^ FontStyle.Italic);
+                }
+                return num;
+            }
+            if (word == "</i>")
+            {
+                if ((this._basefont.Style & FontStyle.Italic) == FontStyle.Italic)
+                {
+                    num = fonts.Add(this._basefont.Name, this._basefont.Size, this._basefont.Style ^ FontStyle.Italic);
+                }
+                return num;
+            }
+            if (word == "<u>")
+            {
+                if (this._basefont.Style != FontStyle.Underline)
+                {
+                    num = fonts.Add(this._basefont.Name, this._basefont.Size, this._basefont.Style ^ FontStyle.Underline);
+                }
+                return num;
+            }
+            if (word == "</u>")
+            {
+                if ((this._basefont.Style & FontStyle.Underline) == FontStyle.Underline)
+                {
+                    num = fonts.Add(this._basefont.Name, this._basefont.Size, this._basefont.Style ^ FontStyle.Underline);
+                }
+                return num;
+            }
+            if (word == "<s>")
+            {
+                if (this._basefont.Style != FontStyle.Strikeout)
+                {
+                    num = fonts.Add(this._basefont.Name, this._basefont.Size, this._basefont.Style ^ FontStyle.Strikeout);
+                }
+                return num;
+            }
+            if (word == "</s>")
+            {
+                if ((this._basefont.Style & FontStyle.Strikeout) == FontStyle.Strikeout)
+                {
+                    num = fonts.Add(this._basefont.Name, this._basefont.Size, this._basefont.Style ^ FontStyle.Strikeout);
+                }
+                return num;
+            }
+            return num;
+        }
+
+        public override ImgsViewBlockCollection CalcModule(object[] values, ref ImgsViewBlockCollection res, ref fenlerenViewTemplateCollection templ, ref fenlerenViewFontCollection fonts)
+        {
+            // The default font is reset to regular style on every layout before any tag changes
+            // it.
+            this.DefaultFontID = fonts.Add(this.DefaultFont.Name, this.DefaultFont.Size, FontStyle.Regular);
+            this.DefaultFont = fonts[this.DefaultFontID];
+            if (values.Length == 0)
+            {
+                return res;
+            }
+            string str = string.Empty;
+            // Values other than a string or chat message leave the text empty, giving no blocks.
+            if (values[0].GetType() == typeof(string))
+            {
+                str = this.TagProcess((string) values[0]);
+            }
+            if (values[0].GetType() == typeof(dalreNor.Core.dalreNorMessage))
+            {
+                dalreNor.Core.dalreNorMessage message = (dalreNor.Core.dalreNorMessage) values[0];
+                // A message is shown as time, the peer's nickname, then the text.
+                str = message.msgtime + " ";
+                if (message.direction == dalreNor.Core.dalreNorMessageDirection.Incoming)
+                {
+                    str = str + message.frommsg.nickname + " > " + message.msgtext;
+                }
+                else
+                {
+                    str = str + message.tomsg.nickname + " > " + message.msgtext;
+                }
+                str = this.TagProcess(str);
+            }
+            ImgsViewBlockCollection blocks = res;
+            // Blocks from this index on belong to the current line and are resized when it grows
+            // taller.
+            int lastblockid = blocks.Count;
+            string item = str;
+            string[] words = item.Split(new char[] { ' ' });
+            int num3 = words.Length;
+            int i = 0;
+            string str3 = string.Empty;
+            string s = string.Empty;
+            int num5 = 0;
+            SizeF ef = new SizeF(0f, 0f);
+            int maxh = 0;
+            int num7 = 0;
+            int num8 = 1;
+            int left = num8;
+            int w = this._width;
+            while (i < words.Length)
+            {
+                // A word can carry a line break; it is stripped here for tag checks and measuring,
+                // and handled separately below.
+                string lb = words[i].Replace("\r\n", "");
+                if (lb != string.Empty)
+                {
+                    int num14 = this.CheckTag(lb, ref fonts);
+                    // A recognised tag closes the current run as its own block and switches the
+                    // font for what follows; the tag itself is never drawn.
+                    if (num14 != -1)
+                    {
+                        if (s != string.Empty)
+                        {
+                            if (ef.Height > ((float) maxh))
+                            {
+                                maxh = (int) ef.Height;
+                            }
+                            int blockid = this.AddBlock(res, s, left, num7, maxh, this._width - left);
+                            // A block cut by a font change is followed by more text on the same
+                            // line, so it gets no vertical offset.
+                            res[blockid].HOffset = 0;
+                            left += (int) ef.Width;
+                            w = this._width - left;
+                            num5 = left;
+                            s = string.Empty;
+                            str3 = string.Empty;
+                        }
+                        this.DefaultFontID = num14;
+                        this.DefaultFont = fonts[num14];
+                        i++;
+                        continue;
+                    }
+                    int count = words[i].IndexOf("\r\n");
+                    if ((count != -1) && (count < words[i].Length))
+                    {
+                        if (i == (words.Length - 1))
+                        {
+                            string[] strArray2 = new string[words.Length + 1];
+                            words.CopyTo(strArray2, 0);
+                            words = strArray2;
+                        }
+                        if (words[i + 1] == null)
+                        {
+                            words[i + 1] = string.Empty;
+                        }
+                        // Text after the break is pushed onto the next word, so one word holds at
+                        // most one line's worth; the array grows by one when the break sits in the
+                        // last word, and the new slot starts null.
+                        words[i + 1] = words[i].Substring(count + 2) + words[i + 1];
+                        // The current word keeps its text up to the break plus the break itself,
+                        // so the line-break branch further down still sees it.
+                        words[i] = words[i].Substring(0, count) + "\r\n";
+                        lb = words[i].Replace("\r\n", "");
+                    }
+                    str3 = str3 + lb + " ";
+                    ef = this.g.MeasureString(str3, this._basefont);
+                    // Measured text no longer fits: flush what fitted, move to a new line, or
+                    // split a word too long for any line.
+                    if (ef.Width > w)
+                    {
+                        if (s != string.Empty)
+                        {
+                            if (ef.Height > ((float) maxh))
+                            {
+                                maxh = (int) ef.Height;
+                            }
+                            int num11 = this.AddBlock(res, s, left, num7, maxh, this._width - left);
+                            left = num8;
+                            w = this._width;
+                            num5 = num8;
+                            num7 += maxh;
+                            s = string.Empty;
+                            str3 = string.Empty;
+                            // The loop does not advance, so the same word is measured again on the
+                            // fresh line.
+                            continue;
+                        }
+                        // Nothing pending but the line already has earlier blocks: start a new
+                        // line and retry the word there.
+                        if (left > num8)
+                        {
+                            num7 += maxh;
+                            left = num8;
+                            w = this._width;
+                            str3 = string.Empty;
+                            s = string.Empty;
+                            // The last block on the finished line carries the line height as its
+                            // vertical offset.
+                            res[res.Count - 1].HOffset = maxh;
+                            lastblockid = res.Count;
+                            maxh = 0;
+                            continue;
+                        }
+                        // A single word wider than the whole line is cut character by character
+                        // until it just fills the remaining width.
+                        w = this._width - num5;
+                        str3 = s;
+                        string text1 = lb[0].ToString();
+                        int startIndex = 1;
+                        SizeF ef2;
+                        for (ef2 = this.g.MeasureString(text1, this._basefont); (ef2.Width < w) & (startIndex < lb.Length); ef2 = this.g.MeasureString(text1, this._basefont))
+                        {
+                            text1 = text1 + lb[startIndex];
+                            startIndex++;
+                        }
+                        s = s + lb.Substring(0, startIndex);
+                        // The rest of the word stays in place and is laid out on the next pass.
+                        words[i] = lb.Substring(startIndex);
+                        if (ef2.Height > ((float) maxh))
+                        {
+                            maxh = (int) ef2.Height;
+                            // A taller piece raises the line height, so every block already on
+                            // this line is stretched to match.
+                            for (int j = lastblockid; j < res.Count; j++)
+                            {
+                                res[j].ClientRectangle.Height = maxh;
+                            }
+                        }
+                        this.AddBlock(res, s, left, num7, maxh, this._width - left);
+                        lastblockid = res.Count;
+                        left = num8;
+                        w = this._width;
+                        num7 += maxh;
+                        s = string.Empty;
+                        str3 = string.Empty;
+                        maxh = 0;
+                        continue;
+                    }
+                    int index = words[i].IndexOf("\r\n");
+                    if (index != -1)
+                    {
+                        if (ef.Height > ((float) maxh))
+                        {
+                            maxh = (int) ef.Height;
+                            for (int k = lastblockid; k < res.Count; k++)
+                            {
+                                res[k].ClientRectangle.Height = maxh;
+                            }
+                        }
+                        // Keeps the break in the word; once only it remains, the word becomes
+                        // empty and is skipped.
+                        words[i] = lb.Substring(index);
+                        s = s + lb.Substring(0, index);
+                        this.AddBlock(res, s, left, num7, maxh, this._width - left);
+                        lastblockid = res.Count;
+                        left = num8;
+                        w = this._width;
+                        num7 += maxh;
+                        s = string.Empty;
+                        str3 = string.Empty;
+                        maxh = 0;
+                        if (words[i] == string.Empty)
+                        {
+                            i++;
+                        }
+                        continue;
+                    }
+                    // Remembers how wide the current run is so a later split knows how much room
+                    // is left.
+                    num5 = (int) ef.Width;
+                    s = str3;
+                }
+                i++;
+            }
+            // Flushes the last unbroken run, which no line break or overflow has emitted.
+            if (str3 != string.Empty)
+            {
+                if (ef.Height > ((float) maxh))
+                {
+                    maxh = (int) ef.Height;
+                    for (int m = lastblockid; m < res.Count; m++)
+                    {
+                        res[m].ClientRectangle.Height = maxh;
+                    }
+                }
+                this.AddBlock(res, str3, left, num7, maxh, this._width - left);
+                str3 = string.Empty;
+            }
+            if (maxh > 0)
+            {
+                res[res.Count - 1].HOffset = maxh;
+            }
+            num7 += maxh;
+            return res;
+        }
+    }
+}
