@@ -4,8 +4,6 @@
  */
 using System;
 using System.Runtime.InteropServices;
-using OpenNETCF.Threading;
-using OpenNETCF.WindowsCE.Notification;
 using OpenNETCF.Win32;
 using OpenNETCF.Runtime.InteropServices;
 

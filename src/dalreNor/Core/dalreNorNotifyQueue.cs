@@ -10,7 +10,6 @@ using System;
 using dalreNor.Interface;
 using dalreNor.Core;
 using System.Windows.Forms;
-using INTERNALS;
 
 namespace dalreNor.Core
 {

@@ -12,9 +12,6 @@ using dalreNor.Controls;
 using dalreNor.Controls.fenlerenView;
 using dalreNor.Core;
 using dalreNor.Plugins.icq;
-using dalreNor.Plugins.gg;
-using dalreNor.Plugins.sametime;
-using dalreNor.Plugins.jabber;
 
 namespace dalreNor.Core
 {

@@ -6,10 +6,7 @@
  */
 using Microsoft.Win32;
 using dalreNor;
-using dalreNor.Plugins.gg;
 using dalreNor.Plugins.icq;
-using dalreNor.Plugins.sametime;
-using dalreNor.Plugins.jabber;
 
 namespace dalreNor.Core
 {

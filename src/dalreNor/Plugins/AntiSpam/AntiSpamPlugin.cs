@@ -10,7 +10,6 @@ using System;
 using System.Collections.Generic;
 using dalreNor.Core;
 using System.Collections;
-using INTERNALS;
 using dalreNor.Controls;
 
 namespace dalreNor.Plugins.AntiSpam

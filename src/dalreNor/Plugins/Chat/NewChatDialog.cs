@@ -2,7 +2,7 @@ using System.Drawing;
 using System.Windows.Forms;
 
 using dalreNor.Core;
-using dalreNor.Plugins.Chat.ExtControls;
+using ExtControls;
 
 namespace dalreNor.Plugins.Chat
 {

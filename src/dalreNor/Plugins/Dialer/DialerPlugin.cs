@@ -8,7 +8,6 @@
 using System;
 using dalreNor.Core;
 using OpenNETCF.Net;
-using INTERNALS;
 using dalreNor.Controls;
 
 namespace dalreNor.Plugins.Dialer

@@ -5,7 +5,7 @@ using System.Windows.Forms;
 using dalreNor.common;
 using dalreNor.Core;
 using dalreNor.Controls;
-using dalreNor.Config.Sections;
+using fenlerenView = dalreNor.Controls.fenlerenView;
 
 namespace dalreNor.Plugins.History
 {

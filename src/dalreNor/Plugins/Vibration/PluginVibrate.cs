@@ -75,7 +75,7 @@ namespace dalreNor.Plugins.Vibration
             if (!ConfigParser.Instance.ReadBoolValue("vibration_enabled", true)) return;
             dalreNorMessage msg = (dalreNorMessage)eventdata;
 
-            if (msg.InterfaceNotification == dalreNorInterfaceNotification.None) return;
+            if (msg.InterfaceNotification == dalreNorMessageNotificationType.Silent) return;
 
             vbr.Vibrate(_vibratestring);
         }

@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Windows.Forms;
 using dalreNor.Controls;
+using fenlerenView = dalreNor.Controls.fenlerenView;
 using dalreNor.Core;
 using Microsoft.WindowsCE.Forms;
 
