@@ -218,14 +218,14 @@
             object LogLockObject = new object();
 
 			/// <summary>
-			/// The application directory comes from the executing assembly's CodeBase and is given
+			/// The application directory comes from the executing assembly's location and is given
 			/// a trailing backslash, because every file path is built by plain concatenation onto
 			/// it.
 			/// </summary>
 			public ConfigParser()
 			{
 				settings_apppath = Path.GetDirectoryName(
-					Assembly.GetExecutingAssembly().GetName().CodeBase);
+					Assembly.GetExecutingAssembly().Location);
 				settings_apppath += "\\";
 				settings_LogPath = settings_apppath;
 				// The device ID is hashed with MD5 into the base of the password key, so an

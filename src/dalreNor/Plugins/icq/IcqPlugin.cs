@@ -25,7 +25,8 @@ namespace dalreNor.Plugins.icq
 
         public IcqPlugin()
         {
-
+            // Invoke needs a window handle, which a control that is never shown does not get by itself.
+            CreateHandle();
         }
 
         public void Start()
