@@ -166,6 +166,136 @@ namespace ExtControls {
 		#endregion
 	}
 
+    /// <summary>
+    /// Two-column option tree (caption, value) of PTP_* rows; rows added after addHeader go under
+    /// that header. Integers are edited in a text box laid over the value cell.
+    /// </summary>
+    public class PropertyTree : VirtualTree {
+        private Hashtable props = new Hashtable();
+        private VirtualTreeNode header;
+        private TextBox editor = new TextBox();
+        private PTProperty edited;
+
+        public PropertyTree() {
+            ColCount = 2;
+            editor.Visible = false;
+            editor.KeyDown += new KeyEventHandler(editor_KeyDown);
+            editor.LostFocus += new EventHandler(editor_LostFocus);
+            Controls.Add(editor);
+        }
+
+        public void addHeader(string caption) {
+            header = createAndAddNode(null, new PTP_Header(caption, this));
+            header.Expanded = true;
+        }
+
+        private void add(string name, PTProperty prop) {
+            props[name] = prop;
+            createAndAddNode(header, prop);
+        }
+
+        public void addInt(string name, string caption, int value) {
+            add(name, new PTP_Integer(caption, this, value));
+        }
+
+        public void addBool(string name, string caption, bool value) {
+            add(name, new PTP_Bool(caption, this, value));
+        }
+
+        public void addColor(string name, string caption, Color value) {
+            add(name, new PTP_Color(caption, this, value));
+        }
+
+        public int getInt(string name) { return ((PTP_Integer)props[name]).Value; }
+        public bool getBool(string name) { return ((PTP_Bool)props[name]).Value; }
+        public Color getColor(string name) { return ((PTP_Color)props[name]).Value; }
+
+        public void setInt(string name, int value) { ((PTP_Integer)props[name]).Value = value; }
+        public void setBool(string name, bool value) { ((PTP_Bool)props[name]).Value = value; }
+        public void setColor(string name, Color value) { ((PTP_Color)props[name]).Value = value; }
+
+        /// <summary>
+        /// The caption column gets c1/c2 of the width left beside the scrollbar, the value column
+        /// the rest.
+        /// </summary>
+        public void confColWidths(int c1, int c2) {
+            int w = Width - ScrollBarWidth - 2;
+            colWidths[0] = w * c1 / c2;
+            colWidths[1] = w - colWidths[0];
+            Invalidate();
+        }
+
+        /// <summary>
+        /// Repaints the value cell of the row showing prop.
+        /// </summary>
+        public void InvalidateValue(PTProperty prop) {
+            for (int i = 0; i < getVisibleItemsCount(); i++)
+                if (getVisibleItem(i).Data == prop) {
+                    Rectangle rect;
+                    getCellRect(1, i, out rect, true);
+                    Invalidate(rect);
+                }
+        }
+
+        protected override void OnGetVTCellText(int col, object data, ref string text, ref bool boldText) {
+            PTProperty prop = (PTProperty)data;
+            if (col == 0) {
+                text = prop.Caption;
+                boldText = prop.haveBoldText();
+            } else
+                text = prop.getText();
+        }
+
+        protected override bool OnDrawTreeItem(int col, object data, Graphics g, Rectangle rect) {
+            return ((PTProperty)data).drawTreeItem(g, rect);
+        }
+
+        /// <summary>
+        /// A click on the value cell is a real click; a property that leaves it unhandled and has
+        /// a text gets the editor.
+        /// </summary>
+        protected override void OnCellClicked(int col, int row, int x, int y) {
+            PTProperty prop = (PTProperty)getVisibleItem(row).Data;
+            if (prop.ClickReaction(col == 1) && col == 1 && prop.getText() != null) {
+                Rectangle rect;
+                getCellRect(1, row, out rect, true);
+                edited = prop;
+                editor.Bounds = rect;
+                editor.Text = prop.getText();
+                editor.Visible = true;
+                editor.Focus();
+                editor.SelectAll();
+            }
+        }
+
+        protected override void OnGridChange(ChangeState type) {
+            if (type == ChangeState.TopLeftChanged)
+                endEdit(true);
+        }
+
+        private void endEdit(bool store) {
+            if (edited == null)
+                return;
+            PTProperty prop = edited;
+            edited = null;
+            if (store)
+                prop.setText(editor.Text);
+            editor.Visible = false;
+            InvalidateValue(prop);
+        }
+
+        private void editor_KeyDown(object sender, KeyEventArgs e) {
+            if (e.KeyCode == Keys.Return || e.KeyCode == Keys.Escape) {
+                endEdit(e.KeyCode == Keys.Return);
+                Focus();
+            }
+        }
+
+        private void editor_LostFocus(object sender, EventArgs e) {
+            endEdit(true);
+        }
+    }
+
     public class VirtualTreeNode {
         ArrayList subitems;
         object data;

@@ -189,7 +189,7 @@ namespace dalreNor.CfgView {
             ctlst[9] = dialogsect + "|interface_always_show_inputbox|[s]alwaysshowinputbox|10|1|False";
             ctlst[10] = dialogsect + "|interface_show_sendbutton|[s]showsendbutton|10|1|True";
             ctlst[11] = dialogsect + "|interface_send_by_enter|[s]usedenter|10|1|True";
-            ctlst[12] = dialogsect + "|interface_send_by_denter|[s]use_double_enter|10|1|False";
+            ctlst[12] = dialogsect + "|interface_use_d_enter|[s]use_double_enter|10|1|False";
             ctlst[13] = dialogsect + "|interface_msgfontsize|[s]msgfontsize|10|2|8";
             ctlst[14] = dialogsect + "|interface_textboxheight|[s]textboxheight|10|2|32";
             ctlst[15] = dialogsect + "|interface_showtime|[s]showtime|10|1|True";

@@ -121,6 +121,7 @@ namespace dalreNor.Controls
                     Focus();
                     Invalidate();
                     break;
+                case fenlerenViewControlTypes.None:
                 case fenlerenViewControlTypes.Color:
                     break;
                 default:

@@ -73,7 +73,8 @@ namespace dalreNor.Controls
             tb.Left = parent.Left + block.ClientRectangle.X;
             tb.Width = block.ClientRectangle.Width;
             tb.Height = dt.control_block.ClientRectangle.Height;
-            tb.Text = block.Text;
+            // The stored value, not the block's text, which is masked for passwords.
+            tb.Text = dt.selected_value;
 
             parent.Controls.Add(tb);
             
@@ -114,6 +115,7 @@ namespace dalreNor.Controls
                 dt.visible_value = tb.Text;
             }
             dt.selected_value = tb.Text;
+            block.Text = dt.visible_value;
             tb.Dispose();
             tb = null;
 

@@ -68,6 +68,7 @@ namespace dalreNor.Core
 		None,
 		AuthRequest,
 		InfoReply,
+		Message,
 	}
 	public enum dalreNorMessageDirection
 	{

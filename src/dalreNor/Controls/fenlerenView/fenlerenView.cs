@@ -442,9 +442,9 @@ namespace dalreNor.Controls.fenlerenView{
 			// Stored for the next release to compare against.
 			this._endmove_ticks = DateTime.Now.Ticks;
 
-			// A double tap is a release within DoubleClickTime of the previous release, measured
-			// in DateTime ticks, that lands within 8 pixels of where this press began.
-			bool flag1 = ((ticksdif <= SystemInformationEx.DoubleClickTime) & this.PointInDCSize(e.X,e.Y,this._startmove));
+			// A double tap is a release within DoubleClickTime (milliseconds) of the previous
+			// release that lands within 8 pixels of where this press began.
+			bool flag1 = ((ticksdif <= SystemInformationEx.DoubleClickTime * TimeSpan.TicksPerMillisecond) & this.PointInDCSize(e.X,e.Y,this._startmove));
 
 			ticksdif = this._endmove_ticks - this._long_tap_ticks;
 

@@ -96,8 +96,7 @@ namespace dalreNor.Plugins.NotifyControl
 		{
 			GSMenuItem gsbtn = (GSMenuItem)sender;
 			gsbtn.Checked = !gsbtn.Checked;
-			// Tags were stored as boxed int, and unboxing to ulong throws InvalidCastException at
-			// runtime.
+			// GSMenuItem.Tag is a ulong, so the int tags set above read back without unboxing.
 			if(((ulong)(gsbtn.Tag))==1)
 			{
 				// Saved inverted to match the "disable" meaning of the setting.

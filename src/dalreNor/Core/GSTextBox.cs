@@ -1,0 +1,11 @@
+/*
+ * Message input box of a contact dialog.
+ */
+using System.Windows.Forms;
+
+namespace dalreNor.Core
+{
+	public class GSTextBox : TextBox
+	{
+	}
+}
