@@ -1076,6 +1076,8 @@ namespace dalreNor.Interface
 					{
 						tb.Height=this.ClientRectangle.Height;
 					}
+					// A toolbar on top takes its height from the client area.
+					tb.Height-=tb.Top;
 					tb.Invalidate();
 				}
 				catch
