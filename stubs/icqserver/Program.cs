@@ -14,11 +14,12 @@ namespace LocalIcq
         public static int Main(string[] args)
         {
             var pos = args.Where(a => !a.StartsWith("--")).ToArray();
-            var file = pos.Length > 0 ? pos[0] : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "accounts.txt");
-            int port = pos.Length > 1 ? int.Parse(pos[1]) : 5190;
+            var file = pos.Length > 0 && pos[0] != "" ? pos[0] : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "accounts.txt");
+            int port = 5190;
+            if (pos.Length > 1 && !int.TryParse(pos[1], out port)) { Console.Error.WriteLine("bad port: " + pos[1]); return 1; }
             Accounts accounts;
             try { accounts = Accounts.Load(file); }
-            catch (Exception e) when (e is IOException || e is FormatException || e is UnauthorizedAccessException)
+            catch (Exception e) when (e is IOException || e is FormatException || e is UnauthorizedAccessException || e is ArgumentException)
             {
                 Console.Error.WriteLine("cannot read accounts: " + e.Message);
                 return 1;

@@ -252,6 +252,7 @@ namespace LocalIcq
                 Say("login " + uin + " rejected, error " + err);
                 return b.TlvW(8, err).Tlv(4, Encoding.ASCII.GetBytes("http://localhost/"));
             }
+            Say("login " + uin + " accepted");
             var cookie = new byte[64]; rnd.NextBytes(cookie);
             cookies[Convert.ToBase64String(cookie)] = a.Uin;
             return b.Tlv(5, Encoding.ASCII.GetBytes(Endpoint.ToString())).Tlv(6, cookie);
@@ -365,7 +366,8 @@ namespace LocalIcq
             }
             var m = new Buf().Raw(cookie).W16(chan).Str8(c.Uin).W16(0)
                 .W16(3).TlvW(1, 0x50).TlvD(6, c.Status).TlvD(3, Unix(c.Signon));
-            foreach (var x in tlvs) if (x.Key != 3 && x.Key != 6) m.Tlv(x.Key, x.Value);
+            foreach (var x in tlvs.GroupBy(x => x.Key).Select(g => g.First())) // each type once
+                if (x.Key != 3 && x.Key != 6) m.Tlv(x.Key, x.Value);
             Snac(t, 4, 7, 0, m);
             if (tlvs.Any(x => x.Key == 3)) Snac(c, 4, 0x0C, id, new Buf().Raw(cookie).W16(chan).Str8(to));
         }
