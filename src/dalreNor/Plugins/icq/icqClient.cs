@@ -1384,6 +1384,7 @@ namespace dalreNor.Plugins.icq
             so.pck = new MemoryStream();
             bool proxy = settings_connectviaproxy && settings_proxyaddress != "";
             so.s = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            so.s.NoDelay = true;
             lock (sync)
             {
                 if (my != session)
