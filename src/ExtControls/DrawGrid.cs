@@ -49,7 +49,7 @@ namespace ExtControls
         /// Replaced by a new pen whenever LinesColor is set.
         /// </summary>
         private Pen lines_pen = ExtGraphics.grayPen;
-		private Brush brshSelectedCellBG = new SolidBrush( Color.FromArgb( 0xe0e0e0 ) );
+		private Brush brshSelectedCellBG = new SolidBrush( Color.FromArgb( 0xe0, 0xe0, 0xe0 ) );
         /// <summary>
         /// Creator
         /// </summary>

@@ -216,12 +216,12 @@ namespace ExtControls {
 
         /// <summary>
         /// The caption column gets c1/c2 of the width left beside the scrollbar, the value column
-        /// the rest.
+        /// the rest. Setting DefaultColWidth also lets the grid hide its horizontal scrollbar.
         /// </summary>
         public void confColWidths(int c1, int c2) {
             int w = Width - ScrollBarWidth - 2;
+            DefaultColWidth = w - w * c1 / c2;
             colWidths[0] = w * c1 / c2;
-            colWidths[1] = w - colWidths[0];
             Invalidate();
         }
 

@@ -59,6 +59,9 @@ namespace dalreNor.Controls
                     id = AddValueBlock(res, text, left, h, value_width - h);
                     res[id].owner = dt;
                     id = AddValueBlock(res, "\u25BC", left + value_width - h, h, h);
+                    SizeF arrow = g.MeasureString("\u25BC", DefaultFont);
+                    res[id].OffsetLeft = (int)(h - arrow.Width) / 2;
+                    res[id].OffsetTop = (int)(h - arrow.Height) / 2;
                     break;
                 case fenlerenViewControlTypes.Textbox:
                 case fenlerenViewControlTypes.PasswordText:
