@@ -86,16 +86,21 @@ namespace dalreNor.Plugins.icq
         private const int RECONNECT_DELAY = 10000;
         private static readonly byte[] HELLO = { 0, 0, 0, 1 };
         private static readonly byte[] ROAST = { 0xF3, 0x26, 0x81, 0xC4, 0x39, 0x86, 0xDB, 0x92, 0x71, 0xA3, 0xB9, 0xE6, 0x53, 0x7A, 0x95, 0x7C };
+        private static readonly int[] FAMILIES = { 0x01, 0x02, 0x03, 0x04, 0x09, 0x13, 0x15 };
 
         private static readonly byte[] CAP_UTF8 = Hex("0946134E4C7F11D18222444553540000");
         private static readonly byte[] CAP_RELAY = Hex("094613494C7F11D18222444553540000");
         private static readonly byte[] CAP_TYPING = Hex("563FC8090B6F41BD9F79422609DFA2F3");
         private static readonly byte[] CAP_OWN = Encoding.ASCII.GetBytes("dalreNor\0\0\0\0\0\0\0\0");
+        // ASCII marks inside other clients' capabilities, and the ClientID each one gives.
+        private static readonly string[] CLIENT_MARKS = { "dalreNor", "MirandaM", "QIP 2005", "&RQinside", "Jimm" };
+        private static readonly string[] CLIENT_IDS = { "dalreNor", "Miranda", "QIP 2005", "R&Q", "Jimm" };
+        // The strings of the basic info reply (0x00C8), in wire order.
+        private static readonly string[] INFO_FIELDS = {
+            "nickname", "first", "last", "email", "city", "state", "phone", "fax", "street", "cellular", "zip" };
 
-        /// <summary>
-        /// Capability GUIDs of the extended statuses, index = (int)icqXStatus - 1.
-        /// </summary>
-        private static readonly byte[][] CAP_XSTATUS = HexTable(
+        // Capability GUIDs of the extended statuses, index = (int)icqXStatus - 1.
+        private static readonly byte[][] CAP_XSTATUS = Array.ConvertAll(new string[] {
             "01D8D7EEAC3B492AA58DD3D877E66B92", "5A581EA1E580430CA06F612298B7E4C7", "83C9B78E77E74378B2C5FB6CFCC35BEC",
             "E601E41C33734BD1BC06811D6C323D81", "8C50DBAE81ED4786ACCA16CC3213C7B7", "3FB0BD36AF3B4A609EEFCF190F6A5A7F",
             "F8E8D7B282C4414290F810C6CE0A89A6", "80537DE2A4674A76B3546DFD075F5EC6", "F18AB52EDC57491D99DC6444502457AF",
@@ -107,11 +112,10 @@ namespace dalreNor.Plugins.icq
             "2CE0E4E57C6443709C3A7A1CE878A7DC", "101117C9A3B040F981AC49E159FBD5D4", "160C60BBDD4443F39140050F00E6C009",
             "6443C6AF22604517B58CD7DF8E290352", "16F5B76FA9D240358CC5C084703C98FA", "631436FF3F8A40D0A5CB7B66E051B364",
             "B70867F538254327A1FFCF4CC1939797", "DDCF0EA971954048A9C6413206D6F280", "D4E2B0BA334E4FA598D0117DBF4D3CC8",
-            "0072D9084AD143DD91996F026966026F");
+            "0072D9084AD143DD91996F026966026F" }, Hex);
 
-        /// <summary>
-        /// Status word for each protocol status; the two arrays share an index.
-        /// </summary>
+        // Status word for each protocol status; the two arrays share an index, and from index 7 on
+        // they are the extended statuses, matched exactly when decoding.
         private static readonly dalreNorProtocolStatus[] ST_LIST = {
             dalreNorProtocolStatus.Online, dalreNorProtocolStatus.Away, dalreNorProtocolStatus.NA,
             dalreNorProtocolStatus.Occupied, dalreNorProtocolStatus.DND, dalreNorProtocolStatus.FreeForChat,
@@ -122,13 +126,9 @@ namespace dalreNor.Plugins.icq
         #endregion
 
         #region State
-        /// <summary>
-        /// Guards the session state below; never held while sending or raising events.
-        /// </summary>
+        // Guards the session state below; never held while sending or raising events.
         private readonly object sync = new object();
-        /// <summary>
-        /// Serialises socket writes so FLAP sequence numbers go out in order.
-        /// </summary>
+        // Serialises socket writes so FLAP sequence numbers go out in order.
         private readonly object sendLock = new object();
 
         private StateObject conn;           // the connection in use: auth while logging in, then BOS
@@ -155,9 +155,7 @@ namespace dalreNor.Plugins.icq
         private readonly Queue events = new Queue();
         private Thread dispatcher;
 
-        /// <summary>
-        /// Raised by a login refusal or a kick: reported as a protocol error, never retried.
-        /// </summary>
+        // A login refusal or a kick: reported as a protocol error, never retried.
         private class ProtocolFailure : Exception
         {
             public ProtocolFailure(string code) : base(code) { }
@@ -168,10 +166,7 @@ namespace dalreNor.Plugins.icq
         {
         }
 
-        public bool isOnline
-        {
-            get { return online; }
-        }
+        public bool isOnline { get { return online; } }
 
         #region Connect / disconnect
         /// <summary>
@@ -187,10 +182,7 @@ namespace dalreNor.Plugins.icq
                 StopTimer(ref reconnectTimer);
                 connecting = true;
                 int my = ++session;
-                Thread t = new Thread(delegate() { Run(my); });
-                t.IsBackground = true;
-                t.Name = "icq session";
-                t.Start();
+                new Thread(delegate() { Run(my); }) { IsBackground = true, Name = "icq session" }.Start();
             }
         }
 
@@ -205,27 +197,29 @@ namespace dalreNor.Plugins.icq
             lock (sync)
             {
                 StopTimer(ref reconnectTimer);
-                StopTimer(ref kaTimer);
                 was = online || connecting;
-                so = conn;
-                conn = null;
+                so = Detach(!normal && was);
                 session++;
-                online = false;
-                connecting = false;
-                if (!normal && was && settings_autoReconnect)
-                    reconnectTimer = new Timer(ReconnectTick, null, RECONNECT_DELAY, Timeout.Infinite);
             }
-            if (so != null)
-            {
-                try { SendFlap(so, 4, new byte[0]); }
-                catch { }
-                Close(so);
-            }
+            Close(so, true);
             if (was)
             {
                 ClearVolatile();
-                Notify(dalreNorProtocolState.ChangeProtocolState, dalreNorProtocolStatus.Offline, "");
+                Notify(dalreNorProtocolState.ChangeProtocolState);
             }
+        }
+
+        // Ends the session state (under sync) and returns its connection; schedules an
+        // auto-reconnect when retry is set and enabled.
+        private StateObject Detach(bool retry)
+        {
+            StateObject so = conn;
+            conn = null;
+            online = connecting = false;
+            StopTimer(ref kaTimer);
+            if (retry && settings_autoReconnect)
+                reconnectTimer = new Timer(ReconnectTick, null, RECONNECT_DELAY, Timeout.Infinite);
+            return so;
         }
 
         private void ReconnectTick(object state)
@@ -235,9 +229,7 @@ namespace dalreNor.Plugins.icq
             Connect();
         }
 
-        /// <summary>
-        /// The session thread: logs in, then reads the BOS connection until it fails or is closed.
-        /// </summary>
+        // The session thread: logs in, then reads the BOS connection until it fails or is closed.
         private void Run(int my)
         {
             try
@@ -252,10 +244,8 @@ namespace dalreNor.Plugins.icq
             }
         }
 
-        /// <summary>
-        /// Ends a session that broke on its own. Ignored when the session was already closed or
-        /// replaced, since SrvDisconnect reported that itself.
-        /// </summary>
+        // Ends a session that broke on its own. Ignored when the session was already closed or
+        // replaced, since SrvDisconnect reported that itself.
         private void Fail(int my, Exception ex)
         {
             StateObject so;
@@ -264,18 +254,11 @@ namespace dalreNor.Plugins.icq
             {
                 if (my != session)
                     return;
-                so = conn;
-                conn = null;
-                online = false;
-                connecting = false;
-                StopTimer(ref kaTimer);
-                if (!protocol && settings_autoReconnect)
-                    reconnectTimer = new Timer(ReconnectTick, null, RECONNECT_DELAY, Timeout.Infinite);
+                so = Detach(!protocol);
             }
-            Close(so);
+            Close(so, false);
             Log("#icq session ended: " + ex.GetType().Name + " " + ex.Message);
             ClearVolatile();
-
             dalreNorNetworkErrorMessage em = new dalreNorNetworkErrorMessage();
             em.protocol = PROTOCOL;
             em.status = protocol ? dalreNorNetworkStatus.ProtocolError : dalreNorNetworkStatus.NetworkError;
@@ -283,13 +266,11 @@ namespace dalreNor.Plugins.icq
             em.ErrorString = protocol ? ex.Message : "";
             em.message = ex.Message;
             Post(EvKind.NetError, em);
-            Notify(dalreNorProtocolState.ChangeProtocolState, dalreNorProtocolStatus.Offline, "");
+            Notify(dalreNorProtocolState.ChangeProtocolState);
         }
 
-        /// <summary>
-        /// Auth server, redirect, BOS handshake, contact list and first status. Returns the BOS
-        /// connection with the session online.
-        /// </summary>
+        // Auth server, redirect, BOS handshake, contact list and first status. Returns the BOS
+        // connection with the session online.
         private StateObject Login(int my)
         {
             pckCount = 0;
@@ -297,73 +278,53 @@ namespace dalreNor.Plugins.icq
             StateObject so = Open(loginServer, ParsePort(loginPort, 5190), true, my);
             ReadFlap(so, 1);
             Notify(dalreNorProtocolState.ConnectingState, dalreNorProtocolStatus.Offline, "[cs]auth");
-
+            MemoryStream ms = new MemoryStream();
+            TlvString(ms, 0x0001, loginUIN);
             TLVList reply;
             if (use_md5_login)
             {
                 SendFlap(so, 1, HELLO);
-                MemoryStream req = new MemoryStream();
-                TlvString(req, 0x0001, loginUIN);
-                SendSnac(so, 0x17, 0x06, req);
+                SendSnac(so, 0x17, 0x06, ms);
                 ICQFlap f = WaitSnac(so, 0x17, 0x07);
                 int off = 0;
-                string key = f.ReadASCIIString(f.data, ref off);
-
-                MemoryStream ms = new MemoryStream();
+                byte[] key = Encoding.ASCII.GetBytes(f.ReadASCIIString(f.data, ref off));
+                ms = new MemoryStream();
                 TlvString(ms, 0x0001, loginUIN);
-                byte[] salt = Encoding.ASCII.GetBytes("AOL Instant Messenger (SM)");
-                byte[] k = Encoding.ASCII.GetBytes(key), p = Cp.GetBytes(loginPass);
-                byte[] all = new byte[k.Length + p.Length + salt.Length];
-                k.CopyTo(all, 0);
-                p.CopyTo(all, k.Length);
-                salt.CopyTo(all, k.Length + p.Length);
-                Tlv(ms, 0x0025, MD5.Create().ComputeHash(all));
+                Tlv(ms, 0x0025, MD5.Create().ComputeHash(Concat(key, Cp.GetBytes(loginPass + "AOL Instant Messenger (SM)"))));
                 ClientIdent(ms);
                 SendSnac(so, 0x17, 0x02, ms);
                 reply = new TLVList(WaitSnac(so, 0x17, 0x03).data);
             }
             else
             {
-                MemoryStream ms = new MemoryStream();
-                ms.Write(HELLO, 0, 4);
-                TlvString(ms, 0x0001, loginUIN);
                 byte[] pw = Cp.GetBytes(loginPass);
                 for (int i = 0; i < pw.Length; i++)
                     pw[i] ^= ROAST[i % ROAST.Length];
                 Tlv(ms, 0x0002, pw);
                 ClientIdent(ms);
-                SendFlap(so, 1, ms.ToArray());
+                SendFlap(so, 1, Concat(HELLO, ms.ToArray()));
                 reply = new TLVList(ReadFlap(so, 4).data);
             }
-
             if (reply[0x0008] != null)
                 throw new ProtocolFailure(reply[0x0008].ReadWord(0).ToString());
             if (reply[0x0005] == null || reply[0x0006] == null)
                 throw new ConnectionException("no BOS address in the auth reply");
             string bos = reply[0x0005].ToString();
-            byte[] cookie = reply[0x0006].value;
-            try { SendFlap(so, 4, new byte[0]); }
-            catch { }
-            Close(so);
-
+            Close(so, true);
             Notify(dalreNorProtocolState.ConnectingState, dalreNorProtocolStatus.Offline, "[cs]bos");
             int colon = bos.LastIndexOf(':');
-            string host = colon > 0 ? bos.Substring(0, colon) : bos;
-            int port = colon > 0 ? ParsePort(bos.Substring(colon + 1), 5190) : ParsePort(loginPort, 5190);
-            so = Open(host, port, false, my);
+            so = colon > 0 ? Open(bos.Substring(0, colon), ParsePort(bos.Substring(colon + 1), 5190), false, my)
+                : Open(bos, ParsePort(loginPort, 5190), false, my);
             ReadFlap(so, 1);
-            MemoryStream sign = new MemoryStream();
-            sign.Write(HELLO, 0, 4);
-            Tlv(sign, 0x0006, cookie);
-            SendFlap(so, 1, sign.ToArray());
+            ms = new MemoryStream();
+            Tlv(ms, 0x0006, reply[0x0006].value);
+            SendFlap(so, 1, Concat(HELLO, ms.ToArray()));
             WaitSnac(so, 0x01, 0x03);
             Handshake(so);
-
             if (!settings_disablesrvlist)
             {
                 Notify(dalreNorProtocolState.ConnectingState, dalreNorProtocolStatus.Offline, "[cs]contactlist");
-                SendSnac(so, 0x13, 0x02, null);
-                WaitSnac(so, 0x13, 0x03);
+                Exchange(so, 0x13, 0x02);
                 SendSnac(so, 0x13, 0x04, null);
                 ArrayList items = new ArrayList();
                 ICQFlap f;
@@ -377,22 +338,18 @@ namespace dalreNor.Plugins.icq
                 SendSnac(so, 0x13, 0x07, null);
             }
             else
-            {
                 lock (sync)
                 {
                     ssiGroups.Clear();
                     ssiIds.Clear();
                     pdItemId = pdMode = 0;
                 }
-            }
-
             // Presence of the contacts the server list does not cover.
             ArrayList local = new ArrayList();
             foreach (ContactItem ci in Contacts())
                 if (settings_disablesrvlist || ci.ID == 0)
                     local.Add(ci.uin);
             SendUinList(so, 0x03, 0x04, local);
-
             dalreNorProtocolStatus first = settings_changestatus ? settings_autostatus_set : dalreNorProtocolStatus.Online;
             if (first == dalreNorProtocolStatus.Offline || first == dalreNorProtocolStatus.Unknown)
                 first = dalreNorProtocolStatus.Online;
@@ -401,17 +358,15 @@ namespace dalreNor.Plugins.icq
             SendSnac(so, 0x01, 0x1E, StatusBody(first));
             if (first == dalreNorProtocolStatus.Invisible)
                 SyncVisible(so);
-
-            MemoryStream ready = new MemoryStream();
-            foreach (int fam in new int[] { 0x01, 0x02, 0x03, 0x04, 0x09, 0x13, 0x15 })
+            ms = new MemoryStream();
+            foreach (int fam in FAMILIES)
             {
-                W(ready, fam);
-                W(ready, fam == 0x01 || fam == 0x13 ? 4 : 1);
-                W(ready, 0x0110);
-                W(ready, 0x08E4);
+                W(ms, fam);
+                W(ms, fam == 0x01 || fam == 0x13 ? 4 : 1);
+                W(ms, 0x0110);
+                W(ms, 0x08E4);
             }
-            SendSnac(so, 0x01, 0x02, ready);
-
+            SendSnac(so, 0x01, 0x02, ms);
             lock (sync)
             {
                 if (my != session)
@@ -423,8 +378,7 @@ namespace dalreNor.Plugins.icq
                     kaTimer = new Timer(KeepAliveTick, so, ka, ka);
             }
             so.s.ReceiveTimeout = settings_KA_Timeout > 0 ? settings_KA_Timeout * 1000 : 0;
-            Notify(dalreNorProtocolState.ChangeProtocolState, first, "");
-
+            Notify(dalreNorProtocolState.ChangeProtocolState, first);
             SendMeta(0x003C, -1, null);
             if (!settings_disablesrvlist && privacy_status != icqPrivacyStatus.None
                 && (int)privacy_status != (pdMode == 0 ? 1 : pdMode))
@@ -432,37 +386,26 @@ namespace dalreNor.Plugins.icq
             return so;
         }
 
-        /// <summary>
-        /// Service negotiation after the BOS sign-on, up to but not including the contact list.
-        /// </summary>
+        // Service negotiation after the BOS sign-on, up to the contact list.
         private void Handshake(StateObject so)
         {
             MemoryStream ms = new MemoryStream();
-            foreach (int fam in new int[] { 0x01, 0x02, 0x03, 0x04, 0x09, 0x13, 0x15 })
+            foreach (int fam in FAMILIES)
             {
                 W(ms, fam);
                 W(ms, fam == 0x01 || fam == 0x13 ? 4 : 1);
             }
             SendSnac(so, 0x01, 0x17, ms);
             WaitSnac(so, 0x01, 0x18);
-
-            SendSnac(so, 0x01, 0x06, null);
-            ICQFlap rates = WaitSnac(so, 0x01, 0x07);
-            int classes = rates.data.Length >= 2 ? rates.data[0] * 256 + rates.data[1] : 0;
+            ICQFlap rates = Exchange(so, 0x01, 0x06);
             ms = new MemoryStream();
-            for (int i = 1; i <= classes; i++)
+            for (int i = 1; rates.data.Length >= 2 && i <= rates.data[0] * 256 + rates.data[1]; i++)
                 W(ms, i);
             SendSnac(so, 0x01, 0x08, ms);
-
-            SendSnac(so, 0x02, 0x02, null);
-            WaitSnac(so, 0x02, 0x03);
+            Exchange(so, 0x02, 0x02);
             SendSnac(so, 0x02, 0x04, CapsBody());
-
-            SendSnac(so, 0x03, 0x02, null);
-            WaitSnac(so, 0x03, 0x03);
-
-            SendSnac(so, 0x04, 0x04, null);
-            WaitSnac(so, 0x04, 0x05);
+            Exchange(so, 0x03, 0x02);
+            Exchange(so, 0x04, 0x04);
             ms = new MemoryStream();
             W(ms, 0);
             DW(ms, typing_notify_support ? 0x0000000BU : 0x00000003U);
@@ -471,9 +414,14 @@ namespace dalreNor.Plugins.icq
             W(ms, 0x03E7);
             DW(ms, 0);
             SendSnac(so, 0x04, 0x02, ms);
+            Exchange(so, 0x09, 0x02);
+        }
 
-            SendSnac(so, 0x09, 0x02, null);
-            WaitSnac(so, 0x09, 0x03);
+        // Sends an empty request and waits for its reply, the next subtype.
+        private ICQFlap Exchange(StateObject so, int family, int subtype)
+        {
+            SendSnac(so, family, subtype, null);
+            return WaitSnac(so, family, subtype + 1);
         }
 
         private void KeepAliveTick(object state)
@@ -507,7 +455,7 @@ namespace dalreNor.Plugins.icq
                 Log("#icq SendStatus: " + ex.Message);
                 return;
             }
-            Notify(dalreNorProtocolState.ChangeProtocolState, s, "");
+            Notify(dalreNorProtocolState.ChangeProtocolState, s);
         }
 
         public void Set_xStatus(icqXStatus x)
@@ -540,21 +488,20 @@ namespace dalreNor.Plugins.icq
             Send(0x13, 0x12, null, 0);
         }
 
+        // TLV 6 of 01/1E: the flags (webaware 0x0001, show IP 0x0002) in the high word.
         private MemoryStream StatusBody(dalreNorProtocolStatus s)
         {
-            int flags = (status_webaware ? 0x0001 : 0) | (status_showip ? 0x0002 : 0);
             int i = Array.IndexOf(ST_LIST, s);
             MemoryStream ms = new MemoryStream();
             W(ms, 0x0006);
             W(ms, 4);
-            W(ms, flags);
+            W(ms, (status_webaware ? 0x0001 : 0) | (status_showip ? 0x0002 : 0));
             W(ms, ST_CODES[i < 0 ? 0 : i]);
             return ms;
         }
 
         private static dalreNorProtocolStatus DecodeStatus(int code)
         {
-            code &= 0xFFFF;
             if ((code & 0x0100) != 0)
                 return dalreNorProtocolStatus.Invisible;
             for (int i = 7; i < ST_CODES.Length; i++)
@@ -576,18 +523,15 @@ namespace dalreNor.Plugins.icq
             caps.Write(CAP_RELAY, 0, 16);
             if (typing_notify_support)
                 caps.Write(CAP_TYPING, 0, 16);
-            int x = (int)xstatus;
-            if (x > 0 && x <= CAP_XSTATUS.Length)
-                caps.Write(CAP_XSTATUS[x - 1], 0, 16);
+            if (xstatus > icqXStatus.None && (int)xstatus <= CAP_XSTATUS.Length)
+                caps.Write(CAP_XSTATUS[(int)xstatus - 1], 0, 16);
             caps.Write(CAP_OWN, 0, 16);
             MemoryStream ms = new MemoryStream();
             Tlv(ms, 0x0005, caps.ToArray());
             return ms;
         }
 
-        /// <summary>
-        /// Brings the server's visible list in line with the contacts marked 'view in invisible'.
-        /// </summary>
+        // Brings the server's visible list in line with the contacts marked 'view in invisible'.
         private void SyncVisible(StateObject so)
         {
             ArrayList want = new ArrayList(), add = new ArrayList(), remove = new ArrayList();
@@ -611,7 +555,8 @@ namespace dalreNor.Plugins.icq
 
         #region Messages
         /// <summary>
-        /// Sends a channel-1 message: UTF-16BE (charset 2) when unicode, else the codepage.
+        /// Sends a channel-1 message: UTF-16BE (charset 2) when unicode, else the codepage
+        /// (charset 0). Asks for a server ack and offline storage.
         /// </summary>
         public void SendMessage(string uin, string text, bool unicode)
         {
@@ -619,15 +564,11 @@ namespace dalreNor.Plugins.icq
                 return;
             byte[] body = unicode ? Encoding.BigEndianUnicode.GetBytes(text) : Cp.GetBytes(text);
             MemoryStream frag = new MemoryStream();
-            W(frag, 0x0501);
-            W(frag, 1);
-            frag.WriteByte(0x01);
-            W(frag, 0x0101);
+            frag.Write(new byte[] { 0x05, 0x01, 0x00, 0x01, 0x01, 0x01, 0x01 }, 0, 7);
             W(frag, body.Length + 4);
             W(frag, unicode ? 0x0002 : 0x0000);
             W(frag, 0x0000);
             frag.Write(body, 0, body.Length);
-
             MemoryStream ms = new MemoryStream();
             byte[] cookie = new byte[8];
             new Random().NextBytes(cookie);
@@ -640,9 +581,7 @@ namespace dalreNor.Plugins.icq
             Send(0x04, 0x06, ms, 0);
         }
 
-        /// <summary>
-        /// 04/07: channel 1 text, channel 2 server-relayed text, channel 4 typed ICQ messages.
-        /// </summary>
+        // 04/07: channel 1 text fragments, or a channel 4 typed ICQ message.
         private void OnMessage(ICQFlap f)
         {
             MemoryStream ms = new MemoryStream(f.data);
@@ -654,7 +593,6 @@ namespace dalreNor.Plugins.icq
             if (count > 0)
                 new TLVList(ms, count);
             TLVList tlvs = new TLVList(ms);
-
             if (channel == 1 && tlvs[0x0002] != null)
             {
                 MemoryStream frag = new MemoryStream(tlvs[0x0002].value);
@@ -676,60 +614,24 @@ namespace dalreNor.Plugins.icq
                     frag.Seek(len, SeekOrigin.Current);
                 }
             }
-            else if (channel == 2 && tlvs[0x0005] != null)
-                OnRelayedMessage(uin, tlvs[0x0005].value);
             else if (channel == 4 && tlvs[0x0005] != null)
             {
                 MemoryStream body = new MemoryStream(tlvs[0x0005].value);
-                body.Seek(4, SeekOrigin.Current);
+                body.Seek(4, SeekOrigin.Begin);
                 int type = body.ReadByte();
                 body.ReadByte();
                 OnTypedMessage(uin, type, ReadLnts(body));
             }
         }
 
-        /// <summary>
-        /// Channel 2 rendezvous data: only a plain message inside TLV 0x2711 is taken; its text is
-        /// UTF-8 when the trailing GUID is the UTF-8 capability, else the codepage.
-        /// </summary>
-        private void OnRelayedMessage(string uin, byte[] rv)
-        {
-            MemoryStream ms = new MemoryStream(rv);
-            if (bindata.ReadWord(ms) != 0)
-                return;
-            ms.Seek(8 + 16, SeekOrigin.Current);
-            TLVData data = new TLVList(ms)[0x2711];
-            if (data == null)
-                return;
-            ms = new MemoryStream(data.value);
-            ms.Seek(bindata.ReadRWord(ms), SeekOrigin.Current);
-            ms.Seek(bindata.ReadRWord(ms), SeekOrigin.Current);
-            int type = ms.ReadByte();
-            ms.ReadByte();
-            ms.Seek(4, SeekOrigin.Current);
-            int len = bindata.ReadRWord(ms);
-            byte[] text = new byte[Math.Max(0, Math.Min(len, (int)(ms.Length - ms.Position)))];
-            ms.Read(text, 0, text.Length);
-            ms.Seek(8, SeekOrigin.Current);
-            bool utf8 = ms.Length - ms.Position > 4
-                && bindata.ReadUintRString(ms).ToUpper().IndexOf("0946134E-4C7F-11D1-8222-444553540000") >= 0;
-            if (type == (int)icqMessageTypes.MTYPE_PLAIN)
-                Deliver(uin, dalreNorMessageType.Message, (utf8 ? Encoding.UTF8 : Cp).GetString(text).TrimEnd('\0'));
-        }
-
-        /// <summary>
-        /// ICQ typed messages (channel 4 and offline): text, URL, auth request/reply, added.
-        /// Fields of the multi-part types are separated by byte 0xFE.
-        /// </summary>
+        // ICQ typed messages (channel 4 and offline): text, URL, auth request/reply, added. Fields
+        // of the multi-part types are separated by byte 0xFE; the reason comes last.
         private void OnTypedMessage(string uin, int type, string text)
         {
-            string sep = Cp.GetString(new byte[] { 0xFE });
-            string[] parts = text.Split(sep[0]);
+            string[] parts = text.Split(Cp.GetString(new byte[] { 0xFE })[0]);
             switch ((icqMessageTypes)type)
             {
                 case icqMessageTypes.MTYPE_PLAIN:
-                    Deliver(uin, dalreNorMessageType.Message, text);
-                    break;
                 case icqMessageTypes.MTYPE_URL:
                     Deliver(uin, dalreNorMessageType.Message, String.Join(" ", parts));
                     break;
@@ -757,17 +659,13 @@ namespace dalreNor.Plugins.icq
             Deliver(uin, dalreNorMessageType.None, reason != "" ? text + ": " + reason : text);
         }
 
-        /// <summary>
-        /// Raises an incoming message from uin, adding an unknown sender to the contact list first.
-        /// </summary>
+        // Raises an incoming message from uin, adding an unknown sender to the contact list first.
         private void Deliver(string uin, dalreNorMessageType type, string text)
         {
             if (text == null || text == "")
                 return;
-            ContactItem ci = GetOrAdd(uin);
             dalreNorMessage m = new dalreNorMessage();
-            m.frommsg = ci;
-            m.tomsg = ci;
+            m.frommsg = m.tomsg = GetOrAdd(uin);
             m.type = type;
             m.msgtext = text;
             m.msgtime = ConfigParser.Instance.ReadBoolValue("interface_showtime", true) ? DateTime.Now.ToShortTimeString() : "";
@@ -776,12 +674,10 @@ namespace dalreNor.Plugins.icq
 
         private void OnTyping(ICQFlap f)
         {
-            if (!typing_notify_support)
-                return;
             MemoryStream ms = new MemoryStream(f.data);
             ms.Seek(10, SeekOrigin.Begin);
             ContactItem ci = Find(bindata.ReadString(ms));
-            if (ci == null)
+            if (ci == null || !typing_notify_support)
                 return;
             ci.TypingNotify = bindata.ReadWord(ms) == 2 ? "ON" : "";
             Post(EvKind.Contact, ci);
@@ -789,6 +685,7 @@ namespace dalreNor.Plugins.icq
         #endregion
 
         #region Presence
+        // 03/0B: status from TLV 6; Unicode support, xStatus and client from the capabilities.
         private void OnUserOnline(ICQFlap f)
         {
             MemoryStream ms = new MemoryStream(f.data);
@@ -798,7 +695,6 @@ namespace dalreNor.Plugins.icq
             bindata.ReadWord(ms);
             int count = bindata.ReadWord(ms);
             TLVList tlvs = count > 0 ? new TLVList(ms, count) : new TLVList(new byte[0]);
-
             TLVData st = tlvs[0x0006];
             ci.status = st != null && st.Length >= 4 ? DecodeStatus(st.ReadWord(2)) : dalreNorProtocolStatus.Online;
             TLVData caps = tlvs[0x000D];
@@ -810,12 +706,10 @@ namespace dalreNor.Plugins.icq
                     if (HasCap(caps.value, CAP_XSTATUS[i]))
                         ci.xStatus = (i + 1).ToString() + ";" + ((icqXStatus)(i + 1)).ToString() + ";";
                 string ascii = Encoding.ASCII.GetString(caps.value);
-                string[] marks = { "dalreNor", "MirandaM", "QIP 2005", "&RQinside", "Jimm" };
-                string[] ids = { "dalreNor", "Miranda", "QIP 2005", "R&Q", "Jimm" };
                 ci.ClientID = "";
-                for (int i = 0; i < marks.Length; i++)
-                    if (ascii.IndexOf(marks[i]) >= 0)
-                        ci.ClientID = ids[i];
+                for (int i = 0; i < CLIENT_MARKS.Length; i++)
+                    if (ascii.IndexOf(CLIENT_MARKS[i]) >= 0)
+                        ci.ClientID = CLIENT_IDS[i];
             }
             Post(EvKind.Contact, ci);
         }
@@ -826,8 +720,7 @@ namespace dalreNor.Plugins.icq
             if (ci == null)
                 return;
             ci.status = dalreNorProtocolStatus.Offline;
-            ci.xStatus = "";
-            ci.TypingNotify = "";
+            ci.xStatus = ci.TypingNotify = "";
             Post(EvKind.Contact, ci);
         }
 
@@ -843,16 +736,11 @@ namespace dalreNor.Plugins.icq
             catch (Exception ex) { Log("#icq SendAddedcontact: " + ex.Message); }
         }
 
-        /// <summary>
-        /// Volatile per-contact state that means nothing once the session is gone.
-        /// </summary>
+        // Per-contact state that means nothing once the session is gone.
         private void ClearVolatile()
         {
             foreach (ContactItem ci in Contacts())
-            {
-                ci.TypingNotify = "";
-                ci.xStatus = "";
-            }
+                ci.TypingNotify = ci.xStatus = "";
         }
         #endregion
 
@@ -866,15 +754,14 @@ namespace dalreNor.Plugins.icq
             if (ci == null || !UInt32.TryParse(ci.uin, out target))
                 return;
             dalreNorMessage m = new dalreNorMessage();
-            m.frommsg = ci;
-            m.tomsg = ci;
+            m.frommsg = m.tomsg = ci;
             m.type = dalreNorMessageType.InfoReply;
             m.InterfaceNotification = dalreNorMessageNotificationType.Silent;
             m.msgtime = "";
             m.info = new dalreNorContactInfo();
             m.info.ci = ci;
-            m.info.nickname = m.info.first = m.info.last = m.info.email = m.info.city = m.info.state = "";
-            m.info.phone = m.info.fax = m.info.street = m.info.cellular = m.info.zip = "";
+            foreach (string field in INFO_FIELDS)
+                typeof(dalreNorContactInfo).GetField(field).SetValue(m.info, "");
             MemoryStream arg = new MemoryStream();
             bindata.WriteRDWord(arg, target);
             uint req = NextReq();
@@ -904,10 +791,8 @@ namespace dalreNor.Plugins.icq
             Send(0x13, 0x1A, ms, 0);
         }
 
-        /// <summary>
-        /// 15/03: offline messages (0x41, end 0x42) and info replies (0x07DA). The white-pages
-        /// results (0x01A4/0x01AE) belong to SearchEm, which reads them from OnIncomingPacket.
-        /// </summary>
+        // 15/03: offline messages (0x41, end 0x42) and info replies (0x07DA). The white-pages
+        // results (0x01A4/0x01AE) belong to SearchEm, which reads them from OnIncomingPacket.
         private void OnMeta(ICQFlap f)
         {
             if (f.data.Length < 14)
@@ -915,30 +800,22 @@ namespace dalreNor.Plugins.icq
             bool more = (f.snacheader[5] & 0x01) != 0;
             uint req = ReqId(f);
             MemoryStream ms = new MemoryStream(f.data);
-            ms.Seek(6, SeekOrigin.Begin);
-            bindata.ReadRWord(ms);
-            bindata.ReadRWord(ms);
+            ms.Seek(10, SeekOrigin.Begin);
             int type = bindata.ReadRWord(ms);
             bindata.ReadRWord(ms);
             if (type == 0x0041)
             {
-                uint from = (uint)(bindata.ReadRWord(ms) | bindata.ReadRWord(ms) << 16);
+                uint from = bindata.ReadRWord(ms) | (uint)bindata.ReadRWord(ms) << 16;
                 ms.Seek(6, SeekOrigin.Current);
                 int mtype = ms.ReadByte();
                 ms.ReadByte();
                 OnTypedMessage(from.ToString(), mtype, ReadLnts(ms));
-                return;
             }
             if (type == 0x0042)
-            {
                 SendMeta(0x003E, -1, null);
-                return;
-            }
             if (type != 0x07DA)
                 return;
             int subtype = bindata.ReadRWord(ms);
-            if (subtype == 0x01A4 || subtype == 0x01AE)
-                return;
             dalreNorMessage m;
             lock (sync)
             {
@@ -946,38 +823,22 @@ namespace dalreNor.Plugins.icq
                 if (m != null && !more)
                     pendingInfo.Remove(req);
             }
-            if (m == null)
+            if (m == null || subtype == 0x01A4 || subtype == 0x01AE)
                 return;
             dalreNorContactInfo info = m.info;
-            if (subtype == 0x00C8)
-            {
-                if (ms.ReadByte() == 0x0A)
-                {
-                    info.nickname = ReadLnts(ms);
-                    info.first = ReadLnts(ms);
-                    info.last = ReadLnts(ms);
-                    info.email = ReadLnts(ms);
-                    info.city = ReadLnts(ms);
-                    info.state = ReadLnts(ms);
-                    info.phone = ReadLnts(ms);
-                    info.fax = ReadLnts(ms);
-                    info.street = ReadLnts(ms);
-                    info.cellular = ReadLnts(ms);
-                    info.zip = ReadLnts(ms);
-                }
-                else
-                    info.other = Lang("[icq]infonotfound");
-            }
+            if (subtype == 0x00C8 && ms.ReadByte() == 0x0A)
+                foreach (string field in INFO_FIELDS)
+                    typeof(dalreNorContactInfo).GetField(field).SetValue(info, ReadLnts(ms));
+            else if (subtype == 0x00C8)
+                info.other = Lang("[icq]infonotfound");
             if (more)
                 return;
             m.msgtext = info.nickname != "" ? info.nickname : m.frommsg.uin;
             Post(EvKind.Message, m);
         }
 
-        /// <summary>
-        /// Sends a 15/02 meta request whose sequence is the low word of its SNAC request id
-        /// (0 = a new one); subtype -1 means none. False when not sent.
-        /// </summary>
+        // Sends a 15/02 meta request whose sequence is the low word of its SNAC request id (0 = a
+        // new one); subtype -1 means none. False when not sent.
         private bool SendMeta(int type, int subtype, MemoryStream args, uint req = 0)
         {
             uint own;
@@ -1004,7 +865,8 @@ namespace dalreNor.Plugins.icq
         #region Server contact list
         /// <summary>
         /// Adds ci to the server list in its group, creating the group when the server does not
-        /// know it (a locally created group); ci.ID and ci.grouptag are set on success.
+        /// know it (a locally created group); ci.ID and ci.grouptag are set on success, and the
+        /// other contacts of a new group are re-tagged with its id.
         /// </summary>
         public void SaveContact(ContactItem ci)
         {
@@ -1037,7 +899,6 @@ namespace dalreNor.Plugins.icq
                 if (c.ID != 0 && c.grouptag == (ulong)gid && c != ci)
                     members.Add((int)c.ID);
             members.Add(iid);
-
             uint req = NextReq();
             lock (sync)
                 pendingSsi[req] = new Action<int>(delegate(int result)
@@ -1053,11 +914,10 @@ namespace dalreNor.Plugins.icq
                     ci.ID = (ulong)iid;
                     ci.grouptag = (ulong)gid;
                     ci.group = group;
-                    Notify(dalreNorProtocolState.ContactsChanged, dalreNorProtocolStatus.Offline, "");
+                    Notify(dalreNorProtocolState.ContactsChanged);
                 });
             MemoryStream alias = new MemoryStream();
             Tlv(alias, 0x0131, Encoding.UTF8.GetBytes(ci.nickname != null && ci.nickname != "" ? ci.nickname : ci.uin));
-
             Send(0x13, 0x11, null, 0);
             if (newGroup)
                 Send(0x13, 0x08, SsiItem(group, gid, 0, 1, new byte[0]), 0);
@@ -1084,7 +944,6 @@ namespace dalreNor.Plugins.icq
             foreach (ContactItem c in Contacts())
                 if (c.ID != 0 && c.grouptag == (ulong)gid && c != ci)
                     members.Add((int)c.ID);
-
             uint req = NextReq();
             lock (sync)
                 pendingSsi[req] = new Action<int>(delegate(int result)
@@ -1094,7 +953,7 @@ namespace dalreNor.Plugins.icq
                     lock (sync)
                         ssiIds.Remove(iid);
                     ci.ID = 0;
-                    Notify(dalreNorProtocolState.ContactsChanged, dalreNorProtocolStatus.Offline, "");
+                    Notify(dalreNorProtocolState.ContactsChanged);
                     SendAddedcontact(ci.uin);
                 });
             Send(0x13, 0x11, null, 0);
@@ -1103,9 +962,7 @@ namespace dalreNor.Plugins.icq
             Send(0x13, 0x12, null, 0);
         }
 
-        /// <summary>
-        /// Collects the items of one 13/06 packet as object[] { name, gid, iid, type, TLVList }.
-        /// </summary>
+        // Collects the items of one 13/06 packet as object[] { name, gid, iid, type, TLVList }.
         private void ReadRoster(ICQFlap f, ArrayList items)
         {
             MemoryStream ms = new MemoryStream(f.data);
@@ -1121,13 +978,11 @@ namespace dalreNor.Plugins.icq
             }
         }
 
-        /// <summary>
-        /// Merges the server list into cList: groups, buddies (ID, group, alias), permit items
-        /// and the permit/deny mode. Contacts not on the list get ID 0.
-        /// </summary>
+        // Merges the server list into cList: groups, buddies (ID, group, alias), permit items
+        // ('view in invisible') and the permit/deny mode. Contacts not on the list get ID 0.
         private void MergeRoster(ArrayList items)
         {
-            Hashtable groups = new Hashtable(), ids = new Hashtable(), onServer = new Hashtable();
+            Hashtable groups = new Hashtable(), ids = new Hashtable(), buddies = new Hashtable();
             int pdId = 0, pd = 0;
             foreach (object[] it in items)
             {
@@ -1136,10 +991,10 @@ namespace dalreNor.Plugins.icq
                     groups[gid] = it[0];
                 else if (iid != 0)
                     ids[iid] = true;
+                TLVData mode = ((TLVList)it[4])[0x00CA];
                 if (type == 4)
                 {
                     pdId = iid;
-                    TLVData mode = ((TLVList)it[4])[0x00CA];
                     pd = mode != null && mode.Length > 0 ? mode.value[0] : 0;
                 }
             }
@@ -1150,25 +1005,19 @@ namespace dalreNor.Plugins.icq
                 {
                     string uin = (string)it[0];
                     int gid = (int)it[1], iid = (int)it[2], type = (int)it[3];
-                    if ((type != 0 && type != 2) || onServer.ContainsKey(uin + type))
-                        continue;
-                    onServer[uin + type] = true;
                     ContactItem ci = Find(uin);
-                    if (type == 2)
-                    {
-                        if (ci != null)
-                            ci.invList = true;
+                    if (type == 2 && ci != null)
+                        ci.invList = true;
+                    if (type != 0 || buddies.ContainsKey(uin) || (ci == null && cfg.cList.ContainsKey(uin)))
                         continue;
-                    }
                     if (ci == null)
                     {
-                        if (cfg.cList.ContainsKey(uin))
-                            continue;
                         ci = new ContactItem();
                         ci.uin = ci.nickname = uin;
                         ci.status = dalreNorProtocolStatus.Offline;
                         cfg.cList[uin] = ci;
                     }
+                    buddies[uin] = ci;
                     ci.pID = PROTOCOL;
                     ci.ID = (ulong)iid;
                     ci.grouptag = (ulong)gid;
@@ -1176,13 +1025,12 @@ namespace dalreNor.Plugins.icq
                     TLVData alias = ((TLVList)it[4])[0x0131];
                     if (alias != null && alias.Length > 0 && (ci.nickname == "" || ci.nickname == ci.uin))
                         ci.nickname = Encoding.UTF8.GetString(alias.value);
-                    if ((ulong)Math.Max(iid, gid) > cfg.settings_max_contact_id)
-                        cfg.settings_max_contact_id = (ulong)Math.Max(iid, gid);
+                    cfg.settings_max_contact_id = Math.Max(cfg.settings_max_contact_id, (ulong)Math.Max(iid, gid));
                 }
-                foreach (ContactItem ci in Contacts())
-                    if (!onServer.ContainsKey(ci.uin + 0))
-                        ci.ID = 0;
             }
+            foreach (ContactItem ci in Contacts())
+                if (!buddies.ContainsKey(ci.uin))
+                    ci.ID = 0;
             lock (sync)
             {
                 ssiGroups = groups;
@@ -1190,7 +1038,7 @@ namespace dalreNor.Plugins.icq
                 pdItemId = pdId;
                 pdMode = pd;
             }
-            Notify(dalreNorProtocolState.ContactsChanged, dalreNorProtocolStatus.Offline, "");
+            Notify(dalreNorProtocolState.ContactsChanged);
         }
 
         private void OnSsiAck(ICQFlap f)
@@ -1217,19 +1065,17 @@ namespace dalreNor.Plugins.icq
             return ms;
         }
 
+        // TLV 0xC8 of a group item: the ids of its members.
         private static byte[] MemberTlv(ArrayList ids)
         {
-            MemoryStream list = new MemoryStream();
+            MemoryStream list = new MemoryStream(), ms = new MemoryStream();
             foreach (int id in ids)
                 W(list, id);
-            MemoryStream ms = new MemoryStream();
             Tlv(ms, 0x00C8, list.ToArray());
             return ms.ToArray();
         }
 
-        /// <summary>
-        /// A free id in 1..0x7FFF, taken from the contact id counter.
-        /// </summary>
+        // A free id in 1..0x7FFF, taken from the contact id counter.
         private static int NewId(Hashtable used)
         {
             ConfigParser cfg = ConfigParser.Instance;
@@ -1249,10 +1095,7 @@ namespace dalreNor.Plugins.icq
         public MemoryStream CreateFLAP(int channel)
         {
             MemoryStream ms = new MemoryStream();
-            ms.WriteByte(0x2A);
-            ms.WriteByte((byte)channel);
-            W(ms, 0);
-            W(ms, 0);
+            ms.Write(new byte[] { 0x2A, (byte)channel, 0, 0, 0, 0 }, 0, 6);
             return ms;
         }
 
@@ -1280,6 +1123,7 @@ namespace dalreNor.Plugins.icq
             try
             {
                 ParseSnac(f);
+                MemoryStream ms = new MemoryStream(f.data);
                 switch (f.FamilyID << 16 | f.SubtypeID)
                 {
                     case 0x0003000B: OnUserOnline(f); break;
@@ -1289,22 +1133,15 @@ namespace dalreNor.Plugins.icq
                     case 0x00150003: OnMeta(f); break;
                     case 0x0013000E: OnSsiAck(f); break;
                     case 0x00130019:
-                        {
-                            MemoryStream ms = new MemoryStream(f.data);
-                            string uin = bindata.ReadString(ms);
-                            DeliverAuthRequest(uin, bindata.ReadWString(ms));
-                            break;
-                        }
+                        DeliverAuthRequest(bindata.ReadString(ms), bindata.ReadWString(ms));
+                        break;
                     case 0x0013001B:
-                        {
-                            MemoryStream ms = new MemoryStream(f.data);
-                            string uin = bindata.ReadString(ms);
-                            bool granted = ms.ReadByte() == 1;
-                            DeliverAuthReply(uin, granted, ms.Position < ms.Length - 1 ? bindata.ReadWString(ms) : "");
-                            break;
-                        }
+                        string uin = bindata.ReadString(ms);
+                        bool granted = ms.ReadByte() == 1;
+                        DeliverAuthReply(uin, granted, ms.Position < ms.Length - 1 ? bindata.ReadWString(ms) : "");
+                        break;
                     case 0x0013001C:
-                        Deliver(bindata.ReadString(new MemoryStream(f.data)), dalreNorMessageType.None, Lang("[icq]youwereadded"));
+                        Deliver(bindata.ReadString(ms), dalreNorMessageType.None, Lang("[icq]youwereadded"));
                         break;
                 }
             }
@@ -1314,10 +1151,8 @@ namespace dalreNor.Plugins.icq
             }
         }
 
-        /// <summary>
-        /// FLAP channel 4 from the server: a kick (TLV 9) or an error (TLV 8) is a protocol
-        /// error; anything else is a lost connection.
-        /// </summary>
+        // FLAP channel 4 from the server: a kick (TLV 9) or an error (TLV 8) is a protocol error;
+        // anything else is a lost connection.
         private void Closed(ICQFlap f)
         {
             TLVList tlvs = new TLVList(f.data);
@@ -1328,16 +1163,13 @@ namespace dalreNor.Plugins.icq
             throw new ConnectionException("closed by the server");
         }
 
-        /// <summary>
-        /// Reads until the given SNAC arrives; other SNACs meanwhile get their normal handling.
-        /// </summary>
+        // Reads until the given SNAC arrives; other packets meanwhile get their normal handling.
         private ICQFlap WaitSnac(StateObject so, int family, int subtype)
         {
             while (true)
             {
                 ICQFlap f = ReadFlap(so);
-                int channel = f.header[1];
-                if (channel == 2 && f.data.Length >= 10)
+                if (f.header[1] == 2 && f.data.Length >= 10)
                 {
                     ParseSnac(f);
                     if (f.FamilyID == family && f.SubtypeID == subtype)
@@ -1349,6 +1181,7 @@ namespace dalreNor.Plugins.icq
             }
         }
 
+        // Splits off the SNAC header, and the length-prefixed block a 0x8000 flag announces.
         private static void ParseSnac(ICQFlap f)
         {
             if (f.snacheader != null)
@@ -1371,10 +1204,8 @@ namespace dalreNor.Plugins.icq
         #endregion
 
         #region Transport
-        /// <summary>
-        /// Opens a TCP connection (through the proxy when set) with the connect timeout, and makes
-        /// it the current one unless the session was closed meanwhile.
-        /// </summary>
+        // Opens a TCP connection (through the proxy when set) with the connect timeout, and makes
+        // it the current one unless the session was closed meanwhile.
         private StateObject Open(string host, int port, bool auth, int my)
         {
             StateObject so = new StateObject();
@@ -1382,7 +1213,6 @@ namespace dalreNor.Plugins.icq
             so.ConnectAddr = host;
             so.ConnectPort = port;
             so.pck = new MemoryStream();
-            bool proxy = settings_connectviaproxy && settings_proxyaddress != "";
             so.s = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
             so.s.NoDelay = true;
             lock (sync)
@@ -1394,12 +1224,13 @@ namespace dalreNor.Plugins.icq
                 }
                 conn = so;
             }
-            int ms = settings_enable_connect_timeout && settings_connect_timeout > 0 ? settings_connect_timeout * 1000 : Timeout.Infinite;
+            bool proxy = settings_connectviaproxy && settings_proxyaddress != "";
+            int ms = settings_enable_connect_timeout && settings_connect_timeout > 0 ? settings_connect_timeout * 1000 : 0;
             try
             {
                 IAsyncResult ar = so.s.BeginConnect(proxy ? settings_proxyaddress : host,
                     proxy ? ParsePort(settings_proxyport, 1080) : port, null, null);
-                if (!ar.AsyncWaitHandle.WaitOne(ms))
+                if (!ar.AsyncWaitHandle.WaitOne(ms > 0 ? ms : Timeout.Infinite))
                 {
                     so.s.Close();
                     throw new ConnectionException("connect timeout");
@@ -1410,21 +1241,18 @@ namespace dalreNor.Plugins.icq
             {
                 throw new ConnectionException(ex.Message);
             }
-            so.s.ReceiveTimeout = ms == Timeout.Infinite ? 0 : ms;
-            if (proxy)
-            {
-                if (settings_proxytype.ToLower() == "http")
-                    HttpConnect(so.s, host, port);
-                else
-                    Socks5Connect(so.s, host, port);
-            }
+            so.s.ReceiveTimeout = ms;
+            if (proxy && settings_proxytype.ToLower() == "http")
+                HttpConnect(so.s, host, port);
+            else if (proxy)
+                Socks5Connect(so.s, host, port);
             return so;
         }
 
+        // RFC 1928 CONNECT by host name, with RFC 1929 user/password when a login is set.
         private void Socks5Connect(Socket s, string host, int port)
         {
-            bool auth = settings_proxylogin != "";
-            s.Send(auth ? new byte[] { 5, 2, 0, 2 } : new byte[] { 5, 1, 0 });
+            s.Send(settings_proxylogin != "" ? new byte[] { 5, 2, 0, 2 } : new byte[] { 5, 1, 0 });
             byte[] r = Recv(s, 2);
             if (r[1] == 2)
             {
@@ -1446,8 +1274,7 @@ namespace dalreNor.Plugins.icq
             r = Recv(s, 4);
             if (r[1] != 0)
                 throw new ConnectionException("socks5: connect refused (" + r[1] + ")");
-            int skip = r[3] == 1 ? 4 : r[3] == 4 ? 16 : Recv(s, 1)[0];
-            Recv(s, skip + 2);
+            Recv(s, (r[3] == 1 ? 4 : r[3] == 4 ? 16 : Recv(s, 1)[0]) + 2);
         }
 
         private void HttpConnect(Socket s, string host, int port)
@@ -1459,78 +1286,62 @@ namespace dalreNor.Plugins.icq
                     Encoding.ASCII.GetBytes(settings_proxylogin + ":" + settings_proxypass)) + "\r\n";
             s.Send(Encoding.ASCII.GetBytes(req + "\r\n"));
             StringBuilder head = new StringBuilder();
-            while (!head.ToString().EndsWith("\r\n\r\n"))
-            {
+            while (!head.ToString().EndsWith("\r\n\r\n") && head.Length < 8192)
                 head.Append((char)Recv(s, 1)[0]);
-                if (head.Length > 8192)
-                    throw new ConnectionException("http proxy: bad reply");
-            }
-            string status = head.ToString().Split('\n')[0];
-            if (status.Split(' ').Length < 2 || status.Split(' ')[1] != "200")
-                throw new ConnectionException("http proxy: " + status.Trim());
+            string[] status = head.ToString().Split('\r')[0].Split(' ');
+            if (status.Length < 2 || status[1] != "200")
+                throw new ConnectionException("http proxy: " + String.Join(" ", status));
         }
 
         private static byte[] Recv(Socket s, int n)
         {
             byte[] b = new byte[n];
-            for (int got = 0; got < n; )
-            {
-                int r = s.Receive(b, got, n - got, SocketFlags.None);
-                if (r <= 0)
+            for (int got = 0, r; got < n; got += r)
+                if ((r = s.Receive(b, got, n - got, SocketFlags.None)) <= 0)
                     throw new ConnectionException("connection closed");
-                got += r;
-            }
             return b;
         }
 
-        /// <summary>
-        /// Reads the next FLAP, expecting the given channel (0 = any). Reassembles FLAPs across
-        /// reads in so.pck; a read timeout or a closed socket ends the connection.
-        /// </summary>
+        // Reads the next FLAP, expecting the given channel (0 = any; keep-alives are skipped).
+        // FLAPs are reassembled across reads in so.pck; each channel-2 payload is also handed to
+        // OnIncomingPacket. A read timeout or a closed socket ends the connection.
         private ICQFlap ReadFlap(StateObject so, int channel = 0)
         {
             while (true)
             {
                 byte[] b = so.pck.GetBuffer();
-                int have = (int)so.pck.Length;
+                int have = (int)so.pck.Length, len = have >= 6 ? b[4] << 8 | b[5] : 0;
                 so.isHeader = have < 6;
-                if (!so.isHeader)
+                if (!so.isHeader && b[0] != 0x2A)
+                    throw new ConnectionException("FLAP out of sync");
+                if (!so.isHeader && have >= len + 6)
                 {
-                    if (b[0] != 0x2A)
-                        throw new ConnectionException("FLAP out of sync");
-                    int len = b[4] << 8 | b[5];
-                    if (have >= len + 6)
+                    ICQFlap f = new ICQFlap();
+                    f.header = new byte[6];
+                    f.data = new byte[len];
+                    Array.Copy(b, 0, f.header, 0, 6);
+                    Array.Copy(b, 6, f.data, 0, len);
+                    so.pck = new MemoryStream();
+                    so.pck.Write(b, len + 6, have - len - 6);
+                    pckCount++;
+                    if (ConfigParser.Instance.settings_WriteDebugLog)
                     {
-                        ICQFlap f = new ICQFlap();
-                        f.header = new byte[6];
-                        f.data = new byte[len];
-                        Array.Copy(b, 0, f.header, 0, 6);
-                        Array.Copy(b, 6, f.data, 0, len);
-                        MemoryStream rest = new MemoryStream();
-                        rest.Write(b, len + 6, have - len - 6);
-                        so.pck = rest;
-                        pckCount++;
-                        if (ConfigParser.Instance.settings_WriteDebugLog)
-                        {
-                            Log("#icq in ch" + f.header[1]);
-                            bindata.LogBufferInHex(f.data, f.data.Length);
-                        }
-                        if (f.header[1] == 2 && OnIncomingPacket != null)
-                        {
-                            MemoryStream raw = new MemoryStream(Math.Max(len, 64));
-                            raw.Write(f.data, 0, len);
-                            Post(EvKind.Packet, raw);
-                        }
-                        if (channel != 0 && f.header[1] != channel)
-                        {
-                            if (f.header[1] == 4)
-                                Closed(f);
-                            if (f.header[1] != 5)
-                                throw new ConnectionException("unexpected FLAP channel " + f.header[1]);
-                            continue;
-                        }
-                        return f;
+                        Log("#icq in ch" + f.header[1]);
+                        bindata.LogBufferInHex(f.data, f.data.Length);
                     }
+                    if (f.header[1] == 2 && OnIncomingPacket != null)
+                    {
+                        MemoryStream raw = new MemoryStream(Math.Max(len, 64));
+                        raw.Write(f.data, 0, len);
+                        Post(EvKind.Packet, raw);
+                    }
+                    if (channel == 0 || f.header[1] == channel)
+                        return f;
+                    if (f.header[1] == 4)
+                        Closed(f);
+                    if (f.header[1] != 5)
+                        throw new ConnectionException("unexpected FLAP channel " + f.header[1]);
+                    continue;
                 }
                 int n;
                 try
@@ -1544,7 +1355,6 @@ namespace dalreNor.Plugins.icq
                 }
                 if (n <= 0)
                     throw new ConnectionException("connection closed");
-                so.pck.Seek(0, SeekOrigin.End);
                 so.pck.Write(so.buffer, 0, n);
             }
         }
@@ -1571,19 +1381,16 @@ namespace dalreNor.Plugins.icq
             return req;
         }
 
-        /// <summary>
-        /// Sends a SNAC on the BOS connection when online; false when dropped or failed (the
-        /// reader then sees the broken socket).
-        /// </summary>
+        // Sends a SNAC on the BOS connection when online; false when dropped or failed (the reader
+        // then sees the broken socket).
         private bool Send(int family, int subtype, MemoryStream body, uint req)
         {
             StateObject so = Bos();
-            if (so == null)
-                return false;
             try
             {
-                SendSnac(so, family, subtype, body, req);
-                return true;
+                if (so != null)
+                    SendSnac(so, family, subtype, body, req);
+                return so != null;
             }
             catch (Exception ex)
             {
@@ -1592,12 +1399,12 @@ namespace dalreNor.Plugins.icq
             }
         }
 
+        // Fills in the FLAP sequence and length and sends the whole stream.
         private void SendRaw(StateObject so, MemoryStream pck)
         {
             byte[] b = pck.ToArray();
-            int len = b.Length - 6;
-            b[4] = (byte)(len >> 8);
-            b[5] = (byte)len;
+            b[4] = (byte)((b.Length - 6) >> 8);
+            b[5] = (byte)(b.Length - 6);
             lock (sendLock)
             {
                 flapSeq++;
@@ -1612,9 +1419,7 @@ namespace dalreNor.Plugins.icq
             }
         }
 
-        /// <summary>
-        /// Sends byte-length UINs (03/04, 09/05, 09/06) in packets of at most 100.
-        /// </summary>
+        // Sends byte-length UINs (03/04, 09/05, 09/06) in packets of at most 100.
         private void SendUinList(StateObject so, int family, int subtype, ArrayList uins)
         {
             for (int i = 0; i < uins.Count; i += 100)
@@ -1626,15 +1431,19 @@ namespace dalreNor.Plugins.icq
             }
         }
 
-        private StateObject Bos()
-        {
-            return online ? conn : null;
-        }
+        private StateObject Bos() { return online ? conn : null; }
 
-        private static void Close(StateObject so)
+        // Closes a connection, saying goodbye first (FLAP channel 4) when bye is set.
+        private void Close(StateObject so, bool bye)
         {
             if (so == null || so.s == null)
                 return;
+            try
+            {
+                if (bye)
+                    SendFlap(so, 4, new byte[0]);
+            }
+            catch { }
             try { so.s.Close(); }
             catch { }
         }
@@ -1646,19 +1455,16 @@ namespace dalreNor.Plugins.icq
             t = null;
         }
 
-        private uint NextReq()
-        {
-            return (uint)Interlocked.Increment(ref snacReq) & 0x7FFFFFFF;
-        }
+        private uint NextReq() { return (uint)Interlocked.Increment(ref snacReq) & 0x7FFFFFFF; }
 
         private void ClientIdent(MemoryStream ms)
         {
             TlvString(ms, 0x0003, "ICQ Inc. - Product of ICQ (TM).2003b.5.56.1.3916.85");
-            TlvWord(ms, 0x0016, 0x010A);
-            TlvWord(ms, 0x0017, 0x0005);
-            TlvWord(ms, 0x0018, 0x0025);
-            TlvWord(ms, 0x0019, 0x0001);
-            TlvWord(ms, 0x001A, 0x0EA6);
+            Tlv(ms, 0x0016, new byte[] { 0x01, 0x0A });
+            Tlv(ms, 0x0017, new byte[] { 0x00, 0x05 });
+            Tlv(ms, 0x0018, new byte[] { 0x00, 0x25 });
+            Tlv(ms, 0x0019, new byte[] { 0x00, 0x01 });
+            Tlv(ms, 0x001A, new byte[] { 0x0E, 0xA6 });
             Tlv(ms, 0x0014, new byte[] { 0, 0, 0, 0x55 });
             TlvString(ms, 0x000F, "en");
             TlvString(ms, 0x000E, "us");
@@ -1666,7 +1472,7 @@ namespace dalreNor.Plugins.icq
         #endregion
 
         #region Events and helpers
-        private void Notify(dalreNorProtocolState state, dalreNorProtocolStatus data, string message)
+        private void Notify(dalreNorProtocolState state, dalreNorProtocolStatus data = dalreNorProtocolStatus.Offline, string message = "")
         {
             dalreNorProtocolStatusMessage m = new dalreNorProtocolStatusMessage();
             m.protocol = PROTOCOL;
@@ -1677,10 +1483,8 @@ namespace dalreNor.Plugins.icq
             Post(EvKind.Notify, m);
         }
 
-        /// <summary>
-        /// Queues an event for the dispatch thread, which is started on demand and ends after a
-        /// while without events.
-        /// </summary>
+        // Queues an event for the dispatch thread, which is started on demand and ends after a
+        // while without events.
         private void Post(EvKind kind, object data)
         {
             lock (events)
@@ -1688,15 +1492,15 @@ namespace dalreNor.Plugins.icq
                 events.Enqueue(new DictionaryEntry(kind, data));
                 if (dispatcher == null)
                 {
-                    dispatcher = new Thread(DispatchEvents);
-                    dispatcher.IsBackground = true;
-                    dispatcher.Name = "icq events";
+                    dispatcher = new Thread(DispatchEvents) { IsBackground = true, Name = "icq events" };
                     dispatcher.Start();
                 }
                 Monitor.Pulse(events);
             }
         }
 
+        // Raises the queued events in order; each handler list is read at raise time, and a
+        // throwing handler is logged so the rest still run.
         private void DispatchEvents()
         {
             while (true)
@@ -1722,11 +1526,10 @@ namespace dalreNor.Plugins.icq
                     case EvKind.Message: handler = OnIncomingMessage; break;
                     case EvKind.Packet: handler = OnIncomingPacket; break;
                 }
-                if (handler == null)
-                    continue;
                 try
                 {
-                    handler(e.Value);
+                    if (handler != null)
+                        handler(e.Value);
                 }
                 catch (Exception ex)
                 {
@@ -1735,37 +1538,26 @@ namespace dalreNor.Plugins.icq
             }
         }
 
-        /// <summary>
-        /// The ICQ contacts of cList, copied so the caller may iterate while others change it.
-        /// </summary>
+        // The ICQ contacts of cList, copied so the caller may iterate while others change it.
         private static ArrayList Contacts()
         {
             Hashtable list = ConfigParser.Instance.cList;
             ArrayList ret = new ArrayList();
             lock (list.SyncRoot)
-            {
                 foreach (object o in list.Values)
-                {
-                    ContactItem ci = o as ContactItem;
-                    if (ci != null && ci.pID == PROTOCOL)
-                        ret.Add(ci);
-                }
-            }
+                    if (o is ContactItem && ((ContactItem)o).pID == PROTOCOL)
+                        ret.Add(o);
             return ret;
         }
 
         private static ContactItem Find(string uin)
         {
             ContactItem ci = ConfigParser.Instance.cList[uin] as ContactItem;
-            if (ci != null && ci.pID == PROTOCOL)
-                return ci;
-            return ConfigParser.Instance.FindContact(uin, PROTOCOL);
+            return ci != null && ci.pID == PROTOCOL ? ci : ConfigParser.Instance.FindContact(uin, PROTOCOL);
         }
 
-        /// <summary>
-        /// The contact for uin; an unknown sender is added as AutoAdded, announced with
-        /// ContactsChanged and tracked with 03/04.
-        /// </summary>
+        // The contact for uin; an unknown sender is added as AutoAdded, announced with
+        // ContactsChanged and tracked with 03/04.
         private ContactItem GetOrAdd(string uin)
         {
             Hashtable list = ConfigParser.Instance.cList;
@@ -1777,38 +1569,29 @@ namespace dalreNor.Plugins.icq
                     return ci;
                 ci = new ContactItem();
                 ci.uin = ci.nickname = uin;
-                ci.pID = PROTOCOL;
-                ci.group = "";
                 ci.status = dalreNorProtocolStatus.Offline;
                 ci.AutoAdded = true;
                 if (!list.ContainsKey(uin))
                     list[uin] = ci;
             }
-            Notify(dalreNorProtocolState.ContactsChanged, dalreNorProtocolStatus.Offline, "");
+            Notify(dalreNorProtocolState.ContactsChanged);
             SendAddedcontact(uin);
             return ci;
         }
 
         private static bool HasCap(byte[] caps, byte[] cap)
         {
-            for (int i = 0; i + 16 <= caps.Length; i += 16)
-            {
-                int j = 0;
-                while (j < 16 && caps[i + j] == cap[j])
-                    j++;
-                if (j == 16)
+            string all = BitConverter.ToString(caps), one = BitConverter.ToString(cap);
+            for (int i = all.IndexOf(one); i >= 0; i = all.IndexOf(one, i + 1))
+                if (i % 48 == 0)
                     return true;
-            }
             return false;
         }
 
-        /// <summary>
-        /// ICQ LNTS: little-endian length including the trailing zero, then codepage text.
-        /// </summary>
+        // ICQ LNTS: little-endian length including the trailing zero, then codepage text.
         private string ReadLnts(MemoryStream ms)
         {
-            int len = bindata.ReadRWord(ms);
-            len = Math.Max(0, Math.Min(len, (int)(ms.Length - ms.Position)));
+            int len = Math.Max(0, Math.Min(bindata.ReadRWord(ms), (int)(ms.Length - ms.Position)));
             byte[] b = new byte[len];
             ms.Read(b, 0, len);
             return Cp.GetString(b).TrimEnd('\0');
@@ -1823,15 +1606,9 @@ namespace dalreNor.Plugins.icq
             }
         }
 
-        private static string Lang(string key)
-        {
-            return ConfigParser.Instance.GetLangValue(key);
-        }
+        private static string Lang(string key) { return ConfigParser.Instance.GetLangValue(key); }
 
-        private static void Log(string text)
-        {
-            ConfigParser.Instance.Log(text);
-        }
+        private static void Log(string text) { ConfigParser.Instance.Log(text); }
 
         private static int ParsePort(string s, int def)
         {
@@ -1839,15 +1616,9 @@ namespace dalreNor.Plugins.icq
             return Int32.TryParse(s, out p) && p > 0 && p < 65536 ? p : def;
         }
 
-        private static void W(MemoryStream ms, int v)
-        {
-            bindata.WriteWord(ms, (ushort)v);
-        }
+        private static void W(MemoryStream ms, int v) { bindata.WriteWord(ms, (ushort)v); }
 
-        private static void DW(MemoryStream ms, uint v)
-        {
-            bindata.WriteDWord(ms, v);
-        }
+        private static void DW(MemoryStream ms, uint v) { bindata.WriteDWord(ms, v); }
 
         private static void Tlv(MemoryStream ms, int type, byte[] value)
         {
@@ -1856,24 +1627,25 @@ namespace dalreNor.Plugins.icq
             ms.Write(value, 0, value.Length);
         }
 
-        private static void TlvWord(MemoryStream ms, int type, int value)
-        {
-            Tlv(ms, type, new byte[] { (byte)(value >> 8), (byte)value });
-        }
-
         private static void TlvString(MemoryStream ms, int type, string value)
         {
             Tlv(ms, type, Encoding.ASCII.GetBytes(value));
         }
 
-        /// <summary>
-        /// Big-endian word length, then UTF-8 (the form bindata.ReadWString reads).
-        /// </summary>
+        // Big-endian word length, then UTF-8 (the form bindata.ReadWString reads).
         private static void WString(MemoryStream ms, string value)
         {
             byte[] b = Encoding.UTF8.GetBytes(value ?? "");
             W(ms, b.Length);
             ms.Write(b, 0, b.Length);
+        }
+
+        private static byte[] Concat(byte[] a, byte[] b)
+        {
+            byte[] r = new byte[a.Length + b.Length];
+            a.CopyTo(r, 0);
+            b.CopyTo(r, a.Length);
+            return r;
         }
 
         private static byte[] Hex(string s)
@@ -1882,14 +1654,6 @@ namespace dalreNor.Plugins.icq
             for (int i = 0; i < b.Length; i++)
                 b[i] = Convert.ToByte(s.Substring(i * 2, 2), 16);
             return b;
-        }
-
-        private static byte[][] HexTable(params string[] rows)
-        {
-            byte[][] ret = new byte[rows.Length][];
-            for (int i = 0; i < rows.Length; i++)
-                ret[i] = Hex(rows[i]);
-            return ret;
         }
         #endregion
     }
