@@ -278,6 +278,7 @@ namespace dalreNor.Plugins.icq
             StateObject so = Open(loginServer, ParsePort(loginPort, 5190), true, my);
             ReadFlap(so, 1);
             Notify(dalreNorProtocolState.ConnectingState, dalreNorProtocolStatus.Offline, "[cs]auth");
+
             MemoryStream ms = new MemoryStream();
             TlvString(ms, 0x0001, loginUIN);
             TLVList reply;
@@ -311,6 +312,7 @@ namespace dalreNor.Plugins.icq
                 throw new ConnectionException("no BOS address in the auth reply");
             string bos = reply[0x0005].ToString();
             Close(so, true);
+
             Notify(dalreNorProtocolState.ConnectingState, dalreNorProtocolStatus.Offline, "[cs]bos");
             int colon = bos.LastIndexOf(':');
             so = colon > 0 ? Open(bos.Substring(0, colon), ParsePort(bos.Substring(colon + 1), 5190), false, my)
@@ -321,6 +323,7 @@ namespace dalreNor.Plugins.icq
             SendFlap(so, 1, Concat(HELLO, ms.ToArray()));
             WaitSnac(so, 0x01, 0x03);
             Handshake(so);
+
             if (!settings_disablesrvlist)
             {
                 Notify(dalreNorProtocolState.ConnectingState, dalreNorProtocolStatus.Offline, "[cs]contactlist");
@@ -344,12 +347,14 @@ namespace dalreNor.Plugins.icq
                     ssiIds.Clear();
                     pdItemId = pdMode = 0;
                 }
+
             // Presence of the contacts the server list does not cover.
             ArrayList local = new ArrayList();
             foreach (ContactItem ci in Contacts())
                 if (settings_disablesrvlist || ci.ID == 0)
                     local.Add(ci.uin);
             SendUinList(so, 0x03, 0x04, local);
+
             dalreNorProtocolStatus first = settings_changestatus ? settings_autostatus_set : dalreNorProtocolStatus.Online;
             if (first == dalreNorProtocolStatus.Offline || first == dalreNorProtocolStatus.Unknown)
                 first = dalreNorProtocolStatus.Online;
@@ -367,6 +372,7 @@ namespace dalreNor.Plugins.icq
                 W(ms, 0x08E4);
             }
             SendSnac(so, 0x01, 0x02, ms);
+
             lock (sync)
             {
                 if (my != session)
@@ -1302,7 +1308,7 @@ namespace dalreNor.Plugins.icq
             return b;
         }
 
-        // Reads the next FLAP, expecting the given channel (0 = any; keep-alives are skipped).
+        // Reads the next FLAP of the given channel (0 = any), skipping keep-alives meanwhile.
         // FLAPs are reassembled across reads in so.pck; each channel-2 payload is also handed to
         // OnIncomingPacket. A read timeout or a closed socket ends the connection.
         private ICQFlap ReadFlap(StateObject so, int channel = 0)
