@@ -251,10 +251,11 @@ namespace ExtControls {
         }
 
         /// <summary>
-        /// A click on the value cell is a real click; a property that leaves it unhandled and has
-        /// a text gets the editor.
+        /// A click first ends any edit. A click on the value cell is a real click; a property
+        /// that leaves it unhandled and has a text gets the editor.
         /// </summary>
         protected override void OnCellClicked(int col, int row, int x, int y) {
+            endEdit(true);
             PTProperty prop = (PTProperty)getVisibleItem(row).Data;
             if (prop.ClickReaction(col == 1) && col == 1 && prop.getText() != null) {
                 Rectangle rect;

@@ -4,22 +4,32 @@
  */
 using System;
 using System.Media;
+using System.Threading;
 
 namespace dalreNor.Core
 {
 	public static class Sound
 	{
+		/// <summary>
+		/// Plays on a background thread of its own: Mono's SoundPlayer.Play rethrows a load or
+		/// device error on a pool thread, which would end the program.
+		/// </summary>
 		public static void Play(string fileName)
 		{
 			if (ConfigParser.Instance.ReadBoolValue("interface_disable_all_sound", false))
 				return;
-			try
+			Thread player = new Thread(delegate()
 			{
-				new SoundPlayer(fileName).Play();
-			}
-			catch (Exception)
-			{
-			}
+				try
+				{
+					new SoundPlayer(fileName).PlaySync();
+				}
+				catch (Exception)
+				{
+				}
+			});
+			player.IsBackground = true;
+			player.Start();
 		}
 	}
 }
