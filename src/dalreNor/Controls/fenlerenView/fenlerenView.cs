@@ -283,6 +283,9 @@ namespace dalreNor.Controls.fenlerenView{
 			}
 			set 
 			{
+				// The window is made here, on the UI thread: made by CreateGraphics in the
+				// animation thread, it would get its paint messages on that thread.
+				IntPtr handle = this.Handle;
 				if (value)
 				{
 					if (this.anim_thread!=null)
