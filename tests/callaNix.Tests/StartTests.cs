@@ -18,15 +18,15 @@ public class StartTests
 	public void StartShowsContactsTabAndToolbarAndKeepsTheConfig()
 	{
 		List<string> buttons = new List<string>();
-		string firstTab = null;
+		bool contactsTab = false;
 		program.Run(delegate
 		{
 			foreach (ToolBarButton b in program.Form.toolBar.Buttons)
 				buttons.Add(((gsToolBarButton)b).FunctionName);
-			firstTab = program.Form.tabControl.GetItem(0).Text;
+			contactsTab = program.Form.tabControl[0].Controls.Contains(program.Form.treeView);
 		});
 		Assert.Subset(new HashSet<string>(buttons), new HashSet<string> { "ICQ", "INTF_SETTINGS", "INTF_CONTACTLIST", "INTF_CLOSEWIN" });
-		Assert.Equal(ConfigParser.Instance.GetLangValue("[tab]Contacts"), firstTab);
+		Assert.True(contactsTab);
 
 		// The first run wrote callaNix.config beside the exe; the next run reads it back.
 		Assert.True(File.Exists(Path.Combine(Path.GetDirectoryName(typeof(ConfigParser).Assembly.Location), "callaNix.config")));
