@@ -18,14 +18,19 @@ public class StartTests
 	public void StartShowsContactsTabAndToolbarAndKeepsTheConfig()
 	{
 		List<string> buttons = new List<string>();
+		List<string> shown = new List<string>();
 		bool contactsTab = false;
 		program.Run(delegate
 		{
 			foreach (ToolBarButton b in program.Form.toolBar.Buttons)
+			{
 				buttons.Add(((gsToolBarButton)b).FunctionName);
+				if (!b.Rectangle.IsEmpty) shown.Add(((gsToolBarButton)b).FunctionName);
+			}
 			contactsTab = program.Form.tabControl[0].Controls.Contains(program.Form.treeView);
 		});
 		Assert.Subset(new HashSet<string>(buttons), new HashSet<string> { "ICQ", "INTF_SETTINGS", "INTF_CONTACTLIST", "INTF_CLOSEWIN" });
+		Assert.Contains("ICQ", shown);
 		Assert.True(contactsTab);
 
 		// The first run wrote callaNix.config beside the exe; the next run reads it back.

@@ -194,6 +194,10 @@ namespace dalreNor.Plugins.Smiles
 				_toolBarButton.FunctionName = "SOL_ToolBarSmile";
 
 				// The button goes in at index 6 of the toolbar's buttons.
+				// Mono's Insert leaves the button without its toolbar, so it is not laid out; Add
+				// attaches it and Remove keeps that.
+				Global.MainToolBar.Buttons.Add(_toolBarButton);
+				Global.MainToolBar.Buttons.Remove(_toolBarButton);
 				Global.MainToolBar.Buttons.Insert(6, _toolBarButton);
 
 				_mainForm = Global.MainForm as gsForm;

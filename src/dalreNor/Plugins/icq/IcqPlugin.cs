@@ -337,6 +337,10 @@ namespace dalreNor.Plugins.icq
                 bt.DropDownMenu = cm;
                 // Inserted at index 0 so this protocol's button is the first one on the main
                 // toolbar.
+                // Mono's Insert leaves the button without its toolbar, so it is not laid out; Add
+                // attaches it and Remove keeps that.
+                Global.MainToolBar.Buttons.Add(bt);
+                Global.MainToolBar.Buttons.Remove(bt);
                 Global.MainToolBar.Buttons.Insert(0, bt);
             }
 
