@@ -98,7 +98,7 @@ namespace dalreNor.Plugins.Dialer
             foreach (DestinationInfo di in coll)
             {
                 // Joins the descriptions with '|': destinations A and B give "A|B", which becomes
-                // the combobox's options.
+                // the combobox's options after the current connection (the row's default).
                 if (vllist != string.Empty) vllist += "|";
                 vllist += di.description;
 
@@ -108,7 +108,7 @@ namespace dalreNor.Plugins.Dialer
             clist.name = ConfigParser.Instance.GetLangValue("[plug.dialer]sectname");
 
             string[] ls = new string[]{
-                ConfigParser.Instance.ConstructCItem(clist.name, "dialer_connection", "[plug.dialer]connection", 30, Controls.fenlerenView.fenlerenViewControlTypes.Combobox, vllist)
+                ConfigParser.Instance.ConstructCItem(clist.name, "dialer_connection", "[plug.dialer]connection", 30, Controls.fenlerenView.fenlerenViewControlTypes.Combobox, _connection + "|" + vllist)
                 
             };
 
