@@ -2242,6 +2242,17 @@ namespace dalreNor.Interface
 				// Group captions are stored in bold markup. Rename strips the tags before editing
 				// and adds them back here.
 				cNode.Text="<b>"+cTextBox.Text+"</b>";
+				// The contacts, the group record and the move menu take the new name too, as the
+				// list is rebuilt and saved from the contacts.
+				foreach(ContactItem c in ConfigParser.Instance.cList.Values)
+				{
+					if(c.grouptag==(ulong)cNode.Tag)
+					{
+						c.group=cTextBox.Text;
+					}
+				}
+				((GroupNode)cl.glist[cNode.Tag]).Text=cTextBox.Text;
+				cl.CreateMoveToGroupMenu(MoveToGroupMI);
 			}
 			this.CloseAddContactStatus();
 			treeView.ForceRefreshItems();
@@ -2672,7 +2683,8 @@ namespace dalreNor.Interface
 
 			int KOEFFICIENT=(ConfigParser.Instance.settings_vgamode)?2:1;
 			Panel cp=new Panel();
-			cp.Location=new Point(0,0);
+			// The panel starts where the tab control does, below a toolbar on top.
+			cp.Location=new Point(0,tabControl.Top);
 			cp.Width=this.ClientRectangle.Width;
 			cp.Height=this.ClientRectangle.Height;
 			this.Controls.Add(cp);
