@@ -104,6 +104,7 @@ namespace Microsoft.WindowsCE.Forms
 			}
 			Label body = new Label();
 			body.Dock = DockStyle.Fill;
+			body.UseMnemonic = false;
 			body.Text = PlainText(Regex.Replace(Text, "<hr>.*$", "", RegexOptions.IgnoreCase | RegexOptions.Singleline));
 			balloon.Controls.Add(body);
 			balloon.Controls.Add(links);

@@ -707,7 +707,8 @@ namespace dalreNor.Interface
 				cif.dialog.messagelog.AddMessage(msg as dalreNorMessage);
 				if(cif.tb!=tabControl.Selected)
 				{
-					cif.tb.FlashEnable=!needToActivate;
+					// OpenMsgTab brings no tab forward while the form is inactive, so the tab flashes then.
+					cif.tb.FlashEnable=!(needToActivate&fVisible);
 				}
 				if(tabControl.SelectedIndex>0)
 				{
