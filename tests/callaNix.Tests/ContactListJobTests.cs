@@ -18,7 +18,7 @@ public class ContactListJobTests : IDisposable
 {
 	const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
 	readonly ProgramFixture app;
-	readonly Hashtable contacts;
+	readonly Hashtable list = ConfigParser.Instance.cList, contacts;
 	readonly string file = ConfigParser.Instance.settings_apppath + "contacts.cdb";
 	readonly byte[] fileBytes;
 	readonly string hideOffline = ConfigParser.Instance.ReadConfigValue("interface_hideoffline", "False");
@@ -27,7 +27,7 @@ public class ContactListJobTests : IDisposable
 	public ContactListJobTests(ProgramFixture app)
 	{
 		this.app = app;
-		contacts = (Hashtable)ConfigParser.Instance.cList.Clone();
+		contacts = (Hashtable)list.Clone();
 		fileBytes = File.Exists(file) ? File.ReadAllBytes(file) : null;
 	}
 
@@ -46,11 +46,12 @@ public class ContactListJobTests : IDisposable
 			Field<MenuItem>("menu_hideoffline").Checked = hideOffline == "True";
 			Field<TextBox>("FilterTextBox").Text = "";
 			app.Form.treeView.NodeFilter = "";
-			lock (ConfigParser.Instance.cList.SyncRoot)
+			ConfigParser.Instance.cList = list;
+			lock (list.SyncRoot)
 			{
-				ConfigParser.Instance.cList.Clear();
+				list.Clear();
 				foreach (DictionaryEntry e in contacts)
-					ConfigParser.Instance.cList.Add(e.Key, e.Value);
+					list.Add(e.Key, e.Value);
 			}
 			ContactList cl = Field<ContactList>("cl");
 			cl.LoadList(ConfigParser.Instance.cList, app.Form.treeView, hideOffline == "True", false);
@@ -168,6 +169,27 @@ public class ContactListJobTests : IDisposable
 		Assert.Equal("[dlg]deletecontact", Answer(() => Field<MenuItem>("DeleteMI").PerformClick(), DialogResult.Yes));
 		Assert.False(ConfigParser.Instance.cList.ContainsKey("900002"));
 		Assert.Equal(-1, app.Form.treeView.Nodes.GetIndex(ci.iface.node));
+	}
+
+	[Fact]
+	public void CreateGroupsNextToGroupsLoadedFromTheContactsFile()
+	{
+		// A server group (4) and a group made here (tags count down from the top) read back at start.
+		string cdb = Path.GetTempFileName();
+		File.WriteAllText(cdb, "Mine;900005;Ann;4;0;5;ICQ;\r\nLocal;900006;Cid;18446744073709551610;0;0;ICQ;\r\n");
+		ContactList cl = Field<ContactList>("cl");
+		app.Run(delegate
+		{
+			cl.LoadContactsFromFile(cdb);
+			cl.LoadList(ConfigParser.Instance.cList, app.Form.treeView, false, false);
+		});
+		File.Delete(cdb);
+		for (int i = 0; i < 3; i++)
+		{
+			Click("CreateGroupMI");
+			Enter("New" + i);
+		}
+		Assert.Equal(5, cl.glist.Count);
 	}
 
 	[Fact]

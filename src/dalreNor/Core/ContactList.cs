@@ -496,11 +496,13 @@ namespace dalreNor.Core
                             if (curStringArr.Length >= 8)
                                 ci.PhoneNumber = curStringArr[7];
                             // settings_max_contact_id is raised to the largest contact ID or group
-                            // tag seen.
+                            // tag seen; a group made here counts down from the top of the range
+                            // (gsForm.CreateGroup), so its distance from the top is taken.
                             if (ci.ID > ConfigParser.Instance.settings_max_contact_id)
                                 ConfigParser.Instance.settings_max_contact_id = ci.ID;
-                            if (ci.grouptag > ConfigParser.Instance.settings_max_contact_id)
-                                ConfigParser.Instance.settings_max_contact_id = ci.grouptag;
+                            ulong gtag = ci.grouptag > 0x7FFFFFFFFFFFFFFFUL ? 0UL - ci.grouptag : ci.grouptag;
+                            if (gtag > ConfigParser.Instance.settings_max_contact_id)
+                                ConfigParser.Instance.settings_max_contact_id = gtag;
 
                             ci.status = dalreNorProtocolStatus.Offline;
 
