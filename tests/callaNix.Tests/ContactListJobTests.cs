@@ -190,6 +190,12 @@ public class ContactListJobTests : IDisposable
 			Enter("New" + i);
 		}
 		Assert.Equal(5, cl.glist.Count);
+
+		// A name already in the list is refused.
+		Click("CreateGroupMI");
+		Assert.Equal("exist", Answer(() => Enter("Mine"), DialogResult.OK));
+		Enter("New3");
+		Assert.Equal(6, cl.glist.Count);
 	}
 
 	[Fact]

@@ -2887,7 +2887,8 @@ namespace dalreNor.Interface
 		}
 		private void CreateGroup()
 		{
-			object group=cl.glist[cTextBox.Text];
+			// glist is keyed by group tag, so an existing name is looked up among the tree's groups.
+			object group=treeView.Nodes.FindByCaption("<b>"+cTextBox.Text+"</b>",true);
 			if(group!=null)
 			{
 				MessageBox.Show("exist");
