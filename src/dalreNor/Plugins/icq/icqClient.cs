@@ -383,7 +383,8 @@ namespace dalreNor.Plugins.icq
                 if (ka > 0)
                     kaTimer = new Timer(KeepAliveTick, so, ka, ka);
             }
-            so.s.ReceiveTimeout = settings_KA_Timeout > 0 ? settings_KA_Timeout * 1000 : 0;
+            // The inactivity timeout belongs to keep-alive: without it an idle link is silent.
+            so.s.ReceiveTimeout = settings_SendKA && settings_KA_Timeout > 0 ? settings_KA_Timeout * 1000 : 0;
             Notify(dalreNorProtocolState.ChangeProtocolState, first);
             SendMeta(0x003C, -1, null);
             if (!settings_disablesrvlist && privacy_status != icqPrivacyStatus.None
