@@ -107,7 +107,9 @@ public class SettingsJobTests
 			program.Run(delegate { icq.SrvDisconnect(true); });
 			srv.Stop();
 			for (int i = 0; i < keys.Length; i++) ConfigParser.Instance[keys[i]] = old[i];
-			if (Status() == "Normal") Tap("INTF_SETTINGS", 0);
+			// Reopened, the screen shows the restored values; OK applies them again.
+			if (Status() == "Settings") Tap("INTF_CLOSEWIN");
+			Tap("INTF_SETTINGS", 0);
 			Tap("INTF_OK");
 		}
 		Assert.Equal(old[0], icq.ic.loginServer);
