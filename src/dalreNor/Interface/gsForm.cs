@@ -1392,15 +1392,15 @@ namespace dalreNor.Interface
 					string sendtext=cif.stb.Text;
 					int count=sendtext.Length;
 
-					if(count>=2)
+					if(count>=1)
 					{
-						// Drops a single trailing CRLF, for example the newline left by an Enter
-						// key press. The search starts at count-2, so only a CRLF at the very end
-						// is removed.
-						int index=sendtext.IndexOf("\r\n",count-2);
+						// Drops a single trailing line break, for example the newline left by an
+						// Enter key press: CRLF, or the bare LF Mono's text box types. Only a
+						// break at the very end is removed.
+						int index=sendtext.IndexOf("\n",count-1);
 						if(index!=-1)
 						{
-							sendtext=sendtext.Substring(0,index);
+							sendtext=sendtext.Substring(0,(index>0&&sendtext[index-1]=='\r') ? index-1:index);
 						}
 					}
 

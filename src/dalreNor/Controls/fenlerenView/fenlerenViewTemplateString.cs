@@ -193,22 +193,16 @@ namespace dalreNor.Controls.fenlerenView
                         continue;
                     }
                     int count = words[i].IndexOf("\r\n");
-                    if ((count != -1) && (count < words[i].Length))
+                    if ((count != -1) && (count + 2 < words[i].Length))
                     {
-                        if (i == (words.Length - 1))
-                        {
-                            string[] strArray2 = new string[words.Length + 1];
-                            words.CopyTo(strArray2, 0);
-                            words = strArray2;
-                        }
-                        if (words[i + 1] == null)
-                        {
-                            words[i + 1] = string.Empty;
-                        }
-                        // Text after the break is pushed onto the next word, so one word holds at
-                        // most one line's worth; the array grows by one when the break sits in the
-                        // last word, and the new slot starts null.
-                        words[i + 1] = words[i].Substring(count + 2) + words[i + 1];
+                        // Text after the break becomes a word of its own right after this one, so
+                        // one word holds at most one line's worth and the next word keeps the space
+                        // before it.
+                        string[] strArray2 = new string[words.Length + 1];
+                        Array.Copy(words, strArray2, i + 1);
+                        Array.Copy(words, i + 1, strArray2, i + 2, words.Length - i - 1);
+                        strArray2[i + 1] = words[i].Substring(count + 2);
+                        words = strArray2;
                         // The current word keeps its text up to the break plus the break itself,
                         // so the line-break branch further down still sees it.
                         words[i] = words[i].Substring(0, count) + "\r\n";
