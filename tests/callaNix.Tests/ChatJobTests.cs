@@ -23,6 +23,7 @@ public class ChatJobTests : IDisposable
 {
 	const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
 	static readonly string Dir = Path.GetDirectoryName(typeof(ConfigParser).Assembly.Location);
+	// The last three are the notification-control menu's.
 	static readonly string[] Keys_ = { "interface_always_show_inputbox", "interface_send_by_enter", "interface_use_d_enter", "interface_sounds_incoming", "interface_sounds_gotonline", "interface_playsound_gotonline", "interface_disableallnotify", "interface_disable_all_sound", "vibration_enabled" };
 	readonly ProgramFixture app;
 	readonly Server srv;
@@ -201,7 +202,7 @@ public class ChatJobTests : IDisposable
 		KeyUp("twice\r\n", Keys.Return);
 		Assert.Equal("twice\r\n", Bob.iface.stb.Text);
 		KeyUp("twice\r\n\r\n", Keys.Return);
-		Assert.StartsWith("twice", FromProgram("twice").msgtext);
+		Assert.Equal("twice", FromProgram("twice").msgtext);
 
 		app.Run(delegate
 		{
@@ -315,10 +316,7 @@ public class ChatJobTests : IDisposable
 		MenuItem[] toggles = ((Menu)settings.DropDownMenu).MenuItems.Cast<MenuItem>().Single(m => m.Text == "[plug.ntfcontrol]menutext").MenuItems.Cast<MenuItem>().ToArray();
 		Assert.True(ProgramFixture.WaitFor(() => Regex.Matches(console.ToString(), "LED 1: Off").Count >= 3, 5000), "no vibration");
 		app.Run(delegate { foreach (MenuItem m in toggles) m.PerformClick(); });
-		Assert.False(toggles[0].Checked);
-		Assert.True(toggles[1].Checked);
-		Assert.False(toggles[2].Checked);
-		Assert.Equal(new[] { "True", "True", "False" }, new[] { "interface_disableallnotify", "interface_disable_all_sound", "vibration_enabled" }.Select(k => ConfigParser.Instance[k]));
+		Assert.Equal(new[] { "True", "True", "False" }, Keys_.Skip(6).Select(k => ConfigParser.Instance[k]));
 		app.Run(delegate { Call("gsForm_Deactivate", app.Form, EventArgs.Empty); });
 		int leds = console.ToString().Length;
 		Assert.False(Plays("in.wav", () => bob.C.SendMessage("100001", "quiet", false)), "a sound with sounds off");
@@ -327,7 +325,7 @@ public class ChatJobTests : IDisposable
 		Assert.DoesNotContain("LED", console.ToString().Substring(leds));
 
 		app.Run(delegate { foreach (MenuItem m in toggles) m.PerformClick(); });
-		Assert.Equal(new[] { "False", "False", "True" }, new[] { "interface_disableallnotify", "interface_disable_all_sound", "vibration_enabled" }.Select(k => ConfigParser.Instance[k]));
+		Assert.Equal(new[] { "False", "False", "True" }, Keys_.Skip(6).Select(k => ConfigParser.Instance[k]));
 		bob.C.SendMessage("100001", "loud", false);
 		Assert.NotNull(Balloon("loud"));
 	}

@@ -1389,20 +1389,9 @@ namespace dalreNor.Interface
 			{
 				if(cif.stb!=null)
 				{
-					string sendtext=cif.stb.Text;
-					int count=sendtext.Length;
-
-					if(count>=1)
-					{
-						// Drops a single trailing line break, for example the newline left by an
-						// Enter key press: CRLF, or the bare LF Mono's text box types. Only a
-						// break at the very end is removed.
-						int index=sendtext.IndexOf("\n",count-1);
-						if(index!=-1)
-						{
-							sendtext=sendtext.Substring(0,(index>0&&sendtext[index-1]=='\r') ? index-1:index);
-						}
-					}
+					// Drops the trailing line breaks, the newlines left by Enter key presses (CRLF,
+					// or the bare LF Mono's text box types), so a double Enter sends no break either.
+					string sendtext=cif.stb.Text.TrimEnd('\r','\n');
 
 					// An empty or newline-only message is never sent, and the box keeps its text.
 					if(sendtext.Length>0)
