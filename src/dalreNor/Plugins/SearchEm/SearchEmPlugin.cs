@@ -848,7 +848,7 @@ namespace dalreNor.Plugins.SearchEm
             cb.Items.Add("60 - ∞");
             cb.SelectedIndex = 0;
 
-            top        += tb.Height;
+            top        += lb.Height;
 
             cb = new System.Windows.Forms.ComboBox();
             tabitem.tabsheet.Controls.Add(cb);
