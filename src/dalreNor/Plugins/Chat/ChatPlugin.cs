@@ -232,7 +232,8 @@ namespace dalreNor.Plugins.Chat
 			{
 				// The order matters here. The Reading stage first copies the tree's values into
 				// the config. ReadOption then refreshes the static flags from those new values.
-				// Last, the new values are compared with those captured in StartConfig.
+				// Last, the new values are compared with those captured in StartConfig, or by the
+				// previous ReadConfig, since the settings tab is kept between visits.
 				this.ProcessOptions( OptionsStage.Reading );
 
 				this.ReadOption();
@@ -246,6 +247,8 @@ namespace dalreNor.Plugins.Chat
 							);
 
 				this.ApplyOptions( reformat_text );
+				this.last_use_smiles = optUseSmiles;
+				this.last_font_size = dalreNor.Core.ConfigParser.Instance.ReadIntValue( "newchat_font_size", this.last_font_size );
 			}
 
 
