@@ -76,10 +76,14 @@ namespace dalreNor.Plugins.Smiles
 					SmilesForm sf = new SmilesForm();
 					sf.ci = ci;
 					sf.FormBorderStyle = FormBorderStyle.None;
+					sf.StartPosition = FormStartPosition.Manual;
 					sf.Left = 0;
+					// The grid is laid out for the main window's width; the Resize handler then
+					// fits the height.
+					sf.Width = Global.MainForm.ClientRectangle.Width;
 					// Aligns the picker's bottom with the toolbar's bottom, e.g. toolbar bottom
-					// 320 and ActualHeight 100 give Top 220.
-					sf.Top = Global.MainToolBar.Bounds.Bottom - sf.ActualHeight;
+					// 320 and ActualHeight 100 give Top 220; a toolbar on top has it just below.
+					sf.Top = Global.MainToolBar.Top == 0 ? Global.MainToolBar.Bounds.Bottom : Global.MainToolBar.Bounds.Bottom - sf.ActualHeight;
 					sf.Closed += new EventHandler(frm_Closed);
 					sf.LostFocus += new EventHandler(frm_LostFocus);
 					sf.Show();
