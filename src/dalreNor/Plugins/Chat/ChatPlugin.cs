@@ -258,13 +258,14 @@ namespace dalreNor.Plugins.Chat
 				NewChatDialog dialog;
 
 				// Only open dialogs whose message log is this plugin's chat view are reconfigured.
-				// Contacts with no dialog, and dialogs using another view, are left untouched.
+				// Contacts with no dialog, closed tabs (their log is disposed), and dialogs using
+				// another view, are left untouched.
 				foreach (string s in dalreNor.Core.ConfigParser.Instance.cList.Keys)
 				{
 					ci = dalreNor.Core.ConfigParser.Instance.cList[s] as dalreNor.Core.ContactItem;
 					if (ci != null)
 					{
-						if (ci.iface.dialog != null && ci.iface.dialog.messagelog != null)
+						if (ci.iface.dialog != null && ci.iface.dialog.messagelog != null && ci.iface.tb != null)
 						{
 							dialog = ci.iface.dialog.messagelog as NewChatDialog;
 							if( dialog != null )
