@@ -1,0 +1,355 @@
+// The plugin jobs of the running program (issue 7): it logs in to a local ICQ server as alice
+// (100001) by its status menu, set up by its settings keys; bob and carol are peers. Taps are stood
+// in for by the handlers they raise.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using dalreNor.Controls;
+using dalreNor.Controls.fenlerenView;
+using dalreNor.Core;
+using dalreNor.Interface;
+using dalreNor.Plugins.AntiSpam;
+using dalreNor.Plugins.Chat;
+using dalreNor.Plugins.Dialer;
+using dalreNor.Plugins.History;
+using dalreNor.Plugins.KeepAlive;
+using dalreNor.Plugins.Smiles;
+using dalreNor.Plugins.icq;
+using LocalIcq;
+using OpenNETCF.Net;
+using Xunit;
+
+[Collection("Program")]
+public class PluginJobTests : IDisposable
+{
+	const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
+	static readonly string Dir = Path.GetDirectoryName(typeof(ConfigParser).Assembly.Location);
+	static readonly string[] Keys_ = ("icq_server icq_serverport icq_uin icq_password icq_md5login icq_disablesrvlist icq_autoreconnect icq_send_ka icq_ka_interval icq_ka_timeout " +
+		"interface_viewstyle_current interface_always_show_inputbox history_loadlastmsgcount plug_antispam_enable dialer_connection newchat_use_smiles").Split(' ');
+	readonly ProgramFixture app;
+	readonly Accounts accounts = Accounts.Load(Path.Combine(Dir, "..", "..", "..", "stubs", "icqserver", "accounts.txt"));
+	Server srv;
+	readonly List<IcqPeer> peers = new List<IcqPeer>();
+	readonly Hashtable saved = new Hashtable(), contacts = (Hashtable)ConfigParser.Instance.cList.Clone();
+	readonly string[] files = { "contacts.cdb", "History/100002.txt", "History/100002.idx", "History/100003.txt", "History/100003.idx" };
+	readonly byte[][] fileBytes;
+
+	public PluginJobTests(ProgramFixture app)
+	{
+		this.app = app;
+		fileBytes = files.Select(f => File.Exists(Path.Combine(Dir, f)) ? File.ReadAllBytes(Path.Combine(Dir, f)) : null).ToArray();
+		foreach (string k in Keys_)
+			saved[k] = ConfigParser.Instance[k];
+		Start(0);
+		Set("icq_server", "127.0.0.1", "icq_serverport", srv.Endpoint.Port.ToString(), "icq_uin", "100001", "icq_password", "pass1", "icq_md5login", "False",
+			"icq_disablesrvlist", "False", "icq_autoreconnect", "False", "interface_always_show_inputbox", "True", "interface_viewstyle_current", "default");
+		Status(dalreNorProtocolStatus.Online);
+		Assert.True(ProgramFixture.WaitFor(() => Icq.ic.isOnline && Bob != null && Bob.iface != null && Bob.iface.node != null), "no login");
+	}
+
+	public void Dispose()
+	{
+		foreach (IcqPeer p in peers)
+			p.C.SrvDisconnect(true);
+		Status(dalreNorProtocolStatus.Offline);
+		Icq.ic.settings_changestatus = false;
+		srv.Stop();
+		app.Run(delegate
+		{
+			while (app.Form.tabControl.Count > 1)
+			{
+				app.Form.tabControl.SelectedIndex = 1;
+				ContactItem ci = app.Form.tabControl.Selected.Tag as ContactItem;
+				if (ci != null) ci.iface.stb.Text = "";
+				Call("closeTabButton_Click", EventArgs.Empty);
+			}
+			foreach (string k in Keys_)
+				ConfigParser.Instance[k] = (string)saved[k];
+			foreach (object p in Global.Plugins._plugins.Values)
+				if (p is dalreNorConfigControlPlugin && !(p is ChatPlugin))
+					((dalreNorConfigControlPlugin)p).ReadConfig();
+			Plugin<ChatPlugin>().ReadOption();
+			lock (ConfigParser.Instance.cList.SyncRoot)
+			{
+				ConfigParser.Instance.cList.Clear();
+				foreach (DictionaryEntry e in contacts)
+					ConfigParser.Instance.cList.Add(e.Key, e.Value);
+			}
+			((ContactList)Get(app.Form, "cl")).LoadList(ConfigParser.Instance.cList, app.Form.treeView, false, false);
+		});
+		for (int i = 0; i < files.Length; i++)
+			if (fileBytes[i] != null) File.WriteAllBytes(Path.Combine(Dir, files[i]), fileBytes[i]);
+			else File.Delete(Path.Combine(Dir, files[i]));
+	}
+
+	static IcqPlugin Icq { get { return (IcqPlugin)Global.InstalledProtocols["ICQ"]; } }
+	static ContactItem Bob { get { return (ContactItem)ConfigParser.Instance.cList["100002"]; } }
+	static T Plugin<T>() { return (T)Global.Plugins._plugins[typeof(T).FullName]; }
+	static object Get(object o, string field) { return o.GetType().GetField(field, Private).GetValue(o); }
+
+	void Start(int port)
+	{
+		srv = new Server(accounts, port);
+		srv.Log = TextWriter.Null;
+		srv.Start();
+	}
+
+	/// <summary>Sets config keys (pairs) and lets the ICQ plugin read them, as the settings' OK does.</summary>
+	void Set(params string[] kv)
+	{
+		app.Run(delegate
+		{
+			for (int i = 0; i < kv.Length; i += 2)
+				ConfigParser.Instance[kv[i]] = kv[i + 1];
+			Icq.ReadConfig();
+		});
+	}
+
+	IcqPeer Peer(string uin)
+	{
+		IcqPeer p = new IcqPeer(srv.Endpoint.Port, uin, "pass" + uin.Substring(5), false, false);
+		peers.Add(p);
+		return p.Login();
+	}
+
+	void Call(string name, object e)
+	{
+		typeof(gsForm).GetMethod(name, Private, null, new[] { typeof(object), e.GetType() }, null).Invoke(app.Form, new[] { app.Form, e });
+	}
+
+	gsToolBarButton Button(string name) { return app.Form.toolBar.Buttons.Cast<gsToolBarButton>().First(b => b.FunctionName == name); }
+
+	void Status(dalreNorProtocolStatus s)
+	{
+		app.Run(delegate { ((Menu)Button("ICQ").DropDownMenu).MenuItems.OfType<GSMenuItem>().First(m => m.SCode == s).PerformClick(); });
+	}
+
+	/// <summary>A tap on a toolbar button: its ButtonClick reaches the form and the plugins.</summary>
+	void Tap(string function)
+	{
+		app.Run(delegate { typeof(ToolBar).GetMethod("OnButtonClick", Private).Invoke(app.Form.toolBar, new object[] { new ToolBarButtonClickEventArgs(Button(function)) }); });
+	}
+
+	void OpenBob()
+	{
+		app.Run(delegate
+		{
+			Bob.iface.group.Collapsed = false;
+			app.Form.treeView.SelectedNode = Bob.iface.node;
+			Call("treeView_OnDoubleClick", new fenlerenViewClickData());
+		});
+	}
+
+	void Send(ContactItem ci, string text)
+	{
+		app.Run(delegate { ci.iface.stb.Text = text; ci.iface.tb.tabsheet.Controls.OfType<Button>().Single().PerformClick(); });
+	}
+
+	/// <summary>A chat's log: the default view's blocks, or New Chat's elements (a smiley as "(n)").</summary>
+	string Log(ContactItem ci)
+	{
+		string log = "";
+		app.Run(delegate
+		{
+			if (ci.iface == null || ci.iface.dialog == null || ci.iface.dialog.messagelog == null) return;
+			Control c = ci.iface.dialog.messagelog.getControl();
+			if (c is fenlerenView)
+				for (int i = 0; i < ((fenlerenView)c).blocks.Count; i++) log += ((fenlerenView)c).blocks[i].Text + "|";
+			else
+				foreach (object m in (IEnumerable)Get(c, "items"))
+					foreach (object e in (IEnumerable)Get(m, "elements"))
+						log += (e.GetType().Name == "ImageElement" ? "(" + Get(e, "index") + ")" : Get(e, "text")) + "|";
+		});
+		return log;
+	}
+
+	/// <summary>Waits for a message box (on any thread), closes it and returns its text.</summary>
+	static string Box()
+	{
+		Form box = null;
+		ProgramFixture.WaitFor(() => (box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm")) != null);
+		if (box == null) return null;
+		string text = null;
+		box.Invoke((MethodInvoker)delegate { text = (string)Get(box, "msgbox_text"); box.Close(); });
+		ProgramFixture.WaitFor(() => !Application.OpenForms.Cast<Form>().Contains(box));
+		return text;
+	}
+
+	[Fact]
+	public void SearchFromTheIcqMenuShowsResultsNotFoundCancelAndTheEmptyMessage()
+	{
+		MenuItem menu = ((Menu)Button("ICQ").DropDownMenu).MenuItems.Cast<MenuItem>().Single(m => m.Text == "[plug.SearchEm]menu1");
+		Control[] page = null;
+		app.Run(delegate { menu.MenuItems[0].PerformClick(); page = app.Form.tabControl.Selected.tabsheet.Controls.Cast<Control>().ToArray(); });
+		Control[] inputs = page.Where(c => !(c is Label)).ToArray();
+		Assert.Equal(10, inputs.Length);
+		// Every field lies clear of the labels, so a tap reaches it.
+		foreach (Label l in page.OfType<Label>())
+			Assert.DoesNotContain(inputs, c => c.Bounds.IntersectsWith(l.Bounds));
+		// The nick box, then the search (item1) or cancel (item2) button.
+		Action<string, string> search = (nick, button) => app.Form.BeginInvoke((MethodInvoker)delegate
+		{
+			page.OfType<TextBox>().First().Text = nick;
+			page.OfType<Button>().Single(b => b.Text == "[plug.SearchEm]" + button).PerformClick();
+		});
+		search("", "item1");
+		Assert.Equal("[plug.SearchEm]nothingsearch", Box());
+		search("bob", "item1");
+		Assert.Equal("[plug.SearchEm]searchcomplete", Box());
+		ContactItem results = (ContactItem)ConfigParser.Instance.cList["1"];
+		Assert.True(ProgramFixture.WaitFor(() => Log(results).Contains("100002") && Log(results).Contains("bob@example.com")), Log(results));
+		search("zzz", "item1");
+		Assert.Equal("[plug.SearchEm]notfound", Box());
+
+		// Offline the request gets no answer, so the search is still running when cancelled.
+		Status(dalreNorProtocolStatus.Offline);
+		search("carol", "item1");
+		search("carol", "item2");
+		Assert.Equal("[plug.SearchEm]cancelsearch", Box());
+	}
+
+	[Fact]
+	public void HistoryIsWrittenForTheChatAndItsLastMessagesReplayWhenItOpensAgain()
+	{
+		foreach (string f in files.Skip(1)) File.Delete(Path.Combine(Dir, f));
+		app.Run(delegate { ConfigParser.Instance["history_loadlastmsgcount"] = "2"; Plugin<HistoryPlugin>().ReadConfig(); });
+		IcqPeer bob = Peer("100002");
+		bob.C.SendMessage("100001", "first in", false);
+		Assert.True(ProgramFixture.WaitFor(() => Log(Bob).Contains("first in")));
+		bob.C.SendMessage("100001", "second in", false);
+		Assert.True(ProgramFixture.WaitFor(() => Log(Bob).Contains("second in")));
+		Send(Bob, "third out");
+		bob.Wait<dalreNorMessage>(m => m.msgtext == "third out");
+		string[] lines = File.ReadAllLines(Path.Combine(Dir, files[1]));
+		Assert.Equal(new[] { "<first in", "<second in", ">third out" }, lines.Select(l => l.Substring(l.IndexOfAny(new[] { '<', '>' }))));
+
+		app.Run(delegate { app.Form.tabControl.Selected = Bob.iface.tb; Call("closeTabButton_Click", EventArgs.Empty); });
+		OpenBob();
+		Assert.True(ProgramFixture.WaitFor(() => Log(Bob).Contains("second in") && Log(Bob).Contains("third out")), Log(Bob));
+		Assert.DoesNotContain("first in", Log(Bob));
+	}
+
+	[Fact]
+	public void SmileyPickerInsertsCodesAndTheChatDrawsThemAsSmileys()
+	{
+		Set("interface_viewstyle_current", "New Chat", "newchat_use_smiles", "True");
+		app.Run(delegate { Plugin<ChatPlugin>().ReadOption(); });
+		IcqPeer bob = Peer("100002");
+		OpenBob();
+		app.Run(delegate { Bob.iface.stb.Text = "hi"; });
+		Tap("SOL_ToolBarSmile");
+		Form picker = Application.OpenForms.Cast<Form>().Single(f => f is SmilesForm);
+		app.Run(delegate
+		{
+			// The picker spans the window right under the toolbar on top, with the whole grid.
+			Assert.Equal(new System.Drawing.Rectangle(0, app.Form.toolBar.Bottom, app.Form.ClientRectangle.Width, picker.Height), picker.Bounds);
+			int side = ConfigParser.Instance.smileys.Height, left = (int)Get(picker, "_scLeft"), cols = (int)Get(picker, "_cols");
+			// Taps on cell 0 (":)") and on the last cell of the first row (13, ":-D").
+			foreach (int c in new[] { 0, cols - 1 })
+				typeof(Control).GetMethod("OnMouseUp", Private).Invoke(picker, new object[] { new MouseEventArgs(MouseButtons.Left, 1, left + 1 + c * side + side / 2, side / 2, 0) });
+			Assert.Equal("hi :)  :-D ", Bob.iface.stb.Text);
+			picker.Close();
+		});
+		Send(Bob, Bob.iface.stb.Text);
+		bob.Wait<dalreNorMessage>(m => m.msgtext.StartsWith("hi"));
+		Assert.Contains("hi |(0)|  |(13)|", Log(Bob));
+	}
+
+	[Fact]
+	public void NewChatViewChosenInTheSettingsShowsChatsWithItsOptions()
+	{
+		Func<string, fenlerenViewTreeSettingsData> row = key => ((Hashtable)Get(Get(app.Form, "cfview"), "sections")).Values.Cast<fenlerenViewNodeCollection>().SelectMany(nc => Enumerable.Range(0, nc.Values.Count).Select(i => nc.Values[i].Tag as fenlerenViewTreeSettingsData)).First(d => d != null && d.value[1] == key);
+		Action<bool> smileys = on =>
+		{
+			app.Run(delegate { ((Menu)Button("INTF_SETTINGS").DropDownMenu).MenuItems[0].PerformClick(); });
+			app.Run(delegate
+			{
+				row("interface_viewstyle_current").selected_value = "New Chat";
+				((ExtControls.PropertyTree)Get(Plugin<ChatPlugin>(), "opt_tree")).setBool("newchat_use_smiles", on);
+			});
+			Tap("INTF_OK");
+		};
+		smileys(true);
+		// A chat closed before: its log is gone, and the options pass it by.
+		IcqPeer bob = Peer("100002"), carol = Peer("100003");
+		carol.C.SendMessage("100001", "hi", false);
+		ContactItem ci = null;
+		Assert.True(ProgramFixture.WaitFor(() => (ci = ConfigParser.Instance.cList["100003"] as ContactItem) != null && Log(ci).Contains("hi")));
+		app.Run(delegate { app.Form.tabControl.Selected = ci.iface.tb; Call("closeTabButton_Click", EventArgs.Empty); });
+		OpenBob();
+		app.Run(delegate { Assert.IsType<ExtControls.ChatControl>(Bob.iface.dialog.messagelog.getControl()); });
+		bob.C.SendMessage("100001", "hey :)", false);
+		Assert.True(ProgramFixture.WaitFor(() => Log(Bob).Contains("hey |(0)|")), Log(Bob));
+		// Each OK applies the smiley option to the open chat, the second time as well.
+		smileys(false);
+		Assert.Contains("hey :)", Log(Bob));
+		smileys(true);
+		Assert.Contains("hey |(0)|", Log(Bob));
+	}
+
+	[Fact]
+	public void AntiSpamChallengesAnUnknownSenderAndDeliversOnlyAfterTheRightReply()
+	{
+		app.Run(delegate { ConfigParser.Instance["plug_antispam_enable"] = "True"; Plugin<AntiSpamPlugin>().ReadConfig(); });
+		IcqPeer carol = Peer("100003");
+		Func<string, dalreNorMessage> answer = text => { carol.Clear(); carol.C.SendMessage("100001", text, false); return carol.Wait<dalreNorMessage>(m => m.frommsg.uin == "100001"); };
+		Func<string> log = () => Log((ContactItem)ConfigParser.Instance.cList["100003"] ?? new ContactItem());
+		Assert.Equal("Please, type 'antispam' to pass through my anti-spam filter", answer("buy pills").msgtext);
+		Assert.Equal("Spamers - must die! :)", answer("no").msgtext);
+		Assert.True(ProgramFixture.WaitFor(() => !ConfigParser.Instance.cList.ContainsKey("100003")));
+
+		Assert.StartsWith("Please, type", answer("buy again").msgtext);
+		Assert.DoesNotContain("buy again", log());
+		Assert.Equal("Thanks, your messages will be delivered.", answer("ok antispam").msgtext);
+		Assert.True(ProgramFixture.WaitFor(() => log().Contains("ok antispam")), log());
+		Assert.Contains("buy again", log());
+		Assert.DoesNotContain("buy pills", log());
+	}
+
+	[Fact]
+	public void DialerReconnectsIcqAfterANetworkErrorThroughTheChosenConnection()
+	{
+		string first = new ConnectionManager().EnumDestinations().Cast<DestinationInfo>().First().description;
+		foreach (string connection in new[] { first, "no such connection" })
+		{
+			app.Run(delegate { ConfigParser.Instance["dialer_connection"] = connection; Plugin<DialerPlugin>().ReadConfig(); });
+			srv.Stop();
+			Assert.True(ProgramFixture.WaitFor(() => !Icq.ic.isOnline));
+			Start(srv.Endpoint.Port);
+			// Auto-reconnect is off: only the dialer logs in again, and only through a known connection.
+			Assert.Equal(connection == first, ProgramFixture.WaitFor(() => Icq.ic.isOnline, 3000));
+		}
+	}
+
+	[Fact]
+	public void KeepAliveResetsTheIdleTimerAndTheIcqKeepAliveSettingsHoldTheLink()
+	{
+		// The plugin's timer resets the idle timer through coredll.
+		((TimerCallback)Get(Get(Plugin<KeepAlivePlugin>(), "keepAlive"), "ResetSystemIdle"))(null);
+
+		int errors = 0;
+		dalreNorEvent onError = e => Interlocked.Increment(ref errors);
+		Status(dalreNorProtocolStatus.Offline);
+		Set("icq_send_ka", "True", "icq_ka_interval", "1", "icq_ka_timeout", "3");
+		Global.NotifyQueue.OnNetworkError += onError;
+		try
+		{
+			Status(dalreNorProtocolStatus.Online);
+			Assert.True(ProgramFixture.WaitFor(() => Icq.ic.isOnline));
+			Thread.Sleep(4500);
+			Assert.Equal(0, errors);
+			// The server stops answering: the link falls silent and times out.
+			srv.EchoKeepAlive = false;
+			Assert.True(ProgramFixture.WaitFor(() => errors > 0, 6000));
+		}
+		finally
+		{
+			Global.NotifyQueue.OnNetworkError -= onError;
+		}
+	}
+}
