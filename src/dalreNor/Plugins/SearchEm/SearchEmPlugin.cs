@@ -351,13 +351,13 @@ namespace dalreNor.Plugins.SearchEm
 
             // Only when at least one criterion was added is the search marked active and the
             // request sent. bFirst is reset here so that "not found" can be told apart from an
-            // error later. The handler is attached after PacketSend.
+            // error later. The handler is attached before PacketSend, so a quick reply is not missed.
             if (size > 0x0c)
             {
                 bInSearch = true;
                 bFirst = true;
-                cl.PacketSend(pck);
                 cl.OnIncomingPacket += new dalreNor.Core.dalreNorEvent(OnIncomingPacket);
+                cl.PacketSend(pck);
             }
             else
                 System.Windows.Forms.MessageBox.Show(dalreNor.Core.ConfigParser.Instance.GetLangValue("[plug.SearchEm]nothingsearch"));
