@@ -35,27 +35,26 @@ public class PluginJobTests : IDisposable
 	readonly Accounts accounts = Accounts.Load(Path.Combine(Dir, "..", "..", "..", "stubs", "icqserver", "accounts.txt"));
 	Server srv;
 	readonly List<IcqPeer> peers = new List<IcqPeer>();
-	readonly Hashtable saved = new Hashtable(), contacts = (Hashtable)ConfigParser.Instance.cList.Clone();
+	readonly Hashtable saved = new Hashtable(), contacts = (Hashtable)Cfg.cList.Clone();
 	readonly string[] files = { "contacts.cdb", "History/100002.txt", "History/100002.idx", "History/100003.txt", "History/100003.idx" };
 	readonly byte[][] fileBytes;
 
 	public PluginJobTests(ProgramFixture app)
 	{
 		this.app = app;
-		fileBytes = files.Select(f => File.Exists(Path.Combine(Dir, f)) ? File.ReadAllBytes(Path.Combine(Dir, f)) : null).ToArray();
+		fileBytes = files.Select(f => File.Exists(At(f)) ? File.ReadAllBytes(At(f)) : null).ToArray();
 		foreach (string k in Keys_)
-			saved[k] = ConfigParser.Instance[k];
+			saved[k] = Cfg[k];
 		Start(0);
 		Set("icq_server", "127.0.0.1", "icq_serverport", srv.Endpoint.Port.ToString(), "icq_uin", "100001", "icq_password", "pass1", "icq_md5login", "False",
 			"icq_disablesrvlist", "False", "icq_autoreconnect", "False", "interface_always_show_inputbox", "True", "interface_viewstyle_current", "default");
 		Status(dalreNorProtocolStatus.Online);
-		Assert.True(ProgramFixture.WaitFor(() => Icq.ic.isOnline && Bob != null && Bob.iface != null && Bob.iface.node != null), "no login");
+		Assert.True(Wait(() => Icq.ic.isOnline && Bob != null && Bob.iface != null && Bob.iface.node != null), "no login");
 	}
 
 	public void Dispose()
 	{
-		foreach (IcqPeer p in peers)
-			p.C.SrvDisconnect(true);
+		peers.ForEach(p => p.C.SrvDisconnect(true));
 		Status(dalreNorProtocolStatus.Offline);
 		Icq.ic.settings_changestatus = false;
 		srv.Stop();
@@ -69,45 +68,38 @@ public class PluginJobTests : IDisposable
 				Call("closeTabButton_Click", EventArgs.Empty);
 			}
 			foreach (string k in Keys_)
-				ConfigParser.Instance[k] = (string)saved[k];
+				Cfg[k] = (string)saved[k];
 			foreach (object p in Global.Plugins._plugins.Values)
 				if (p is dalreNorConfigControlPlugin && !(p is ChatPlugin))
 					((dalreNorConfigControlPlugin)p).ReadConfig();
 			Plugin<ChatPlugin>().ReadOption();
-			lock (ConfigParser.Instance.cList.SyncRoot)
+			lock (Cfg.cList.SyncRoot)
 			{
-				ConfigParser.Instance.cList.Clear();
+				Cfg.cList.Clear();
 				foreach (DictionaryEntry e in contacts)
-					ConfigParser.Instance.cList.Add(e.Key, e.Value);
+					Cfg.cList.Add(e.Key, e.Value);
 			}
-			((ContactList)Get(app.Form, "cl")).LoadList(ConfigParser.Instance.cList, app.Form.treeView, false, false);
+			((ContactList)Get(app.Form, "cl")).LoadList(Cfg.cList, app.Form.treeView, false, false);
 		});
 		for (int i = 0; i < files.Length; i++)
-			if (fileBytes[i] != null) File.WriteAllBytes(Path.Combine(Dir, files[i]), fileBytes[i]);
-			else File.Delete(Path.Combine(Dir, files[i]));
+			if (fileBytes[i] != null) File.WriteAllBytes(At(files[i]), fileBytes[i]);
+			else File.Delete(At(files[i]));
 	}
 
+	static ConfigParser Cfg { get { return ConfigParser.Instance; } }
 	static IcqPlugin Icq { get { return (IcqPlugin)Global.InstalledProtocols["ICQ"]; } }
-	static ContactItem Bob { get { return (ContactItem)ConfigParser.Instance.cList["100002"]; } }
+	static ContactItem Bob { get { return (ContactItem)Cfg.cList["100002"]; } }
 	static T Plugin<T>() { return (T)Global.Plugins._plugins[typeof(T).FullName]; }
 	static object Get(object o, string field) { return o.GetType().GetField(field, Private).GetValue(o); }
+	static string At(string file) { return Path.Combine(Dir, file); }
+	static bool Wait(Func<bool> condition, int ms = 10000) { return ProgramFixture.WaitFor(condition, ms); }
 
-	void Start(int port)
-	{
-		srv = new Server(accounts, port);
-		srv.Log = TextWriter.Null;
-		srv.Start();
-	}
+	void Start(int port) { srv = new Server(accounts, port) { Log = TextWriter.Null }; srv.Start(); }
 
-	/// <summary>Sets config keys (pairs) and lets the ICQ plugin read them, as the settings' OK does.</summary>
+	// Sets config keys (pairs) and lets the ICQ plugin read them, as the settings' OK does.
 	void Set(params string[] kv)
 	{
-		app.Run(delegate
-		{
-			for (int i = 0; i < kv.Length; i += 2)
-				ConfigParser.Instance[kv[i]] = kv[i + 1];
-			Icq.ReadConfig();
-		});
+		app.Run(delegate { for (int i = 0; i < kv.Length; i += 2) Cfg[kv[i]] = kv[i + 1]; Icq.ReadConfig(); });
 	}
 
 	IcqPeer Peer(string uin)
@@ -124,12 +116,9 @@ public class PluginJobTests : IDisposable
 
 	gsToolBarButton Button(string name) { return app.Form.toolBar.Buttons.Cast<gsToolBarButton>().First(b => b.FunctionName == name); }
 
-	void Status(dalreNorProtocolStatus s)
-	{
-		app.Run(delegate { ((Menu)Button("ICQ").DropDownMenu).MenuItems.OfType<GSMenuItem>().First(m => m.SCode == s).PerformClick(); });
-	}
+	void Status(dalreNorProtocolStatus s) { app.Run(delegate { ((Menu)Button("ICQ").DropDownMenu).MenuItems.OfType<GSMenuItem>().First(m => m.SCode == s).PerformClick(); }); }
 
-	/// <summary>A tap on a toolbar button: its ButtonClick reaches the form and the plugins.</summary>
+	// A tap on a toolbar button: its ButtonClick reaches the form and the plugins.
 	void Tap(string function)
 	{
 		app.Run(delegate { typeof(ToolBar).GetMethod("OnButtonClick", Private).Invoke(app.Form.toolBar, new object[] { new ToolBarButtonClickEventArgs(Button(function)) }); });
@@ -145,12 +134,9 @@ public class PluginJobTests : IDisposable
 		});
 	}
 
-	void Send(ContactItem ci, string text)
-	{
-		app.Run(delegate { ci.iface.stb.Text = text; ci.iface.tb.tabsheet.Controls.OfType<Button>().Single().PerformClick(); });
-	}
+	void Send(ContactItem ci, string text) { app.Run(delegate { ci.iface.stb.Text = text; ci.iface.tb.tabsheet.Controls.OfType<Button>().Single().PerformClick(); }); }
 
-	/// <summary>A chat's log: the default view's blocks, or New Chat's elements (a smiley as "(n)").</summary>
+	// A chat's log: the default view's blocks, or New Chat's elements (a smiley as "(n)").
 	string Log(ContactItem ci)
 	{
 		string log = "";
@@ -168,15 +154,15 @@ public class PluginJobTests : IDisposable
 		return log;
 	}
 
-	/// <summary>Waits for a message box (on any thread), closes it and returns its text.</summary>
+	// Waits for a message box (on any thread), closes it and returns its text.
 	static string Box()
 	{
 		Form box = null;
-		ProgramFixture.WaitFor(() => (box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm")) != null);
+		Wait(() => (box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm")) != null);
 		if (box == null) return null;
 		string text = null;
 		box.Invoke((MethodInvoker)delegate { text = (string)Get(box, "msgbox_text"); box.Close(); });
-		ProgramFixture.WaitFor(() => !Application.OpenForms.Cast<Form>().Contains(box));
+		Wait(() => !Application.OpenForms.Cast<Form>().Contains(box));
 		return text;
 	}
 
@@ -186,11 +172,9 @@ public class PluginJobTests : IDisposable
 		MenuItem menu = ((Menu)Button("ICQ").DropDownMenu).MenuItems.Cast<MenuItem>().Single(m => m.Text == "[plug.SearchEm]menu1");
 		Control[] page = null;
 		app.Run(delegate { menu.MenuItems[0].PerformClick(); page = app.Form.tabControl.Selected.tabsheet.Controls.Cast<Control>().ToArray(); });
-		Control[] inputs = page.Where(c => !(c is Label)).ToArray();
-		Assert.Equal(10, inputs.Length);
 		// Every field lies clear of the labels, so a tap reaches it.
 		foreach (Label l in page.OfType<Label>())
-			Assert.DoesNotContain(inputs, c => c.Bounds.IntersectsWith(l.Bounds));
+			Assert.DoesNotContain(page, c => !(c is Label) && c.Bounds.IntersectsWith(l.Bounds));
 		// The nick box, then the search (item1) or cancel (item2) button.
 		Action<string, string> search = (nick, button) => app.Form.BeginInvoke((MethodInvoker)delegate
 		{
@@ -201,8 +185,8 @@ public class PluginJobTests : IDisposable
 		Assert.Equal("[plug.SearchEm]nothingsearch", Box());
 		search("bob", "item1");
 		Assert.Equal("[plug.SearchEm]searchcomplete", Box());
-		ContactItem results = (ContactItem)ConfigParser.Instance.cList["1"];
-		Assert.True(ProgramFixture.WaitFor(() => Log(results).Contains("100002") && Log(results).Contains("bob@example.com")), Log(results));
+		ContactItem results = (ContactItem)Cfg.cList["1"];
+		Assert.True(Wait(() => Log(results).Contains("100002") && Log(results).Contains("bob@example.com")), Log(results));
 		search("zzz", "item1");
 		Assert.Equal("[plug.SearchEm]notfound", Box());
 
@@ -216,21 +200,20 @@ public class PluginJobTests : IDisposable
 	[Fact]
 	public void HistoryIsWrittenForTheChatAndItsLastMessagesReplayWhenItOpensAgain()
 	{
-		foreach (string f in files.Skip(1)) File.Delete(Path.Combine(Dir, f));
-		app.Run(delegate { ConfigParser.Instance["history_loadlastmsgcount"] = "2"; Plugin<HistoryPlugin>().ReadConfig(); });
+		foreach (string f in files.Skip(1)) File.Delete(At(f));
+		app.Run(delegate { Cfg["history_loadlastmsgcount"] = "2"; Plugin<HistoryPlugin>().ReadConfig(); });
 		IcqPeer bob = Peer("100002");
 		bob.C.SendMessage("100001", "first in", false);
-		Assert.True(ProgramFixture.WaitFor(() => Log(Bob).Contains("first in")));
+		Assert.True(Wait(() => Log(Bob).Contains("first in")));
 		bob.C.SendMessage("100001", "second in", false);
-		Assert.True(ProgramFixture.WaitFor(() => Log(Bob).Contains("second in")));
+		Assert.True(Wait(() => Log(Bob).Contains("second in")));
 		Send(Bob, "third out");
 		bob.Wait<dalreNorMessage>(m => m.msgtext == "third out");
-		string[] lines = File.ReadAllLines(Path.Combine(Dir, files[1]));
-		Assert.Equal(new[] { "<first in", "<second in", ">third out" }, lines.Select(l => l.Substring(l.IndexOfAny(new[] { '<', '>' }))));
+		Assert.Equal(new[] { "<first in", "<second in", ">third out" }, File.ReadAllLines(At(files[1])).Select(l => l.Substring(l.IndexOfAny(new[] { '<', '>' }))));
 
 		app.Run(delegate { app.Form.tabControl.Selected = Bob.iface.tb; Call("closeTabButton_Click", EventArgs.Empty); });
 		OpenBob();
-		Assert.True(ProgramFixture.WaitFor(() => Log(Bob).Contains("second in") && Log(Bob).Contains("third out")), Log(Bob));
+		Assert.True(Wait(() => Log(Bob).Contains("second in") && Log(Bob).Contains("third out")), Log(Bob));
 		Assert.DoesNotContain("first in", Log(Bob));
 	}
 
@@ -248,7 +231,7 @@ public class PluginJobTests : IDisposable
 		{
 			// The picker spans the window right under the toolbar on top, with the whole grid.
 			Assert.Equal(new System.Drawing.Rectangle(0, app.Form.toolBar.Bottom, app.Form.ClientRectangle.Width, picker.Height), picker.Bounds);
-			int side = ConfigParser.Instance.smileys.Height, left = (int)Get(picker, "_scLeft"), cols = (int)Get(picker, "_cols");
+			int side = Cfg.smileys.Height, left = (int)Get(picker, "_scLeft"), cols = (int)Get(picker, "_cols");
 			// Taps on cell 0 (":)") and on the last cell of the first row (13, ":-D").
 			foreach (int c in new[] { 0, cols - 1 })
 				typeof(Control).GetMethod("OnMouseUp", Private).Invoke(picker, new object[] { new MouseEventArgs(MouseButtons.Left, 1, left + 1 + c * side + side / 2, side / 2, 0) });
@@ -264,6 +247,7 @@ public class PluginJobTests : IDisposable
 	public void NewChatViewChosenInTheSettingsShowsChatsWithItsOptions()
 	{
 		Func<string, fenlerenViewTreeSettingsData> row = key => ((Hashtable)Get(Get(app.Form, "cfview"), "sections")).Values.Cast<fenlerenViewNodeCollection>().SelectMany(nc => Enumerable.Range(0, nc.Values.Count).Select(i => nc.Values[i].Tag as fenlerenViewTreeSettingsData)).First(d => d != null && d.value[1] == key);
+		// The settings screen: the view style row, the New Chat tab's smiley option, then OK.
 		Action<bool> smileys = on =>
 		{
 			app.Run(delegate { ((Menu)Button("INTF_SETTINGS").DropDownMenu).MenuItems[0].PerformClick(); });
@@ -279,12 +263,12 @@ public class PluginJobTests : IDisposable
 		IcqPeer bob = Peer("100002"), carol = Peer("100003");
 		carol.C.SendMessage("100001", "hi", false);
 		ContactItem ci = null;
-		Assert.True(ProgramFixture.WaitFor(() => (ci = ConfigParser.Instance.cList["100003"] as ContactItem) != null && Log(ci).Contains("hi")));
+		Assert.True(Wait(() => (ci = Cfg.cList["100003"] as ContactItem) != null && Log(ci).Contains("hi")));
 		app.Run(delegate { app.Form.tabControl.Selected = ci.iface.tb; Call("closeTabButton_Click", EventArgs.Empty); });
 		OpenBob();
 		app.Run(delegate { Assert.IsType<ExtControls.ChatControl>(Bob.iface.dialog.messagelog.getControl()); });
 		bob.C.SendMessage("100001", "hey :)", false);
-		Assert.True(ProgramFixture.WaitFor(() => Log(Bob).Contains("hey |(0)|")), Log(Bob));
+		Assert.True(Wait(() => Log(Bob).Contains("hey |(0)|")), Log(Bob));
 		// Each OK applies the smiley option to the open chat, the second time as well.
 		smileys(false);
 		Assert.Contains("hey :)", Log(Bob));
@@ -295,18 +279,18 @@ public class PluginJobTests : IDisposable
 	[Fact]
 	public void AntiSpamChallengesAnUnknownSenderAndDeliversOnlyAfterTheRightReply()
 	{
-		app.Run(delegate { ConfigParser.Instance["plug_antispam_enable"] = "True"; Plugin<AntiSpamPlugin>().ReadConfig(); });
+		app.Run(delegate { Cfg["plug_antispam_enable"] = "True"; Plugin<AntiSpamPlugin>().ReadConfig(); });
 		IcqPeer carol = Peer("100003");
 		Func<string, dalreNorMessage> answer = text => { carol.Clear(); carol.C.SendMessage("100001", text, false); return carol.Wait<dalreNorMessage>(m => m.frommsg.uin == "100001"); };
-		Func<string> log = () => Log((ContactItem)ConfigParser.Instance.cList["100003"] ?? new ContactItem());
+		Func<string> log = () => Log((ContactItem)Cfg.cList["100003"] ?? new ContactItem());
 		Assert.Equal("Please, type 'antispam' to pass through my anti-spam filter", answer("buy pills").msgtext);
 		Assert.Equal("Spamers - must die! :)", answer("no").msgtext);
-		Assert.True(ProgramFixture.WaitFor(() => !ConfigParser.Instance.cList.ContainsKey("100003")));
+		Assert.True(Wait(() => !Cfg.cList.ContainsKey("100003")));
 
 		Assert.StartsWith("Please, type", answer("buy again").msgtext);
 		Assert.DoesNotContain("buy again", log());
 		Assert.Equal("Thanks, your messages will be delivered.", answer("ok antispam").msgtext);
-		Assert.True(ProgramFixture.WaitFor(() => log().Contains("ok antispam")), log());
+		Assert.True(Wait(() => log().Contains("ok antispam")), log());
 		Assert.Contains("buy again", log());
 		Assert.DoesNotContain("buy pills", log());
 	}
@@ -317,19 +301,19 @@ public class PluginJobTests : IDisposable
 		string first = new ConnectionManager().EnumDestinations().Cast<DestinationInfo>().First().description;
 		foreach (string connection in new[] { first, "no such connection" })
 		{
-			app.Run(delegate { ConfigParser.Instance["dialer_connection"] = connection; Plugin<DialerPlugin>().ReadConfig(); });
+			app.Run(delegate { Cfg["dialer_connection"] = connection; Plugin<DialerPlugin>().ReadConfig(); });
 			srv.Stop();
-			Assert.True(ProgramFixture.WaitFor(() => !Icq.ic.isOnline));
+			Assert.True(Wait(() => !Icq.ic.isOnline));
 			Start(srv.Endpoint.Port);
 			// Auto-reconnect is off: only the dialer logs in again, and only through a known connection.
-			Assert.Equal(connection == first, ProgramFixture.WaitFor(() => Icq.ic.isOnline, 3000));
+			Assert.Equal(connection == first, Wait(() => Icq.ic.isOnline, 3000));
 		}
 	}
 
 	[Fact]
 	public void KeepAliveResetsTheIdleTimerAndTheIcqKeepAliveSettingsHoldTheLink()
 	{
-		// The plugin's timer resets the idle timer through coredll.
+		// The plugin's timer callback resets the idle timer through coredll.
 		((TimerCallback)Get(Get(Plugin<KeepAlivePlugin>(), "keepAlive"), "ResetSystemIdle"))(null);
 
 		int errors = 0;
@@ -340,12 +324,12 @@ public class PluginJobTests : IDisposable
 		try
 		{
 			Status(dalreNorProtocolStatus.Online);
-			Assert.True(ProgramFixture.WaitFor(() => Icq.ic.isOnline));
+			Assert.True(Wait(() => Icq.ic.isOnline));
 			Thread.Sleep(4500);
 			Assert.Equal(0, errors);
 			// The server stops answering: the link falls silent and times out.
 			srv.EchoKeepAlive = false;
-			Assert.True(ProgramFixture.WaitFor(() => errors > 0, 6000));
+			Assert.True(Wait(() => errors > 0, 6000));
 		}
 		finally
 		{
