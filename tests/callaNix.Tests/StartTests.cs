@@ -35,6 +35,7 @@ public class StartTests
 
 		// The first run wrote callaNix.config beside the exe; the next run reads it back.
 		Assert.True(File.Exists(Path.Combine(Path.GetDirectoryName(typeof(ConfigParser).Assembly.Location), "callaNix.config")));
+		ConfigParser.Instance["interface_sounds_incoming"] = null;
 		ConfigParser.Instance["interface_sounds_incoming"] = "ring.wav";
 		ConfigParser.Instance.Save();
 		ConfigParser next = new ConfigParser();
