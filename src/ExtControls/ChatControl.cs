@@ -841,12 +841,13 @@ namespace ExtControls
         /// <summary>
         /// Re-measures and lays out all messages with current fonts and width. Between
         /// StartChangeProperties and StopChangeProperties the work is deferred and recorded in
-        /// have_to_reformatted, unless force is set.
+        /// have_to_reformatted, unless force is set. The selection is dropped, as in OnResize.
         /// </summary>
         private void ReformatTextInternal(bool force) 
         {
             if (!mass_changes || force) 
             {
+                selection.used = false;
                 CreateGraphicsData();
                 ReFillText();
                 CalculateCoordinates();
