@@ -272,8 +272,19 @@ public class PluginJobTests : IDisposable
 		// Each OK applies the smiley option to the open chat, the second time as well.
 		smileys(false);
 		Assert.Contains("hey :)", Log(Bob));
+		// A drag over bob's message selects it; the next layout keeps no stale selection to paint.
+		Control v = null;
+		app.Run(delegate
+		{
+			v = Bob.iface.dialog.messagelog.getControl();
+			int[] top = (int[])Get(v, "coords1"), bottom = (int[])Get(v, "coords2");
+			int y = (top[top.Length - 1] + bottom[top.Length - 1]) / 2;
+			foreach (string e in new[] { "OnMouseDown", "OnMouseMove", "OnMouseUp" })
+				typeof(Control).GetMethod(e, Private).Invoke(v, new object[] { new MouseEventArgs(MouseButtons.Left, 1, e == "OnMouseDown" ? 1 : v.Width - 30, y, 0) });
+		});
 		smileys(true);
 		Assert.Contains("hey |(0)|", Log(Bob));
+		app.Run(delegate { typeof(Control).GetMethod("OnPaint", Private).Invoke(v, new object[] { new PaintEventArgs(v.CreateGraphics(), v.ClientRectangle) }); });
 	}
 
 	[Fact]
