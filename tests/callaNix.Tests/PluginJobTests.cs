@@ -13,10 +13,7 @@ using dalreNor.Controls;
 using dalreNor.Controls.fenlerenView;
 using dalreNor.Core;
 using dalreNor.Interface;
-using dalreNor.Plugins.AntiSpam;
 using dalreNor.Plugins.Chat;
-using dalreNor.Plugins.Dialer;
-using dalreNor.Plugins.History;
 using dalreNor.Plugins.KeepAlive;
 using dalreNor.Plugins.Smiles;
 using dalreNor.Plugins.icq;
@@ -29,8 +26,6 @@ public class PluginJobTests : IDisposable
 {
 	const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
 	static readonly string Dir = Path.GetDirectoryName(typeof(ConfigParser).Assembly.Location);
-	static readonly string[] Keys_ = ("icq_server icq_serverport icq_uin icq_password icq_md5login icq_disablesrvlist icq_autoreconnect icq_send_ka icq_ka_interval icq_ka_timeout " +
-		"interface_viewstyle_current interface_always_show_inputbox history_loadlastmsgcount plug_antispam_enable dialer_connection newchat_use_smiles").Split(' ');
 	readonly ProgramFixture app;
 	readonly Accounts accounts = Accounts.Load(Path.Combine(Dir, "..", "..", "..", "stubs", "icqserver", "accounts.txt"));
 	Server srv;
@@ -43,8 +38,6 @@ public class PluginJobTests : IDisposable
 	{
 		this.app = app;
 		fileBytes = files.Select(f => File.Exists(At(f)) ? File.ReadAllBytes(At(f)) : null).ToArray();
-		foreach (string k in Keys_)
-			saved[k] = Cfg[k];
 		Start(0);
 		Set("icq_server", "127.0.0.1", "icq_serverport", srv.Endpoint.Port.ToString(), "icq_uin", "100001", "icq_password", "pass1", "icq_md5login", "False",
 			"icq_disablesrvlist", "False", "icq_autoreconnect", "False", "interface_always_show_inputbox", "True", "interface_viewstyle_current", "default");
@@ -67,12 +60,8 @@ public class PluginJobTests : IDisposable
 				if (ci != null) ci.iface.stb.Text = "";
 				Call("closeTabButton_Click", EventArgs.Empty);
 			}
-			foreach (string k in Keys_)
-				Cfg[k] = (string)saved[k];
-			foreach (object p in Global.Plugins._plugins.Values)
-				if (p is dalreNorConfigControlPlugin && !(p is ChatPlugin))
-					((dalreNorConfigControlPlugin)p).ReadConfig();
-			Plugin<ChatPlugin>().ReadOption();
+			foreach (DictionaryEntry e in saved)
+				Cfg[(string)e.Key] = (string)e.Value;
 			lock (Cfg.cList.SyncRoot)
 			{
 				Cfg.cList.Clear();
@@ -81,6 +70,7 @@ public class PluginJobTests : IDisposable
 			}
 			((ContactList)Get(app.Form, "cl")).LoadList(Cfg.cList, app.Form.treeView, false, false);
 		});
+		Set();
 		for (int i = 0; i < files.Length; i++)
 			if (fileBytes[i] != null) File.WriteAllBytes(At(files[i]), fileBytes[i]);
 			else File.Delete(At(files[i]));
@@ -96,10 +86,20 @@ public class PluginJobTests : IDisposable
 
 	void Start(int port) { srv = new Server(accounts, port) { Log = TextWriter.Null }; srv.Start(); }
 
-	// Sets config keys (pairs) and lets the ICQ plugin read them, as the settings' OK does.
+	// Sets config keys (pairs), keeping the old values, and the plugins read them as the settings' OK has them do.
 	void Set(params string[] kv)
 	{
-		app.Run(delegate { for (int i = 0; i < kv.Length; i += 2) Cfg[kv[i]] = kv[i + 1]; Icq.ReadConfig(); });
+		app.Run(delegate
+		{
+			for (int i = 0; i < kv.Length; i += 2)
+			{
+				if (!saved.ContainsKey(kv[i])) saved[kv[i]] = Cfg[kv[i]];
+				Cfg[kv[i]] = kv[i + 1];
+			}
+			foreach (object p in Global.Plugins._plugins.Values)
+				if (p is dalreNorConfigControlPlugin && !(p is ChatPlugin)) ((dalreNorConfigControlPlugin)p).ReadConfig();
+			Plugin<ChatPlugin>().ReadOption();
+		});
 	}
 
 	IcqPeer Peer(string uin)
@@ -201,7 +201,7 @@ public class PluginJobTests : IDisposable
 	public void HistoryIsWrittenForTheChatAndItsLastMessagesReplayWhenItOpensAgain()
 	{
 		foreach (string f in files.Skip(1)) File.Delete(At(f));
-		app.Run(delegate { Cfg["history_loadlastmsgcount"] = "2"; Plugin<HistoryPlugin>().ReadConfig(); });
+		Set("history_loadlastmsgcount", "2");
 		IcqPeer bob = Peer("100002");
 		bob.C.SendMessage("100001", "first in", false);
 		Assert.True(Wait(() => Log(Bob).Contains("first in")));
@@ -221,7 +221,6 @@ public class PluginJobTests : IDisposable
 	public void SmileyPickerInsertsCodesAndTheChatDrawsThemAsSmileys()
 	{
 		Set("interface_viewstyle_current", "New Chat", "newchat_use_smiles", "True");
-		app.Run(delegate { Plugin<ChatPlugin>().ReadOption(); });
 		IcqPeer bob = Peer("100002");
 		OpenBob();
 		app.Run(delegate { Bob.iface.stb.Text = "hi"; });
@@ -247,6 +246,7 @@ public class PluginJobTests : IDisposable
 	public void NewChatViewChosenInTheSettingsShowsChatsWithItsOptions()
 	{
 		Func<string, fenlerenViewTreeSettingsData> row = key => ((Hashtable)Get(Get(app.Form, "cfview"), "sections")).Values.Cast<fenlerenViewNodeCollection>().SelectMany(nc => Enumerable.Range(0, nc.Values.Count).Select(i => nc.Values[i].Tag as fenlerenViewTreeSettingsData)).First(d => d != null && d.value[1] == key);
+		Set("newchat_use_smiles", "True");
 		// The settings screen: the view style row, the New Chat tab's smiley option, then OK.
 		Action<bool> smileys = on =>
 		{
@@ -290,7 +290,7 @@ public class PluginJobTests : IDisposable
 	[Fact]
 	public void AntiSpamChallengesAnUnknownSenderAndDeliversOnlyAfterTheRightReply()
 	{
-		app.Run(delegate { Cfg["plug_antispam_enable"] = "True"; Plugin<AntiSpamPlugin>().ReadConfig(); });
+		Set("plug_antispam_enable", "True");
 		IcqPeer carol = Peer("100003");
 		Func<string, dalreNorMessage> answer = text => { carol.Clear(); carol.C.SendMessage("100001", text, false); return carol.Wait<dalreNorMessage>(m => m.frommsg.uin == "100001"); };
 		Func<string> log = () => Log((ContactItem)Cfg.cList["100003"] ?? new ContactItem());
@@ -312,7 +312,7 @@ public class PluginJobTests : IDisposable
 		string first = new ConnectionManager().EnumDestinations().Cast<DestinationInfo>().First().description;
 		foreach (string connection in new[] { first, "no such connection" })
 		{
-			app.Run(delegate { Cfg["dialer_connection"] = connection; Plugin<DialerPlugin>().ReadConfig(); });
+			Set("dialer_connection", connection);
 			srv.Stop();
 			Assert.True(Wait(() => !Icq.ic.isOnline));
 			Start(srv.Endpoint.Port);
