@@ -2,10 +2,12 @@
  * Stand-in for Windows Mobile's coredll.dll, built as libcoredll.so beside callaNix.exe so that
  * Mono resolves the program's DllImports. Only the functions the program imports are here: the
  * kernel's device-id query (no HAL on a desktop, so it fails as on a device without one), the idle
- * timer reset (a desktop does not suspend), the time zone (from the host clock), and the soft
- * keyboard and window lookups (there is no soft keyboard and no window to find).
+ * timer reset (a desktop does not suspend), the time zone (from the host clock) and PlaySound
+ * (no sound device: it opens the .wav and names it on the console, as the LED stand-in prints its
+ * state).
  */
 #include <stdint.h>
+#include <stdio.h>
 #include <string.h>
 #include <time.h>
 
@@ -32,12 +34,26 @@ int GetTimeZoneInformation(unsigned char *tzi)
 	return 0;
 }
 
-int SipShowIM(int flags)
+/* A device path's backslashes are the host's slashes; a file that can't be opened or is no RIFF
+   sound plays nothing. Mono passes the name as UTF-8. */
+int PlaySound(const char *sound, void *module, unsigned int flags)
 {
-	return 0;
-}
-
-void *FindWindowW(const void *cls, const void *name)
-{
-	return 0;
+	char path[4096], riff[4];
+	size_t i;
+	FILE *f;
+	int ok;
+	for (i = 0; sound[i] && i < sizeof(path) - 1; i++)
+		path[i] = sound[i] == '\\' ? '/' : sound[i];
+	path[i] = 0;
+	f = fopen(path, "rb");
+	if (!f)
+		return 0;
+	ok = fread(riff, 1, 4, f) == 4 && memcmp(riff, "RIFF", 4) == 0;
+	fclose(f);
+	if (ok)
+	{
+		printf("PlaySound: %s\n", sound);
+		fflush(stdout);
+	}
+	return ok;
 }

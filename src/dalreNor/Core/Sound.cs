@@ -1,35 +1,25 @@
 /*
- * Plays a notification .wav unless interface_disable_all_sound is set. A missing file or a
- * missing sound device plays nothing.
+ * Plays a notification .wav through coredll's PlaySound unless interface_disable_all_sound is set.
+ * PlaySound plays asynchronously, and a missing file plays nothing.
  */
 using System;
-using System.Media;
-using System.Threading;
+using System.Runtime.InteropServices;
 
 namespace dalreNor.Core
 {
 	public static class Sound
 	{
-		/// <summary>
-		/// Plays on a background thread of its own: Mono's SoundPlayer.Play rethrows a load or
-		/// device error on a pool thread, which would end the program.
-		/// </summary>
+		const int SND_ASYNC = 0x0001;
+		const int SND_FILENAME = 0x00020000;
+
+		[DllImport("coredll.dll")]
+		static extern bool PlaySound(string pszSound, IntPtr hmod, int fdwSound);
+
 		public static void Play(string fileName)
 		{
 			if (ConfigParser.Instance.ReadBoolValue("interface_disable_all_sound", false))
 				return;
-			Thread player = new Thread(delegate()
-			{
-				try
-				{
-					new SoundPlayer(fileName).PlaySync();
-				}
-				catch (Exception)
-				{
-				}
-			});
-			player.IsBackground = true;
-			player.Start();
+			PlaySound(fileName, IntPtr.Zero, SND_FILENAME | SND_ASYNC);
 		}
 	}
 }
