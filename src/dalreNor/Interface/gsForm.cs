@@ -830,6 +830,8 @@ namespace dalreNor.Interface
 				needToRedraw=true;
 			}
 			cl.LoadList(ConfigParser.Instance.cList,treeView,ConfigParser.Instance.ReadBoolValue("interface_hideoffline",false),needToRedraw);
+			cl.CreateMoveToGroupMenu(MoveToGroupMI);
+			CreateGroupMI.Enabled=MoveToGroupMI.Enabled;
 			if(ConfigParser.Instance.settings_contactsdb==String.Empty)
 			{
 				cl.SaveContactsToFile(ConfigParser.Instance.settings_apppath+"contacts.cdb");
