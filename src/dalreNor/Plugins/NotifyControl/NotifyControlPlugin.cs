@@ -58,9 +58,7 @@ namespace dalreNor.Plugins.NotifyControl
 			sounds.Text = ConfigParser.Instance.GetLangValue("[plug.ntfcontrol]sound");
 			sounds.Tag = 2;
 			sounds.Click += new EventHandler(item_Click);
-			// Unlike notifications, the sound item is checked when the "disable" setting is true,
-			// so checked means sounds are off.
-			sounds.Checked = ConfigParser.Instance.ReadBoolValue("interface_disable_all_sound",false);
+			sounds.Checked = !ConfigParser.Instance.ReadBoolValue("interface_disable_all_sound",false);
 			parent.MenuItems.Add(sounds);
 
 			vibrate = new GSMenuItem();
@@ -88,7 +86,7 @@ namespace dalreNor.Plugins.NotifyControl
 		void ReloadConfig(object eventdata)
 		{
 			notify.Checked = !ConfigParser.Instance.ReadBoolValue("interface_disableallnotify", false);
-			sounds.Checked = ConfigParser.Instance.ReadBoolValue("interface_disable_all_sound", false);
+			sounds.Checked = !ConfigParser.Instance.ReadBoolValue("interface_disable_all_sound", false);
 			vibrate.Checked = ConfigParser.Instance.ReadBoolValue("vibration_enabled", true);
 		}
 
@@ -104,7 +102,7 @@ namespace dalreNor.Plugins.NotifyControl
 			}
 			if(((ulong)(gsbtn.Tag))==2)
 			{
-				ConfigParser.Instance["interface_disable_all_sound"] = gsbtn.Checked.ToString();
+				ConfigParser.Instance["interface_disable_all_sound"] = (!gsbtn.Checked).ToString();
 			}
 			if(((ulong)(gsbtn.Tag))==3)
 			{
