@@ -233,12 +233,13 @@ namespace dalreNor.CfgView {
         #endregion
 
         public void ShowConfig() {
-            // A cached view is shown again, so its rows take the config's current values: the
-            // menus (hide offline, notifications) may have changed them, and OK writes every row back.
+            // A cached view is shown again, so the rows that name a setting take the config's current
+            // values: the menus (hide offline, notifications) may have changed them, and OK writes
+            // every row back.
             foreach(fenlerenViewNodeCollection nc in sections.Values) {
                 for(int i=0; i < nc.Values.Count;i++) {
                     fenlerenViewTreeSettingsData tt = nc.Values[i].Tag as fenlerenViewTreeSettingsData;
-                    if (tt == null)
+                    if (tt == null || tt.value[1] == "")
                         continue;
                     tt.selected_value = ConfigParser.Instance.ReadConfigValue(tt.value[1], tt.selected_value);
                     tt.visible_value = null;
