@@ -8,8 +8,12 @@ namespace dalreNor.Core
 {
 	public class GSMenuItem : MenuItem
 	{
-		public new ulong Tag { get; set; }
-		public dalreNorProtocolStatus SCode { get; set; }
-		public int Code { get; set; }
+		private ulong tag;
+		private dalreNorProtocolStatus scode;
+		private int code;
+
+		public new ulong Tag { get { return tag; } set { tag = value; } }
+		public dalreNorProtocolStatus SCode { get { return scode; } set { scode = value; } }
+		public int Code { get { return code; } set { code = value; } }
 	}
 }

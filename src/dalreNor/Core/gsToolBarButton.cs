@@ -7,8 +7,12 @@ namespace dalreNor.Core
 {
 	public class gsToolBarButton : ToolBarButton
 	{
-		public dalreNorToolBarButtonType ButtonType { get; set; }
-		public string FunctionName { get; set; }
-		public string SectionName { get; set; }
+		private dalreNorToolBarButtonType buttonType;
+		private string functionName;
+		private string sectionName;
+
+		public dalreNorToolBarButtonType ButtonType { get { return buttonType; } set { buttonType = value; } }
+		public string FunctionName { get { return functionName; } set { functionName = value; } }
+		public string SectionName { get { return sectionName; } set { sectionName = value; } }
 	}
 }
