@@ -100,7 +100,7 @@ namespace dalreNor.Plugins.icq
             "nickname", "first", "last", "email", "city", "state", "phone", "fax", "street", "cellular", "zip" };
 
         // Capability GUIDs of the extended statuses, index = (int)icqXStatus - 1.
-        private static readonly byte[][] CAP_XSTATUS = Array.ConvertAll(new string[] {
+        private static readonly byte[][] CAP_XSTATUS = Array.ConvertAll<string, byte[]>(new string[] {
             "01D8D7EEAC3B492AA58DD3D877E66B92", "5A581EA1E580430CA06F612298B7E4C7", "83C9B78E77E74378B2C5FB6CFCC35BEC",
             "E601E41C33734BD1BC06811D6C323D81", "8C50DBAE81ED4786ACCA16CC3213C7B7", "3FB0BD36AF3B4A609EEFCF190F6A5A7F",
             "F8E8D7B282C4414290F810C6CE0A89A6", "80537DE2A4674A76B3546DFD075F5EC6", "F18AB52EDC57491D99DC6444502457AF",
@@ -182,7 +182,10 @@ namespace dalreNor.Plugins.icq
                 StopTimer(ref reconnectTimer);
                 connecting = true;
                 int my = ++session;
-                new Thread(delegate() { Run(my); }) { IsBackground = true, Name = "icq session" }.Start();
+                Thread t = new Thread(delegate() { Run(my); });
+                t.IsBackground = true;
+                t.Name = "icq session";
+                t.Start();
             }
         }
 
@@ -236,7 +239,7 @@ namespace dalreNor.Plugins.icq
             {
                 StateObject so = Login(my);
                 while (true)
-                    Dispatch(ReadFlap(so));
+                    Dispatch(ReadFlap(so, 0));
             }
             catch (Exception ex)
             {
@@ -386,7 +389,7 @@ namespace dalreNor.Plugins.icq
             // The inactivity timeout belongs to keep-alive: without it an idle link is silent.
             so.s.ReceiveTimeout = settings_SendKA && settings_KA_Timeout > 0 ? settings_KA_Timeout * 1000 : 0;
             Notify(dalreNorProtocolState.ChangeProtocolState, first);
-            SendMeta(0x003C, -1, null);
+            SendMeta(0x003C, -1, null, 0);
             if (!settings_disablesrvlist && privacy_status != icqPrivacyStatus.None
                 && (int)privacy_status != (pdMode == 0 ? 1 : pdMode))
                 SendPrivacyStatus();
@@ -819,7 +822,7 @@ namespace dalreNor.Plugins.icq
                 OnTypedMessage(from.ToString(), mtype, ReadLnts(ms));
             }
             if (type == 0x0042)
-                SendMeta(0x003E, -1, null);
+                SendMeta(0x003E, -1, null, 0);
             if (type != 0x07DA)
                 return;
             int subtype = bindata.ReadRWord(ms);
@@ -846,7 +849,7 @@ namespace dalreNor.Plugins.icq
 
         // Sends a 15/02 meta request whose sequence is the low word of its SNAC request id (0 = a
         // new one); subtype -1 means none. False when not sent.
-        private bool SendMeta(int type, int subtype, MemoryStream args, uint req = 0)
+        private bool SendMeta(int type, int subtype, MemoryStream args, uint req)
         {
             uint own;
             UInt32.TryParse(loginUIN, out own);
@@ -946,7 +949,7 @@ namespace dalreNor.Plugins.icq
             int gid = (int)(ci.grouptag & 0xFFFF), iid = (int)(ci.ID & 0xFFFF);
             string group;
             lock (sync)
-                group = ssiGroups[gid] as string ?? ci.group;
+                group = ssiGroups[gid] != null ? (string)ssiGroups[gid] : ci.group;
             ArrayList members = new ArrayList();
             foreach (ContactItem c in Contacts())
                 if (c.ID != 0 && c.grouptag == (ulong)gid && c != ci)
@@ -1028,7 +1031,7 @@ namespace dalreNor.Plugins.icq
                     ci.pID = PROTOCOL;
                     ci.ID = (ulong)iid;
                     ci.grouptag = (ulong)gid;
-                    ci.group = groups[gid] as string ?? "";
+                    ci.group = groups[gid] != null ? (string)groups[gid] : "";
                     TLVData alias = ((TLVList)it[4])[0x0131];
                     if (alias != null && alias.Length > 0 && (ci.nickname == "" || ci.nickname == ci.uin))
                         ci.nickname = Encoding.UTF8.GetString(alias.value);
@@ -1175,7 +1178,7 @@ namespace dalreNor.Plugins.icq
         {
             while (true)
             {
-                ICQFlap f = ReadFlap(so);
+                ICQFlap f = ReadFlap(so, 0);
                 if (f.header[1] == 2 && f.data.Length >= 10)
                 {
                     ParseSnac(f);
@@ -1312,7 +1315,7 @@ namespace dalreNor.Plugins.icq
         // Reads the next FLAP of the given channel (0 = any), skipping keep-alives meanwhile.
         // FLAPs are reassembled across reads in so.pck; each channel-2 payload is also handed to
         // OnIncomingPacket. A read timeout or a closed socket ends the connection.
-        private ICQFlap ReadFlap(StateObject so, int channel = 0)
+        private ICQFlap ReadFlap(StateObject so, int channel)
         {
             while (true)
             {
@@ -1373,7 +1376,9 @@ namespace dalreNor.Plugins.icq
             SendRaw(so, pck);
         }
 
-        private uint SendSnac(StateObject so, int family, int subtype, MemoryStream body, uint req = 0)
+        private uint SendSnac(StateObject so, int family, int subtype, MemoryStream body) { return SendSnac(so, family, subtype, body, 0); }
+
+        private uint SendSnac(StateObject so, int family, int subtype, MemoryStream body, uint req)
         {
             if (req == 0)
                 req = NextReq();
@@ -1479,7 +1484,11 @@ namespace dalreNor.Plugins.icq
         #endregion
 
         #region Events and helpers
-        private void Notify(dalreNorProtocolState state, dalreNorProtocolStatus data = dalreNorProtocolStatus.Offline, string message = "")
+        private void Notify(dalreNorProtocolState state) { Notify(state, dalreNorProtocolStatus.Offline, ""); }
+
+        private void Notify(dalreNorProtocolState state, dalreNorProtocolStatus data) { Notify(state, data, ""); }
+
+        private void Notify(dalreNorProtocolState state, dalreNorProtocolStatus data, string message)
         {
             dalreNorProtocolStatusMessage m = new dalreNorProtocolStatusMessage();
             m.protocol = PROTOCOL;
@@ -1499,7 +1508,9 @@ namespace dalreNor.Plugins.icq
                 events.Enqueue(new DictionaryEntry(kind, data));
                 if (dispatcher == null)
                 {
-                    dispatcher = new Thread(DispatchEvents) { IsBackground = true, Name = "icq events" };
+                    dispatcher = new Thread(DispatchEvents);
+                    dispatcher.IsBackground = true;
+                    dispatcher.Name = "icq events";
                     dispatcher.Start();
                 }
                 Monitor.Pulse(events);
@@ -1642,7 +1653,7 @@ namespace dalreNor.Plugins.icq
         // Big-endian word length, then UTF-8 (the form bindata.ReadWString reads).
         private static void WString(MemoryStream ms, string value)
         {
-            byte[] b = Encoding.UTF8.GetBytes(value ?? "");
+            byte[] b = Encoding.UTF8.GetBytes(value != null ? value : "");
             W(ms, b.Length);
             ms.Write(b, 0, b.Length);
         }
