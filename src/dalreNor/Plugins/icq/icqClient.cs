@@ -369,10 +369,10 @@ namespace dalreNor.Plugins.icq
             ms = new MemoryStream();
             foreach (int fam in FAMILIES)
             {
-                W(ms, fam);
-                W(ms, fam == 0x01 || fam == 0x13 ? 4 : 1);
-                W(ms, 0x0110);
-                W(ms, 0x08E4);
+                WriteWord(ms, fam);
+                WriteWord(ms, fam == 0x01 || fam == 0x13 ? 4 : 1);
+                WriteWord(ms, 0x0110);
+                WriteWord(ms, 0x08E4);
             }
             SendSnac(so, 0x01, 0x02, ms);
 
@@ -402,27 +402,27 @@ namespace dalreNor.Plugins.icq
             MemoryStream ms = new MemoryStream();
             foreach (int fam in FAMILIES)
             {
-                W(ms, fam);
-                W(ms, fam == 0x01 || fam == 0x13 ? 4 : 1);
+                WriteWord(ms, fam);
+                WriteWord(ms, fam == 0x01 || fam == 0x13 ? 4 : 1);
             }
             SendSnac(so, 0x01, 0x17, ms);
             WaitSnac(so, 0x01, 0x18);
             ICQFlap rates = Exchange(so, 0x01, 0x06);
             ms = new MemoryStream();
             for (int i = 1; rates.data.Length >= 2 && i <= rates.data[0] * 256 + rates.data[1]; i++)
-                W(ms, i);
+                WriteWord(ms, i);
             SendSnac(so, 0x01, 0x08, ms);
             Exchange(so, 0x02, 0x02);
             SendSnac(so, 0x02, 0x04, CapsBody());
             Exchange(so, 0x03, 0x02);
             Exchange(so, 0x04, 0x04);
             ms = new MemoryStream();
-            W(ms, 0);
-            DW(ms, typing_notify_support ? 0x0000000BU : 0x00000003U);
-            W(ms, 0x1F40);
-            W(ms, 0x03E7);
-            W(ms, 0x03E7);
-            DW(ms, 0);
+            WriteWord(ms, 0);
+            WriteDWord(ms, typing_notify_support ? 0x0000000BU : 0x00000003U);
+            WriteWord(ms, 0x1F40);
+            WriteWord(ms, 0x03E7);
+            WriteWord(ms, 0x03E7);
+            WriteDWord(ms, 0);
             SendSnac(so, 0x04, 0x02, ms);
             Exchange(so, 0x09, 0x02);
         }
@@ -503,10 +503,10 @@ namespace dalreNor.Plugins.icq
         {
             int i = Array.IndexOf(ST_LIST, s);
             MemoryStream ms = new MemoryStream();
-            W(ms, 0x0006);
-            W(ms, 4);
-            W(ms, (status_webaware ? 0x0001 : 0) | (status_showip ? 0x0002 : 0));
-            W(ms, ST_CODES[i < 0 ? 0 : i]);
+            WriteWord(ms, 0x0006);
+            WriteWord(ms, 4);
+            WriteWord(ms, (status_webaware ? 0x0001 : 0) | (status_showip ? 0x0002 : 0));
+            WriteWord(ms, ST_CODES[i < 0 ? 0 : i]);
             return ms;
         }
 
@@ -575,15 +575,15 @@ namespace dalreNor.Plugins.icq
             byte[] body = unicode ? Encoding.BigEndianUnicode.GetBytes(text) : Cp.GetBytes(text);
             MemoryStream frag = new MemoryStream();
             frag.Write(new byte[] { 0x05, 0x01, 0x00, 0x01, 0x01, 0x01, 0x01 }, 0, 7);
-            W(frag, body.Length + 4);
-            W(frag, unicode ? 0x0002 : 0x0000);
-            W(frag, 0x0000);
+            WriteWord(frag, body.Length + 4);
+            WriteWord(frag, unicode ? 0x0002 : 0x0000);
+            WriteWord(frag, 0x0000);
             frag.Write(body, 0, body.Length);
             MemoryStream ms = new MemoryStream();
             byte[] cookie = new byte[8];
             new Random().NextBytes(cookie);
             ms.Write(cookie, 0, 8);
-            W(ms, 1);
+            WriteWord(ms, 1);
             bindata.WriteString(ms, uin);
             Tlv(ms, 0x0002, frag.ToArray());
             Tlv(ms, 0x0003, new byte[0]);
@@ -787,8 +787,8 @@ namespace dalreNor.Plugins.icq
         {
             MemoryStream ms = new MemoryStream();
             bindata.WriteString(ms, ci.uin);
-            WString(ms, reason);
-            W(ms, 0);
+            WriteWString(ms, reason);
+            WriteWord(ms, 0);
             Send(0x13, 0x18, ms, 0);
         }
 
@@ -797,7 +797,7 @@ namespace dalreNor.Plugins.icq
             MemoryStream ms = new MemoryStream();
             bindata.WriteString(ms, ci.uin);
             ms.WriteByte(grant ? (byte)1 : (byte)0);
-            WString(ms, reason);
+            WriteWString(ms, reason);
             Send(0x13, 0x1A, ms, 0);
         }
 
@@ -864,8 +864,8 @@ namespace dalreNor.Plugins.icq
             if (args != null)
                 args.WriteTo(meta);
             MemoryStream ms = new MemoryStream();
-            W(ms, 0x0001);
-            W(ms, (int)meta.Length + 2);
+            WriteWord(ms, 0x0001);
+            WriteWord(ms, (int)meta.Length + 2);
             bindata.WriteRWord(ms, (ushort)meta.Length);
             meta.WriteTo(ms);
             return Send(0x15, 0x02, ms, req);
@@ -1066,11 +1066,11 @@ namespace dalreNor.Plugins.icq
         private static MemoryStream SsiItem(string name, int gid, int iid, int type, byte[] tlvs)
         {
             MemoryStream ms = new MemoryStream();
-            WString(ms, name);
-            W(ms, gid);
-            W(ms, iid);
-            W(ms, type);
-            W(ms, tlvs.Length);
+            WriteWString(ms, name);
+            WriteWord(ms, gid);
+            WriteWord(ms, iid);
+            WriteWord(ms, type);
+            WriteWord(ms, tlvs.Length);
             ms.Write(tlvs, 0, tlvs.Length);
             return ms;
         }
@@ -1080,7 +1080,7 @@ namespace dalreNor.Plugins.icq
         {
             MemoryStream list = new MemoryStream(), ms = new MemoryStream();
             foreach (int id in ids)
-                W(list, id);
+                WriteWord(list, id);
             Tlv(ms, 0x00C8, list.ToArray());
             return ms.ToArray();
         }
@@ -1279,7 +1279,7 @@ namespace dalreNor.Plugins.icq
             MemoryStream req = new MemoryStream();
             req.Write(new byte[] { 5, 1, 0, 3 }, 0, 4);
             bindata.WriteString(req, host);
-            W(req, port);
+            WriteWord(req, port);
             s.Send(req.ToArray());
             r = Recv(s, 4);
             if (r[1] != 0)
@@ -1383,10 +1383,10 @@ namespace dalreNor.Plugins.icq
             if (req == 0)
                 req = NextReq();
             MemoryStream pck = CreateFLAP(2);
-            W(pck, family);
-            W(pck, subtype);
-            W(pck, 0);
-            DW(pck, req);
+            WriteWord(pck, family);
+            WriteWord(pck, subtype);
+            WriteWord(pck, 0);
+            WriteDWord(pck, req);
             if (body != null)
                 body.WriteTo(pck);
             SendRaw(so, pck);
@@ -1634,14 +1634,14 @@ namespace dalreNor.Plugins.icq
             return Int32.TryParse(s, out p) && p > 0 && p < 65536 ? p : def;
         }
 
-        private static void W(MemoryStream ms, int v) { bindata.WriteWord(ms, (ushort)v); }
+        private static void WriteWord(MemoryStream ms, int v) { bindata.WriteWord(ms, (ushort)v); }
 
-        private static void DW(MemoryStream ms, uint v) { bindata.WriteDWord(ms, v); }
+        private static void WriteDWord(MemoryStream ms, uint v) { bindata.WriteDWord(ms, v); }
 
         private static void Tlv(MemoryStream ms, int type, byte[] value)
         {
-            W(ms, type);
-            W(ms, value.Length);
+            WriteWord(ms, type);
+            WriteWord(ms, value.Length);
             ms.Write(value, 0, value.Length);
         }
 
@@ -1651,10 +1651,10 @@ namespace dalreNor.Plugins.icq
         }
 
         // Big-endian word length, then UTF-8 (the form bindata.ReadWString reads).
-        private static void WString(MemoryStream ms, string value)
+        private static void WriteWString(MemoryStream ms, string value)
         {
             byte[] b = Encoding.UTF8.GetBytes(value != null ? value : "");
-            W(ms, b.Length);
+            WriteWord(ms, b.Length);
             ms.Write(b, 0, b.Length);
         }
 
