@@ -93,8 +93,8 @@ namespace dalreNor.Plugins.icq
         private static readonly byte[] CAP_TYPING = Hex("563FC8090B6F41BD9F79422609DFA2F3");
         private static readonly byte[] CAP_OWN = Encoding.ASCII.GetBytes("dalreNor\0\0\0\0\0\0\0\0");
         // ASCII marks inside other clients' capabilities, and the ClientID each one gives.
-        private static readonly string[] CLIENT_MARKS = { "dalreNor", "MirandaM", "QIP 2005", "&RQinside", "Jimm" };
-        private static readonly string[] CLIENT_IDS = { "dalreNor", "Miranda", "QIP 2005", "R&Q", "Jimm" };
+        private static readonly string[] CLIENT_MARKS = { "dalreNor", "MirandaM", "QIP 2005", "&RQinside" };
+        private static readonly string[] CLIENT_IDS = { "dalreNor", "Miranda", "QIP 2005", "R&Q" };
         // The strings of the basic info reply (0x00C8), in wire order.
         private static readonly string[] INFO_FIELDS = {
             "nickname", "first", "last", "email", "city", "state", "phone", "fax", "street", "cellular", "zip" };
