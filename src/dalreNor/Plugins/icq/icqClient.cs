@@ -93,14 +93,14 @@ namespace dalreNor.Plugins.icq
         private static readonly byte[] CAP_TYPING = Hex("563FC8090B6F41BD9F79422609DFA2F3");
         private static readonly byte[] CAP_OWN = Encoding.ASCII.GetBytes("dalreNor\0\0\0\0\0\0\0\0");
         // ASCII marks inside other clients' capabilities, and the ClientID each one gives.
-        private static readonly string[] CLIENT_MARKS = { "dalreNor", "MirandaM", "QIP 2005", "&RQinside", "Jimm" };
-        private static readonly string[] CLIENT_IDS = { "dalreNor", "Miranda", "QIP 2005", "R&Q", "Jimm" };
+        private static readonly string[] CLIENT_MARKS = { "dalreNor", "MirandaM", "QIP 2005", "&RQinside" };
+        private static readonly string[] CLIENT_IDS = { "dalreNor", "Miranda", "QIP 2005", "R&Q" };
         // The strings of the basic info reply (0x00C8), in wire order.
         private static readonly string[] INFO_FIELDS = {
             "nickname", "first", "last", "email", "city", "state", "phone", "fax", "street", "cellular", "zip" };
 
         // Capability GUIDs of the extended statuses, index = (int)icqXStatus - 1.
-        private static readonly byte[][] CAP_XSTATUS = Array.ConvertAll(new string[] {
+        private static readonly byte[][] CAP_XSTATUS = Array.ConvertAll<string, byte[]>(new string[] {
             "01D8D7EEAC3B492AA58DD3D877E66B92", "5A581EA1E580430CA06F612298B7E4C7", "83C9B78E77E74378B2C5FB6CFCC35BEC",
             "E601E41C33734BD1BC06811D6C323D81", "8C50DBAE81ED4786ACCA16CC3213C7B7", "3FB0BD36AF3B4A609EEFCF190F6A5A7F",
             "F8E8D7B282C4414290F810C6CE0A89A6", "80537DE2A4674A76B3546DFD075F5EC6", "F18AB52EDC57491D99DC6444502457AF",
@@ -182,7 +182,10 @@ namespace dalreNor.Plugins.icq
                 StopTimer(ref reconnectTimer);
                 connecting = true;
                 int my = ++session;
-                new Thread(delegate() { Run(my); }) { IsBackground = true, Name = "icq session" }.Start();
+                Thread t = new Thread(delegate() { Run(my); });
+                t.IsBackground = true;
+                t.Name = "icq session";
+                t.Start();
             }
         }
 
@@ -236,7 +239,7 @@ namespace dalreNor.Plugins.icq
             {
                 StateObject so = Login(my);
                 while (true)
-                    Dispatch(ReadFlap(so));
+                    Dispatch(ReadFlap(so, 0));
             }
             catch (Exception ex)
             {
@@ -366,10 +369,10 @@ namespace dalreNor.Plugins.icq
             ms = new MemoryStream();
             foreach (int fam in FAMILIES)
             {
-                W(ms, fam);
-                W(ms, fam == 0x01 || fam == 0x13 ? 4 : 1);
-                W(ms, 0x0110);
-                W(ms, 0x08E4);
+                WriteWord(ms, fam);
+                WriteWord(ms, fam == 0x01 || fam == 0x13 ? 4 : 1);
+                WriteWord(ms, 0x0110);
+                WriteWord(ms, 0x08E4);
             }
             SendSnac(so, 0x01, 0x02, ms);
 
@@ -386,7 +389,7 @@ namespace dalreNor.Plugins.icq
             // The inactivity timeout belongs to keep-alive: without it an idle link is silent.
             so.s.ReceiveTimeout = settings_SendKA && settings_KA_Timeout > 0 ? settings_KA_Timeout * 1000 : 0;
             Notify(dalreNorProtocolState.ChangeProtocolState, first);
-            SendMeta(0x003C, -1, null);
+            SendMeta(0x003C, -1, null, 0);
             if (!settings_disablesrvlist && privacy_status != icqPrivacyStatus.None
                 && (int)privacy_status != (pdMode == 0 ? 1 : pdMode))
                 SendPrivacyStatus();
@@ -399,27 +402,27 @@ namespace dalreNor.Plugins.icq
             MemoryStream ms = new MemoryStream();
             foreach (int fam in FAMILIES)
             {
-                W(ms, fam);
-                W(ms, fam == 0x01 || fam == 0x13 ? 4 : 1);
+                WriteWord(ms, fam);
+                WriteWord(ms, fam == 0x01 || fam == 0x13 ? 4 : 1);
             }
             SendSnac(so, 0x01, 0x17, ms);
             WaitSnac(so, 0x01, 0x18);
             ICQFlap rates = Exchange(so, 0x01, 0x06);
             ms = new MemoryStream();
             for (int i = 1; rates.data.Length >= 2 && i <= rates.data[0] * 256 + rates.data[1]; i++)
-                W(ms, i);
+                WriteWord(ms, i);
             SendSnac(so, 0x01, 0x08, ms);
             Exchange(so, 0x02, 0x02);
             SendSnac(so, 0x02, 0x04, CapsBody());
             Exchange(so, 0x03, 0x02);
             Exchange(so, 0x04, 0x04);
             ms = new MemoryStream();
-            W(ms, 0);
-            DW(ms, typing_notify_support ? 0x0000000BU : 0x00000003U);
-            W(ms, 0x1F40);
-            W(ms, 0x03E7);
-            W(ms, 0x03E7);
-            DW(ms, 0);
+            WriteWord(ms, 0);
+            WriteDWord(ms, typing_notify_support ? 0x0000000BU : 0x00000003U);
+            WriteWord(ms, 0x1F40);
+            WriteWord(ms, 0x03E7);
+            WriteWord(ms, 0x03E7);
+            WriteDWord(ms, 0);
             SendSnac(so, 0x04, 0x02, ms);
             Exchange(so, 0x09, 0x02);
         }
@@ -500,10 +503,10 @@ namespace dalreNor.Plugins.icq
         {
             int i = Array.IndexOf(ST_LIST, s);
             MemoryStream ms = new MemoryStream();
-            W(ms, 0x0006);
-            W(ms, 4);
-            W(ms, (status_webaware ? 0x0001 : 0) | (status_showip ? 0x0002 : 0));
-            W(ms, ST_CODES[i < 0 ? 0 : i]);
+            WriteWord(ms, 0x0006);
+            WriteWord(ms, 4);
+            WriteWord(ms, (status_webaware ? 0x0001 : 0) | (status_showip ? 0x0002 : 0));
+            WriteWord(ms, ST_CODES[i < 0 ? 0 : i]);
             return ms;
         }
 
@@ -572,15 +575,15 @@ namespace dalreNor.Plugins.icq
             byte[] body = unicode ? Encoding.BigEndianUnicode.GetBytes(text) : Cp.GetBytes(text);
             MemoryStream frag = new MemoryStream();
             frag.Write(new byte[] { 0x05, 0x01, 0x00, 0x01, 0x01, 0x01, 0x01 }, 0, 7);
-            W(frag, body.Length + 4);
-            W(frag, unicode ? 0x0002 : 0x0000);
-            W(frag, 0x0000);
+            WriteWord(frag, body.Length + 4);
+            WriteWord(frag, unicode ? 0x0002 : 0x0000);
+            WriteWord(frag, 0x0000);
             frag.Write(body, 0, body.Length);
             MemoryStream ms = new MemoryStream();
             byte[] cookie = new byte[8];
             new Random().NextBytes(cookie);
             ms.Write(cookie, 0, 8);
-            W(ms, 1);
+            WriteWord(ms, 1);
             bindata.WriteString(ms, uin);
             Tlv(ms, 0x0002, frag.ToArray());
             Tlv(ms, 0x0003, new byte[0]);
@@ -784,8 +787,8 @@ namespace dalreNor.Plugins.icq
         {
             MemoryStream ms = new MemoryStream();
             bindata.WriteString(ms, ci.uin);
-            WString(ms, reason);
-            W(ms, 0);
+            WriteWString(ms, reason);
+            WriteWord(ms, 0);
             Send(0x13, 0x18, ms, 0);
         }
 
@@ -794,7 +797,7 @@ namespace dalreNor.Plugins.icq
             MemoryStream ms = new MemoryStream();
             bindata.WriteString(ms, ci.uin);
             ms.WriteByte(grant ? (byte)1 : (byte)0);
-            WString(ms, reason);
+            WriteWString(ms, reason);
             Send(0x13, 0x1A, ms, 0);
         }
 
@@ -819,7 +822,7 @@ namespace dalreNor.Plugins.icq
                 OnTypedMessage(from.ToString(), mtype, ReadLnts(ms));
             }
             if (type == 0x0042)
-                SendMeta(0x003E, -1, null);
+                SendMeta(0x003E, -1, null, 0);
             if (type != 0x07DA)
                 return;
             int subtype = bindata.ReadRWord(ms);
@@ -846,7 +849,7 @@ namespace dalreNor.Plugins.icq
 
         // Sends a 15/02 meta request whose sequence is the low word of its SNAC request id (0 = a
         // new one); subtype -1 means none. False when not sent.
-        private bool SendMeta(int type, int subtype, MemoryStream args, uint req = 0)
+        private bool SendMeta(int type, int subtype, MemoryStream args, uint req)
         {
             uint own;
             UInt32.TryParse(loginUIN, out own);
@@ -861,8 +864,8 @@ namespace dalreNor.Plugins.icq
             if (args != null)
                 args.WriteTo(meta);
             MemoryStream ms = new MemoryStream();
-            W(ms, 0x0001);
-            W(ms, (int)meta.Length + 2);
+            WriteWord(ms, 0x0001);
+            WriteWord(ms, (int)meta.Length + 2);
             bindata.WriteRWord(ms, (ushort)meta.Length);
             meta.WriteTo(ms);
             return Send(0x15, 0x02, ms, req);
@@ -946,7 +949,7 @@ namespace dalreNor.Plugins.icq
             int gid = (int)(ci.grouptag & 0xFFFF), iid = (int)(ci.ID & 0xFFFF);
             string group;
             lock (sync)
-                group = ssiGroups[gid] as string ?? ci.group;
+                group = ssiGroups[gid] != null ? (string)ssiGroups[gid] : ci.group;
             ArrayList members = new ArrayList();
             foreach (ContactItem c in Contacts())
                 if (c.ID != 0 && c.grouptag == (ulong)gid && c != ci)
@@ -1028,7 +1031,7 @@ namespace dalreNor.Plugins.icq
                     ci.pID = PROTOCOL;
                     ci.ID = (ulong)iid;
                     ci.grouptag = (ulong)gid;
-                    ci.group = groups[gid] as string ?? "";
+                    ci.group = groups[gid] != null ? (string)groups[gid] : "";
                     TLVData alias = ((TLVList)it[4])[0x0131];
                     if (alias != null && alias.Length > 0 && (ci.nickname == "" || ci.nickname == ci.uin))
                         ci.nickname = Encoding.UTF8.GetString(alias.value);
@@ -1063,11 +1066,11 @@ namespace dalreNor.Plugins.icq
         private static MemoryStream SsiItem(string name, int gid, int iid, int type, byte[] tlvs)
         {
             MemoryStream ms = new MemoryStream();
-            WString(ms, name);
-            W(ms, gid);
-            W(ms, iid);
-            W(ms, type);
-            W(ms, tlvs.Length);
+            WriteWString(ms, name);
+            WriteWord(ms, gid);
+            WriteWord(ms, iid);
+            WriteWord(ms, type);
+            WriteWord(ms, tlvs.Length);
             ms.Write(tlvs, 0, tlvs.Length);
             return ms;
         }
@@ -1077,7 +1080,7 @@ namespace dalreNor.Plugins.icq
         {
             MemoryStream list = new MemoryStream(), ms = new MemoryStream();
             foreach (int id in ids)
-                W(list, id);
+                WriteWord(list, id);
             Tlv(ms, 0x00C8, list.ToArray());
             return ms.ToArray();
         }
@@ -1175,7 +1178,7 @@ namespace dalreNor.Plugins.icq
         {
             while (true)
             {
-                ICQFlap f = ReadFlap(so);
+                ICQFlap f = ReadFlap(so, 0);
                 if (f.header[1] == 2 && f.data.Length >= 10)
                 {
                     ParseSnac(f);
@@ -1276,7 +1279,7 @@ namespace dalreNor.Plugins.icq
             MemoryStream req = new MemoryStream();
             req.Write(new byte[] { 5, 1, 0, 3 }, 0, 4);
             bindata.WriteString(req, host);
-            W(req, port);
+            WriteWord(req, port);
             s.Send(req.ToArray());
             r = Recv(s, 4);
             if (r[1] != 0)
@@ -1312,7 +1315,7 @@ namespace dalreNor.Plugins.icq
         // Reads the next FLAP of the given channel (0 = any), skipping keep-alives meanwhile.
         // FLAPs are reassembled across reads in so.pck; each channel-2 payload is also handed to
         // OnIncomingPacket. A read timeout or a closed socket ends the connection.
-        private ICQFlap ReadFlap(StateObject so, int channel = 0)
+        private ICQFlap ReadFlap(StateObject so, int channel)
         {
             while (true)
             {
@@ -1373,15 +1376,17 @@ namespace dalreNor.Plugins.icq
             SendRaw(so, pck);
         }
 
-        private uint SendSnac(StateObject so, int family, int subtype, MemoryStream body, uint req = 0)
+        private uint SendSnac(StateObject so, int family, int subtype, MemoryStream body) { return SendSnac(so, family, subtype, body, 0); }
+
+        private uint SendSnac(StateObject so, int family, int subtype, MemoryStream body, uint req)
         {
             if (req == 0)
                 req = NextReq();
             MemoryStream pck = CreateFLAP(2);
-            W(pck, family);
-            W(pck, subtype);
-            W(pck, 0);
-            DW(pck, req);
+            WriteWord(pck, family);
+            WriteWord(pck, subtype);
+            WriteWord(pck, 0);
+            WriteDWord(pck, req);
             if (body != null)
                 body.WriteTo(pck);
             SendRaw(so, pck);
@@ -1479,7 +1484,11 @@ namespace dalreNor.Plugins.icq
         #endregion
 
         #region Events and helpers
-        private void Notify(dalreNorProtocolState state, dalreNorProtocolStatus data = dalreNorProtocolStatus.Offline, string message = "")
+        private void Notify(dalreNorProtocolState state) { Notify(state, dalreNorProtocolStatus.Offline, ""); }
+
+        private void Notify(dalreNorProtocolState state, dalreNorProtocolStatus data) { Notify(state, data, ""); }
+
+        private void Notify(dalreNorProtocolState state, dalreNorProtocolStatus data, string message)
         {
             dalreNorProtocolStatusMessage m = new dalreNorProtocolStatusMessage();
             m.protocol = PROTOCOL;
@@ -1499,7 +1508,9 @@ namespace dalreNor.Plugins.icq
                 events.Enqueue(new DictionaryEntry(kind, data));
                 if (dispatcher == null)
                 {
-                    dispatcher = new Thread(DispatchEvents) { IsBackground = true, Name = "icq events" };
+                    dispatcher = new Thread(DispatchEvents);
+                    dispatcher.IsBackground = true;
+                    dispatcher.Name = "icq events";
                     dispatcher.Start();
                 }
                 Monitor.Pulse(events);
@@ -1623,14 +1634,14 @@ namespace dalreNor.Plugins.icq
             return Int32.TryParse(s, out p) && p > 0 && p < 65536 ? p : def;
         }
 
-        private static void W(MemoryStream ms, int v) { bindata.WriteWord(ms, (ushort)v); }
+        private static void WriteWord(MemoryStream ms, int v) { bindata.WriteWord(ms, (ushort)v); }
 
-        private static void DW(MemoryStream ms, uint v) { bindata.WriteDWord(ms, v); }
+        private static void WriteDWord(MemoryStream ms, uint v) { bindata.WriteDWord(ms, v); }
 
         private static void Tlv(MemoryStream ms, int type, byte[] value)
         {
-            W(ms, type);
-            W(ms, value.Length);
+            WriteWord(ms, type);
+            WriteWord(ms, value.Length);
             ms.Write(value, 0, value.Length);
         }
 
@@ -1640,10 +1651,10 @@ namespace dalreNor.Plugins.icq
         }
 
         // Big-endian word length, then UTF-8 (the form bindata.ReadWString reads).
-        private static void WString(MemoryStream ms, string value)
+        private static void WriteWString(MemoryStream ms, string value)
         {
-            byte[] b = Encoding.UTF8.GetBytes(value ?? "");
-            W(ms, b.Length);
+            byte[] b = Encoding.UTF8.GetBytes(value != null ? value : "");
+            WriteWord(ms, b.Length);
             ms.Write(b, 0, b.Length);
         }
 
