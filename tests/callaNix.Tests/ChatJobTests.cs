@@ -80,7 +80,7 @@ public class ChatJobTests : IDisposable
 				Call("closeTabButton_Click", app.Form, EventArgs.Empty);
 			}
 			foreach (string k in Keys_)
-				ConfigParser.Instance[k] = (string)saved[k];
+				ProgramFixture.Restore(k, (string)saved[k]);
 			Call("ReadSettings");
 			lock (ConfigParser.Instance.cList.SyncRoot)
 			{

@@ -61,7 +61,7 @@ public class PluginJobTests : IDisposable
 				Call("closeTabButton_Click", EventArgs.Empty);
 			}
 			foreach (DictionaryEntry e in saved)
-				Cfg[(string)e.Key] = (string)e.Value;
+				ProgramFixture.Restore((string)e.Key, (string)e.Value);
 			lock (Cfg.cList.SyncRoot)
 			{
 				Cfg.cList.Clear();

@@ -1,6 +1,9 @@
 using System;
+using System.Collections;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
+using dalreNor.Core;
 using dalreNor.Interface;
 using Xunit;
 
@@ -47,6 +50,16 @@ public class ProgramFixture
 			Thread.Sleep(50);
 		}
 		return true;
+	}
+
+	/// <summary>Puts a setting back as a test found it. One it found unset is taken out again, since
+	/// a setting stored as null could not be set again.</summary>
+	public static void Restore(string key, string value)
+	{
+		if (value != null)
+			ConfigParser.Instance[key] = value;
+		else
+			((Hashtable)typeof(ConfigParser).GetField("plugin_settings", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(ConfigParser.Instance)).Remove("plugins_" + key);
 	}
 }
 
