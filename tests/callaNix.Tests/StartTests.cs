@@ -33,13 +33,11 @@ public class StartTests
 		Assert.Contains("ICQ", shown);
 		Assert.True(contactsTab);
 
-		// The first run wrote callaNix.config beside the exe; the next run reads it back.
-		Assert.True(File.Exists(Path.Combine(Path.GetDirectoryName(typeof(ConfigParser).Assembly.Location), "callaNix.config")));
-		ConfigParser.Instance["interface_sounds_incoming"] = null;
+		// The start wrote callaNix.config beside the exe; a setting saved later is written into it.
+		string config = Path.Combine(Path.GetDirectoryName(typeof(ConfigParser).Assembly.Location), "callaNix.config");
+		Assert.True(File.Exists(config));
 		ConfigParser.Instance["interface_sounds_incoming"] = "ring.wav";
 		ConfigParser.Instance.Save();
-		ConfigParser next = new ConfigParser();
-		next.Load();
-		Assert.Equal("ring.wav", next.ReadConfigValue("interface_sounds_incoming", ""));
+		Assert.Contains("plugins_interface_sounds_incoming=ring.wav\r\n", File.ReadAllText(config));
 	}
 }

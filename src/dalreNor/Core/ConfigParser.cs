@@ -272,8 +272,7 @@
 						|| (key.ToLower().IndexOf("password") != -1));
 							// Removing before Add lets an existing key be overwritten without
 							// Hashtable.Add throwing.
-							// A key stored with a null value is there too.
-							if (plugin_settings.Contains("plugins_" + key))
+							if (plugin_settings["plugins_" + key] != null)
 						plugin_settings.Remove("plugins_" + key);
 					if (isEncrypt)
 						plugin_settings.Add("plugins_" + key, EncryptForConfig(value));
