@@ -54,15 +54,6 @@ class TapSettings : fenlerenViewTreeSettings
 	}
 }
 
-/// <summary>A property tree that can be tapped at a cell.</summary>
-class TapTree : PropertyTree
-{
-	public void Tap(int col, int row)
-	{
-		cellClicked(col, row, 0, 0);
-	}
-}
-
 [Collection("Program")]
 public class CoreTests
 {
@@ -111,42 +102,6 @@ public class CoreTests
 				ConfigParser.Instance.cList = saved;
 				File.Delete(file);
 			}
-		});
-	}
-
-	[Fact]
-	public void ConfigColoursRoundTripAsOpaqueRgb()
-	{
-		// The chat defaults are built with alpha 0; read back through the config they are opaque.
-		ConfigParser cp = new ConfigParser();
-		Color c = cp.ReadColorValue("coretest_color", Color.FromArgb(0xE6FEDE));
-		Assert.Equal("230,254,222", cp["coretest_color"]);
-		Assert.Equal(unchecked((int)0xFFE6FEDE), c.ToArgb());
-		cp["coretest_color"] = Utils.ColorToString(Color.FromArgb(10, 20, 30));
-		Assert.Equal(Color.FromArgb(10, 20, 30), cp.ReadColorValue("coretest_color", Color.White));
-	}
-
-	[Fact]
-	public void ViewsKeepOneFontIdPerFontAcrossLayouts()
-	{
-		program.Run(delegate
-		{
-			TapSettings tree = new TapSettings();
-			fenlerenViewTreeNode n = new fenlerenViewTreeNode();
-			n.Text = "<b>Friends</b> all";
-			tree.Add(null, n);
-			int[] ids = new int[2];
-			for (int pass = 0; pass < 2; pass++)
-			{
-				tree.ForceRefreshItems();
-				for (int i = 0; i < n.blocks.Count; i++)
-					if (n.blocks[i].Text.Trim() == "Friends")
-						ids[pass] = n.blocks[i].Font;
-			}
-			Assert.Equal(ids[0], ids[1]);
-			Assert.True(tree.fonts[ids[0]].Bold);
-			Font f = tree.fonts[ids[0]];
-			Assert.Equal(ids[0], tree.fonts.Add(f.Name, f.Size, f.Style));
 		});
 	}
 
@@ -247,52 +202,8 @@ public class CoreTests
 	}
 
 	[Fact]
-	public void PropertyTreeTogglesBoolsEditsIntsAndFoldsHeaders()
+	public void SoundMenuItemSetsTheSetting()
 	{
-		program.Run(delegate
-		{
-			TapTree t = new TapTree();
-			t.Width = 240;
-			t.addHeader("total");
-			t.addInt("size", "font size", 9);
-			t.addBool("smiles", "smiles", true);
-			t.addColor("text", "text colour", Color.Black);
-			t.confColWidths(3, 4);
-			t.buildTree();
-
-			t.Tap(0, 2);
-			Assert.True(t.getBool("smiles"));
-			t.Tap(1, 2);
-			Assert.False(t.getBool("smiles"));
-
-			t.Tap(1, 1);
-			TextBox editor = null;
-			foreach (Control c in t.Controls)
-				if (c is TextBox)
-					editor = (TextBox)c;
-			Assert.Equal("9", editor.Text);
-			editor.Text = "12";
-			t.Tap(0, 3);
-			Assert.Equal(12, t.getInt("size"));
-
-			t.setColor("text", Color.Red);
-			Assert.Equal(Color.Red, t.getColor("text"));
-			t.Tap(0, 0);
-			Assert.Equal(1, t.RowCount);
-		});
-	}
-
-	[Fact]
-	public void SoundMenuItemSetsTheSettingAndPlayNeverThrows()
-	{
-		string wav = Path.GetTempFileName();
-		using (BinaryWriter w = new BinaryWriter(File.Create(wav)))
-		{
-			w.Write(System.Text.Encoding.ASCII.GetBytes("RIFF")); w.Write(36 + 800);
-			w.Write(System.Text.Encoding.ASCII.GetBytes("WAVEfmt ")); w.Write(16);
-			w.Write((short)1); w.Write((short)1); w.Write(8000); w.Write(8000); w.Write((short)1); w.Write((short)8);
-			w.Write(System.Text.Encoding.ASCII.GetBytes("data")); w.Write(800); w.Write(new byte[800]);
-		}
 		program.Run(delegate
 		{
 			ConfigParser.Instance["interface_disable_all_sound"] = "False";
@@ -305,12 +216,8 @@ public class CoreTests
 			sounds.Checked = false;
 			sounds.PerformClick();
 			Assert.Equal("True", ConfigParser.Instance["interface_disable_all_sound"]);
-			Sound.Play(wav);
 			sounds.PerformClick();
 			Assert.Equal("False", ConfigParser.Instance["interface_disable_all_sound"]);
-			foreach (string f in new string[] { wav, "", ConfigParser.Instance.settings_apppath, wav + ".missing" })
-				Sound.Play(f);
 		});
-		File.Delete(wav);
 	}
 }

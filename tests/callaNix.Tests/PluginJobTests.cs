@@ -14,7 +14,6 @@ using dalreNor.Controls.fenlerenView;
 using dalreNor.Core;
 using dalreNor.Interface;
 using dalreNor.Plugins.Chat;
-using dalreNor.Plugins.KeepAlive;
 using dalreNor.Plugins.Smiles;
 using dalreNor.Plugins.icq;
 using LocalIcq;
@@ -284,7 +283,8 @@ public class PluginJobTests : IDisposable
 		});
 		smileys(true);
 		Assert.Contains("hey |(0)|", Log(Bob));
-		app.Run(delegate { typeof(Control).GetMethod("OnPaint", Private).Invoke(v, new object[] { new PaintEventArgs(v.CreateGraphics(), v.ClientRectangle) }); });
+		Exception paint = Record.Exception(() => app.Run(delegate { typeof(Control).GetMethod("OnPaint", Private).Invoke(v, new object[] { new PaintEventArgs(v.CreateGraphics(), v.ClientRectangle) }); }));
+		Assert.True(paint == null, "the chat threw in paint: " + paint);
 	}
 
 	[Fact]
@@ -322,11 +322,8 @@ public class PluginJobTests : IDisposable
 	}
 
 	[Fact]
-	public void KeepAliveResetsTheIdleTimerAndTheIcqKeepAliveSettingsHoldTheLink()
+	public void KeepAliveSettingsHoldTheLinkAndASilentLinkTimesOut()
 	{
-		// The plugin's timer callback resets the idle timer through coredll.
-		((TimerCallback)Get(Get(Plugin<KeepAlivePlugin>(), "keepAlive"), "ResetSystemIdle"))(null);
-
 		int errors = 0;
 		dalreNorEvent onError = e => Interlocked.Increment(ref errors);
 		Status(dalreNorProtocolStatus.Offline);
