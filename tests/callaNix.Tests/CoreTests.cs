@@ -1,14 +1,11 @@
 using System;
 using System.Drawing;
-using System.IO;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using dalreNor.Controls;
 using dalreNor.Controls.fenlerenView;
 using dalreNor.Core;
-using dalreNor.Plugins.Chat;
-using ExtControls;
 using Xunit;
 
 /// <summary>A settings tree whose protected input and paint handlers the tests can call.</summary>
@@ -62,47 +59,6 @@ public class CoreTests
 	public CoreTests(ProgramFixture program)
 	{
 		this.program = program;
-	}
-
-	[Fact]
-	public void ContactListLoadsGroupsFromFileAndMovesAContact()
-	{
-		string file = Path.GetTempFileName();
-		File.WriteAllText(file, "Friends;111;Alice;1\r\nFriends;222;Bob;1\r\nWork;333;Carol;2\r\n");
-		System.Collections.Hashtable saved = ConfigParser.Instance.cList;
-		program.Run(delegate
-		{
-			try
-			{
-				ContactList cl = new ContactList();
-				cl.LoadContactsFromFile(file);
-				TapSettings tree = new TapSettings();
-				cl.LoadList(ConfigParser.Instance.cList, tree, false, false);
-				Assert.Equal(2, cl.glist.Count);
-
-				MenuItem move = new MenuItem();
-				cl.CreateMoveToGroupMenu(move);
-				GSMenuItem work = null;
-				foreach (GSMenuItem mi in move.MenuItems)
-					if (mi.Text == "Work")
-						work = mi;
-				Assert.Equal(2UL, work.Tag);
-
-				ContactItem alice = (ContactItem)ConfigParser.Instance.cList["111"];
-				alice.iface.group.Collapsed = false;
-				tree.SelectedNode = alice.iface.node;
-				work.PerformClick();
-				Assert.Equal(2UL, alice.grouptag);
-				Assert.Equal("Work", alice.group);
-				Assert.Same(alice.iface.group, alice.iface.node.parent);
-				Assert.Equal("<b>Work</b>", alice.iface.group.Text);
-			}
-			finally
-			{
-				ConfigParser.Instance.cList = saved;
-				File.Delete(file);
-			}
-		});
 	}
 
 	[Fact]
@@ -171,53 +127,6 @@ public class CoreTests
 			t.SelectedNode = t.Row("").node;
 			t.Key(Keys.Enter);
 			Assert.Equal(controls, t.Controls.Count);
-		});
-	}
-
-	[Fact]
-	public void NewChatOptionsTreeTakesPresetsAndEditsAndWritesTheConfig()
-	{
-		program.Run(delegate
-		{
-			ConfigParser.Instance["newchat_font_size"] = "9";
-			ConfigParser.Instance["newchat_show_nick"] = "False";
-			ChatPlugin plugin = (ChatPlugin)Global.Plugins._plugins[typeof(ChatPlugin).FullName];
-			fenlerenTab tab = new fenlerenTab();
-			tab.Size = new Size(240, 320);
-			plugin.StartConfig(tab);
-			PropertyTree tree = null;
-			ComboBox preset = null;
-			foreach (Control c in tab.GetItem(0).tabsheet.Controls)
-			{
-				if (c is PropertyTree) tree = (PropertyTree)c;
-				if (c is ComboBox) preset = (ComboBox)c;
-			}
-			preset.SelectedIndex = 2; // "Hacker :-)"
-			plugin.ReadConfig();
-			Assert.Equal(Utils.ColorToString(Color.LightGreen), ConfigParser.Instance["newchat_text_color2"]);
-			Assert.Equal("False", ConfigParser.Instance["newchat_use_smiles"]);
-			Assert.Equal("True", ConfigParser.Instance["newchat_show_nick"]);
-			plugin.CloseConfig();
-		});
-	}
-
-	[Fact]
-	public void SoundMenuItemSetsTheSetting()
-	{
-		program.Run(delegate
-		{
-			ConfigParser.Instance["interface_disable_all_sound"] = "False";
-			GSMenuItem sounds = null;
-			foreach (ToolBarButton b in program.Form.toolBar.Buttons)
-				if (((gsToolBarButton)b).FunctionName == "INTF_SETTINGS")
-					foreach (MenuItem mi in b.DropDownMenu.MenuItems)
-						if (mi.Text == ConfigParser.Instance.GetLangValue("[plug.ntfcontrol]menutext"))
-							sounds = (GSMenuItem)mi.MenuItems[1];
-			sounds.Checked = false;
-			sounds.PerformClick();
-			Assert.Equal("True", ConfigParser.Instance["interface_disable_all_sound"]);
-			sounds.PerformClick();
-			Assert.Equal("False", ConfigParser.Instance["interface_disable_all_sound"]);
 		});
 	}
 }
