@@ -1,6 +1,8 @@
-// The chat and notification jobs of the running program (issue 7): the program logs in to a local
-// ICQ server as alice (100001) by the status menu, and bob (100002) is a peer client. Clicks are
-// stood in for by the handlers they raise.
+// The chat and notification jobs of the running program: opening a chat and sending, incoming
+// messages with their notification and vibration, copy and paste, info and authorisation, sounds
+// and the notification menu. The program logs in to a local ICQ server as alice (100001) by the
+// status menu, and bob (100002) is a peer client. Clicks are stood in for by the handlers they
+// raise.
 using System;
 using System.Collections;
 using System.Diagnostics;

@@ -1,4 +1,5 @@
-// The contact-list jobs of the running program (issue 7), driven as a user drives them: the
+// The contact-list jobs of the running program (add, groups, rename and delete, hide offline, the
+// filter, save to and delete from the server, the visible list), driven as a user drives them: the
 // contact menu's items, the add/rename box with the toolbar's OK button, the settings drop-down,
 // the filter box; the server jobs against the local ICQ server, started in-process.
 using System;

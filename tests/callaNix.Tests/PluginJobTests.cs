@@ -1,6 +1,7 @@
-// The plugin jobs of the running program (issue 7): it logs in to a local ICQ server as alice
-// (100001) by its status menu, set up by its settings keys; bob and carol are peers. Taps are stood
-// in for by the handlers they raise.
+// The plugin jobs of the running program: white-pages search, history, the smiley picker, the New
+// Chat view and its options, anti-spam, the dialer and keep-alive. It logs in to a local ICQ server
+// as alice (100001) by its status menu, set up by its settings keys; bob and carol are peers. Taps
+// are stood in for by the handlers they raise.
 using System;
 using System.Collections;
 using System.Collections.Generic;
