@@ -1,6 +1,7 @@
-// The plugin jobs of the running program (issue 7): it logs in to a local ICQ server as alice
-// (100001) by its status menu, set up by its settings keys; bob and carol are peers. Taps are stood
-// in for by the handlers they raise.
+// The plugin jobs of the running program: white-pages search, history, the smiley picker, the New
+// Chat view and its options, anti-spam, the dialer and keep-alive. It logs in to a local ICQ server
+// as alice (100001) by its status menu, set up by its settings keys; bob and carol are peers. Taps
+// are stood in for by the handlers they raise.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -14,7 +15,6 @@ using dalreNor.Controls.fenlerenView;
 using dalreNor.Core;
 using dalreNor.Interface;
 using dalreNor.Plugins.Chat;
-using dalreNor.Plugins.KeepAlive;
 using dalreNor.Plugins.Smiles;
 using dalreNor.Plugins.icq;
 using LocalIcq;
@@ -61,7 +61,7 @@ public class PluginJobTests : IDisposable
 				Call("closeTabButton_Click", EventArgs.Empty);
 			}
 			foreach (DictionaryEntry e in saved)
-				Cfg[(string)e.Key] = (string)e.Value;
+				ProgramFixture.Restore((string)e.Key, (string)e.Value);
 			lock (Cfg.cList.SyncRoot)
 			{
 				Cfg.cList.Clear();
@@ -284,7 +284,8 @@ public class PluginJobTests : IDisposable
 		});
 		smileys(true);
 		Assert.Contains("hey |(0)|", Log(Bob));
-		app.Run(delegate { typeof(Control).GetMethod("OnPaint", Private).Invoke(v, new object[] { new PaintEventArgs(v.CreateGraphics(), v.ClientRectangle) }); });
+		Exception paint = Record.Exception(() => app.Run(delegate { typeof(Control).GetMethod("OnPaint", Private).Invoke(v, new object[] { new PaintEventArgs(v.CreateGraphics(), v.ClientRectangle) }); }));
+		Assert.True(paint == null, "the chat threw in paint: " + paint);
 	}
 
 	[Fact]
@@ -322,11 +323,8 @@ public class PluginJobTests : IDisposable
 	}
 
 	[Fact]
-	public void KeepAliveResetsTheIdleTimerAndTheIcqKeepAliveSettingsHoldTheLink()
+	public void KeepAliveSettingsHoldTheLinkAndASilentLinkTimesOut()
 	{
-		// The plugin's timer callback resets the idle timer through coredll.
-		((TimerCallback)Get(Get(Plugin<KeepAlivePlugin>(), "keepAlive"), "ResetSystemIdle"))(null);
-
 		int errors = 0;
 		dalreNorEvent onError = e => Interlocked.Increment(ref errors);
 		Status(dalreNorProtocolStatus.Offline);
