@@ -317,7 +317,9 @@ public class ChatJobTests : IDisposable
 		ToolBarButton settings = app.Form.toolBar.Buttons.Cast<gsToolBarButton>().First(b => b.FunctionName == "INTF_SETTINGS");
 		MenuItem[] toggles = ((Menu)settings.DropDownMenu).MenuItems.Cast<MenuItem>().Single(m => m.Text == "[plug.ntfcontrol]menutext").MenuItems.Cast<MenuItem>().ToArray();
 		Assert.True(ProgramFixture.WaitFor(() => Regex.Matches(console.ToString(), "LED 1: Off").Count >= 3, 5000), "no vibration");
+		Assert.All(toggles, m => Assert.True(m.Checked, m.Text + " is on but unchecked"));
 		app.Run(delegate { foreach (MenuItem m in toggles) m.PerformClick(); });
+		Assert.All(toggles, m => Assert.False(m.Checked, m.Text + " is off but checked"));
 		Assert.Equal(new[] { "True", "True", "False" }, Keys_.Skip(6).Select(k => ConfigParser.Instance[k]));
 		app.Run(delegate { Call("gsForm_Deactivate", app.Form, EventArgs.Empty); });
 		int leds = console.ToString().Length;

@@ -250,7 +250,10 @@ public class ContactListJobTests : IDisposable
 	[Fact]
 	public void SaveToServerAndDeleteFromServer()
 	{
-		LogIn("100002", dalreNorProtocolStatus.Online);
+		// A fresh install: no contacts, so no group to move to until the server's list arrives.
+		app.Run(delegate { lock (list.SyncRoot) list.Clear(); Field<ContactList>("cl").ClearList(); Field<ContactList>("cl").CreateMoveToGroupMenu(Field<MenuItem>("MoveToGroupMI")); });
+		LogIn("100001", dalreNorProtocolStatus.Online);
+		Assert.True(ProgramFixture.WaitFor(() => Field<MenuItem>("MoveToGroupMI").MenuItems.Cast<MenuItem>().Any(m => m.Text == "Friends")), "the server's group is not in the move-to-group menu");
 		ContactItem carol = AddContact("100003");
 		Click("CreateGroupMI");
 		Enter("Club");

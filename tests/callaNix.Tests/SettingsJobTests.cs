@@ -97,8 +97,10 @@ public class SettingsJobTests
 
 			// Hide offline toggled from the menu is kept by the next OK of the settings screen.
 			Tap("INTF_SETTINGS", 1);
+			ProgramFixture.Restore("", null);
 			Tap("INTF_SETTINGS", 0);
 			Assert.Equal((!hide).ToString(), Row("interface_hideoffline").selected_value);
+			Assert.Null(ConfigParser.Instance[""]);
 			Tap("INTF_OK");
 			Assert.Equal((!hide).ToString(), ConfigParser.Instance["interface_hideoffline"]);
 		}
