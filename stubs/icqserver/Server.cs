@@ -375,7 +375,7 @@ namespace LocalIcq
         /// <summary>Keeps a ch1 text (or a ch4 typed message) for the 0x0041 offline reply.</summary>
         void StoreOffline(Conn c, Account to, int chan, List<KeyValuePair<int, byte[]>> tlvs)
         {
-            var msg = new OfflineMsg { From = c.Acc.Uin, Time = DateTime.Now, Type = 1 };
+            var msg = new OfflineMsg { From = c.Acc.Uin, Time = DateTime.UtcNow, Type = 1 };
             if (chan == 1)
             {
                 var f = new Rd(tlvs.FirstOrDefault(x => x.Key == 2).Value ?? Empty);

@@ -4,9 +4,11 @@
 // the filter box; the server jobs against the local ICQ server, started in-process.
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 using dalreNor.Core;
 using dalreNor.Interface;
@@ -265,6 +267,20 @@ public class ContactListJobTests : IDisposable
 		Assert.True(ProgramFixture.WaitFor(() => carol.ID != 0), "not saved to the server");
 		Assert.Equal("Club", carol.group);
 		Assert.True(carol.grouptag > 0 && carol.grouptag < 0x8000, "no server group id");
+
+		// Saved again, and moved to Friends and saved: she stays on the server once, in her group.
+		List<SsiItem> items = srv.Accounts.Find("100001").Items;
+		foreach (string g in new string[] { "Club", "Friends" })
+		{
+			Select(carol);
+			app.Run(delegate { Field<MenuItem>("MoveToGroupMI").MenuItems.Cast<MenuItem>().Single(m => m.Text == g).PerformClick(); });
+			Select(carol);
+			Click("SaveToSrvMI");
+			Thread.Sleep(500);
+			Assert.True(ProgramFixture.WaitFor(() => carol.group == g && items.Count(i => i.Name == "100003") == 1 && items.Single(i => i.Name == "100003").Gid == (int)carol.grouptag), "saved twice or in the wrong group: " + g);
+		}
+		SsiItem club = items.Single(i => i.Type == 1 && i.Name == "Club");
+		Assert.Equal(new byte[] { 0, 0xC8, 0, 0 }, club.Tlvs);
 
 		Select(carol);
 		Click("DelFromServerMI");

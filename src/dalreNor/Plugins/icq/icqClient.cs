@@ -143,7 +143,7 @@ namespace dalreNor.Plugins.icq
 
         // Server contact list
         private Hashtable ssiGroups = new Hashtable();   // gid -> group name
-        private Hashtable ssiIds = new Hashtable();      // every item id in use
+        private Hashtable ssiIds = new Hashtable();      // every item id in use -> its group id
         private int pdItemId;                             // the permit/deny settings item, 0 = none
         private int pdMode;
         private ArrayList visibleSent = new ArrayList(); // UINs sent with 09/05 this session
@@ -669,7 +669,11 @@ namespace dalreNor.Plugins.icq
             Deliver(uin, dalreNorMessageType.None, reason != "" ? text + ": " + reason : text);
         }
 
-        // Raises an incoming message from uin, adding an unknown sender to the contact list first.
+        // The time an offline message was sent (local), while it is delivered; else MinValue.
+        private DateTime sentTime = DateTime.MinValue;
+
+        // Raises an incoming message from uin, adding an unknown sender to the contact list first,
+        // stamped with the time it arrives or, for an offline message, the time it was sent.
         private void Deliver(string uin, dalreNorMessageType type, string text)
         {
             if (text == null || text == "")
@@ -678,7 +682,7 @@ namespace dalreNor.Plugins.icq
             m.frommsg = m.tomsg = GetOrAdd(uin);
             m.type = type;
             m.msgtext = text;
-            m.msgtime = ConfigParser.Instance.ReadBoolValue("interface_showtime", true) ? DateTime.Now.ToShortTimeString() : "";
+            m.msgtime = ConfigParser.Instance.ReadBoolValue("interface_showtime", true) ? (sentTime != DateTime.MinValue ? sentTime : DateTime.Now).ToShortTimeString() : "";
             Post(EvKind.Message, m);
         }
 
@@ -816,10 +820,12 @@ namespace dalreNor.Plugins.icq
             if (type == 0x0041)
             {
                 uint from = bindata.ReadRWord(ms) | (uint)bindata.ReadRWord(ms) << 16;
-                ms.Seek(6, SeekOrigin.Current);
+                int year = bindata.ReadRWord(ms);
+                sentTime = new DateTime(year, ms.ReadByte(), ms.ReadByte(), ms.ReadByte(), ms.ReadByte(), 0, DateTimeKind.Utc).ToLocalTime();
                 int mtype = ms.ReadByte();
                 ms.ReadByte();
                 OnTypedMessage(from.ToString(), mtype, ReadLnts(ms));
+                sentTime = DateTime.MinValue;
             }
             if (type == 0x0042)
                 SendMeta(0x003E, -1, null, 0);
@@ -876,7 +882,8 @@ namespace dalreNor.Plugins.icq
         /// <summary>
         /// Adds ci to the server list in its group, creating the group when the server does not
         /// know it (a locally created group); ci.ID and ci.grouptag are set on success, and the
-        /// other contacts of a new group are re-tagged with its id.
+        /// other contacts of a new group are re-tagged with its id. A contact already on the list
+        /// keeps its item id: it is moved out of its old group, or updated in the same group.
         /// </summary>
         public void SaveContact(ContactItem ci)
         {
@@ -884,9 +891,10 @@ namespace dalreNor.Plugins.icq
                 return;
             ulong oldTag = ci.grouptag;
             string group = ci.group != null && ci.group != "" ? ci.group : "General";
-            int gid = 0, iid;
+            int gid = 0, iid, oldGid = 0;
             bool newGroup = false;
-            ArrayList members = new ArrayList(), gids = new ArrayList();
+            string oldGroup;
+            ArrayList members = new ArrayList(), gids = new ArrayList(), oldMembers = new ArrayList();
             lock (sync)
             {
                 if (oldTag > 0 && oldTag < 0x8000 && ssiGroups.ContainsKey((int)oldTag))
@@ -901,13 +909,20 @@ namespace dalreNor.Plugins.icq
                     newGroup = true;
                 }
                 group = (string)ssiGroups[gid];
-                iid = NewId(ssiIds);
-                ssiIds[iid] = true;
+                if (ci.ID != 0 && ssiIds[(int)ci.ID] is int && ssiGroups.ContainsKey(ssiIds[(int)ci.ID]))
+                    oldGid = (int)ssiIds[(int)ci.ID];
+                oldGroup = (string)ssiGroups[oldGid];
+                iid = oldGid != 0 ? (int)ci.ID : NewId(ssiIds);
+                ssiIds[iid] = gid;
                 gids.AddRange(ssiGroups.Keys);
             }
             foreach (ContactItem c in Contacts())
+            {
                 if (c.ID != 0 && c.grouptag == (ulong)gid && c != ci)
                     members.Add((int)c.ID);
+                if (c.ID != 0 && c.grouptag == (ulong)oldGid && c != ci)
+                    oldMembers.Add((int)c.ID);
+            }
             members.Add(iid);
             uint req = NextReq();
             lock (sync)
@@ -931,7 +946,12 @@ namespace dalreNor.Plugins.icq
             Send(0x13, 0x11, null, 0);
             if (newGroup)
                 Send(0x13, 0x08, SsiItem(group, gid, 0, 1, new byte[0]), 0);
-            Send(0x13, 0x08, SsiItem(ci.uin, gid, iid, 0, alias.ToArray()), req);
+            if (oldGid != 0 && oldGid != gid)
+            {
+                Send(0x13, 0x0A, SsiItem(ci.uin, oldGid, iid, 0, new byte[0]), 0);
+                Send(0x13, 0x09, SsiItem(oldGroup, oldGid, 0, 1, MemberTlv(oldMembers)), 0);
+            }
+            Send(0x13, oldGid == gid ? 0x09 : 0x08, SsiItem(ci.uin, gid, iid, 0, alias.ToArray()), req);
             Send(0x13, 0x09, SsiItem(group, gid, 0, 1, MemberTlv(members)), 0);
             if (newGroup)
                 Send(0x13, 0x09, SsiItem("", 0, 0, 1, MemberTlv(gids)), 0);
@@ -1000,7 +1020,7 @@ namespace dalreNor.Plugins.icq
                 if (type == 1 && gid != 0)
                     groups[gid] = it[0];
                 else if (iid != 0)
-                    ids[iid] = true;
+                    ids[iid] = gid;
                 TLVData mode = ((TLVList)it[4])[0x00CA];
                 if (type == 4)
                 {
