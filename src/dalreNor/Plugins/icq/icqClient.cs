@@ -894,7 +894,7 @@ namespace dalreNor.Plugins.icq
             int gid = 0, iid, oldGid = 0;
             bool newGroup = false;
             string oldGroup;
-            ArrayList members = new ArrayList(), gids = new ArrayList(), oldMembers = new ArrayList();
+            ArrayList gids = new ArrayList();
             lock (sync)
             {
                 if (oldTag > 0 && oldTag < 0x8000 && ssiGroups.ContainsKey((int)oldTag))
@@ -916,13 +916,7 @@ namespace dalreNor.Plugins.icq
                 ssiIds[iid] = gid;
                 gids.AddRange(ssiGroups.Keys);
             }
-            foreach (ContactItem c in Contacts())
-            {
-                if (c.ID != 0 && c.grouptag == (ulong)gid && c != ci)
-                    members.Add((int)c.ID);
-                if (c.ID != 0 && c.grouptag == (ulong)oldGid && c != ci)
-                    oldMembers.Add((int)c.ID);
-            }
+            ArrayList members = GroupMembers(gid, ci);
             members.Add(iid);
             uint req = NextReq();
             lock (sync)
@@ -949,7 +943,7 @@ namespace dalreNor.Plugins.icq
             if (oldGid != 0 && oldGid != gid)
             {
                 Send(0x13, 0x0A, SsiItem(ci.uin, oldGid, iid, 0, new byte[0]), 0);
-                Send(0x13, 0x09, SsiItem(oldGroup, oldGid, 0, 1, MemberTlv(oldMembers)), 0);
+                Send(0x13, 0x09, SsiItem(oldGroup, oldGid, 0, 1, MemberTlv(GroupMembers(oldGid, ci))), 0);
             }
             Send(0x13, oldGid == gid ? 0x09 : 0x08, SsiItem(ci.uin, gid, iid, 0, alias.ToArray()), req);
             Send(0x13, 0x09, SsiItem(group, gid, 0, 1, MemberTlv(members)), 0);
@@ -970,10 +964,7 @@ namespace dalreNor.Plugins.icq
             string group;
             lock (sync)
                 group = ssiGroups[gid] != null ? (string)ssiGroups[gid] : ci.group;
-            ArrayList members = new ArrayList();
-            foreach (ContactItem c in Contacts())
-                if (c.ID != 0 && c.grouptag == (ulong)gid && c != ci)
-                    members.Add((int)c.ID);
+            ArrayList members = GroupMembers(gid, ci);
             uint req = NextReq();
             lock (sync)
                 pendingSsi[req] = new Action<int>(delegate(int result)
@@ -1093,6 +1084,16 @@ namespace dalreNor.Plugins.icq
             WriteWord(ms, tlvs.Length);
             ms.Write(tlvs, 0, tlvs.Length);
             return ms;
+        }
+
+        // The item ids of the server contacts in group gid, but for except.
+        private ArrayList GroupMembers(int gid, ContactItem except)
+        {
+            ArrayList members = new ArrayList();
+            foreach (ContactItem c in Contacts())
+                if (c.ID != 0 && c.grouptag == (ulong)gid && c != except)
+                    members.Add((int)c.ID);
+            return members;
         }
 
         // TLV 0xC8 of a group item: the ids of its members.
