@@ -80,6 +80,21 @@ public class CoreTests
 	}
 
 	[Fact]
+	public void TabIconsAreCutFromTheStripWhateverIsSetFirst()
+	{
+		// A 64x32 strip of 16-pixel icons: four a row, icon 6 at (32,16); with the default size
+		// kept, and after a wider strip replaces it (eight a row, icon 6 at (96,0)).
+		fenlerenBitmap icons = new fenlerenBitmap();
+		icons.ImageData = new Bitmap(64, 32);
+		Assert.Equal(8, icons.Count);
+		Assert.Equal(new Rectangle(32, 16, 16, 16), icons.GetRectByIndex(6));
+		icons.ImageSize = 16;
+		icons.ImageData = new Bitmap(128, 32);
+		Assert.Equal(16, icons.Count);
+		Assert.Equal(new Rectangle(96, 0, 16, 16), icons.GetRectByIndex(6));
+	}
+
+	[Fact]
 	public void SettingsRowsLayOutAndEdit()
 	{
 		program.Run(delegate

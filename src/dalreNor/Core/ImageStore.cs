@@ -75,17 +75,16 @@ namespace dalreNor.Core
             }
             set {
                 this._ImageSize = value;
-                if( this.ImageData==null )
-                    return;
-                // Icons per row, from the strip width: a 64-pixel-wide bitmap with size 16 gives
-                // 4. Setting ImageData after this leaves the count stale.
-                this._image_line_count = this.ImageData.Width/this._ImageSize;
             }
         }
 
         private int _ImageSize = 16;    //宽度和高度应是相等的
 
-        private int _image_line_count; //每行的个数
+        /// <summary>
+        /// Icons per row, from the strip width: a 64-pixel-wide bitmap with size 16 gives 4. It is
+        /// read from ImageData at each use, so ImageData and ImageSize may be set in any order.
+        /// </summary>
+        private int _image_line_count { get { return this.ImageData.Width/this._ImageSize; } } //每行的个数
 
         public System.Drawing.Rectangle GetRectByIndex(int index)
         {
