@@ -225,11 +225,11 @@ namespace dalreNor.common
         public static void LogBufferInHex(byte[] buf, int length)
         {
             // i counts bytes overall and j counts bytes in the current row; each row starts with
-            // the four-digit offset of its first byte.
-            ushort i = 0;
-            ushort j = 0;
+            // the offset of its first byte, in at least four hex digits.
+            int i = 0;
+            int j = 0;
             string str;
-            str = IntToHex(i)+" ";
+            str = i.ToString("X4")+" ";
             while (i < length)
             {
                 str += ByteToHex(buf[i]) + " ";
@@ -245,15 +245,14 @@ namespace dalreNor.common
                  
                     ConfigParser.Instance.Log(str);
                    
-                    str = IntToHex(i) + " ";
+                    str = i.ToString("X4") + " ";
                 
                 }
                
             }
 
-            // The prefix alone is five characters ("0000 "), so a partial row is logged only when
-            // it holds at least one byte.
-            if (str.Length > 5)
+            // A partial row is logged only when it holds at least one byte.
+            if (j > 0)
             {
                 ConfigParser.Instance.Log(str);
               
