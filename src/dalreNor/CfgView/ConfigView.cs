@@ -308,9 +308,10 @@ namespace dalreNor.CfgView {
                 Object xx = tabControl.GetItem(i).Tag;
                 if (xx != null)
                     (xx as dalreNorConfigControlPlugin).CloseConfig();
-                // Removing from the collection being enumerated may skip items or throw, depending
-                // on the collection's enumerator.
-                foreach (Control ii in tabControl.GetItem(i).tabsheet.Controls) {
+                // Walks backwards by index, since removing from a collection being enumerated may
+                // skip items or throw.
+                for (int j = tabControl.GetItem(i).tabsheet.Controls.Count - 1; j >= 0; j--) {
+                    Control ii = tabControl.GetItem(i).tabsheet.Controls[j];
                     tabControl.GetItem(i).tabsheet.Controls.Remove(ii);
                     ii.Parent = null;
                 }
