@@ -91,10 +91,10 @@ namespace OpenNETCF.Win32
 		DLGFRAME            = 0x00400000,
 		GROUP               = 0x00020000,
 		HSCROLL             = 0x00100000,
-		ICONIC			= 0x00100001,
-		MAXIMIZE            = 0x00100002,
+		ICONIC			= 0x20000000,
+		MAXIMIZE            = 0x01000000,
 		MAXIMIZEBOX         = 0x00020000,
-		MINIMIZE            = 0x00020001,
+		MINIMIZE            = 0x20000000,
 		MINIMIZEBOX         = 0x00010000,
 		OVERLAPPED          = 0x00C00000,
 		OVERLAPPEDWINDOW    = 0x00C00000,
@@ -120,8 +120,8 @@ namespace OpenNETCF.Win32
 	[Flags]
 	public enum WS_EX
 	{
-		ACCEPTFILES			= 0x00000000,
-		APPWINDOW           = 0x00000001,
+		ACCEPTFILES			= 0x00000010,
+		APPWINDOW           = 0x00040000,
 		CLIENTEDGE			= 0x00000200,
 		DLGMODALFRAME		= 0x00000001,
 		/// <summary>
