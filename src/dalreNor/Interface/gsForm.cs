@@ -1107,9 +1107,9 @@ namespace dalreNor.Interface
 				treeView.Width=mti.ClientRectangle.Width;
 				treeView.Height=mti.ClientRectangle.Height;
 				int s_size=(ConfigParser.Instance.settings_vgamode!=false) ? 32:16;
-				// In VGA s_size/16 is 2, so the filter box height is doubled. Because this runs on
-				// every resize, the height doubles again each time.
-				FilterTextBox.Height=FilterTextBox.Height*(s_size/16);
+				// In VGA s_size/16 is 2, so the filter box is twice its preferred height. It is
+				// scaled from the preferred height, so repeated resizes keep the same height.
+				FilterTextBox.Height=FilterTextBox.PreferredHeight*(s_size/16);
 				FilterTextBox.Top=treeView.Height-2-FilterTextBox.Height;
 				// The filter box covers the right half of the tree, minus the scroll bar, and sits
 				// 2 pixels above the tree's bottom.
