@@ -36,8 +36,8 @@ namespace dalreNor.Controls
 		private bool scrollToEnd;
 		private  fenlerenTabItem selected;
 		/// <summary>
-		/// Created by Memo when an item asks to be edited; it stays null until the first such
-		/// request.
+		/// Created by Memo when an item asks to be edited; it is null until the first such request
+		/// and again once the box has closed.
 		/// </summary>
 		private TextBox tbMemo;
 		public object Tag;
@@ -118,7 +118,7 @@ namespace dalreNor.Controls
 				
 				if (Selected != null)
 				{
-					// If tbMemo was never created or the access throws, the selected item's own
+					// While no memo box is open, or if the access throws, the selected item's own
 					// text is returned instead.
 					try {s = tbMemo.SelectedText;}
 					catch {s = Selected.Text;}
@@ -334,10 +334,11 @@ namespace dalreNor.Controls
 			if (fenleren == Selected)
 			{
 				// The before event here gets this control as sender, not an item, and the
-				// selection then moves to the previous index.
+				// selection then moves to the previous index, or to the new first item when the
+				// first was removed.
 				OnBeforeSelectedIndexChanged(this, EventArgs.Empty);
 				
-				SelectedIndex = index - 1;
+				SelectedIndex = index > 0 ? index - 1 : 0;
 			}
 			
 			for (int i = index; i < Messages.contents.collection.Count; i++)
@@ -436,15 +437,18 @@ namespace dalreNor.Controls
 			MouseEventArgs mee = new MouseEventArgs(e.Button, 1, e.X, e.Y - Messages.vs.Value, 0);
 
 			// After a release, the selected header is scrolled into view with the same rule and
-			// 50-pixel margin as the SelectedIndex setter.
-			Point p = selected.LCoord;
-			int x = Messages.vs.Value;
-						
-			if (p.X < x || p.X + selected.Width > x + Messages.Width)
+			// 50-pixel margin as the SelectedIndex setter; with no selection nothing scrolls.
+			if (selected != null)
 			{
-				int xx = p.X - Messages.Width + selected.Width + 50;
-				if (xx < 0) xx = 0;
-				Messages.vs.Value = xx;
+				Point p = selected.LCoord;
+				int x = Messages.vs.Value;
+						
+				if (p.X < x || p.X + selected.Width > x + Messages.Width)
+				{
+					int xx = p.X - Messages.Width + selected.Width + 50;
+					if (xx < 0) xx = 0;
+					Messages.vs.Value = xx;
+				}
 			}
 			
 			OnMouseUp(mee);
@@ -538,6 +542,7 @@ namespace dalreNor.Controls
 		private void tb_lostfocus(object sender, EventArgs e)
 		{
 			TextBox tb = (TextBox)sender;
+			if (tb == tbMemo) tbMemo = null;
 			tb.Dispose();
 		}
 

@@ -115,6 +115,7 @@ namespace dalreNor.Controls
 				int oldWidth=this.width;
 				if (value<0)
 				{
+					PrepareText();
 					CalculateWidth();
 					int delta=width-oldWidth;
 
@@ -126,6 +127,7 @@ namespace dalreNor.Controls
 				if(_TabIcons==null || value>=_TabIcons.Count) return;
 				
 				imageindex=value;
+				PrepareText();
 				CalculateWidth();
 				int delta2=width-oldWidth;
 
@@ -307,7 +309,7 @@ namespace dalreNor.Controls
         {
 			int vgo=1;
 			if (ConfigParser.Instance.settings_vgamode) vgo=2;
-            System.Drawing.Bitmap bmp=new System.Drawing.Bitmap(width,height);
+            System.Drawing.Bitmap bmp=new System.Drawing.Bitmap(1,1);
             System.Drawing.Graphics gr=System.Drawing.Graphics.FromImage(bmp);
             System.Drawing.SizeF str_size=gr.MeasureString(text,Font);
 			height=(int)str_size.Height+11*vgo;

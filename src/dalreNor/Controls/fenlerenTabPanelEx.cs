@@ -22,9 +22,8 @@ namespace dalreNor.Controls {
 		public event SelectedHandler SelectedChanged;
 
 		protected virtual void OnSelectedChanged(SelectedEventArgs e) {
-			// Throws if nobody has subscribed, so a handler must be attached before tabs are
-			// clicked.
-			SelectedChanged(selected, e);
+			if (SelectedChanged != null)
+				SelectedChanged(selected, e);
 		}
 
 		public fenlerenTabPanelEx():base(){
@@ -131,13 +130,13 @@ namespace dalreNor.Controls {
 
 		/// <summary>
 		/// Binary search over tab left edges sorted by X for the tab whose left edge is at or
-		/// before the given scroll position; an empty collection is not handled.
+		/// before the given scroll position; an empty collection gives 0.
 		/// </summary>
 		protected int getFirstVisibleItem(int yCoord) {
 			int hi = 0;
 			int lo = collection.Count-1;
 
-			while(hi != lo) {
+			while(hi < lo) {
 				int middle = 0;
 				if((lo+hi)%2 >= 0.5)
 					middle = ((lo+hi)/2)+1;
@@ -227,7 +226,7 @@ namespace dalreNor.Controls {
 			pen.Dispose();
 
 			int firstVisibleItem = getFirstVisibleItem(this.topX);
-			int lastVisibleItem = getLastVisibleItem(firstVisibleItem);
+			int lastVisibleItem = collection.Count > 0 ? getLastVisibleItem(firstVisibleItem) : -1;
 			for (int j = firstVisibleItem; j < lastVisibleItem+1; j++) {
 				DrawBounds(gr, j);
 				DrawText(gr, j);
@@ -244,6 +243,11 @@ namespace dalreNor.Controls {
 		}
 
 		protected override void OnMouseDown(System.Windows.Forms.MouseEventArgs e) {
+			// A click with no tabs selects nothing.
+			if (collection.Count == 0) {
+				base.OnMouseDown (e);
+				return;
+			}
 			int idx = getClickedItem(e.X);
 			fenlerenTabItem item = (fenlerenTabItem)collection[idx];
 			SelectedEventArgs args = new SelectedEventArgs(true);
@@ -262,6 +266,10 @@ namespace dalreNor.Controls {
 		}
 
 		protected override void OnMouseUp(System.Windows.Forms.MouseEventArgs e) {
+			if (collection.Count == 0) {
+				base.OnMouseUp (e);
+				return;
+			}
 			int idx = getClickedItem(e.X);
 			fenlerenTabItem item = (fenlerenTabItem)collection[idx];
 			SelectedEventArgs args = new SelectedEventArgs(true);
