@@ -126,6 +126,9 @@ namespace dalreNor.Controls
                     break;
                 default:
                     {
+                        // An editor still open (on "MSP" devices focus leaving does not close it)
+                        // is closed first, so its value is kept.
+                        if (_current_control != null) _current_control.EndEdit();
                         fenlerenViewTreeSettings_TextBox tb = new fenlerenViewTreeSettings_TextBox();
                         if (dt.ControlStyle == fenlerenViewControlTypes.Combobox)
                         {
@@ -190,9 +193,9 @@ namespace dalreNor.Controls
         {
             string[] contr = dt.Split('|');
 
-            // Groups are shared by caption, so settings with the same group key land under one
-            // group.
-            fenlerenViewTreeNode n_group = Nodes.FindByCaption(contr[0], true);
+            // Groups are shared by translated caption, so settings with the same group key land
+            // under one group.
+            fenlerenViewTreeNode n_group = Nodes.FindByCaption(dalreNor.Core.ConfigParser.Instance.GetLangValue(contr[0]), true);
 
             //add and find group node
             if (n_group == null)

@@ -70,7 +70,7 @@ namespace dalreNor.Controls
 
             // Parent.Top cancels out, so this equals block.AbsTop.
             tb.Top = parent.Top + block.AbsTop - parent.Top;
-            tb.Left = parent.Left + block.ClientRectangle.X;
+            tb.Left = block.ClientRectangle.X;
             tb.Width = block.ClientRectangle.Width;
             tb.Height = dt.control_block.ClientRectangle.Height;
             // The stored value, not the block's text, which is masked for passwords.
@@ -123,6 +123,15 @@ namespace dalreNor.Controls
             parent.TabStop = true;
 
             flag = false;
+        }
+
+        /// <summary>
+        /// Closes the editor and stores its value as leaving it does; does nothing once it is
+        /// closed.
+        /// </summary>
+        public void EndEdit()
+        {
+            if (tb != null) tb_LostFocus(tb, null);
         }
 
         private string GetPassChar(string dt)
