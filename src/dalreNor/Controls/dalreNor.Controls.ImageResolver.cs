@@ -47,8 +47,8 @@ namespace dalreNor.Controls
 		}
 
 		/// <summary>
-		/// Codes are tried in list order from pos onward. The first code found wins, even when
-		/// another code appears earlier in the text.
+		/// Codes are tried in list order from pos onward. The code found earliest in the text wins;
+		/// of codes found at the same place, the one listed first.
 		/// </summary>
 		public int CheckEmbWord(string word,ref int pos,ref int slen,ref int wpos)
 		{
@@ -60,19 +60,23 @@ namespace dalreNor.Controls
 				return -1;
 
 			int tpos;
+			int first	= -1;
+			int res		= -1;
 				
 			for (int i = 0;i<wlist.Length;i+=2)
 			{
 				tpos = word.IndexOf(wlist[i],pos);
-				if (tpos > 0)
+				if (tpos >= 0 && (first == -1 || tpos < first))
 				{
-					pos		= tpos;
+					first	= tpos;
 					slen	= wlist[i].Length;
 					wpos	= i;
-					return Convert.ToInt32(wlist[i+1]);
+					res		= Convert.ToInt32(wlist[i+1]);
 				}
 			}
-			return -1;
+			if (first != -1)
+				pos = first;
+			return res;
 		}
 
 		/// <summary>
