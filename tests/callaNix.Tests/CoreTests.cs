@@ -1,5 +1,9 @@
 using System;
+using System.Collections;
 using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Text;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -48,6 +52,23 @@ class TapSettings : fenlerenViewTreeSettings
 				return dt;
 		}
 		return null;
+	}
+}
+
+/// <summary>A tab header panel whose protected tap and paint handlers the tests can call.</summary>
+class TapTabs : fenlerenTabPanelEx
+{
+	public void Paint()
+	{
+		using (Bitmap b = new Bitmap(Width, Height))
+		using (Graphics g = Graphics.FromImage(b))
+			OnPaint(new PaintEventArgs(g, new Rectangle(0, 0, Width, Height)));
+	}
+
+	public void Tap(int x)
+	{
+		OnMouseDown(new MouseEventArgs(MouseButtons.Left, 1, x, 2, 0));
+		OnMouseUp(new MouseEventArgs(MouseButtons.Left, 1, x, 2, 0));
 	}
 }
 
@@ -128,5 +149,101 @@ public class CoreTests
 			t.Key(Keys.Enter);
 			Assert.Equal(controls, t.Controls.Count);
 		});
+	}
+
+	[Fact]
+	public void SettingsGroupsByTranslatedCaptionAndEditorsSitOnTheirRowsAndCloseOneAnother()
+	{
+		string lang = Path.GetTempFileName();
+		string device = Global.RunningDevice;
+		Hashtable langData = (Hashtable)typeof(ConfigParser).GetField("lang_data", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(ConfigParser.Instance);
+		try
+		{
+			program.Run(delegate
+			{
+				File.WriteAllText(lang, "coretest_grp=Core test group\r\n", Encoding.Unicode);
+				ConfigParser.Instance.LoadLangDataFile(lang);
+				TapSettings t = new TapSettings();
+				t.AddSettingsNode(new string[] { "coretest_grp|coretest_a|a|30|2|one", "coretest_grp|coretest_b|b|30|2|two" });
+				Assert.Equal(3, t.Nodes.Count);
+				t.Nodes.FindByCaption("Core test group", true).Collapsed = false;
+				t.ForceRefreshItems();
+				t.Paint();
+
+				// The tree stands right of its parent's edge; the editor is its child, so it lies
+				// over the row's block in the tree's own coordinates.
+				t.Left = 30;
+				Global.RunningDevice = "MSP";
+				fenlerenViewTreeSettingsData a = t.Row("coretest_a"), b = t.Row("coretest_b");
+				t.Tap(a.control_block);
+				TextBox tb = t.Controls.OfType<TextBox>().Single();
+				Assert.Equal(a.control_block.ClientRectangle.X, tb.Left);
+
+				// On MSP devices leaving the editor does not close it; opening the next one does,
+				// and keeps its text.
+				tb.Text = "uno";
+				t.Tap(b.control_block);
+				Assert.Equal("uno", a.selected_value);
+				Assert.Equal("two", t.Controls.OfType<TextBox>().Single().Text);
+			});
+		}
+		finally
+		{
+			Global.RunningDevice = device;
+			langData.Remove("coretest_grp");
+			File.Delete(lang);
+		}
+	}
+
+	[Fact]
+	public void TabsMeasureSelectRemoveAndTakeTapsWithoutTabsOrHandlers()
+	{
+		program.Run(delegate
+		{
+			// Items measure before they have a width, and before their text is set.
+			fenlerenTabItem item = new fenlerenTabItem();
+			item.Text = "abc";
+			Assert.True(item.Width > 0);
+			item = new fenlerenTabItem("abc", 25);
+			item.ImageIndex = -1;
+			Assert.Equal(" abc  ", item.gText);
+
+			// A header panel with no tabs paints and takes a tap; with tabs and no handler a tap
+			// selects.
+			TapTabs panel = new TapTabs();
+			panel.Size = new Size(200, 25);
+			panel.Paint();
+			panel.Tap(5);
+			fenlerenTabItem one = new fenlerenTabItem("one", 25), two = new fenlerenTabItem("two", 25);
+			one.Width = two.Width = 50;
+			two.LCoord = new Point(50, 0);
+			panel.Add(one);
+			panel.Add(two);
+			panel.Tap(60);
+			Assert.Same(two, panel.selected);
+
+			// A release on an empty strip; removing the first tab selects the next, whose text the
+			// strip reads once its memo box has closed.
+			fenlerenTab tab = new fenlerenTab();
+			tab.Size = new Size(240, 100);
+			fenlerenTabPanelEx strip = tab.Controls.OfType<fenlerenTabAutoScrollPanel>().Single().contents;
+			typeof(Control).GetMethod("OnMouseUp", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(strip, new object[] { new MouseEventArgs(MouseButtons.Left, 1, 5, 2, 0) });
+			one = tab.AddItem("one", Color.White);
+			two = tab.AddItem("two", Color.White);
+			tab.RemoveItem(0);
+			Assert.Same(two, tab.Selected);
+			Assert.DoesNotContain(one.tabsheet, tab.Controls.Cast<Control>());
+			Assert.Contains(two.tabsheet, tab.Controls.Cast<Control>());
+			two.AsMemo();
+			TextBox memo = strip.Controls.OfType<TextBox>().Single();
+			typeof(Control).GetMethod("OnLostFocus", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(memo, new object[] { EventArgs.Empty });
+			Assert.Equal("two", tab.Text);
+		});
+	}
+
+	[Fact]
+	public void SmileyCodesWithSpacesAreJoinedAtTheStartOfTheText()
+	{
+		Assert.Equal("*IN_LOVE* hi", new ImageResolver().ReplaceSmileys("*IN LOVE* hi"));
 	}
 }
