@@ -1,8 +1,8 @@
 // The chat and notification jobs of the running program: opening a chat and sending, incoming
-// messages with their notification and vibration, copy and paste, info and authorisation, sounds
-// and the notification menu. The program logs in to a local ICQ server as alice (100001) by the
-// status menu, and bob (100002) is a peer client. Clicks are stood in for by the handlers they
-// raise.
+// messages with their notification and vibration, how the log wraps smileys and long words, copy
+// and paste, info and authorisation, sounds and the notification menu. The program logs in to a
+// local ICQ server as alice (100001) by the status menu, and bob (100002) is a peer client. Clicks
+// are stood in for by the handlers they raise.
 using System;
 using System.Collections;
 using System.Diagnostics;
@@ -296,6 +296,33 @@ public class ChatJobTests : IDisposable
 
 		bob.C.SendAuthRequest(new ContactItem { uin = "100001" }, "let me in");
 		Assert.True(ProgramFixture.WaitFor(() => Log().Any(l => l.EndsWith("> let me in"))), "the auth request is not in the chat");
+	}
+
+	[Fact]
+	public void SmileysAndLongWordsWrapOntoTheirOwnLinesInTheChat()
+	{
+		string word = new string('W', 120);
+		OpenByDoubleTap();
+		int start = Log().Length;
+		bob.C.SendMessage("100001", "hi" + string.Concat(Enumerable.Repeat(" :)", 40)), false);
+		bob.C.SendMessage("100001", word, false);
+		bob.C.SendMessage("100001", "some words here :) " + word, false);
+		Assert.True(ProgramFixture.WaitFor(() => Log().Skip(start).Where(l => l.Trim('W') == "").Sum(l => l.Length) == 240), string.Join("|", Log()));
+		app.Run(delegate
+		{
+			// Blocks are laid out as the paint does: each goes down by the offset of the one before.
+			fenlerenView v = (fenlerenView)Bob.iface.dialog.messagelog.getControl();
+			var images = new System.Collections.Generic.List<System.Drawing.Rectangle>();
+			for (int i = 0, top = 0; i < v.blocks.Count; top += v.blocks[i].HOffset, i++)
+				if (i >= start && v.blocks[i].Type == fenlerenViewBlockType.Image)
+					images.Add(new System.Drawing.Rectangle(v.blocks[i].ClientRectangle.X, top, v.blocks[i].ClientRectangle.Width, 1));
+			// The smileys that wrap go onto a new line, none over another.
+			Assert.Equal(41, images.Count);
+			Assert.DoesNotContain(images, a => images.Any(b => a != b && a.IntersectsWith(b)));
+		});
+		// The long word after text and a smiley is cut into pieces as wide as the line, as alone.
+		int[] pieces = Log().Skip(start).Where(l => l.Trim('W') == "").Select(l => l.Length).ToArray();
+		Assert.Equal(pieces.Take(pieces.Length / 2), pieces.Skip(pieces.Length / 2));
 	}
 
 	[Fact]

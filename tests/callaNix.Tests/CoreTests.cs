@@ -79,6 +79,48 @@ public class CoreTests
 		});
 	}
 
+	// Lays out the values in a template of the given width on a thread of its own, so that a layout
+	// that never ends fails the test instead of hanging it.
+	static Exception Layout(fenlerenViewTemplate t, int width, params object[] values)
+	{
+		Exception error = null;
+		ImgsViewBlockCollection blocks = new fenlerenViewBlockCollection();
+		fenlerenViewTemplateCollection templates = new fenlerenViewTemplateCollection();
+		fenlerenViewFontCollection fonts = new fenlerenViewFontCollection();
+		t.Width = width;
+		Thread th = new Thread(() => { try { t.CalcModule(values, ref blocks, ref templates, ref fonts); } catch (Exception e) { error = e; } });
+		th.Start();
+		if (th.Join(10000))
+			return error;
+		th.Abort();
+		return new TimeoutException("the layout never ends");
+	}
+
+	[Fact]
+	public void RowsAndMessagesLayOutInAViewNarrowerThanACharacter()
+	{
+		// A contact row with its indent, in a column with no room, and with a little room.
+		Assert.Null(Layout(new fenlerenViewTemplateColumn(), 0, 2, "bob"));
+		Assert.Null(Layout(new fenlerenViewTemplateColumn(), 4, 2, "bob"));
+		// A chat message: each letter goes on a line of its own.
+		Assert.Null(Layout(new fenlerenViewTemplateStringSmileys(), 5, "hello a"));
+	}
+
+	[Fact]
+	public void ADisposedTemplateLeavesTheFontsItSharesWithTheView()
+	{
+		ImgsViewBlockCollection blocks = new fenlerenViewBlockCollection();
+		fenlerenViewTemplateCollection templates = new fenlerenViewTemplateCollection();
+		fenlerenViewFontCollection fonts = new fenlerenViewFontCollection();
+		fenlerenViewTemplateString first = new fenlerenViewTemplateString(), second = new fenlerenViewTemplateString();
+		first.Width = second.Width = 100;
+		first.CalcModule(new object[] { "one" }, ref blocks, ref templates, ref fonts);
+		first.Dispose();
+		second.CalcModule(new object[] { "two" }, ref blocks, ref templates, ref fonts);
+		Assert.Equal("two ", blocks[1].Text);
+		Assert.Equal(FontStyle.Regular, fonts[blocks[1].Font].Style);
+	}
+
 	[Fact]
 	public void SettingsRowsLayOutAndEdit()
 	{

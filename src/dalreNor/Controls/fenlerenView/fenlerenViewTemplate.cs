@@ -11,6 +11,8 @@ namespace dalreNor.Controls.fenlerenView
     public class fenlerenViewTemplate : IDisposable, ImgsViewTemplate
     {
         protected Font _basefont;
+        // The font made by the constructor, the only one the template owns.
+        private Font _ownfont;
         protected Bitmap bmp;
         protected Graphics g;
         protected int _width;
@@ -35,6 +37,7 @@ namespace dalreNor.Controls.fenlerenView
         public fenlerenViewTemplate()
         {
             _basefont = new Font("Verdana", 8, FontStyle.Regular);
+            _ownfont = _basefont;
             bmp = new Bitmap(1, 1);
             g = Graphics.FromImage(bmp);
         }
@@ -51,12 +54,12 @@ namespace dalreNor.Controls.fenlerenView
         #region IDisposable Members
 
         /// <summary>
-        /// Disposes whatever font DefaultFont holds, including one assigned from outside, so a font
-        /// passed to the setter becomes owned by the template.
+        /// Disposes the template's own font, not one assigned to DefaultFont, which stays with the
+        /// font collection or whoever passed it.
         /// </summary>
         public void Dispose()
         {
-            _basefont.Dispose();
+            _ownfont.Dispose();
             bmp.Dispose();
             g.Dispose();
         }

@@ -205,7 +205,8 @@ namespace dalreNor.Controls.fenlerenView {
 
                     // Если выпадает за границу, то не печатаем больше
                     if (s.Width > ModWidth) {
-                        while (s.Width > ModWidth) {
+                        // A column narrower than one character ends up empty.
+                        while (s.Width > ModWidth && last_line != string.Empty) {
                             if (last_line != string.Empty) {
                                 last_line = last_line.Substring(0, last_line.Length - 1);
                             }
@@ -243,9 +244,10 @@ namespace dalreNor.Controls.fenlerenView {
                 }
             }
 
-            // Only the final block ends the row, so all columns sit side by side. This assumes at
-            // least one block was added.
-            result[result.Count - 1].HOffset = maxh;
+            // Only the final block ends the row, so all columns sit side by side. A row too narrow
+            // for any text may have added no block.
+            if (result.Count > sub_count)
+                result[result.Count - 1].HOffset = maxh;
 
             return result;
         }

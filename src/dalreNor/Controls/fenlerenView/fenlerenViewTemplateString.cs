@@ -44,9 +44,10 @@ namespace dalreNor.Controls.fenlerenView
             int num = -1;
             if (word == "<b>")
             {
-                if (this._basefont.Style != FontStyle.Bold)
+                if ((this._basefont.Style & FontStyle.Bold) != FontStyle.Bold)
                 {
-                    // XOR toggles only the bold bit, keeping any other base style bits.
+                    // XOR sets only the bold bit, which is clear here, keeping any other base
+                    // style bits.
                     num = fonts.Add(this._basefont.Name, this._basefont.Size, this._basefont.Style ^ FontStyle.Bold);
                 }
                 return num;
@@ -62,7 +63,7 @@ namespace dalreNor.Controls.fenlerenView
             }
             if (word == "<i>")
             {
-                if (this._basefont.Style != FontStyle.Italic)
+                if ((this._basefont.Style & FontStyle.Italic) != FontStyle.Italic)
                 {
                     num = fonts.Add(this._basefont.Name, this._basefont.Size, this._basefont.Style ^ FontStyle.Italic);
                 }
@@ -78,7 +79,7 @@ namespace dalreNor.Controls.fenlerenView
             }
             if (word == "<u>")
             {
-                if (this._basefont.Style != FontStyle.Underline)
+                if ((this._basefont.Style & FontStyle.Underline) != FontStyle.Underline)
                 {
                     num = fonts.Add(this._basefont.Name, this._basefont.Size, this._basefont.Style ^ FontStyle.Underline);
                 }
@@ -94,7 +95,7 @@ namespace dalreNor.Controls.fenlerenView
             }
             if (word == "<s>")
             {
-                if (this._basefont.Style != FontStyle.Strikeout)
+                if ((this._basefont.Style & FontStyle.Strikeout) != FontStyle.Strikeout)
                 {
                     num = fonts.Add(this._basefont.Name, this._basefont.Size, this._basefont.Style ^ FontStyle.Strikeout);
                 }

@@ -192,7 +192,8 @@ namespace dalreNor.Controls.fenlerenView {
                     s = g.MeasureString(last_w, _basefont);
 
                     // Выводим, если есть текст
-                    int next_left = 0;
+                    // The last block, which is on this line while modleft is past the margin.
+                    int next_left = res.Count - 1;
                     if (last_line != string.Empty) {
 
                         if (s.Height > maxh) {
@@ -209,7 +210,7 @@ namespace dalreNor.Controls.fenlerenView {
                     free_modleft = _width - modleft;
 
                     // Если некуда его поставить
-                    if (free_modleft < img.Width) {
+                    if (free_modleft < img.Width && modleft > reserved_left) {
 
                         // Перевод строки
                         res[next_left].HOffset = maxh;
@@ -221,7 +222,7 @@ namespace dalreNor.Controls.fenlerenView {
                         sub_count = res.Count;
                     } else {
                         // на текущую строку
-                        if (res.Count > 0) {
+                        if (modleft > reserved_left) {
                             res[next_left].HOffset = 0;
                         }
                     }
@@ -299,7 +300,7 @@ namespace dalreNor.Controls.fenlerenView {
                             maxh = 0;
                         } else {
                             // Перенос слова
-                            free_modleft = _width - last_word_len;
+                            free_modleft = _width - modleft;
                             last_w = last_line;
 
                             string tst = w[0].ToString();
@@ -308,14 +309,16 @@ namespace dalreNor.Controls.fenlerenView {
                             SizeF ss = g.MeasureString(tst, _basefont);
 
                             // The loop stops at the first prefix that is not narrower than the
-                            // space, so subi-- removes that overflowing character. A word of one
-                            // character leaves subi at 0 and emits nothing from it.
+                            // space, so subi-- removes that overflowing character. A word that fits
+                            // without its space is kept whole, and a first character wider than the
+                            // space is put on the line alone.
                             while (ss.Width < free_modleft && subi < w.Length) {
                                 tst += w[subi];
                                 subi++;
                                 ss = g.MeasureString(tst, _basefont);
                             }
-                            subi--;
+                            if (ss.Width >= free_modleft && subi > 1)
+                                subi--;
                             last_line += w.Substring(0, subi);
                             // The rest of the word stays in parts[i] and is processed again on the
                             // next line.
