@@ -296,6 +296,10 @@ public class PluginJobTests : IDisposable
 		Func<string, dalreNorMessage> answer = text => { carol.Clear(); carol.C.SendMessage("100001", text, false); return carol.Wait<dalreNorMessage>(m => m.frommsg.uin == "100001"); };
 		Func<string> log = () => Log((ContactItem)Cfg.cList["100003"] ?? new ContactItem());
 		Assert.Equal("Please, type 'antispam' to pass through my anti-spam filter", answer("buy pills").msgtext);
+		// Deleted by the user while its message is held, the sender writes again and is held anew.
+		app.Run(delegate { typeof(gsForm).GetMethod("DeleteContact", Private).Invoke(app.Form, new[] { Cfg.cList["100003"] }); });
+		Assert.False(Cfg.cList.ContainsKey("100003"));
+		Assert.StartsWith("Please, type", answer("buy more").msgtext);
 		Assert.Equal("Spamers - must die! :)", answer("no").msgtext);
 		Assert.True(Wait(() => !Cfg.cList.ContainsKey("100003")));
 
@@ -305,6 +309,7 @@ public class PluginJobTests : IDisposable
 		Assert.True(Wait(() => log().Contains("ok antispam")), log());
 		Assert.Contains("buy again", log());
 		Assert.DoesNotContain("buy pills", log());
+		Assert.DoesNotContain("buy more", log());
 	}
 
 	[Fact]

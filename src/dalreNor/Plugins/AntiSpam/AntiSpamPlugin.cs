@@ -123,9 +123,10 @@ namespace dalreNor.Plugins.AntiSpam
             if (msg.frommsg.AutoAdded)
             {
                 // Clearing AutoAdded first sends this sender's next message to the reply check
-                // below instead of holding it again.
+                // below instead of holding it again. A sender removed while a message was still held
+                // is added again on its next message, which then takes the old one's place.
                 msg.frommsg.AutoAdded = false;
-                _waitmessages.Add(msg.frommsg.uin, msg);
+                _waitmessages[msg.frommsg.uin] = msg;
                 msg.DropMessage = true;
 
                 SendMessage(msg.frommsg, _authrequest);
