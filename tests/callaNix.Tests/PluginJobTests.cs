@@ -325,6 +325,43 @@ public class PluginJobTests : IDisposable
 			// Auto-reconnect is off: only the dialer logs in again, and only through a known connection.
 			Assert.Equal(connection == first, Wait(() => Icq.ic.isOnline, 3000));
 		}
+
+		// Two protocols fail before the dial completes: each is connected again, not only the last.
+		Set("dialer_connection", first);
+		Counter[] two = { new Counter(), new Counter() };
+		try
+		{
+			for (int i = 0; i < two.Length; i++) Global.InstalledProtocols.Add("P" + i, two[i]);
+			// The dial is on another thread and may end between the two errors, so the pair is sent ten times.
+			for (int n = 1; n <= 10; n++)
+			{
+				for (int i = 0; i < two.Length; i++)
+					Global.NotifyQueue.onNetworkError(new dalreNorNetworkErrorMessage { protocol = "P" + i, status = dalreNorNetworkStatus.NetworkError });
+				Assert.True(Wait(() => two.All(p => p.Connects >= n), 3000), "a protocol was not connected again");
+			}
+		}
+		finally
+		{
+			for (int i = 0; i < two.Length; i++) Global.InstalledProtocols.Remove("P" + i);
+		}
+	}
+
+	// A protocol that only counts its connects.
+	class Counter : dalreNorProtocolPlugin
+	{
+		public int Connects;
+		public void Connect() { Interlocked.Increment(ref Connects); }
+		public bool Connected() { return false; }
+		public void SrvDisconnect(bool normal) { }
+		public void RequestInfo(ContactItem ci) { }
+		public void RequestAuth(ContactItem ci, string reason) { }
+		public void SendAuthReply(ContactItem ci, string reason, bool val) { }
+		public string GetProtocolID() { return "P"; }
+		public void SaveContact(ContactItem ci) { }
+		public void RemoveContact(ContactItem ci) { }
+		public void Start() { }
+		public void Stop() { }
+		public string Name() { return "P"; }
 	}
 
 	[Fact]

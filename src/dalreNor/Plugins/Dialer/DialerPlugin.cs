@@ -1,7 +1,7 @@
 /*
  * Redials the device's network connection when a protocol reports a network error, then reconnects
- * that protocol once the dial succeeds. The error handler saves the protocol name in a field that
- * the connect callback reads later, so after several errors only the last protocol is reconnected.
+ * that protocol once the dial succeeds. The error handler adds the protocol name to a list that
+ * the connect callback reads and empties later, so after several errors each protocol is reconnected.
  * The connection to dial is matched by its description, which the user picks from a combobox built
  * from the device's destinations. An empty choice dials the default connection.
  */
@@ -14,7 +14,7 @@ namespace dalreNor.Plugins.Dialer
 {
     public class DialerPlugin : dalreNorPlugin, dalreNorConfigControlPlugin
     {
-        string prot = "";
+        System.Collections.Generic.List<string> prots = new System.Collections.Generic.List<string>();
 
         string _connection = string.Empty;
 
@@ -49,7 +49,7 @@ namespace dalreNor.Plugins.Dialer
 
             if (msg.status == dalreNorNetworkStatus.NetworkError)
             {
-                prot = msg.protocol;
+                lock (prots) { if (!prots.Contains(msg.protocol)) prots.Add(msg.protocol); }
 
                 if (_connection == string.Empty)
                 {
@@ -75,12 +75,17 @@ namespace dalreNor.Plugins.Dialer
 
         void man_OnConnect(object sender, EventArgs e)
         {
-            // Looks up the protocol by the name saved at the error. The null check covers a name
+            // Looks up each protocol by the name saved at its error. The null check covers a name
             // that has no installed protocol.
-            dalreNorProtocolPlugin proto = (dalreNorProtocolPlugin)Global.InstalledProtocols[prot];
-            if (proto != null)
+            string[] names;
+            lock (prots) { names = prots.ToArray(); prots.Clear(); }
+            foreach (string prot in names)
             {
-                proto.Connect();
+                dalreNorProtocolPlugin proto = (dalreNorProtocolPlugin)Global.InstalledProtocols[prot];
+                if (proto != null)
+                {
+                    proto.Connect();
+                }
             }
         }
 
