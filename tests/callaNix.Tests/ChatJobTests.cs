@@ -244,6 +244,29 @@ public class ChatJobTests : IDisposable
 		Assert.DoesNotContain(balloon, Application.OpenForms.Cast<Form>());
 		Assert.Equal(0, app.Form.tabControl.SelectedIndex);
 		Assert.Contains("second", Log());
+
+		// Vibration patterns typed in the settings: empty, then a doubled space and a letter with no
+		// number. Each message vibrates to its end, and the next one vibrates again.
+		PluginVibrate plugin = (PluginVibrate)Global.Plugins._plugins[typeof(PluginVibrate).FullName];
+		object vbr = typeof(PluginVibrate).GetField("vbr", Private).GetValue(plugin);
+		FieldInfo field = typeof(PluginVibrate).GetField("_vibratestring", Private);
+		object was = field.GetValue(plugin);
+		string pattern = ConfigParser.Instance["vibration_config"];
+		try
+		{
+			foreach (string typed in new[] { "", "v50  x p50", "v50" })
+			{
+				Assert.True(ProgramFixture.WaitFor(() => !(bool)vbr.GetType().GetField("_vibrating", Private).GetValue(vbr)), "the vibration before '" + typed + "' never ended");
+				app.Run(delegate { ConfigParser.Instance["vibration_config"] = typed; plugin.ReadConfig(); });
+				int at = console.ToString().Length;
+				bob.C.SendMessage("100001", "buzz", false);
+				Assert.True(ProgramFixture.WaitFor(() => console.ToString().Substring(at).Contains("LED 1: Off"), 5000), "no vibration with '" + typed + "'");
+			}
+		}
+		finally
+		{
+			app.Run(delegate { ProgramFixture.Restore("vibration_config", pattern); field.SetValue(plugin, was); });
+		}
 	}
 
 	[Fact]

@@ -11,14 +11,17 @@ namespace dalreNor.Plugins.Vibration
         }
 
         public void Vibrate(string vdata) {
-            // A pattern requested while one is still running is ignored, not queued.
-            if( _vibrating )
-                return;
+            // A pattern requested while one is still running is ignored, not queued. The flag is
+            // taken before the thread starts, which clears it when the pattern ends.
+            lock (this) {
+                if( _vibrating )
+                    return;
+                _vibrating = true;
+            }
             _vdata = vdata.Split(' ');
             if (_vdata.Length > 0) {
                 trd = new Thread(new ThreadStart(StartVibration));
                 trd.Start();
-                _vibrating = true;
             }
         }
 
@@ -27,8 +30,10 @@ namespace dalreNor.Plugins.Vibration
             int interval;
             foreach (string s in _vdata) {
                 // Each token is a letter and milliseconds: "v200" lights for 200 ms, "p100" pauses
-                // 100 ms; other letters just wait.
-                interval = Convert.ToInt32(s.Substring(1));
+                // 100 ms; other letters just wait. A token with no number after its letter, such as
+                // the empty one a doubled space leaves, is skipped.
+                if (s.Length < 2 || !int.TryParse(s.Substring(1), out interval))
+                    continue;
                 if( s[0] == 'v' )
                     led.SetLedStatus(1, OpenNETCF.WindowsCE.Forms.Led.LedState.On);
                 if (s[0] == 'p')
