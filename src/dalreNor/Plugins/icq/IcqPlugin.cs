@@ -169,7 +169,10 @@ namespace dalreNor.Plugins.icq
         {
             // Only leaf items are compared with the new status; parent items such as the privacy,
             // extended-status and short-menu group entries have children and keep their own check
-            // state.
+            // state. With no connect menu at start the menu was never built, and there is nothing
+            // to check.
+            if (cm == null)
+                return;
             foreach (GSMenuItem i in cm.MenuItems)
             {
                 if (i.MenuItems.Count <= 0)
