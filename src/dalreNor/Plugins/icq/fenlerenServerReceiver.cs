@@ -116,7 +116,8 @@ namespace dalreNor.Plugins.icq
 
 					fenlerenPacket packet = ParsePacketHeader(buf);
 
-					// The packet is raised only when its full body arrived.
+					// The packet is raised only when its full body arrived; a peer that closes
+					// part way through is a network error, as with the header.
 					if(Receive(packet.packetdata, 0, packet.dlen))
 					{
 						// Распаковываем пакет, если надо
@@ -124,6 +125,12 @@ namespace dalreNor.Plugins.icq
 
 						if(OnReceivePacket!=null)
 							OnReceivePacket(this, packet);
+					}
+					else
+					{
+						if(OnNetworkError!=null)
+							OnNetworkError(this, null);
+						break;
 					}
 
 					SendQueue();
@@ -162,17 +169,20 @@ namespace dalreNor.Plugins.icq
 
 		private void WritePackToLog(byte[] pck, int counter, string prefix)
 		{
+			// A debugging dump, written only while packets are logged (the logpackets setting).
 			// Counters below 10 get a leading zero, so 7 gives "in_data07.pck".
+			if(!dalreNor.Core.ConfigParser.Instance.settings_WriteDebugLog)
+				return;
 			string filename = counter.ToString()+".pck";
 			if(counter<10)
 				filename = "0"+filename;
 			filename = "in_"+prefix+filename;
 
+			// A failed dump is dropped so that it never stops the send.
 			try
 			{
-				System.IO.FileStream fs = new System.IO.FileStream(filename, FileMode.OpenOrCreate, FileAccess.Write);
-				fs.Write(pck, 0, pck.Length);
-				fs.Close();
+				using(System.IO.FileStream fs = new System.IO.FileStream(filename, FileMode.Create, FileAccess.Write))
+					fs.Write(pck, 0, pck.Length);
 			}
 			catch
 			{
@@ -381,9 +391,11 @@ namespace dalreNor.Plugins.icq
 		/// </summary>
 		private void DeflatePacket(fenlerenPacket packet)
 		{
-			// Copies only dlen bytes, so packetdata must hold at least dlen bytes.
+			// Copies only dlen bytes, so packetdata must hold at least dlen bytes; a packet made with
+			// only a type has no body to copy.
 			byte[] newdata = new byte[packet.dlen];
-			Array.Copy(packet.packetdata, newdata, newdata.Length);
+			if(packet.dlen>0)
+				Array.Copy(packet.packetdata, newdata, newdata.Length);
 
 			// Flush lets the output end on a boundary the server can decode per packet.
 			Deflata.Flush();
