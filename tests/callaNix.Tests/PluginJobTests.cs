@@ -222,10 +222,17 @@ public class PluginJobTests : IDisposable
 	{
 		Set("interface_viewstyle_current", "New Chat", "newchat_use_smiles", "True");
 		IcqPeer bob = Peer("100002");
+		// The keyboard is up. On the search tab, no contact's, the button opens no picker and keeps it up.
+		bool sip = app.Form.iPanel.Enabled;
+		app.Run(delegate { ((Menu)Button("ICQ").DropDownMenu).MenuItems.Cast<MenuItem>().Single(m => m.Text == "[plug.SearchEm]menu1").MenuItems[0].PerformClick(); app.Form.iPanel.Enabled = true; });
+		Tap("SOL_ToolBarSmile");
+		Assert.DoesNotContain(Application.OpenForms.Cast<Form>(), f => f is SmilesForm);
+		Assert.True(app.Form.iPanel.Enabled, "the keyboard is off with no picker");
 		OpenBob();
 		app.Run(delegate { Bob.iface.stb.Text = "hi"; });
 		Tap("SOL_ToolBarSmile");
 		Form picker = Application.OpenForms.Cast<Form>().Single(f => f is SmilesForm);
+		Assert.False(app.Form.iPanel.Enabled);
 		app.Run(delegate
 		{
 			// The picker spans the window right under the toolbar on top, with the whole grid.
@@ -235,8 +242,12 @@ public class PluginJobTests : IDisposable
 			foreach (int c in new[] { 0, cols - 1 })
 				typeof(Control).GetMethod("OnMouseUp", Private).Invoke(picker, new object[] { new MouseEventArgs(MouseButtons.Left, 1, left + 1 + c * side + side / 2, side / 2, 0) });
 			Assert.Equal("hi :)  :-D ", Bob.iface.stb.Text);
-			picker.Close();
 		});
+		// A second tap closes the picker, and the keyboard is up again.
+		Tap("SOL_ToolBarSmile");
+		Assert.DoesNotContain(picker, Application.OpenForms.Cast<Form>());
+		Assert.True(app.Form.iPanel.Enabled, "the keyboard stays off after the picker");
+		app.Run(delegate { app.Form.iPanel.Enabled = sip; });
 		Send(Bob, Bob.iface.stb.Text);
 		bob.Wait<dalreNorMessage>(m => m.msgtext.StartsWith("hi"));
 		Assert.Contains("hi |(0)|  |(13)|", Log(Bob));

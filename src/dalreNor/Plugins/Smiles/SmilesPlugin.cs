@@ -156,6 +156,10 @@ namespace dalreNor.Plugins.Smiles
 			{
 				if (item.FunctionName == "SOL_ToolBarSmile")
 				{
+					// Only a click that opens a picker (none shown, a contact's tab) saves and
+					// disables the input panel; closing the picker restores it.
+					if (!_isShown && _mainForm.tabControl.Selected.Tag is ContactItem)
+					{
 						if (_iPanel != null)
 						{
 							// Saved before disabling so that closing the picker can restore the
@@ -165,6 +169,7 @@ namespace dalreNor.Plugins.Smiles
 						}
 						else
 							_wasSIPEnabled = false;
+					}
 
 					fenlerenTabItem tp = _mainForm.tabControl.Selected as fenlerenTabItem;
 					object tag = tp.Tag;
