@@ -159,6 +159,7 @@ namespace dalreNor.Plugins.Smiles
             e.Graphics.DrawImage(bmp, 0, 0);
             bmp.Dispose();
             gr.Dispose();
+            pn.Dispose();
 
 			base.OnPaint (e);
 		}

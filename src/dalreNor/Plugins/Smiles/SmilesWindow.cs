@@ -52,9 +52,9 @@ namespace dalreNor.Plugins.Smiles
             this._smWidth = 24 + (this._scWidth - this._cols * 24) / this._cols;
             this._smHeight = this._smWidth;
                         
-            // The strip is read as 28 icons of 24 pixels; rows are whole rows only, so any
-            // remainder is not drawn.
-            this._rows = 28 / this._cols;
+            // The strip is read as 28 icons of 24 pixels; rows round up, so a partial last row is
+            // drawn too.
+            this._rows = (28 + this._cols - 1) / this._cols;
         }
 
         protected override void OnPaint(PaintEventArgs e)
@@ -91,6 +91,7 @@ namespace dalreNor.Plugins.Smiles
             e.Graphics.DrawImage(bmp, 0, 0);
             bmp.Dispose();
             g.Dispose();
+            p.Dispose();
             base.OnPaint(e);
         }
     }
