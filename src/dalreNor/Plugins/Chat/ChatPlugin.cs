@@ -356,7 +356,9 @@ namespace dalreNor.Plugins.Chat
 				this.last_use_smiles = dalreNor.Core.ConfigParser.Instance.ReadBoolValue( "newchat_use_smiles", false );
 
 				// создаем вкладку
-				SizeF size = tab_control.CreateGraphics().MeasureString("#", tab_control.Font);
+				Graphics g = tab_control.CreateGraphics();
+				SizeF size = g.MeasureString("#", tab_control.Font);
+				g.Dispose();
 				// The spacing is a third of one text line's height. For example, a 14-pixel line
 				// gives (14+1)/3 = 5 pixels.
 				int gap = (int)(size.Height+1) / 3;
@@ -373,9 +375,11 @@ namespace dalreNor.Plugins.Chat
 				// панелька с выпадающим списком - пресетом
 				Label preset_label = new Label();
 				preset_label.Text = dalreNor.Core.ConfigParser.Instance.GetLangValue( "[plug.newchat]preset" ) + ": ";
-				preset_label.Width = (int)( opt_view.CreateGraphics().MeasureString(
+				g = opt_view.CreateGraphics();
+				preset_label.Width = (int)( g.MeasureString(
 						preset_label.Text,
 						preset_label.Font).Width + 4 );
+				g.Dispose();
 				preset_label.Top = gap;
 				preset_label.Left = gap;
 
