@@ -222,10 +222,17 @@ public class PluginJobTests : IDisposable
 	{
 		Set("interface_viewstyle_current", "New Chat", "newchat_use_smiles", "True");
 		IcqPeer bob = Peer("100002");
+		// The keyboard is up. On the search tab, no contact's, the button opens no picker and keeps it up.
+		bool sip = app.Form.iPanel.Enabled;
+		app.Run(delegate { ((Menu)Button("ICQ").DropDownMenu).MenuItems.Cast<MenuItem>().Single(m => m.Text == "[plug.SearchEm]menu1").MenuItems[0].PerformClick(); app.Form.iPanel.Enabled = true; });
+		Tap("SOL_ToolBarSmile");
+		Assert.DoesNotContain(Application.OpenForms.Cast<Form>(), f => f is SmilesForm);
+		Assert.True(app.Form.iPanel.Enabled, "the keyboard is off with no picker");
 		OpenBob();
 		app.Run(delegate { Bob.iface.stb.Text = "hi"; });
 		Tap("SOL_ToolBarSmile");
 		Form picker = Application.OpenForms.Cast<Form>().Single(f => f is SmilesForm);
+		Assert.False(app.Form.iPanel.Enabled);
 		app.Run(delegate
 		{
 			// The picker spans the window right under the toolbar on top, with the whole grid.
@@ -235,8 +242,12 @@ public class PluginJobTests : IDisposable
 			foreach (int c in new[] { 0, cols - 1 })
 				typeof(Control).GetMethod("OnMouseUp", Private).Invoke(picker, new object[] { new MouseEventArgs(MouseButtons.Left, 1, left + 1 + c * side + side / 2, side / 2, 0) });
 			Assert.Equal("hi :)  :-D ", Bob.iface.stb.Text);
-			picker.Close();
 		});
+		// A second tap closes the picker, and the keyboard is up again.
+		Tap("SOL_ToolBarSmile");
+		Assert.DoesNotContain(picker, Application.OpenForms.Cast<Form>());
+		Assert.True(app.Form.iPanel.Enabled, "the keyboard stays off after the picker");
+		app.Run(delegate { app.Form.iPanel.Enabled = sip; });
 		Send(Bob, Bob.iface.stb.Text);
 		bob.Wait<dalreNorMessage>(m => m.msgtext.StartsWith("hi"));
 		Assert.Contains("hi |(0)|  |(13)|", Log(Bob));
@@ -296,6 +307,10 @@ public class PluginJobTests : IDisposable
 		Func<string, dalreNorMessage> answer = text => { carol.Clear(); carol.C.SendMessage("100001", text, false); return carol.Wait<dalreNorMessage>(m => m.frommsg.uin == "100001"); };
 		Func<string> log = () => Log((ContactItem)Cfg.cList["100003"] ?? new ContactItem());
 		Assert.Equal("Please, type 'antispam' to pass through my anti-spam filter", answer("buy pills").msgtext);
+		// Deleted by the user while its message is held, the sender writes again and is held anew.
+		app.Run(delegate { typeof(gsForm).GetMethod("DeleteContact", Private).Invoke(app.Form, new[] { Cfg.cList["100003"] }); });
+		Assert.False(Cfg.cList.ContainsKey("100003"));
+		Assert.StartsWith("Please, type", answer("buy more").msgtext);
 		Assert.Equal("Spamers - must die! :)", answer("no").msgtext);
 		Assert.True(Wait(() => !Cfg.cList.ContainsKey("100003")));
 
@@ -305,6 +320,7 @@ public class PluginJobTests : IDisposable
 		Assert.True(Wait(() => log().Contains("ok antispam")), log());
 		Assert.Contains("buy again", log());
 		Assert.DoesNotContain("buy pills", log());
+		Assert.DoesNotContain("buy more", log());
 	}
 
 	[Fact]
@@ -320,6 +336,43 @@ public class PluginJobTests : IDisposable
 			// Auto-reconnect is off: only the dialer logs in again, and only through a known connection.
 			Assert.Equal(connection == first, Wait(() => Icq.ic.isOnline, 3000));
 		}
+
+		// Two protocols fail before the dial completes: each is connected again, not only the last.
+		Set("dialer_connection", first);
+		Counter[] two = { new Counter(), new Counter() };
+		try
+		{
+			for (int i = 0; i < two.Length; i++) Global.InstalledProtocols.Add("P" + i, two[i]);
+			// The dial is on another thread and may end between the two errors, so the pair is sent ten times.
+			for (int n = 1; n <= 10; n++)
+			{
+				for (int i = 0; i < two.Length; i++)
+					Global.NotifyQueue.onNetworkError(new dalreNorNetworkErrorMessage { protocol = "P" + i, status = dalreNorNetworkStatus.NetworkError });
+				Assert.True(Wait(() => two.All(p => p.Connects >= n), 3000), "a protocol was not connected again");
+			}
+		}
+		finally
+		{
+			for (int i = 0; i < two.Length; i++) Global.InstalledProtocols.Remove("P" + i);
+		}
+	}
+
+	// A protocol that only counts its connects.
+	class Counter : dalreNorProtocolPlugin
+	{
+		public int Connects;
+		public void Connect() { Interlocked.Increment(ref Connects); }
+		public bool Connected() { return false; }
+		public void SrvDisconnect(bool normal) { }
+		public void RequestInfo(ContactItem ci) { }
+		public void RequestAuth(ContactItem ci, string reason) { }
+		public void SendAuthReply(ContactItem ci, string reason, bool val) { }
+		public string GetProtocolID() { return "P"; }
+		public void SaveContact(ContactItem ci) { }
+		public void RemoveContact(ContactItem ci) { }
+		public void Start() { }
+		public void Stop() { }
+		public string Name() { return "P"; }
 	}
 
 	[Fact]
