@@ -91,7 +91,7 @@ namespace dalreNor.Controls.fenlerenView{
 		protected Graphics _last_paint;
 		private int paint_blocks_count = 0;
 		private int paint_blocks_offset = 0;
-		private fenlerenViewBlock[] out_blocks = new fenlerenViewBlock[512]; //Max Block for Paint
+		private fenlerenViewBlock[] out_blocks = new fenlerenViewBlock[512]; //Blocks of the last paint; OnPaint makes it as long as blocks
 
 		private int _items_height;
 		private int _lines_count;
@@ -204,8 +204,15 @@ namespace dalreNor.Controls.fenlerenView{
 
 		}
 
-		~fenlerenView ()
+		protected override void Dispose(bool disposing)
 		{
+			// The finalizer (disposing false) runs on its own thread, where the buffers may never
+			// have been made; it frees nothing here. Dispose, on the UI thread, frees all.
+			if (!disposing)
+			{
+				base.Dispose(disposing);
+				return;
+			}
 			if (this.anim_thread != null)
 			{
 				try
@@ -239,7 +246,7 @@ namespace dalreNor.Controls.fenlerenView{
 			this.timer.Dispose();
 			try
 			{
-				base.Dispose();
+				base.Dispose(disposing);
 			}
 			catch
 			{}
@@ -272,6 +279,8 @@ namespace dalreNor.Controls.fenlerenView{
 			mouseClickEventData_1.X = this._currentmove.X;
 			mouseClickEventData_1.Y = this._currentmove.Y;
 			mouseClickEventData_1.block = this.GetBlockAtPos(this._currentmove.X,this._currentmove.Y,ref mouseClickEventData_1.BlockID);
+			if (this.onmgsViewPopupMenu != null)
+				onmgsViewPopupMenu(this,mouseClickEventData_1);
 		}
         
 		public bool AnimationEnabled 
@@ -290,11 +299,6 @@ namespace dalreNor.Controls.fenlerenView{
 				{
 					if (this.anim_thread!=null)
 					{
-						try
-						{this._anim_enabled = false;}
-						catch
-						{}
-						this.anim_thread = null;
 						return;
 					}
 					anim_thread = new System.Threading.Thread(new System.Threading.ThreadStart(AnimThreadWork));
@@ -305,13 +309,13 @@ namespace dalreNor.Controls.fenlerenView{
 				}
 				else
 				{
-					if (this.anim_thread == null)
+					if (this.anim_thread != null)
 					{
-						anim_thread = new System.Threading.Thread(new System.Threading.ThreadStart(AnimThreadWork));
-						this._anim_enabled = true;
-						this.anim_thread.IsBackground = true;
-						this.anim_thread.Priority = System.Threading.ThreadPriority.Lowest;
-						this.anim_thread.Start ();
+						try
+						{this._anim_enabled = false;}
+						catch
+						{}
+						this.anim_thread = null;
 					}
 				}
 
@@ -666,6 +670,7 @@ namespace dalreNor.Controls.fenlerenView{
 		protected override void OnPaint(PaintEventArgs e)
 		{
 			this.paint_blocks_count = 0;
+			this.paint_blocks_offset = 0;
 			this.anim_blocks.Clear(); 
 			this._last_paint = e.Graphics;
 
@@ -681,6 +686,8 @@ namespace dalreNor.Controls.fenlerenView{
 			int currentheight = this.TopPaintOffset;
 
 			int icount = this.blocks.Count;
+			if (this.out_blocks.Length < icount)
+				this.out_blocks = new fenlerenViewBlock[icount];
 			int vscroll_value = 0;
 			
 			bool flag_find_vs = this.vs.Value > 0;
@@ -892,7 +899,7 @@ namespace dalreNor.Controls.fenlerenView{
 			set 
 			{
 				this.vs.Width = value;
-				this.SetSize (this.ClientRectangle);
+				this.SetSize (this.Bounds);
 			}
 
 		}

@@ -116,7 +116,7 @@ namespace dalreNor.Controls.fenlerenView {
                 if (!node.IsGroup ) {
                     fenlerenViewTreeNode info_node = null;
                     // Finds the next visible node after a contact. If none is visible, info_node
-                    // is still the last node checked.
+                    // is still the last node checked, and the contact gets a row of its own.
                     int ic = i + 1;
                     while (ic < items.Count) {
                         info_node = items[ic];
@@ -125,7 +125,7 @@ namespace dalreNor.Controls.fenlerenView {
                     }
                     // Two contacts at the same or a deeper level are shown side by side in one
                     // row, and both are consumed by moving i past the partner.
-                    if (null != info_node && !info_node.IsGroup && info_node.Level >= node.Level) {
+                    if (null != info_node && info_node.Visible && !info_node.IsGroup && info_node.Level >= node.Level) {
                         if (node.Level == 0) {
                             templates[TemplateID].CalcModule(
                                          new object[] { 2, node, info_node },

@@ -172,7 +172,7 @@ namespace dalreNor.Controls.fenlerenView
             try
             {
                 BlockClick -= new fenlerenViewOnClick(fenlerenViewTree_BlockClick);
-                Dispose();
+                Dispose(false);
             }
             catch
             {
@@ -539,12 +539,13 @@ namespace dalreNor.Controls.fenlerenView
             //5. Space | Num_0--------------------------------------
             else if ((e.KeyCode == Keys.Space) | (e.KeyCode == Keys.D0))
             {
-                // Space or 0 on a child row selects its parent and collapses it. On a top-level
-                // row parent is null.
+                // Space or 0 on a child row selects its parent and collapses it. A top-level row
+                // has no parent and is left as it is.
                 if (_SelectedNode == null) return;
                 if (_SelectedNode.IsGroup) return;
                 fenlerenViewTreeNode n = _SelectedNode.parent;
-                _SelectedNode = _SelectedNode.parent;
+                if (n == null) return;
+                SelectedNode = n;
                 SetCollapsedStatus(n);
             }
 

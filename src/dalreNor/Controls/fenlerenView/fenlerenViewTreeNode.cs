@@ -148,7 +148,7 @@ namespace dalreNor.Controls.fenlerenView
                 else
                 {
                     _image_second = string.Empty;
-                    Nodes.parent.owner.RefreshItems();
+                    if (Nodes != null) Nodes.parent.owner.RefreshItems();
                 }
             }
         }
@@ -166,7 +166,7 @@ namespace dalreNor.Controls.fenlerenView
                     int x = value - (y * _image_line_count);
                     _image_third = "*IMG" + x.ToString() + "," + y.ToString();
                 }
-                Nodes.parent.owner.RefreshItems();
+                if (Nodes != null) Nodes.parent.owner.RefreshItems();
             }
         }
 
@@ -252,8 +252,8 @@ namespace dalreNor.Controls.fenlerenView
         #region VisibleChildCount property
 
         /// <summary>
-        /// Counts RVisible rows after this one until one at the same level, so a lower-level row
-        /// does not end the count.
+        /// Counts RVisible rows after this one until one whose Level is not deeper than this
+        /// node's, so only this node's own rows are counted.
         /// </summary>
         public int VisibleChildCount
         {
@@ -266,7 +266,7 @@ namespace dalreNor.Controls.fenlerenView
                 int res = 0;
                 while (i < Nodes.Count)
                 {
-                    if (Nodes[i].Level == Level) return res;
+                    if (Nodes[i].Level <= Level) return res;
                     if (Nodes[i].RVisible) res++;
                     i++;
                 }
@@ -295,7 +295,7 @@ namespace dalreNor.Controls.fenlerenView
             int i = Nodes.GetIndex(this);//получаем свой Node в общей колекции
 
             // если строка последняя, то просто добавляем
-            if (i == Nodes.Count - 1) return Nodes.Add(node);
+            if (i == Nodes.Count - 1) return Nodes.InsertAt(i + 1, node);
 
             // если строка не последняя, то вставляем перед любым Node на том же, или ниже (т.е выше) уровне
 
@@ -305,9 +305,9 @@ namespace dalreNor.Controls.fenlerenView
             {
                 while (i < Nodes.Count)
                 {
-                    // Sorting only walks this node's siblings, stopping at a group or a top-level
-                    // row.
-                    if ((Nodes[i].IsGroup == true) | (Nodes[i].parent == null))
+                    // Sorting only walks this node's own rows, stopping at a group, a top-level row
+                    // or a row at this node's level or higher.
+                    if ((Nodes[i].IsGroup == true) | (Nodes[i].parent == null) | (Nodes[i].Level <= Level))
                         break;
                     if (CompareStringsMax(node.Text, Nodes[i].Text) == true) i++;
                     else

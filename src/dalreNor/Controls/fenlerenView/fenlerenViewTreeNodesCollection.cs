@@ -82,8 +82,9 @@ namespace dalreNor.Controls.fenlerenView
 				return _elems.Add(node);
 
 			// A group goes in front of the first visible group for which
-			// CompareStringsMax(node.Text, other.Text) returns false. Hidden groups and non-group
-			// nodes are passed over, and if no group qualifies the new group goes to the front.
+			// CompareStringsMax(node.Text, other.Text) returns false. Hidden groups and the groups'
+			// rows are passed over; if no group qualifies, the new group goes after the last group's
+			// rows, in front of the first top-level row, or at the end.
 			if (node.IsGroup) // first make list of groups sorted
 			{
 				for (i = 0; i < _elems.Count; i++)
@@ -98,10 +99,10 @@ namespace dalreNor.Controls.fenlerenView
 							}
 						}
 					}
+					else if (this[i].Level == 0) break;
 				}
 				// no bigger visible group found
-				_elems.Insert(0, node);
-				return 0;
+				return InsertAt(i, node);
 			}
 
 			// if this is not the group do some tricks
