@@ -727,8 +727,10 @@ namespace dalreNor.Controls.fenlerenView{
 					{
 						vscroll_value++;
 						// When this increment reaches vs.Value, the next block is the first one
-						// painted.
+						// painted, and its index is kept as the offset.
 						flag_find_vs = vscroll_value < this.vs.Value;
+						if (!flag_find_vs)
+							this.paint_blocks_offset = i + 1;
 						continue;
 					}
 				}
