@@ -10,6 +10,7 @@ using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
+using dalreNor.Controls.fenlerenView;
 using dalreNor.Core;
 using dalreNor.Interface;
 using dalreNor.Plugins.icq;
@@ -224,6 +225,39 @@ public class ContactListJobTests : IDisposable
 		});
 		Assert.False(on.iface.node.Visible);
 		Assert.True(off.iface.node.Visible);
+	}
+
+	[Fact]
+	public void GroupsAndContactsKeepTheirPlaces()
+	{
+		// Groups in name order, each with its own contacts under it, and the contacts outside a
+		// group after them.
+		string cdb = Path.GetTempFileName();
+		File.WriteAllText(cdb, "Alpha;900101;Zed;1;0;11;ICQ;\r\nBeta;900102;Amy;2;0;12;ICQ;\r\nAlpha;900103;Yan;1;0;13;ICQ;\r\nGamma;900104;Cat;3;0;14;ICQ;\r\nBeta;900105;Bob;2;0;15;ICQ;\r\n;900106;Top;0;0;16;ICQ;\r\n;900107;Zoe;0;0;17;ICQ;\r\n");
+		fenlerenViewTree tree = app.Form.treeView;
+		string order = null;
+		app.Run(delegate
+		{
+			Field<ContactList>("cl").LoadContactsFromFile(cdb);
+			Field<ContactList>("cl").LoadList(ConfigParser.Instance.cList, tree, false, false);
+			order = string.Join(" ", Enumerable.Range(0, tree.Nodes.Count).Select(i => tree.Nodes[i].Text));
+		});
+		File.Delete(cdb);
+		Assert.Equal("<b>Alpha</b> Yan Zed <b>Beta</b> Amy Bob <b>Gamma</b> Cat Top Zoe", order);
+
+		// Filtered to "Top", the contact has a row of its own, and Space there (it has no group)
+		// keeps it selected.
+		fenlerenViewTreeNode top = ((ContactItem)ConfigParser.Instance.cList["900106"]).iface.node;
+		app.Run(delegate
+		{
+			TextBox box = Field<TextBox>("FilterTextBox");
+			box.Text = "Top";
+			typeof(gsForm).GetMethod("FilterTB_KeyUp", Private).Invoke(app.Form, new object[] { box, new KeyEventArgs(Keys.Return) });
+			tree.SelectedNode = top;
+			typeof(Control).GetMethod("OnKeyUp", Private).Invoke(tree, new object[] { new KeyEventArgs(Keys.Space) });
+		});
+		Assert.True(top.blocks[top.blocks.Count - 1].HOffset > 0, "the row is shared with a hidden contact");
+		Assert.Same(top, tree.SelectedNode);
 	}
 
 	/// <summary>Logs the program's ICQ client in to a local server as uin by the status menu.</summary>

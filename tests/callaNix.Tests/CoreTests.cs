@@ -51,6 +51,33 @@ class TapSettings : fenlerenViewTreeSettings
 	}
 }
 
+/// <summary>A view whose protected input and paint handlers, scroll bar and buffer the tests reach.</summary>
+class TapView : fenlerenView
+{
+	public TapView(Rectangle size) : base(size, true) { }
+
+	public VScrollBar Bar { get { return vs; } }
+	public Bitmap Buffer { get { return bmp_buffer; } }
+
+	public void Paint()
+	{
+		using (Bitmap b = new Bitmap(Width, Height))
+		using (Graphics g = Graphics.FromImage(b))
+			OnPaint(new PaintEventArgs(g, new Rectangle(0, 0, Width, Height)));
+	}
+
+	public void Press(int x, int y)
+	{
+		OnMouseDown(new MouseEventArgs(MouseButtons.Left, 1, x, y, 0));
+	}
+
+	public void Tap(int x, int y)
+	{
+		Press(x, y);
+		OnMouseUp(new MouseEventArgs(MouseButtons.Left, 1, x, y, 0));
+	}
+}
+
 [Collection("Program")]
 public class CoreTests
 {
@@ -127,6 +154,123 @@ public class CoreTests
 			t.SelectedNode = t.Row("").node;
 			t.Key(Keys.Enter);
 			Assert.Equal(controls, t.Controls.Count);
+		});
+	}
+
+	[Fact]
+	public void HoldOpensThePopupMenu()
+	{
+		TapView v = null;
+		int popups = 0;
+		program.Run(delegate
+		{
+			v = new TapView(new Rectangle(0, 0, 240, 320));
+			v.OnPopupMenu += delegate { popups++; };
+			v.Press(10, 10);
+		});
+		Thread.Sleep(1000);
+		program.Run(delegate { v.Dispose(); });
+		Assert.Equal(1, popups);
+	}
+
+	[Fact]
+	public void AnimationTurnsOnAndOff()
+	{
+		program.Run(delegate
+		{
+			TapView v = new TapView(new Rectangle(0, 0, 240, 320));
+			v.AnimationEnabled = false;
+			Assert.False(v.AnimationEnabled);
+			v.AnimationEnabled = true;
+			v.AnimationEnabled = true;
+			Assert.True(v.AnimationEnabled);
+			v.AnimationEnabled = false;
+			Assert.False(v.AnimationEnabled);
+			v.Dispose();
+		});
+	}
+
+	[Fact]
+	public void PaintFindsBlocksAfterScrollingAndWhenMany()
+	{
+		program.Run(delegate
+		{
+			// Scrolled down, and back to the top, a tap reports the id of the block it hits.
+			TapView v = new TapView(new Rectangle(0, 0, 240, 100));
+			for (int i = 0; i < 30; i++)
+				v.AddItem("line " + i, 0, Color.Black, Color.White);
+			int id = -2;
+			fenlerenViewBlock hit = null;
+			v.BlockClick += delegate(object s, fenlerenViewClickData e) { id = e.BlockID; hit = e.block; };
+			foreach (int line in new int[] { 5, 0 })
+			{
+				v.Bar.Value = line;
+				v.Paint();
+				v.Tap(10, 5);
+				Assert.Same(v.blocks[id], hit);
+			}
+
+			// A screen of 600 small blocks is painted whole.
+			TapView many = new TapView(new Rectangle(0, 0, 240, 320));
+			for (int i = 0; i < 600; i++)
+				many.blocks.Add(new fenlerenViewBlock { Type = fenlerenViewBlockType.Custom, Text = "", ClientRectangle = new Rectangle(i % 30 * 8, 0, 8, 8), HOffset = i % 30 == 29 ? 8 : 0 });
+			many.Paint();
+			Assert.True(many.IsPaintedBlock(many.blocks[599]));
+		});
+	}
+
+	[Fact]
+	public void ScrollBarWidthKeepsThePlace()
+	{
+		program.Run(delegate
+		{
+			TapView v = new TapView(new Rectangle(10, 20, 200, 300));
+			v.ScrollBarWidth = 20;
+			Assert.Equal(new Rectangle(10, 20, 200, 300), v.Bounds);
+		});
+	}
+
+	static void MakeUnsizedView()
+	{
+		new fenlerenView();
+	}
+
+	[Fact]
+	public void ViewIsFreedByDisposeNotByItsFinalizer()
+	{
+		// A view never sized has no buffers; its finalizer must not touch them.
+		program.Run(MakeUnsizedView);
+		GC.Collect();
+		GC.WaitForPendingFinalizers();
+		program.Run(delegate
+		{
+			TapView v = new TapView(new Rectangle(0, 0, 240, 320));
+			v.Dispose();
+			Assert.Throws<ArgumentException>(() => v.Buffer.Width);
+		});
+	}
+
+	[Fact]
+	public void TreeChildStaysUnderItsParent()
+	{
+		program.Run(delegate
+		{
+			fenlerenViewTree t = new fenlerenViewTree(new Rectangle(0, 0, 240, 320), 16);
+			t.Images = new Bitmap(256, 16);
+			fenlerenViewTreeNode g1 = new fenlerenViewTreeNode { Text = "G1", IsGroup = true }, g2 = new fenlerenViewTreeNode { Text = "G2", IsGroup = true };
+			fenlerenViewTreeNode a = new fenlerenViewTreeNode { Text = "A" }, b = new fenlerenViewTreeNode { Text = "B" }, c = new fenlerenViewTreeNode { Text = "C" }, z = new fenlerenViewTreeNode { Text = "Z" };
+			t.Nodes.Add(g1);
+			g1.Add(a);
+			g1.Add(b);
+			t.Nodes.Add(g2);
+			g2.Add(c);
+			// A node made ready before it is added: its image set, then a child of A, which has a
+			// sibling after it.
+			z.ThirdImageIndex = 3;
+			a.Add(z);
+			Assert.Equal(t.Nodes.GetIndex(a) + 1, t.Nodes.GetIndex(z));
+			Assert.Equal(1, a.VisibleChildCount);
+			Assert.Equal(0, b.VisibleChildCount);
 		});
 	}
 }
