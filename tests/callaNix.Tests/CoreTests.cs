@@ -168,9 +168,8 @@ public class CoreTests
 			v.OnPopupMenu += delegate { popups++; };
 			v.Press(10, 10);
 		});
-		Thread.Sleep(1000);
+		Assert.True(ProgramFixture.WaitFor(() => popups == 1), "no popup menu after a held press");
 		program.Run(delegate { v.Dispose(); });
-		Assert.Equal(1, popups);
 	}
 
 	[Fact]
