@@ -56,7 +56,7 @@ namespace ExtControls
         private int last_mouse_x=0;
         private int last_mouse_y=0;
         private int border_width;
-        private int curr_item_index;
+        private int curr_item_index = -1;
         private ChatSmilesData smiles=null;
         private string hint_text = null;
         private Point hint_point;
@@ -284,6 +284,8 @@ namespace ExtControls
         public void DeleteMessage(int index) 
         {
             items.RemoveAt(index);
+            if (curr_item_index >= items.Count) curr_item_index = items.Count - 1;
+            selection.used = false;
             CalculateCoordinates();
             SetScrollbarValues();
             BufferedInvalidate();
@@ -352,6 +354,7 @@ namespace ExtControls
             m.ParseAndAddText(text, gr, width, this, Element.ElType.Other, text_font, smiles_enabled);
             // Every added part ends with a line break, so concatenated parts start on a new line.
             m.AddLF(true);
+            gr.Dispose();
 
             if (add) 
                 items.Add(m);
@@ -368,7 +371,7 @@ namespace ExtControls
         /// +1. If the current message runs off the screen in the direction of travel, the view
         /// scrolls by SmallChange and the current message stays. Otherwise the next message becomes
         /// current. A message shorter than the view is brought into view; a taller one scrolls by a
-        /// tenth of the view height.
+        /// tenth of the view height. Scrolling up stops at the top.
         /// </summary>
         public void Scroll(int offset) 
         {
@@ -402,7 +405,7 @@ namespace ExtControls
             if (fast_virt) 
             {
                 if (!scroll_bar.Enabled) return;
-                scroll_bar.Value += scroll_bar.SmallChange * offset;
+                scroll_bar.Value = Math.Max(0, scroll_bar.Value + scroll_bar.SmallChange * offset);
             }
             else 
             {
@@ -417,7 +420,7 @@ namespace ExtControls
                 if (c4 < height) 
                     AdjustViewPoint();
                 else 
-                    scroll_bar.Value += offset * height / 10;
+                    scroll_bar.Value = Math.Max(0, scroll_bar.Value + offset * height / 10);
             }       
         }
 
@@ -504,7 +507,7 @@ namespace ExtControls
                 paint_locked = true;
             }
             if (!scroll_bar.Enabled) return;
-            scroll_bar.Value = scroll_bar.Maximum;
+            scroll_bar.Value = scroll_bar.Maximum - scroll_bar.LargeChange + 1;
         }
 
         private static void EvtCopyText(object sender, EventArgs e) 
@@ -586,7 +589,9 @@ namespace ExtControls
                     case ChatSelectType.Text: 
                         if (!popup_menu) 
                         {
-                            Boolean got_pos = items[index].CalcSelData(CreateGraphics(), x, crd - coords1[index], this, ref click_sel_pos);
+                            Boolean got_pos;
+                            using (Graphics g = CreateGraphics())
+                                got_pos = items[index].CalcSelData(g, x, crd - coords1[index], this, ref click_sel_pos);
                             if (got_pos) 
                             {
                                 click_sel_pos.message = index;
@@ -732,7 +737,9 @@ namespace ExtControls
             {
                 SelectionData pos;
                 pos = new SelectionData();
-                Boolean got_pos = items[index].CalcSelData(CreateGraphics(), x, crd - coords1[index], this, ref pos);
+                Boolean got_pos;
+                using (Graphics g = CreateGraphics())
+                    got_pos = items[index].CalcSelData(g, x, crd - coords1[index], this, ref pos);
                 if (got_pos)
                 {
                     pos.message = index;
@@ -893,6 +900,7 @@ namespace ExtControls
                 if (use_delim)
                     curr++;
             }        
+            gr.Dispose();
         }
 
         public void AddVisibleObject(int left, int top, int right, int bottom, string text, ChatControlObj.OnClickD on_click) 
@@ -909,7 +917,8 @@ namespace ExtControls
         {
             hint_point = new Point(left + x, top + y);
             hint_text = text;
-            ShowHint(CreateGraphics());
+            using (Graphics g = CreateGraphics())
+                ShowHint(g);
         }
 
         /// <summary>
@@ -1029,10 +1038,10 @@ namespace ExtControls
         {
             if (paint_locked) return;
             Bitmap bm = GetBitmap(GetGrWidth(), GetGrHeight());
-            Graphics gr_off = Graphics.FromImage(bm);
-            PaintOnGraphics(gr_off);
-            Graphics gr_this = CreateGraphics();
-            gr_this.DrawImage(bm, 0, 0);
+            using (Graphics gr_off = Graphics.FromImage(bm))
+                PaintOnGraphics(gr_off);
+            using (Graphics gr_this = CreateGraphics())
+                gr_this.DrawImage(bm, 0, 0);
         }
 
         /// <summary>
@@ -1248,7 +1257,8 @@ namespace ExtControls
 
         /// <summary>
         /// Every 200 ms during a drag, scrolls by SmallChange when the pointer is above or below
-        /// the control. The selection is then extended to the newly exposed text.
+        /// the control, stopping at the top and not while the scroll bar is disabled. The selection
+        /// is then extended to the newly exposed text.
         /// </summary>
         private void SelTimerTick(object sender, EventArgs e)
         {
@@ -1257,7 +1267,8 @@ namespace ExtControls
                 scroll_val-=scroll_bar.SmallChange;
             if (last_mouse_y > Height) 
                 scroll_val+=scroll_bar.SmallChange;
-            if (scroll_bar.Value != scroll_val) 
+            if (scroll_val < 0) scroll_val = 0;
+            if (scroll_bar.Enabled && scroll_bar.Value != scroll_val) 
             {
                 scroll_bar.Value=scroll_val;
                 ProcessMouseMove(last_mouse_x, last_mouse_y);

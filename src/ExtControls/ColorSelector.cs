@@ -237,8 +237,11 @@ namespace ExtControls
 
 			Color base_color = (Color)colors[2*cbxBaseColor.SelectedIndex+1];
 
-			// The offset is parsed from the combo's text, not from its selected item.
-			int gamma = Convert.ToInt32(cbxGamma.Text);
+			// The offset is parsed from the combo's text, not from its selected item; a text that
+			// is no number counts as 0.
+			int gamma;
+			if(!Int32.TryParse(cbxGamma.Text, out gamma))
+				gamma = 0;
 			return ColorFromColorAndGamma(base_color,gamma);
 		}
 

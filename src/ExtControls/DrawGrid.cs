@@ -127,7 +127,7 @@ namespace ExtControls
 				// meaningful.
 				rowHeights = check_int_array_len(rowHeights, rowCount);
 	            if (this.row >= rowCount)
-                    this.row = rowCount;
+                    this.row = rowCount-1;
 				// Only new rows get the default height; existing heights survive a shrink followed
 				// by a regrow only if the array was not reallocated.
 				if (rowCount > old)
@@ -150,8 +150,8 @@ namespace ExtControls
 	            int old = colCount;
 	            colCount = value;
 	            colWidths = check_int_array_len(colWidths, colCount);
-                // Clamps to colCount, one past the last column, not colCount-1.
-                if (col >= colCount) col = colCount;
+                // Clamps to the last column.
+                if (col >= colCount) col = colCount-1;
 	            if (colCount > old)
 		            for (int i=old; i<colCount; i++)
 			            colWidths[i] = defaultColWidth;
@@ -288,7 +288,9 @@ namespace ExtControls
 	        }
 	        if ((visWidth > 0) && (leftCol != 0)) {
 		        vColCount = 0;
+		        visWidth = getVisWidth();
 		        for ( int i=colCount-1 ; i>=0; i--) {
+		            if (visWidth <= 0) break;
 		            visWidth -= colWidths[i];
 		            if (showGridLines)
 			            visWidth--;
@@ -596,7 +598,8 @@ namespace ExtControls
 	                break;
                 // Each line sits in the extra pixel after a row; drawn only for rows that end
                 // inside the visible height.
-                g.DrawLine(lines_pen, 0, rowtp-1, maxcolx-1, rowtp-1);
+                if (showGridLines)
+                    g.DrawLine(lines_pen, 0, rowtp-1, maxcolx-1, rowtp-1);
             }
             coltp = 0;
             for ( int cl  = leftCol; cl < colCount; cl++) {
@@ -605,7 +608,8 @@ namespace ExtControls
                     coltp++;
                 if (coltp > vw)
                     break;
-                g.DrawLine(lines_pen, coltp-1, 0, coltp-1, maxrowy-1);
+                if (showGridLines)
+                    g.DrawLine(lines_pen, coltp-1, 0, coltp-1, maxrowy-1);
             }
             if (foundRect) {
                 if (rowSelect) {
@@ -633,7 +637,10 @@ namespace ExtControls
         protected override void OnResize(EventArgs e)
         {
             base.OnResize(e);
+            setVertScrollBarValues(false);
+            setHorizScrollBarValues(false);
             rearangeScrollBars();
+            Invalidate();
         }
         /// <summary>
         /// Left empty so the background is not erased before OnPaint, which fills every pixel

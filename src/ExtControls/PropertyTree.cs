@@ -60,7 +60,8 @@ namespace ExtControls {
 		}
 
 		protected void configureRowHeight(int c1, int c2) {
-            DefaultRowHeight = (int)((c1 * CreateGraphics().MeasureString("#", textFont).Height) / (c2)+0.5);
+            using (Graphics g = CreateGraphics())
+                DefaultRowHeight = (int)((c1 * g.MeasureString("#", textFont).Height) / (c2)+0.5);
         }
 		#region private
 

@@ -19,12 +19,11 @@
 		public int pos;
 
 		/// <summary>
-		/// Equals always returns false, even for an instance compared with itself, and GetHashCode
-		/// is constant; comparisons are meant to go through the operators.
+		/// Equals compares like ==; GetHashCode is constant.
 		/// </summary>
 		public override bool Equals( object obj )
 		{
-			return false;
+			return ( obj is SelectionData ) && SelectionData.IsEqualIntern( this, (SelectionData)obj );
 		}
 		public override int GetHashCode()
 		{
@@ -52,11 +51,8 @@
         }
 		public static bool operator < ( SelectionData v1, SelectionData v2 )
 			{ return SelectionData.IsLessIntern(v1,v2); }
-		/// <summary>
-		/// Returns true for equal values too, since it is just the negation of less than.
-		/// </summary>
 		public static bool operator > ( SelectionData v1, SelectionData v2 )
-			{ return !SelectionData.IsLessIntern(v1,v2); }
+			{ return SelectionData.IsLessIntern(v2,v1); }
 		public static bool operator == ( SelectionData v1, SelectionData v2 )
 			{ return SelectionData.IsEqualIntern(v1,v2); }
 		public static bool operator != ( SelectionData v1, SelectionData v2 )

@@ -507,7 +507,7 @@ namespace ExtControls
                                         new_block, alt_text, true, Element.Pos.Concat, elem_type);
                                     this.elements.Add(elem);
                                     block_start = idx;
-                                    last_ch = cur_ch;
+                                    last_ch = (char)0;
                                     break;
                                 }
                                 --idx;
@@ -670,6 +670,11 @@ namespace ExtControls
             {
                 begin = b_test_idx;
                 end = e_test_idx;
+            }
+            else
+            {
+                // Not a mail address: a later '@' may still start one.
+                FindMailLink(text, at_idx + 1, out begin, out end);
             }
         }
 
