@@ -289,6 +289,55 @@ public class PluginJobTests : IDisposable
 	}
 
 	[Fact]
+	public void NewChatViewShowsTheNewestLinesAndKeepsItsScrollAndSelectionInRange()
+	{
+		foreach (string f in files.Skip(1)) File.Delete(At(f));
+		Set("interface_viewstyle_current", "New Chat", "newchat_sel_message", "False");
+		IcqPeer bob = Peer("100002");
+		bob.C.SendMessage("100001", string.Join("\r\n", Enumerable.Range(1, 60)), false);
+		Assert.True(Wait(() => Log(Bob).Contains("60")), Log(Bob));
+		Action<Control, string, int, int> mouse = (c, e, x, y) => typeof(Control).GetMethod(e, Private).Invoke(c, new object[] { new MouseEventArgs(MouseButtons.Left, 1, x, y, 0) });
+		app.Run(delegate
+		{
+			Control v = Bob.iface.dialog.messagelog.getControl();
+			ScrollBar bar = (ScrollBar)Get(v, "scroll_bar");
+			// The message is taller than the view, which shows its last line at the bottom.
+			int bottom = ((int[])Get(v, "coords2"))[0];
+			Assert.InRange(bottom - bar.Value, 1, v.Height);
+
+			// Dragged a little way from the top, the Up key scrolls back up to the top.
+			bar.Value = 3;
+			typeof(Control).GetMethod("OnKeyDown", Private).Invoke(v, new object[] { new KeyEventArgs(Keys.Up) });
+			Assert.Equal(0, bar.Value);
+
+			// A selection dragged above the view at the top: its auto-scroll stays at the top.
+			mouse(v, "OnMouseDown", 1, 10);
+			mouse(v, "OnMouseMove", v.Width - 30, 10);
+			mouse(v, "OnMouseMove", v.Width - 30, -10);
+			try
+			{
+				// The timer's tick, which would come 200 ms later.
+				typeof(ExtControls.ChatControl).GetMethod("SelTimerTick", Private).Invoke(v, new object[] { null, EventArgs.Empty });
+			}
+			finally
+			{
+				mouse(v, "OnMouseUp", v.Width - 30, -10);
+			}
+			Assert.Equal(0, bar.Value);
+
+			// A tap at the end of a dragged selection keeps it.
+			mouse(v, "OnMouseDown", 1, 10);
+			mouse(v, "OnMouseMove", v.Width - 30, 10);
+			mouse(v, "OnMouseUp", v.Width - 30, 10);
+			string selected = Bob.iface.dialog.messagelog.SelectedText;
+			Assert.DoesNotContain("60", selected);
+			mouse(v, "OnMouseDown", v.Width - 30, 10);
+			mouse(v, "OnMouseUp", v.Width - 30, 10);
+			Assert.Equal(selected, Bob.iface.dialog.messagelog.SelectedText);
+		});
+	}
+
+	[Fact]
 	public void AntiSpamChallengesAnUnknownSenderAndDeliversOnlyAfterTheRightReply()
 	{
 		Set("plug_antispam_enable", "True");
