@@ -108,6 +108,10 @@ namespace ExtControls {
             OnCellClicked(col, row, x, y);
         }
 	    protected override void drawCell(Graphics g, int col, int row, Rectangle rect) {
+			// A paint before buildTree may reach rows of the grid's default count that the tree
+			// does not have yet; they stay blank.
+			if (row >= visibleItems.Count)
+				return;
 			VirtualTreeNode cur = (VirtualTreeNode)visibleItems[row];
 			int textRectX = rect.Left + DefaultRowHeight/6;
 

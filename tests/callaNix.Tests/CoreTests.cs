@@ -213,6 +213,13 @@ public class CoreTests
 			g.ShowGridLines = false;
 			using (Bitmap b = g.Paint())
 				Assert.Equal(Color.White.ToArgb(), b.GetPixel(40, 19).ToArgb());
+
+			// A tree sized, and so painted, before its rows are built draws the rows it has.
+			ExtControls.PropertyTree tree = new ExtControls.PropertyTree();
+			tree.Size = new Size(200, 120);
+			using (Bitmap b = new Bitmap(200, 120))
+			using (Graphics gr = Graphics.FromImage(b))
+				typeof(Control).GetMethod("OnPaint", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(tree, new object[] { new PaintEventArgs(gr, new Rectangle(0, 0, 200, 120)) });
 		});
 	}
 
