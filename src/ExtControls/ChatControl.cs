@@ -99,6 +99,8 @@ namespace ExtControls
         public ChatControl()
         {
             sel_type = ChatSelectType.Message;
+            // No press anchor yet, so a move before the first press selects nothing.
+            click_sel_pos.message = -1;
             // Color edits go through OnColorsChanged, so brushes are rebuilt on the next paint.
             colors=new ChatColors(new ChatColorChangedD(OnColorsChanged));
             scroll_bar = new VScrollBar();

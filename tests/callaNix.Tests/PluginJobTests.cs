@@ -304,6 +304,9 @@ public class PluginJobTests : IDisposable
 			// The message is taller than the view, which shows its last line at the bottom.
 			int bottom = ((int[])Get(v, "coords2"))[0];
 			Assert.InRange(bottom - bar.Value, 1, v.Height);
+			// The pointer passing over it before any press selects nothing: a copy takes the message.
+			mouse(v, "OnMouseMove", v.Width - 30, 10);
+			Assert.EndsWith("59\r\n60", Bob.iface.dialog.messagelog.SelectedText);
 
 			// Dragged a little way from the top, the Up key scrolls back up to the top.
 			bar.Value = 3;
