@@ -937,7 +937,7 @@ namespace dalreNor.Controls.fenlerenView{
 			// ItemNo is the position of the item in items.
 			item.ItemNo = this.items.Count - 1;
 
-			item.CalcItem (this.blocks,this.templates,this.fonts);
+			item.CalcItem (ref this.blocks,ref this.templates,ref this.fonts);
  
 			// CalcItem appends this item's blocks after the previous end, so only the new blocks
 			// are tagged.

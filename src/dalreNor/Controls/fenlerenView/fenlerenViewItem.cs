@@ -63,9 +63,9 @@ namespace dalreNor.Controls.fenlerenView {
         /// <param name="blocks"></param>
         /// <param name="templates"></param>
         /// <param name="fonts"></param>
-        public void CalcItem(ImgsViewBlockCollection blocks,
-                     fenlerenViewTemplateCollection templates,
-                     fenlerenViewFontCollection fonts) {
+        public void CalcItem(ref ImgsViewBlockCollection blocks,
+                     ref fenlerenViewTemplateCollection templates,
+                     ref fenlerenViewFontCollection fonts) {
             // Устанавливаем цвета для шаблона
             templates[TemplateID].SetColors(ForeColor, BackColor);
             // Расчет блоков для элемента
@@ -169,7 +169,7 @@ namespace dalreNor.Controls.fenlerenView {
             for (int i = 0; i < Count; i++) {
 
                 // вычислим элемент
-                this[i].CalcItem(blocks, templates, fonts);
+                this[i].CalcItem(ref blocks, ref templates, ref fonts);
             }
         }
     }
