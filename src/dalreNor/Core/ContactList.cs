@@ -56,7 +56,7 @@ namespace dalreNor.Core
         public void LoadList(Hashtable elems, fenlerenViewTree tn, bool HideOffline, bool SetFocusAfterAdd)
         {
 			tn.Visible=false;
-			bool _vgamode= ConfigParser.Instance.ReadBoolValue("interface_show_clientico",false); 
+			bool _showclientico= ConfigParser.Instance.ReadBoolValue("interface_show_clientico",false); 
             bool _showxstatus = ConfigParser.Instance.ReadBoolValue("interface_show_xstatus", true);
 			// Running number given to each contact's iface.cnt, starting at 1 in the hashtable's
 			// enumeration order.
@@ -174,7 +174,7 @@ namespace dalreNor.Core
 				// The second icon is a client icon from 48 to 51, chosen by ClientID only when
 				// client icons are enabled and the contact is not offline; in every other case
 				// ClientID is cleared and the index stays -1.
-				if (_vgamode)
+				if (_showclientico)
 				{
                     if (it.status != dalreNorProtocolStatus.Offline)
                     {
