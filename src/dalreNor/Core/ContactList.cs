@@ -113,7 +113,7 @@ namespace dalreNor.Core
                 }
                 else
                 {
-                    ci=it.iface as ContactIFace;
+                    ci=it.iface;
                 }
                 ci.cnt=cnt;
                 cnt++;
@@ -131,7 +131,7 @@ namespace dalreNor.Core
                 ci.node=n;
                 if (gn!=null)
                 {
-                    ci.group=gn.tn as fenlerenViewTreeNode;
+                    ci.group=gn.tn;
                 }
 				else
 				{
@@ -403,7 +403,7 @@ namespace dalreNor.Core
 
             if (t!=null)
             {
-                tn = t.tn as fenlerenViewTreeNode;
+                tn = t.tn;
 				// grouptag changes only after the target group is found; an unknown tag leaves the
 				// contact untouched.
 				citm.grouptag=t.gtag;
