@@ -121,11 +121,11 @@ namespace dalreNor.Core
                 // The status icon index is a configured per-protocol offset plus the numeric
                 // status, and icoPrefix takes priority over pID; with the default offset 16, a
                 // status of value 2 gives image 18.
-                int t=Convert.ToInt32(ConfigParser.Instance.ReadConfigValue("interface_status_"+it.pID+"_offset", "16"));
+                int statusOffset=Convert.ToInt32(ConfigParser.Instance.ReadConfigValue("interface_status_"+it.pID+"_offset", "16"));
                 if (it.icoPrefix != string.Empty)
-                    t = Convert.ToInt32(ConfigParser.Instance.ReadConfigValue("interface_status_"+it.icoPrefix+"_offset", "16"));
+                    statusOffset = Convert.ToInt32(ConfigParser.Instance.ReadConfigValue("interface_status_"+it.icoPrefix+"_offset", "16"));
 
-                    n.ImageIndex=t+(int)it.status;
+                    n.ImageIndex=statusOffset+(int)it.status;
                     n.Tag=it;
 
                 ci.node=n;
