@@ -21,8 +21,7 @@ namespace dalreNor.Core
 				{
 					if (obj.GetDataPresent(DataFormats.UnicodeText))
 					{
-						string str = (string)obj.GetData(DataFormats.UnicodeText);
-						return str;
+						return (string)obj.GetData(DataFormats.UnicodeText);
 					}
 				}
 				return string.Empty;
