@@ -68,7 +68,7 @@ namespace dalreNor.Core
 							mas.FramesTiming.Add(Convert.ToInt32(s));
 					
 						// A code that appears twice makes Hashtable.Add throw.
-						smileys.Add((object)code, (object)mas);
+						smileys.Add(code, mas);
 					}
 				}
 			}
