@@ -36,35 +36,35 @@ namespace dalreNor.Core
 					if (line == null || line == String.Empty) 
 						break;
 
-					string[] set1 = line.Split(new char[1]{','});
+					string[] header = line.Split(new char[1]{','});
 				
 					line = sr.ReadLine();
 					if (line == null || line == String.Empty) 
 						break;
 
-					string[] set2 = line.Split(new char[1]{','});
+					string[] timings = line.Split(new char[1]{','});
 
 					// A pair is skipped if the header does not have exactly three fields, if the
 					// number of timings differs from the frame count, or if the image file is missing.
-					if (set1.Length != 3) continue;
+					if (header.Length != 3) continue;
 				
-					int FramesCount = Convert.ToInt32(set1[1]);
+					int FramesCount = Convert.ToInt32(header[1]);
 				
-					if (FramesCount != set2.Length) continue;
+					if (FramesCount != timings.Length) continue;
 								
-					int code = Convert.ToInt32(set1[2]);
+					int code = Convert.ToInt32(header[2]);
 				
-					if (System.IO.File.Exists(ConfigParser.Instance.settings_apppath + set1[0]))
+					if (System.IO.File.Exists(ConfigParser.Instance.settings_apppath + header[0]))
 					{
 						fenlerenAnimatedSmile mas = new fenlerenAnimatedSmile();
 						mas.FramesCount = FramesCount;
-						mas.smiley = new Bitmap(ConfigParser.Instance.settings_apppath + set1[0]);
+						mas.smiley = new Bitmap(ConfigParser.Instance.settings_apppath + header[0]);
 						mas.Height = mas.smiley.Height;
 						// Frames sit side by side, so a 160-pixel strip with 8 frames gives frames 20
 						// pixels wide.
 						mas.Width = mas.smiley.Width / mas.FramesCount;
 					
-						foreach(string s in set2)
+						foreach(string s in timings)
 							mas.FramesTiming.Add(Convert.ToInt32(s));
 					
 						// A code that appears twice makes Hashtable.Add throw.
