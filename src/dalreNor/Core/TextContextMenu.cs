@@ -134,10 +134,10 @@ namespace dalreNor.Core
 
 			string sel_text = text_box.SelectedText;
 			// Cut and Copy are enabled only when the selection has at least one character.
-			bool a = sel_text == null ? false : sel_text.Length > 0;
+			bool has_selection = sel_text == null ? false : sel_text.Length > 0;
 
-			mn_cut.Enabled = a;
-			mn_copy.Enabled = a;
+			mn_cut.Enabled = has_selection;
+			mn_copy.Enabled = has_selection;
 
 			mn_select_all.Enabled = text_box.Text == null ? false : text_box.Text.Length > 0;
 
