@@ -110,8 +110,7 @@ namespace dalreNor.Core
 			if (callback == null)
 				throw new Exception();
 			// The factory is invoked on every call.
-			ImgsChatDialogControl ret = callback();
-			return ret;
+			return callback();
 		}
 	}
 	public class dalreNorDialog
