@@ -287,7 +287,7 @@
             /// </summary>
             public string ReadConfigValue(string vname, string defvalue)
             {
-                string s = this[vname] as string;
+                string s = this[vname];
                 if (s == null)
 				{
                     s = defvalue;
