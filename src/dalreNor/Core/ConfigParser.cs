@@ -507,7 +507,7 @@
                 // Builds one "name=value" line ending in CR LF for each public field marked
                 // gsIncludeInConfig, followed by every plugin setting in its stored form. Load
                 // rejoins everything after the first '=', so values may themselves contain '='.
-                string sSter = "";
+                string content = "";
                 // saving all values
                 FieldInfo[] pInfo = GetType().GetFields();
                 foreach (FieldInfo fi in pInfo)
@@ -515,15 +515,15 @@
                     if (fi.IsDefined(typeof(gsIncludeInConfig), true))
                     {
                         string FValue = fi.GetValue(this).ToString();
-                        sSter += (fi.Name + "=" + FValue + "\r\n");
+                        content += (fi.Name + "=" + FValue + "\r\n");
                     }
                 }
                 foreach (DictionaryEntry de in this.plugin_settings)
                 {
-                    sSter += ((string)de.Key + "=" 
+                    content += ((string)de.Key + "=" 
                         + (string)de.Value + "\r\n");
                 }
-                if (sSter == String.Empty)
+                if (content == String.Empty)
                     return;
 				// FileMode.Create truncates an existing file, so the whole configuration is
 				// rewritten on each save.
@@ -531,8 +531,8 @@
 				// The leading space reserves the first two bytes of the UTF-16 output. They are
 				// then overwritten with FF FE, the little-endian byte-order mark, so the space
 				// never reaches the file.
-				sSter = " " + sSter;
-				byte[] data = Encoding.Unicode.GetBytes(sSter);
+				content = " " + content;
+				byte[] data = Encoding.Unicode.GetBytes(content);
 				data[0] = 0xff; data[1] = 0xfe;
 				try
 				{
