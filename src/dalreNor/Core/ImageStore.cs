@@ -90,9 +90,9 @@ namespace dalreNor.Core
         {
             // Row and column from a row-major index: with 4 per row, index 6 is row 1, column 2,
             // giving the rectangle at (32,16).
-            int l = index / this._image_line_count;
-            int r = index - l * this._image_line_count;
-            return new System.Drawing.Rectangle(this._ImageSize * r, this._ImageSize * l, this._ImageSize, this._ImageSize);
+            int row = index / this._image_line_count;
+            int col = index - row * this._image_line_count;
+            return new System.Drawing.Rectangle(this._ImageSize * col, this._ImageSize * row, this._ImageSize, this._ImageSize);
         }
 
         public int Count
