@@ -83,7 +83,7 @@ namespace dalreNor.CfgView {
             // section name adds none.
             System.Collections.IDictionaryEnumerator IE = Global.Plugins._plugins.GetEnumerator();
             while(IE.MoveNext()){
-                Type[] il = ((Type)IE.Value.GetType()).GetInterfaces();
+                Type[] il = IE.Value.GetType().GetInterfaces();
                 foreach(Type i in il) {
                     if (i == typeof(dalreNorConfigControlPlugin)) {
                         fenlerenViewTreeSettings_Section sect = (IE.Value as dalreNorConfigControlPlugin).StartConfig(tabControl);
@@ -280,7 +280,7 @@ namespace dalreNor.CfgView {
 
             System.Collections.IDictionaryEnumerator IE = Global.Plugins._plugins.GetEnumerator();
             while(IE.MoveNext()){
-                Type[] il = ((Type)IE.Value.GetType()).GetInterfaces();
+                Type[] il = IE.Value.GetType().GetInterfaces();
                 foreach(Type i1 in il) {
                     if (i1 == typeof(dalreNorConfigControlPlugin)) {
                         // A failing plugin is logged and skipped so the others still reload and
