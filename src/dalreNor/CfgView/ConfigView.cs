@@ -211,10 +211,9 @@ namespace dalreNor.CfgView {
             // saved value as its default.
             ctlst[28] = ConfigParser.Instance.ConstructCItem(dialogsect, "interface_animate_smileys", "interface_animate_smileys", 10, dalreNor.Controls.fenlerenView.fenlerenViewControlTypes.Checkbox, ConfigParser.Instance.ReadConfigValue("interface_animate_smileys", "True"));
 
-            string[] arr = ctlst;
-            FillByMask(arr, 6, "*.lang");
-            FillByMask(arr, 23, "*.wav");
-            FillByMask(arr, 25, "*.wav");
+            FillByMask(ctlst, 6, "*.lang");
+            FillByMask(ctlst, 23, "*.wav");
+            FillByMask(ctlst, 25, "*.wav");
             // The enumerator comes from the Values collection, yet its Key is read as a string
             // name for the view style choice list.
             System.Collections.IDictionaryEnumerator ide = Global.RegisteredDialogs.Values.GetEnumerator();
@@ -225,10 +224,10 @@ namespace dalreNor.CfgView {
                 plugs += (string)ide.Key;
 
             }
-            arr[17] = string.Format(arr[17], plugs);
+            ctlst[17] = string.Format(ctlst[17], plugs);
             plugs = string.Empty;
 
-            this.treeSettings.AddSettingsNode(arr);
+            this.treeSettings.AddSettingsNode(ctlst);
         }
         #endregion
 
