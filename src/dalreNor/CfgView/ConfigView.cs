@@ -304,9 +304,9 @@ namespace dalreNor.CfgView {
         public void DestroyConfig() {
             parent.Controls.Remove(tabControl);            
             for (int i = 0; i < tabControl.Count; i++) {
-                Object xx = tabControl.GetItem(i).Tag;
-                if (xx != null)
-                    (xx as dalreNorConfigControlPlugin).CloseConfig();
+                Object configPlugin = tabControl.GetItem(i).Tag;
+                if (configPlugin != null)
+                    (configPlugin as dalreNorConfigControlPlugin).CloseConfig();
                 // Walks backwards by index, since removing from a collection being enumerated may
                 // skip items or throw.
                 for (int j = tabControl.GetItem(i).tabsheet.Controls.Count - 1; j >= 0; j--) {
