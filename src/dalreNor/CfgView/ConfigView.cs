@@ -310,9 +310,9 @@ namespace dalreNor.CfgView {
                 // Walks backwards by index, since removing from a collection being enumerated may
                 // skip items or throw.
                 for (int j = tabControl.GetItem(i).tabsheet.Controls.Count - 1; j >= 0; j--) {
-                    Control ii = tabControl.GetItem(i).tabsheet.Controls[j];
-                    tabControl.GetItem(i).tabsheet.Controls.Remove(ii);
-                    ii.Parent = null;
+                    Control control = tabControl.GetItem(i).tabsheet.Controls[j];
+                    tabControl.GetItem(i).tabsheet.Controls.Remove(control);
+                    control.Parent = null;
                 }
             }
 
