@@ -21,26 +21,26 @@ namespace dalreNor.common
 
         public static void WriteRWord(MemoryStream pck, ushort Value)
         {
-            // Splits the value into high byte num2 and low byte num; 0x1234 gives 0x12 and 0x34
+            // Splits the value into its high and low bytes; 0x1234 gives 0x12 and 0x34
             // and is written here as 34 12.
-            byte num2 = (byte)(Value / 0x100);
-            byte num = (byte)(Value - (num2 * 0x100));
+            byte high = (byte)(Value / 0x100);
+            byte low = (byte)(Value - (high * 0x100));
 
             byte[] data = new byte[2];
-            data[1] = (byte)num2;
-            data[0] = (byte)num;
+            data[1] = (byte)high;
+            data[0] = (byte)low;
             pck.Write(data, 0, 2);
         }
 
         public static void WriteWord(MemoryStream pck, ushort Value)
         {
-            byte num2 = (byte)(Value / 0x100);
-            byte num = (byte)(Value - (num2 * 0x100));
+            byte high = (byte)(Value / 0x100);
+            byte low = (byte)(Value - (high * 0x100));
 
             byte[] data = new byte[2];
             // High byte first, so 0x1234 is written as 12 34.
-            data[0] = (byte)num2;
-            data[1] = (byte)num;
+            data[0] = (byte)high;
+            data[1] = (byte)low;
             pck.Write(data, 0, 2);
         }
 
