@@ -27,8 +27,8 @@ namespace dalreNor.common
             byte low = (byte)(Value - (high * 0x100));
 
             byte[] data = new byte[2];
-            data[1] = (byte)high;
-            data[0] = (byte)low;
+            data[1] = high;
+            data[0] = low;
             pck.Write(data, 0, 2);
         }
 
@@ -39,8 +39,8 @@ namespace dalreNor.common
 
             byte[] data = new byte[2];
             // High byte first, so 0x1234 is written as 12 34.
-            data[0] = (byte)high;
-            data[1] = (byte)low;
+            data[0] = high;
+            data[1] = low;
             pck.Write(data, 0, 2);
         }
 
@@ -102,12 +102,12 @@ namespace dalreNor.common
         public static string ReadString(MemoryStream pck)
         {
             byte a = (byte)pck.ReadByte();
-            byte[] bytes = new byte[(int)a];
+            byte[] bytes = new byte[a];
             // Reads as many bytes as the one-byte prefix gives; a prefix of 0 yields an empty
             // string.
-            pck.Read(bytes, 0, (int)a);
+            pck.Read(bytes, 0, a);
 
-             string str = Encoding.ASCII.GetString(bytes, 0, (int)a);
+             string str = Encoding.ASCII.GetString(bytes, 0, a);
             
             return str;
         }
@@ -118,8 +118,8 @@ namespace dalreNor.common
            
             string str = "";
            
-            byte[] bytes1 = new byte[(int)a];
-            pck.Read(bytes1, 0, (int)a);
+            byte[] bytes1 = new byte[a];
+            pck.Read(bytes1, 0, a);
 
             // The word prefix counts UTF-8 bytes, not characters, and the bytes are converted to
             // UTF-16 before decoding.
