@@ -86,8 +86,7 @@ namespace dalreNor.common
             byte b = (byte)pck.ReadByte();
             // ReadByte returns -1 past the end of the stream, and the byte cast turns that into
             // 255, so a read beyond the end gives 0xFF bytes rather than an error.
-            ushort word = (ushort)(a * 256 + b);
-            return word;
+            return (ushort)(a * 256 + b);
         }
 
         public static ushort ReadRWord(MemoryStream pck)
@@ -95,8 +94,7 @@ namespace dalreNor.common
             byte a = (byte)pck.ReadByte();
             byte b = (byte)pck.ReadByte();
             // The first byte is the low byte, matching WriteRWord.
-            ushort word = (ushort)(b * 256 + a);
-            return word;
+            return (ushort)(b * 256 + a);
         }
 
         public static string ReadString(MemoryStream pck)
@@ -107,9 +105,7 @@ namespace dalreNor.common
             // string.
             pck.Read(bytes, 0, a);
 
-             string str = Encoding.ASCII.GetString(bytes, 0, a);
-            
-            return str;
+            return Encoding.ASCII.GetString(bytes, 0, a);
         }
 
         public static string ReadWString(MemoryStream pck)
