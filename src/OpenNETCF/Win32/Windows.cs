@@ -27,13 +27,10 @@ namespace OpenNETCF.Win32
         public static IntPtr FindWindow(string lpClassName,
         string lpWindowName)
         {
-            IntPtr hWnd = IntPtr.Zero;
             // Returns IntPtr.Zero when no window matches. SetLastError on both imports lets
             // callers read the error code through Marshal.GetLastWin32Error.
-            hWnd = FindWindowCE(lpClassName,
+            return FindWindowCE(lpClassName,
             lpWindowName);
-                        
-            return hWnd;
         }
 
         private static IntPtr FindWindowCE(string lpClassName,
