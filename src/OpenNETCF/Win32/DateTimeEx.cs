@@ -36,9 +36,7 @@ namespace OpenNETCF.Win32
 
         public static TimeZoneState GetTimeZoneInformation(ref TimeZoneInformation tzi)
         {
-            TimeZoneState ret = GetTimeZoneInformationCE(tzi);
-            
-            return ret;
+            return GetTimeZoneInformationCE(tzi);
         }
 
         public static void SetLocalTime(DateTime dt)
