@@ -42,7 +42,7 @@ namespace dalreNor.Interface
 			_view.Font	= new Font("Tahoma",ConfigParser.Instance.ReadIntValue("interface_msgfontsize",8),FontStyle.Regular);
 			_view.Images = ConfigParser.Instance.smileys;
 			
-			_view.AnimationEnabled = (bool)ConfigParser.Instance.ReadBoolValue("interface_animate_smileys",true);
+			_view.AnimationEnabled = ConfigParser.Instance.ReadBoolValue("interface_animate_smileys",true);
 		}
 
 
@@ -105,11 +105,11 @@ namespace dalreNor.Interface
 		{
 			get
 			{
-				return (string)_view.SelectedText;
+				return _view.SelectedText;
 			}
 			set
 			{
-				_view.SelectedText = Convert.ToString(value);
+				_view.SelectedText = value;
 			}
 		}
 		#endregion
