@@ -19,9 +19,7 @@ namespace dalreNor.Interface
 		#endregion
 		public dalreNor.Core.ImgsChatDialogControl OnNewDialogCreate()
 		{
-			fenlerenDefaultDialog currentControl		= new fenlerenDefaultDialog();
-
-			return currentControl;
+			return new fenlerenDefaultDialog();
 		}
 	}
 }
