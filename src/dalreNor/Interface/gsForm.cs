@@ -704,7 +704,7 @@ namespace dalreNor.Interface
 			else
 			{
 				ContactIFace cif=msg.frommsg.iface;
-				cif.dialog.messagelog.AddMessage(msg as dalreNorMessage);
+				cif.dialog.messagelog.AddMessage(msg);
 				if(cif.tb!=tabControl.Selected)
 				{
 					// OpenMsgTab brings no tab forward while the form is inactive, so the tab flashes then.
@@ -781,7 +781,7 @@ namespace dalreNor.Interface
 			}
 			if(psm.status==dalreNorProtocolState.ChangeProtocolState)
 			{
-				changeStatus((dalreNorProtocolStatus)psm.data,psm.protocol);
+				changeStatus(psm.data,psm.protocol);
 			}
 			if(psm.protocol=="ICQ")
 			{
@@ -794,10 +794,10 @@ namespace dalreNor.Interface
 						// digits when that value is non-zero. For example, 12 and 5 give "12/05".
 						// The contacts tab caption is written only when it changes, to avoid
 						// needless repaints.
-						string p1=(string)psm.idata[0].ToString();
+						string p1=psm.idata[0].ToString();
 						if(psm.idata[1]!=0)
 						{
-							string p2=((string)psm.idata[1].ToString());
+							string p2=psm.idata[1].ToString();
 							if(p2.Length<2)
 							{
 								p2="0"+p2;
@@ -1152,7 +1152,7 @@ namespace dalreNor.Interface
 			ContactItem ci=(ContactItem)owner1.Tag;
 			int KOEFFICIENT=(ConfigParser.Instance.settings_vgamode) ? 2:1;
 
-			Panel owner=(Panel)owner1.tabsheet;
+			Panel owner=owner1.tabsheet;
 			int i=0;
 			{
 				i=0;
@@ -2623,7 +2623,7 @@ namespace dalreNor.Interface
 				l8.Top=ofsY;
 				ofsY+=l8.Height;
 				l8.Size = new System.Drawing.Size(200*KOEFFICIENT, 20*KOEFFICIENT);
-				l8.Font = new System.Drawing.Font("Microsoft Sans Serif", 7F, ((System.Drawing.FontStyle)((System.Drawing.FontStyle.Bold))));
+				l8.Font = new System.Drawing.Font("Microsoft Sans Serif", 7F, System.Drawing.FontStyle.Bold);
 				l8.Text = "WM Z000000000000";
 				this.Controls.Add(l8);
 				ofsY+=l8.Height;
