@@ -776,8 +776,7 @@ namespace dalreNor.Interface
 			}
 			if(psm.status==dalreNorProtocolState.ConnectingState)
 			{
-				string ind=psm.message;
-				DrawConnectStatus(ConfigParser.Instance.GetLangValue(ind));
+				DrawConnectStatus(ConfigParser.Instance.GetLangValue(psm.message));
 			}
 			if(psm.status==dalreNorProtocolState.ChangeProtocolState)
 			{
