@@ -728,43 +728,43 @@ namespace dalreNor.Interface
 			}
 			dalreNorContactInfo cinfo=(dalreNorContactInfo)param;
 			ContactIFace cif=cinfo.ci.iface;
-			string text1="";
+			string infotext="";
 			if(cinfo.other!=string.Empty)
 			{
-				text1=cinfo.other;
+				infotext=cinfo.other;
 			}
 			else
 			{
-				text1+="uin="+cinfo.ci.uin;
+				infotext+="uin="+cinfo.ci.uin;
 				if(cinfo.nickname!="")
-					text1+="\r\nnick:"+cinfo.nickname;
+					infotext+="\r\nnick:"+cinfo.nickname;
 				if(cinfo.first!="")
-					text1+="\r\nfirst:"+cinfo.first;
+					infotext+="\r\nfirst:"+cinfo.first;
 				if(cinfo.last!="")
-					text1+="\r\nlast:"+cinfo.last;
+					infotext+="\r\nlast:"+cinfo.last;
 				if(cinfo.email!="")
-					text1+="\r\ne-mail:"+cinfo.email;
+					infotext+="\r\ne-mail:"+cinfo.email;
 				if(cinfo.city!="")
-					text1+="\r\ncity:"+cinfo.city;
+					infotext+="\r\ncity:"+cinfo.city;
 				if(cinfo.state!="")
-					text1+="\r\nstate:"+cinfo.state;
+					infotext+="\r\nstate:"+cinfo.state;
 				if(cinfo.phone!="")
-					text1+="\r\nphone:"+cinfo.phone;
+					infotext+="\r\nphone:"+cinfo.phone;
 				if(cinfo.fax!="")
-					text1+="\r\nfax:"+cinfo.fax;
+					infotext+="\r\nfax:"+cinfo.fax;
 				if(cinfo.street!="")
-					text1+="\r\nstreet:"+cinfo.street;
+					infotext+="\r\nstreet:"+cinfo.street;
 				if(cinfo.cellular!="")
-					text1+="\r\ncellular:"+cinfo.cellular;
+					infotext+="\r\ncellular:"+cinfo.cellular;
 				if(cinfo.zip!="")
-					text1+="\r\nzip:"+cinfo.zip;
+					infotext+="\r\nzip:"+cinfo.zip;
 			}
 			if(cinfo.ci.ExtendedInfo!=string.Empty)
 			{
-				text1+="\r\n"+cinfo.ci.ExtendedInfo;
+				infotext+="\r\n"+cinfo.ci.ExtendedInfo;
 				cinfo.ci.ExtendedInfo=string.Empty;
 			}
-			cif.dialog.messagelog.AddMessage(text1,dalreNorMessageType.InfoReply);
+			cif.dialog.messagelog.AddMessage(infotext,dalreNorMessageType.InfoReply);
 			req_info=null;
 		}
 		private void icqNotify(object param)
