@@ -1127,14 +1127,14 @@ namespace dalreNor.Interface
 				this.ResizeLogPage(tabControl.GetItem(i));
 			}
 		}
-		private void ResizeLogPage(fenlerenTabItem owner1)
+		private void ResizeLogPage(fenlerenTabItem tabitem)
 		{
 			bool b=false;
 			try
 			{
 				// Tabs whose caption matches this language key are skipped, and so are tabs whose
 				// Tag is not a ContactItem.
-				if(owner1.Text==ConfigParser.Instance.GetLangValue("[stb]caption"))
+				if(tabitem.Text==ConfigParser.Instance.GetLangValue("[stb]caption"))
 				{
 					return;
 				}
@@ -1144,14 +1144,14 @@ namespace dalreNor.Interface
 				return;
 			}
 
-			if(owner1.Tag.GetType()!=typeof(ContactItem))
+			if(tabitem.Tag.GetType()!=typeof(ContactItem))
 			{
 				return;
 			}
-			ContactItem ci=(ContactItem)owner1.Tag;
+			ContactItem ci=(ContactItem)tabitem.Tag;
 			int KOEFFICIENT=(ConfigParser.Instance.settings_vgamode) ? 2:1;
 
-			Panel owner=owner1.tabsheet;
+			Panel owner=tabitem.tabsheet;
 			int i=0;
 			{
 				i=0;
