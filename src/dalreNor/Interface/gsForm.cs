@@ -74,7 +74,7 @@ namespace dalreNor.Interface
 		private Core.ContactList cl=new Core.ContactList();
 		private int _last_columns_count;
 		private bool _last_hideoffline;
-		private bool _last_show_groups;
+		private bool _last_disablegroups;
 		private bool _last_hideemptygroups;
 		private bool _last_show_tray_icon;
 		private bool _last_key_enter;
@@ -2090,7 +2090,7 @@ namespace dalreNor.Interface
 		{
 			_last_columns_count=ConfigParser.Instance.ReadIntValue("interface_columnscount",2);
 			_last_hideoffline=ConfigParser.Instance.ReadBoolValue("interface_hideoffline",false);
-			_last_show_groups=ConfigParser.Instance.ReadBoolValue("interface_disablegroups",false);
+			_last_disablegroups=ConfigParser.Instance.ReadBoolValue("interface_disablegroups",false);
 			_last_hideemptygroups=(ConfigParser.Instance.ReadConfigValue("interface_hide_empty_groups","True")=="True");
 			_last_filter=(ConfigParser.Instance.ReadConfigValue("interface_cl_filter","True")=="True");
 			_last_show_tray_icon=(ConfigParser.Instance.ReadConfigValue("interface_show_tray_icon","False")=="True");
@@ -2144,7 +2144,7 @@ namespace dalreNor.Interface
 			}
 			// A rebuild already done for hide-offline covers the group change, so
 			// need_actual_treeview stops a second LoadList.
-			if((_last_show_groups!=ConfigParser.Instance.ReadBoolValue("interface_disablegroups",false))&&(need_actual_treeview==false))
+			if((_last_disablegroups!=ConfigParser.Instance.ReadBoolValue("interface_disablegroups",false))&&(need_actual_treeview==false))
 			{
 				cl.LoadList(ConfigParser.Instance.cList,treeView,interface_hideoffline,true);
 				cl.CreateMoveToGroupMenu(MoveToGroupMI);
