@@ -1129,7 +1129,7 @@ namespace dalreNor.Interface
 		}
 		private void ResizeLogPage(fenlerenTabItem tabitem)
 		{
-			bool b=false;
+			bool visible=false;
 			try
 			{
 				// Tabs whose caption matches this language key are skipped, and so are tabs whose
@@ -1181,8 +1181,8 @@ namespace dalreNor.Interface
 					if(owner.Controls[i] is TextBox)
 					{
 						TextBox tb=(TextBox)owner.Controls[i];
-						b=((settings_ipanel_status)|(ConfigParser.Instance.ReadBoolValue("interface_always_show_inputbox",false)));
-						tb.Visible=b;
+						visible=((settings_ipanel_status)|(ConfigParser.Instance.ReadBoolValue("interface_always_show_inputbox",false)));
+						tb.Visible=visible;
 						tb.Top=y_size-ConfigParser.Instance.ReadIntValue("interface_textboxheight",32)*KOEFFICIENT-2;
 						tb.Height=ConfigParser.Instance.ReadIntValue("interface_textboxheight",32)*KOEFFICIENT+1;
 						if(	ConfigParser.Instance.ReadBoolValue("interface_show_sendbutton",true))
@@ -1208,12 +1208,12 @@ namespace dalreNor.Interface
 						// already be laid out when this runs.
 						btn.Top=ci.iface.stb.Top;
 						btn.Height=ci.iface.stb.Height;
-						b=ConfigParser.Instance.ReadBoolValue("interface_show_sendbutton",true);
+						visible=ConfigParser.Instance.ReadBoolValue("interface_show_sendbutton",true);
 						if(!((settings_ipanel_status)|(ConfigParser.Instance.ReadBoolValue("interface_always_show_inputbox",false))))
 						{
-							b=false;
+							visible=false;
 						}
-						btn.Visible=b;
+						btn.Visible=visible;
 						btn.Left=owner.ClientRectangle.Width-55*KOEFFICIENT+2;
 					}
 				}
