@@ -2690,10 +2690,10 @@ namespace dalreNor.Interface
 			}
 			proto=new ComboBox();
 			// Each installed protocol is added, and the last one becomes the preselected choice.
-			foreach(dalreNorProtocolPlugin mcpp in Core.Global.InstalledProtocols.Values)
+			foreach(dalreNorProtocolPlugin plugin in Core.Global.InstalledProtocols.Values)
 			{
-				proto.Items.Add(mcpp.GetProtocolID());
-				proto.Text=mcpp.GetProtocolID();
+				proto.Items.Add(plugin.GetProtocolID());
+				proto.Text=plugin.GetProtocolID();
 			}
 			
 			proto.Location=new Point(0,cTextBox.Height+2);
