@@ -74,7 +74,7 @@ namespace dalreNor.Interface
 		private Core.ContactList cl=new Core.ContactList();
 		private int _last_columns_count;
 		private bool _last_hideoffline;
-		private bool _last_show_groups;
+		private bool _last_disablegroups;
 		private bool _last_hideemptygroups;
 		private bool _last_show_tray_icon;
 		private bool _last_key_enter;
@@ -704,7 +704,7 @@ namespace dalreNor.Interface
 			else
 			{
 				ContactIFace cif=msg.frommsg.iface;
-				cif.dialog.messagelog.AddMessage(msg as dalreNorMessage);
+				cif.dialog.messagelog.AddMessage(msg);
 				if(cif.tb!=tabControl.Selected)
 				{
 					// OpenMsgTab brings no tab forward while the form is inactive, so the tab flashes then.
@@ -728,43 +728,43 @@ namespace dalreNor.Interface
 			}
 			dalreNorContactInfo cinfo=(dalreNorContactInfo)param;
 			ContactIFace cif=cinfo.ci.iface;
-			string text1="";
+			string infotext="";
 			if(cinfo.other!=string.Empty)
 			{
-				text1=cinfo.other;
+				infotext=cinfo.other;
 			}
 			else
 			{
-				text1+="uin="+cinfo.ci.uin;
+				infotext+="uin="+cinfo.ci.uin;
 				if(cinfo.nickname!="")
-					text1+="\r\nnick:"+cinfo.nickname;
+					infotext+="\r\nnick:"+cinfo.nickname;
 				if(cinfo.first!="")
-					text1+="\r\nfirst:"+cinfo.first;
+					infotext+="\r\nfirst:"+cinfo.first;
 				if(cinfo.last!="")
-					text1+="\r\nlast:"+cinfo.last;
+					infotext+="\r\nlast:"+cinfo.last;
 				if(cinfo.email!="")
-					text1+="\r\ne-mail:"+cinfo.email;
+					infotext+="\r\ne-mail:"+cinfo.email;
 				if(cinfo.city!="")
-					text1+="\r\ncity:"+cinfo.city;
+					infotext+="\r\ncity:"+cinfo.city;
 				if(cinfo.state!="")
-					text1+="\r\nstate:"+cinfo.state;
+					infotext+="\r\nstate:"+cinfo.state;
 				if(cinfo.phone!="")
-					text1+="\r\nphone:"+cinfo.phone;
+					infotext+="\r\nphone:"+cinfo.phone;
 				if(cinfo.fax!="")
-					text1+="\r\nfax:"+cinfo.fax;
+					infotext+="\r\nfax:"+cinfo.fax;
 				if(cinfo.street!="")
-					text1+="\r\nstreet:"+cinfo.street;
+					infotext+="\r\nstreet:"+cinfo.street;
 				if(cinfo.cellular!="")
-					text1+="\r\ncellular:"+cinfo.cellular;
+					infotext+="\r\ncellular:"+cinfo.cellular;
 				if(cinfo.zip!="")
-					text1+="\r\nzip:"+cinfo.zip;
+					infotext+="\r\nzip:"+cinfo.zip;
 			}
 			if(cinfo.ci.ExtendedInfo!=string.Empty)
 			{
-				text1+="\r\n"+cinfo.ci.ExtendedInfo;
+				infotext+="\r\n"+cinfo.ci.ExtendedInfo;
 				cinfo.ci.ExtendedInfo=string.Empty;
 			}
-			cif.dialog.messagelog.AddMessage(text1,dalreNorMessageType.InfoReply);
+			cif.dialog.messagelog.AddMessage(infotext,dalreNorMessageType.InfoReply);
 			req_info=null;
 		}
 		private void icqNotify(object param)
@@ -776,12 +776,11 @@ namespace dalreNor.Interface
 			}
 			if(psm.status==dalreNorProtocolState.ConnectingState)
 			{
-				string ind=psm.message;
-				DrawConnectStatus(ConfigParser.Instance.GetLangValue(ind));
+				DrawConnectStatus(ConfigParser.Instance.GetLangValue(psm.message));
 			}
 			if(psm.status==dalreNorProtocolState.ChangeProtocolState)
 			{
-				changeStatus((dalreNorProtocolStatus)psm.data,psm.protocol);
+				changeStatus(psm.data,psm.protocol);
 			}
 			if(psm.protocol=="ICQ")
 			{
@@ -794,10 +793,10 @@ namespace dalreNor.Interface
 						// digits when that value is non-zero. For example, 12 and 5 give "12/05".
 						// The contacts tab caption is written only when it changes, to avoid
 						// needless repaints.
-						string p1=(string)psm.idata[0].ToString();
+						string p1=psm.idata[0].ToString();
 						if(psm.idata[1]!=0)
 						{
-							string p2=((string)psm.idata[1].ToString());
+							string p2=psm.idata[1].ToString();
 							if(p2.Length<2)
 							{
 								p2="0"+p2;
@@ -1128,14 +1127,14 @@ namespace dalreNor.Interface
 				this.ResizeLogPage(tabControl.GetItem(i));
 			}
 		}
-		private void ResizeLogPage(fenlerenTabItem owner1)
+		private void ResizeLogPage(fenlerenTabItem tabitem)
 		{
-			bool b=false;
+			bool visible=false;
 			try
 			{
 				// Tabs whose caption matches this language key are skipped, and so are tabs whose
 				// Tag is not a ContactItem.
-				if(owner1.Text==ConfigParser.Instance.GetLangValue("[stb]caption"))
+				if(tabitem.Text==ConfigParser.Instance.GetLangValue("[stb]caption"))
 				{
 					return;
 				}
@@ -1145,14 +1144,14 @@ namespace dalreNor.Interface
 				return;
 			}
 
-			if(owner1.Tag.GetType()!=typeof(ContactItem))
+			if(tabitem.Tag.GetType()!=typeof(ContactItem))
 			{
 				return;
 			}
-			ContactItem ci=(ContactItem)owner1.Tag;
+			ContactItem ci=(ContactItem)tabitem.Tag;
 			int KOEFFICIENT=(ConfigParser.Instance.settings_vgamode) ? 2:1;
 
-			Panel owner=(Panel)owner1.tabsheet;
+			Panel owner=tabitem.tabsheet;
 			int i=0;
 			{
 				i=0;
@@ -1182,8 +1181,8 @@ namespace dalreNor.Interface
 					if(owner.Controls[i] is TextBox)
 					{
 						TextBox tb=(TextBox)owner.Controls[i];
-						b=((settings_ipanel_status)|(ConfigParser.Instance.ReadBoolValue("interface_always_show_inputbox",false)));
-						tb.Visible=b;
+						visible=((settings_ipanel_status)|(ConfigParser.Instance.ReadBoolValue("interface_always_show_inputbox",false)));
+						tb.Visible=visible;
 						tb.Top=y_size-ConfigParser.Instance.ReadIntValue("interface_textboxheight",32)*KOEFFICIENT-2;
 						tb.Height=ConfigParser.Instance.ReadIntValue("interface_textboxheight",32)*KOEFFICIENT+1;
 						if(	ConfigParser.Instance.ReadBoolValue("interface_show_sendbutton",true))
@@ -1209,12 +1208,12 @@ namespace dalreNor.Interface
 						// already be laid out when this runs.
 						btn.Top=ci.iface.stb.Top;
 						btn.Height=ci.iface.stb.Height;
-						b=ConfigParser.Instance.ReadBoolValue("interface_show_sendbutton",true);
+						visible=ConfigParser.Instance.ReadBoolValue("interface_show_sendbutton",true);
 						if(!((settings_ipanel_status)|(ConfigParser.Instance.ReadBoolValue("interface_always_show_inputbox",false))))
 						{
-							b=false;
+							visible=false;
 						}
-						btn.Visible=b;
+						btn.Visible=visible;
 						btn.Left=owner.ClientRectangle.Width-55*KOEFFICIENT+2;
 					}
 				}
@@ -2091,7 +2090,7 @@ namespace dalreNor.Interface
 		{
 			_last_columns_count=ConfigParser.Instance.ReadIntValue("interface_columnscount",2);
 			_last_hideoffline=ConfigParser.Instance.ReadBoolValue("interface_hideoffline",false);
-			_last_show_groups=ConfigParser.Instance.ReadBoolValue("interface_disablegroups",false);
+			_last_disablegroups=ConfigParser.Instance.ReadBoolValue("interface_disablegroups",false);
 			_last_hideemptygroups=(ConfigParser.Instance.ReadConfigValue("interface_hide_empty_groups","True")=="True");
 			_last_filter=(ConfigParser.Instance.ReadConfigValue("interface_cl_filter","True")=="True");
 			_last_show_tray_icon=(ConfigParser.Instance.ReadConfigValue("interface_show_tray_icon","False")=="True");
@@ -2145,7 +2144,7 @@ namespace dalreNor.Interface
 			}
 			// A rebuild already done for hide-offline covers the group change, so
 			// need_actual_treeview stops a second LoadList.
-			if((_last_show_groups!=ConfigParser.Instance.ReadBoolValue("interface_disablegroups",false))&&(need_actual_treeview==false))
+			if((_last_disablegroups!=ConfigParser.Instance.ReadBoolValue("interface_disablegroups",false))&&(need_actual_treeview==false))
 			{
 				cl.LoadList(ConfigParser.Instance.cList,treeView,interface_hideoffline,true);
 				cl.CreateMoveToGroupMenu(MoveToGroupMI);
@@ -2623,7 +2622,7 @@ namespace dalreNor.Interface
 				l8.Top=ofsY;
 				ofsY+=l8.Height;
 				l8.Size = new System.Drawing.Size(200*KOEFFICIENT, 20*KOEFFICIENT);
-				l8.Font = new System.Drawing.Font("Microsoft Sans Serif", 7F, ((System.Drawing.FontStyle)((System.Drawing.FontStyle.Bold))));
+				l8.Font = new System.Drawing.Font("Microsoft Sans Serif", 7F, System.Drawing.FontStyle.Bold);
 				l8.Text = "WM Z000000000000";
 				this.Controls.Add(l8);
 				ofsY+=l8.Height;
@@ -2691,10 +2690,10 @@ namespace dalreNor.Interface
 			}
 			proto=new ComboBox();
 			// Each installed protocol is added, and the last one becomes the preselected choice.
-			foreach(dalreNorProtocolPlugin mcpp in Core.Global.InstalledProtocols.Values)
+			foreach(dalreNorProtocolPlugin plugin in Core.Global.InstalledProtocols.Values)
 			{
-				proto.Items.Add(mcpp.GetProtocolID());
-				proto.Text=mcpp.GetProtocolID();
+				proto.Items.Add(plugin.GetProtocolID());
+				proto.Text=plugin.GetProtocolID();
 			}
 			
 			proto.Location=new Point(0,cTextBox.Height+2);
