@@ -132,7 +132,7 @@ namespace ExtControls
 			cbxBaseColor.SelectedIndexChanged += new EventHandler(GammaChanged);
 		}
 
-		static private void ColorToNormRGB(Color color, out int Y, out int U, out int V)
+		static private void ColorToYUV(Color color, out int Y, out int U, out int V)
 		{
 			int r = color.R;
 			int g = color.G;
@@ -150,7 +150,7 @@ namespace ExtControls
 			int Y,U,V;
 			Color closestColor = Color.White;
 
-			ColorToNormRGB(color,out Y,out U,out V);
+			ColorToYUV(color,out Y,out U,out V);
 
 			int minDist = Int32.MaxValue;
 			int best = -1;
@@ -158,7 +158,7 @@ namespace ExtControls
 			{
 				Color cur_color = (Color)colors[i+1];
 				int local_Y, local_U, local_V;
-				ColorToNormRGB(cur_color,out local_Y, out local_U, out local_V);
+				ColorToYUV(cur_color,out local_Y, out local_U, out local_V);
 				// The luma difference is divided by 16, so the match depends mostly on the U and V
 				// differences and only weakly on brightness.
 				int dist = (U-local_U)*(U-local_U) + (V-local_V)*(V-local_V) + (Y-local_Y)*(Y-local_Y)/16;
