@@ -5,7 +5,7 @@ namespace ExtControls
 	/// </summary>
 	public class ChatControlObj
 	{
-		public delegate void OnClickD( int left, int right, int x, int y, string text );
+		public delegate void OnClickD( int left, int top, int x, int y, string text );
 		public void SetParams( int left, int top, int right, int bottom, string text, OnClickD onClick )
         {
 			this.left  = left;
@@ -41,9 +41,7 @@ namespace ExtControls
 			// Bounds are inclusive on all four sides.
 			if ( x < left || y < top || x > right || y > bottom )
 				return false;
-			// The handler gets the top-left corner and the click offset inside the object. The
-			// delegate's parameters are named left and right, but the second argument passed is
-			// top.
+			// The handler gets the top-left corner and the click offset inside the object.
 			on_click( left, top, x-left, y-top, text );
 			return true;
 		}
