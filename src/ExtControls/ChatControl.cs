@@ -107,12 +107,12 @@ namespace ExtControls
             scroll_bar.Width = SystemInformationEx.VerticalScrollBarWidth;
             Controls.Add(scroll_bar);
             scroll_bar.ValueChanged+=new EventHandler(ScrollBarValueChanged);
-            int mini,maxi;
-            mini = System.Windows.Forms.Screen.PrimaryScreen.Bounds.Width;
-            maxi = System.Windows.Forms.Screen.PrimaryScreen.Bounds.Height;
+            int scr_width,scr_height;
+            scr_width = System.Windows.Forms.Screen.PrimaryScreen.Bounds.Width;
+            scr_height = System.Windows.Forms.Screen.PrimaryScreen.Bounds.Height;
             // The side margin is one 120th of the smaller screen dimension, so it does not change
             // with orientation.
-            horiz_ident = (mini<maxi?mini:maxi) / 120;
+            horiz_ident = (scr_width<scr_height?scr_width:scr_height) / 120;
             border_width = 0;
             use_delim = true;
             indent_size = horiz_ident;
