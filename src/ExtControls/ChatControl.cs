@@ -84,9 +84,9 @@ namespace ExtControls
             mni_clear_all.Text = "Clear all";
             mni_clear_all.Click += new EventHandler(EvtClear);
             mn_main.MenuItems.Add(mni_clear_all);
-            MenuItem mni1 = new MenuItem();
-            mni1.Text = "-";
-            mn_main.MenuItems.Add(mni1);
+            MenuItem mni_separator = new MenuItem();
+            mni_separator.Text = "-";
+            mn_main.MenuItems.Add(mni_separator);
             mni_copy_link.Text = "Copy Link";
             mni_copy_link.Click += new EventHandler(EvtCopyLink);
             mn_main.MenuItems.Add(mni_copy_link);
