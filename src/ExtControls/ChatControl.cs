@@ -542,17 +542,17 @@ namespace ExtControls
 
         private static void EvtOpenLink(object sender, EventArgs e)
         {
-            string ars = last_link_address;
-            string arsl = last_link_address.ToLower();
-            if (!arsl.StartsWith("http://") &&
-                !arsl.StartsWith("https://") &&
-                !arsl.StartsWith("mailto:")) {
-                if (arsl.IndexOf('@')!=-1)
-                    ars = "mailto:" + last_link_address;
+            string address = last_link_address;
+            string lc_address = last_link_address.ToLower();
+            if (!lc_address.StartsWith("http://") &&
+                !lc_address.StartsWith("https://") &&
+                !lc_address.StartsWith("mailto:")) {
+                if (lc_address.IndexOf('@')!=-1)
+                    address = "mailto:" + last_link_address;
                 else
-                    ars = "http://" + last_link_address;
+                    address = "http://" + last_link_address;
             }
-            Process.Start(ars, "");
+            Process.Start(address, "");
         }
 
         /// <summary>
