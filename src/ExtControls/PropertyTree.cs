@@ -71,7 +71,7 @@ namespace ExtControls {
 		/// </summary>
 		private void buildTree(VirtualTreeNode root, int level) {
 			for (int i = 0, cnt = root.Count; i < cnt; i++) {
-				VirtualTreeNode child = (VirtualTreeNode)root[i];
+				VirtualTreeNode child = root[i];
 				child.Level = level;
 				visibleItems.Add(child);
 				if (child.Expanded)
