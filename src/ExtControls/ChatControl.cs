@@ -84,9 +84,9 @@ namespace ExtControls
             mni_clear_all.Text = "Clear all";
             mni_clear_all.Click += new EventHandler(EvtClear);
             mn_main.MenuItems.Add(mni_clear_all);
-            MenuItem mni1 = new MenuItem();
-            mni1.Text = "-";
-            mn_main.MenuItems.Add(mni1);
+            MenuItem mni_separator = new MenuItem();
+            mni_separator.Text = "-";
+            mn_main.MenuItems.Add(mni_separator);
             mni_copy_link.Text = "Copy Link";
             mni_copy_link.Click += new EventHandler(EvtCopyLink);
             mn_main.MenuItems.Add(mni_copy_link);
@@ -107,12 +107,12 @@ namespace ExtControls
             scroll_bar.Width = SystemInformationEx.VerticalScrollBarWidth;
             Controls.Add(scroll_bar);
             scroll_bar.ValueChanged+=new EventHandler(ScrollBarValueChanged);
-            int mini,maxi;
-            mini = System.Windows.Forms.Screen.PrimaryScreen.Bounds.Width;
-            maxi = System.Windows.Forms.Screen.PrimaryScreen.Bounds.Height;
+            int scr_width,scr_height;
+            scr_width = System.Windows.Forms.Screen.PrimaryScreen.Bounds.Width;
+            scr_height = System.Windows.Forms.Screen.PrimaryScreen.Bounds.Height;
             // The side margin is one 120th of the smaller screen dimension, so it does not change
             // with orientation.
-            horiz_ident = (mini<maxi?mini:maxi) / 120;
+            horiz_ident = (scr_width<scr_height?scr_width:scr_height) / 120;
             border_width = 0;
             use_delim = true;
             indent_size = horiz_ident;
@@ -542,17 +542,17 @@ namespace ExtControls
 
         private static void EvtOpenLink(object sender, EventArgs e)
         {
-            string ars = last_link_address;
-            string arsl = last_link_address.ToLower();
-            if (!arsl.StartsWith("http://") &&
-                !arsl.StartsWith("https://") &&
-                !arsl.StartsWith("mailto:")) {
-                if (arsl.IndexOf('@')!=-1)
-                    ars = "mailto:" + last_link_address;
+            string address = last_link_address;
+            string lc_address = last_link_address.ToLower();
+            if (!lc_address.StartsWith("http://") &&
+                !lc_address.StartsWith("https://") &&
+                !lc_address.StartsWith("mailto:")) {
+                if (lc_address.IndexOf('@')!=-1)
+                    address = "mailto:" + last_link_address;
                 else
-                    ars = "http://" + last_link_address;
+                    address = "http://" + last_link_address;
             }
-            Process.Start(ars, "");
+            Process.Start(address, "");
         }
 
         /// <summary>
