@@ -387,9 +387,9 @@ namespace dalreNor.Controls
 		{
 			Point p = item.LCoord;
 			
-			int right = p.X + Messages.contents.Left;
+			int left = p.X + Messages.contents.Left;
 
-			if (right < 0) Messages.vs.Value += right;
+			if (left < 0) Messages.vs.Value += left;
 		}
 		/// <summary>
 		/// Computes the header's right edge within the strip and scrolls by the overflow past the
@@ -400,12 +400,12 @@ namespace dalreNor.Controls
 		{
 			Point p = item.LCoord;
 			
-			int left = p.X + 2 * Messages.Inset + Messages.contents.Left + item.Width;
+			int right = p.X + 2 * Messages.Inset + Messages.contents.Left + item.Width;
 
-			if (left > Width)
+			if (right > Width)
 			{
-				left -= Width;
-				Messages.vs.Value += left;
+				right -= Width;
+				Messages.vs.Value += right;
 			}
 		}
 		/// <summary>
