@@ -132,7 +132,7 @@ namespace dalreNor.Controls {
 		/// Binary search over tab left edges sorted by X for the tab whose left edge is at or
 		/// before the given scroll position; an empty collection gives 0.
 		/// </summary>
-		protected int getFirstVisibleItem(int yCoord) {
+		protected int getFirstVisibleItem(int xCoord) {
 			int hi = 0;
 			int lo = collection.Count-1;
 
@@ -144,11 +144,11 @@ namespace dalreNor.Controls {
 					middle = (lo+hi)/2;
 
 				Point coord = ((fenlerenTabItem)collection[middle]).LCoord;
-				if (coord.X < yCoord) {
+				if (coord.X < xCoord) {
 					hi = middle;
-				} else if (coord.X > yCoord) {
+				} else if (coord.X > xCoord) {
 					lo = middle;
-				} else if (coord.X == yCoord) {
+				} else if (coord.X == xCoord) {
 					hi = middle;
 					lo = middle;
 				}
