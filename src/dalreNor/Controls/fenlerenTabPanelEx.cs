@@ -161,8 +161,8 @@ namespace dalreNor.Controls {
 
 		protected int getLastVisibleItem(int FVIindex){
 
-			Point item = ((fenlerenTabItem)collection[FVIindex]).LCoord;
-			int dx = topX - item.X;
+			Point coord = ((fenlerenTabItem)collection[FVIindex]).LCoord;
+			int dx = topX - coord.X;
 			// Adds widths from the first visible tab until they cover the parent width plus the
 			// part of that tab scrolled off the left.
 			int sx = this.Parent.Width + dx;
@@ -190,9 +190,9 @@ namespace dalreNor.Controls {
 				else
 					middle = (lo+hi)/2;
 
-				Point item = ((fenlerenTabItem)collection[middle]).LCoord;
-				int la = item.X;
-				int ra = item.X+((fenlerenTabItem)collection[middle]).Width;
+				Point coord = ((fenlerenTabItem)collection[middle]).LCoord;
+				int la = coord.X;
+				int ra = coord.X+((fenlerenTabItem)collection[middle]).Width;
 
 				if(la < xCoord && ra < xCoord) {
 					hi = middle;
