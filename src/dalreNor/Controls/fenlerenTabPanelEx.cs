@@ -41,8 +41,7 @@ namespace dalreNor.Controls {
 		/// </summary>
 		private Color BackgroundImageColor(System.Drawing.Image image) {
 			System.Drawing.Bitmap bmp = new System.Drawing.Bitmap(image);
-			System.Drawing.Color color = bmp.GetPixel(0, 0);
-			return color;
+			return bmp.GetPixel(0, 0);
 		}
 
 		private void DrawText(System.Drawing.Graphics g, int i) {
