@@ -74,7 +74,7 @@ namespace dalreNor.Controls
 		/// </summary>
 		public void CheckScrollBars() 
 		{
-            int _tmp, _tabWidth;
+            int barHeight, _tabWidth;
             if ((Parent != null) && Parent.Visible) 
 			{
 				if(enableVScrolling) 
@@ -118,17 +118,17 @@ namespace dalreNor.Controls
 					UpdateItems();
 				}
 			}
-			_tmp = 0;
+			barHeight = 0;
 			if(contents.collection.Count > 0) 
 			{
 				// Scrollbar height is two thirds of the first tab's height, e.g. a 30-pixel tab
 				// gives 20; with no tabs it falls back to 10.
-				_tmp = (int)(((fenlerenTabItem)contents.collection[0]).Height/1.5);
+				barHeight = (int)(((fenlerenTabItem)contents.collection[0]).Height/1.5);
 				_tabWidth = (int)(((fenlerenTabItem)contents.collection[0]).Width / 1.5);
 			}
 			else 
 			{
-				_tmp = 10;
+				barHeight = 10;
 			}
             int c = 1;
             // VGA screens double the pixel density, so the scrollbar width doubles from 43 to 86.
@@ -137,7 +137,7 @@ namespace dalreNor.Controls
 
             // Right-aligned and vertically centred on the tabs: top = contents.Top + 10 for a
             // 20-pixel bar.
-            vs.Bounds = new Rectangle(ClientSize.Width - 43*c, contents.Top + _tmp/2, 43*c ,_tmp);
+            vs.Bounds = new Rectangle(ClientSize.Width - 43*c, contents.Top + barHeight/2, 43*c ,barHeight);
 		}
 
 		/// <summary>
