@@ -22,7 +22,7 @@ namespace dalreNor.Controls
         /// Guards against re-entry, since removing and disposing the control can raise LostFocus
         /// again.
         /// </summary>
-        private bool flag;//Флаг, что функция tb_LostFocus обрабатывается в данный момент
+        private bool inLostFocus;//Флаг, что функция tb_LostFocus обрабатывается в данный момент
         public void StartEdit(fenlerenViewControlTypes type)
         {
             if (type == fenlerenViewControlTypes.Textbox)
@@ -101,8 +101,8 @@ namespace dalreNor.Controls
         }
         private void tb_LostFocus(object sender, EventArgs e)
         {
-            if (flag == true) return;
-            flag = true;
+            if (inLostFocus == true) return;
+            inLostFocus = true;
             parent.Controls.Remove(tb);
             if (dt.ControlStyle == fenlerenViewControlTypes.PasswordText)
             {
@@ -122,7 +122,7 @@ namespace dalreNor.Controls
             parent.Invalidate();
             parent.TabStop = true;
 
-            flag = false;
+            inLostFocus = false;
         }
 
         /// <summary>
