@@ -134,10 +134,10 @@ namespace dalreNor.Controls
             if (tb != null) tb_LostFocus(tb, null);
         }
 
-        private string GetPassChar(string dt)
+        private string GetPassChar(string text)
         {
             string ret = string.Empty;
-            for (int i = 0; i < dt.Length; i++)
+            for (int i = 0; i < text.Length; i++)
             {
                 ret += "*";
             }
