@@ -524,15 +524,15 @@ namespace dalreNor.Controls
 		/// </summary>
 		private void Memo(object sender, EventArgs e)
 		{
-			fenlerenTabItem mgti = (fenlerenTabItem)sender;
+			fenlerenTabItem item = (fenlerenTabItem)sender;
 			
 			tbMemo = new TextBox();
 			tbMemo.Multiline = true;
 			tbMemo.AcceptsReturn = true;
 			tbMemo.AcceptsTab = true;
-			tbMemo.Text = mgti.Text;
-			tbMemo.Size = mgti.Size;
-			Point p = mgti.LCoord;
+			tbMemo.Text = item.Text;
+			tbMemo.Size = item.Size;
+			Point p = item.LCoord;
 			tbMemo.Parent = Messages.contents;
 			tbMemo.Location = p;
 			tbMemo.Show();
