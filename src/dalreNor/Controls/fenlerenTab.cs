@@ -387,9 +387,9 @@ namespace dalreNor.Controls
 		{
 			Point p = item.LCoord;
 			
-			int right = p.X + Messages.contents.Left;
+			int left = p.X + Messages.contents.Left;
 
-			if (right < 0) Messages.vs.Value += right;
+			if (left < 0) Messages.vs.Value += left;
 		}
 		/// <summary>
 		/// Computes the header's right edge within the strip and scrolls by the overflow past the
@@ -400,12 +400,12 @@ namespace dalreNor.Controls
 		{
 			Point p = item.LCoord;
 			
-			int left = p.X + 2 * Messages.Inset + Messages.contents.Left + item.Width;
+			int right = p.X + 2 * Messages.Inset + Messages.contents.Left + item.Width;
 
-			if (left > Width)
+			if (right > Width)
 			{
-				left -= Width;
-				Messages.vs.Value += left;
+				right -= Width;
+				Messages.vs.Value += right;
 			}
 		}
 		/// <summary>
@@ -524,15 +524,15 @@ namespace dalreNor.Controls
 		/// </summary>
 		private void Memo(object sender, EventArgs e)
 		{
-			fenlerenTabItem mgti = (fenlerenTabItem)sender;
+			fenlerenTabItem item = (fenlerenTabItem)sender;
 			
 			tbMemo = new TextBox();
 			tbMemo.Multiline = true;
 			tbMemo.AcceptsReturn = true;
 			tbMemo.AcceptsTab = true;
-			tbMemo.Text = mgti.Text;
-			tbMemo.Size = mgti.Size;
-			Point p = mgti.LCoord;
+			tbMemo.Text = item.Text;
+			tbMemo.Size = item.Size;
+			Point p = item.LCoord;
 			tbMemo.Parent = Messages.contents;
 			tbMemo.Location = p;
 			tbMemo.Show();

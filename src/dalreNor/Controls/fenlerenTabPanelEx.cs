@@ -41,8 +41,7 @@ namespace dalreNor.Controls {
 		/// </summary>
 		private Color BackgroundImageColor(System.Drawing.Image image) {
 			System.Drawing.Bitmap bmp = new System.Drawing.Bitmap(image);
-			System.Drawing.Color color = bmp.GetPixel(0, 0);
-			return color;
+			return bmp.GetPixel(0, 0);
 		}
 
 		private void DrawText(System.Drawing.Graphics g, int i) {
@@ -132,7 +131,7 @@ namespace dalreNor.Controls {
 		/// Binary search over tab left edges sorted by X for the tab whose left edge is at or
 		/// before the given scroll position; an empty collection gives 0.
 		/// </summary>
-		protected int getFirstVisibleItem(int yCoord) {
+		protected int getFirstVisibleItem(int xCoord) {
 			int hi = 0;
 			int lo = collection.Count-1;
 
@@ -144,11 +143,11 @@ namespace dalreNor.Controls {
 					middle = (lo+hi)/2;
 
 				Point coord = ((fenlerenTabItem)collection[middle]).LCoord;
-				if (coord.X < yCoord) {
+				if (coord.X < xCoord) {
 					hi = middle;
-				} else if (coord.X > yCoord) {
+				} else if (coord.X > xCoord) {
 					lo = middle;
-				} else if (coord.X == yCoord) {
+				} else if (coord.X == xCoord) {
 					hi = middle;
 					lo = middle;
 				}
@@ -161,8 +160,8 @@ namespace dalreNor.Controls {
 
 		protected int getLastVisibleItem(int FVIindex){
 
-			Point item = ((fenlerenTabItem)collection[FVIindex]).LCoord;
-			int dx = topX - item.X;
+			Point coord = ((fenlerenTabItem)collection[FVIindex]).LCoord;
+			int dx = topX - coord.X;
 			// Adds widths from the first visible tab until they cover the parent width plus the
 			// part of that tab scrolled off the left.
 			int sx = this.Parent.Width + dx;
@@ -190,9 +189,9 @@ namespace dalreNor.Controls {
 				else
 					middle = (lo+hi)/2;
 
-				Point item = ((fenlerenTabItem)collection[middle]).LCoord;
-				int la = item.X;
-				int ra = item.X+((fenlerenTabItem)collection[middle]).Width;
+				Point coord = ((fenlerenTabItem)collection[middle]).LCoord;
+				int la = coord.X;
+				int ra = coord.X+((fenlerenTabItem)collection[middle]).Width;
 
 				if(la < xCoord && ra < xCoord) {
 					hi = middle;
