@@ -151,7 +151,7 @@ namespace dalreNor.Controls.fenlerenView
             string[] words = item.Split(new char[] { ' ' });
             int num3 = words.Length;
             int i = 0;
-            string str3 = string.Empty;
+            string trial = string.Empty;
             string s = string.Empty;
             int num5 = 0;
             SizeF ef = new SizeF(0f, 0f);
@@ -186,7 +186,7 @@ namespace dalreNor.Controls.fenlerenView
                             w = this._width - left;
                             num5 = left;
                             s = string.Empty;
-                            str3 = string.Empty;
+                            trial = string.Empty;
                         }
                         this.DefaultFontID = num14;
                         this.DefaultFont = fonts[num14];
@@ -209,8 +209,8 @@ namespace dalreNor.Controls.fenlerenView
                         words[i] = words[i].Substring(0, count) + "\r\n";
                         lb = words[i].Replace("\r\n", "");
                     }
-                    str3 = str3 + lb + " ";
-                    ef = this.g.MeasureString(str3, this._basefont);
+                    trial = trial + lb + " ";
+                    ef = this.g.MeasureString(trial, this._basefont);
                     // Measured text no longer fits: flush what fitted, move to a new line, or
                     // split a word too long for any line.
                     if (ef.Width > w)
@@ -227,7 +227,7 @@ namespace dalreNor.Controls.fenlerenView
                             num5 = num8;
                             num7 += maxh;
                             s = string.Empty;
-                            str3 = string.Empty;
+                            trial = string.Empty;
                             // The loop does not advance, so the same word is measured again on the
                             // fresh line.
                             continue;
@@ -239,7 +239,7 @@ namespace dalreNor.Controls.fenlerenView
                             num7 += maxh;
                             left = num8;
                             w = this._width;
-                            str3 = string.Empty;
+                            trial = string.Empty;
                             s = string.Empty;
                             // The last block on the finished line carries the line height as its
                             // vertical offset.
@@ -251,7 +251,7 @@ namespace dalreNor.Controls.fenlerenView
                         // A single word wider than the whole line is cut character by character
                         // until it just fills the remaining width.
                         w = this._width - num5;
-                        str3 = s;
+                        trial = s;
                         string text1 = lb[0].ToString();
                         int startIndex = 1;
                         SizeF ef2;
@@ -279,7 +279,7 @@ namespace dalreNor.Controls.fenlerenView
                         w = this._width;
                         num7 += maxh;
                         s = string.Empty;
-                        str3 = string.Empty;
+                        trial = string.Empty;
                         maxh = 0;
                         continue;
                     }
@@ -304,7 +304,7 @@ namespace dalreNor.Controls.fenlerenView
                         w = this._width;
                         num7 += maxh;
                         s = string.Empty;
-                        str3 = string.Empty;
+                        trial = string.Empty;
                         maxh = 0;
                         if (words[i] == string.Empty)
                         {
@@ -315,12 +315,12 @@ namespace dalreNor.Controls.fenlerenView
                     // Remembers how wide the current run is so a later split knows how much room
                     // is left.
                     num5 = (int) ef.Width;
-                    s = str3;
+                    s = trial;
                 }
                 i++;
             }
             // Flushes the last unbroken run, which no line break or overflow has emitted.
-            if (str3 != string.Empty)
+            if (trial != string.Empty)
             {
                 if (ef.Height > ((float) maxh))
                 {
@@ -330,8 +330,8 @@ namespace dalreNor.Controls.fenlerenView
                         res[m].ClientRectangle.Height = maxh;
                     }
                 }
-                this.AddBlock(res, str3, left, num7, maxh, this._width - left);
-                str3 = string.Empty;
+                this.AddBlock(res, trial, left, num7, maxh, this._width - left);
+                trial = string.Empty;
             }
             if (maxh > 0)
             {
