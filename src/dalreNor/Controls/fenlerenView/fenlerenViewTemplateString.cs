@@ -152,7 +152,7 @@ namespace dalreNor.Controls.fenlerenView
             int num3 = words.Length;
             int i = 0;
             string trial = string.Empty;
-            string s = string.Empty;
+            string fitted = string.Empty;
             int num5 = 0;
             SizeF ef = new SizeF(0f, 0f);
             int maxh = 0;
@@ -172,20 +172,20 @@ namespace dalreNor.Controls.fenlerenView
                     // font for what follows; the tag itself is never drawn.
                     if (num14 != -1)
                     {
-                        if (s != string.Empty)
+                        if (fitted != string.Empty)
                         {
                             if (ef.Height > ((float) maxh))
                             {
                                 maxh = (int) ef.Height;
                             }
-                            int blockid = this.AddBlock(res, s, left, num7, maxh, this._width - left);
+                            int blockid = this.AddBlock(res, fitted, left, num7, maxh, this._width - left);
                             // A block cut by a font change is followed by more text on the same
                             // line, so it gets no vertical offset.
                             res[blockid].HOffset = 0;
                             left += (int) ef.Width;
                             w = this._width - left;
                             num5 = left;
-                            s = string.Empty;
+                            fitted = string.Empty;
                             trial = string.Empty;
                         }
                         this.DefaultFontID = num14;
@@ -215,18 +215,18 @@ namespace dalreNor.Controls.fenlerenView
                     // split a word too long for any line.
                     if (ef.Width > w)
                     {
-                        if (s != string.Empty)
+                        if (fitted != string.Empty)
                         {
                             if (ef.Height > ((float) maxh))
                             {
                                 maxh = (int) ef.Height;
                             }
-                            int num11 = this.AddBlock(res, s, left, num7, maxh, this._width - left);
+                            int num11 = this.AddBlock(res, fitted, left, num7, maxh, this._width - left);
                             left = num8;
                             w = this._width;
                             num5 = num8;
                             num7 += maxh;
-                            s = string.Empty;
+                            fitted = string.Empty;
                             trial = string.Empty;
                             // The loop does not advance, so the same word is measured again on the
                             // fresh line.
@@ -240,7 +240,7 @@ namespace dalreNor.Controls.fenlerenView
                             left = num8;
                             w = this._width;
                             trial = string.Empty;
-                            s = string.Empty;
+                            fitted = string.Empty;
                             // The last block on the finished line carries the line height as its
                             // vertical offset.
                             res[res.Count - 1].HOffset = maxh;
@@ -251,7 +251,7 @@ namespace dalreNor.Controls.fenlerenView
                         // A single word wider than the whole line is cut character by character
                         // until it just fills the remaining width.
                         w = this._width - num5;
-                        trial = s;
+                        trial = fitted;
                         string text1 = lb[0].ToString();
                         int startIndex = 1;
                         SizeF ef2;
@@ -260,7 +260,7 @@ namespace dalreNor.Controls.fenlerenView
                             text1 = text1 + lb[startIndex];
                             startIndex++;
                         }
-                        s = s + lb.Substring(0, startIndex);
+                        fitted = fitted + lb.Substring(0, startIndex);
                         // The rest of the word stays in place and is laid out on the next pass.
                         words[i] = lb.Substring(startIndex);
                         if (ef2.Height > ((float) maxh))
@@ -273,12 +273,12 @@ namespace dalreNor.Controls.fenlerenView
                                 res[j].ClientRectangle.Height = maxh;
                             }
                         }
-                        this.AddBlock(res, s, left, num7, maxh, this._width - left);
+                        this.AddBlock(res, fitted, left, num7, maxh, this._width - left);
                         lastblockid = res.Count;
                         left = num8;
                         w = this._width;
                         num7 += maxh;
-                        s = string.Empty;
+                        fitted = string.Empty;
                         trial = string.Empty;
                         maxh = 0;
                         continue;
@@ -297,13 +297,13 @@ namespace dalreNor.Controls.fenlerenView
                         // Keeps the break in the word; once only it remains, the word becomes
                         // empty and is skipped.
                         words[i] = lb.Substring(index);
-                        s = s + lb.Substring(0, index);
-                        this.AddBlock(res, s, left, num7, maxh, this._width - left);
+                        fitted = fitted + lb.Substring(0, index);
+                        this.AddBlock(res, fitted, left, num7, maxh, this._width - left);
                         lastblockid = res.Count;
                         left = num8;
                         w = this._width;
                         num7 += maxh;
-                        s = string.Empty;
+                        fitted = string.Empty;
                         trial = string.Empty;
                         maxh = 0;
                         if (words[i] == string.Empty)
@@ -315,7 +315,7 @@ namespace dalreNor.Controls.fenlerenView
                     // Remembers how wide the current run is so a later split knows how much room
                     // is left.
                     num5 = (int) ef.Width;
-                    s = trial;
+                    fitted = trial;
                 }
                 i++;
             }
