@@ -153,7 +153,7 @@ namespace dalreNor.Controls.fenlerenView
             int i = 0;
             string trial = string.Empty;
             string fitted = string.Empty;
-            int num5 = 0;
+            int usedWidth = 0;
             SizeF ef = new SizeF(0f, 0f);
             int maxh = 0;
             int num7 = 0;
@@ -184,7 +184,7 @@ namespace dalreNor.Controls.fenlerenView
                             res[blockid].HOffset = 0;
                             left += (int) ef.Width;
                             w = this._width - left;
-                            num5 = left;
+                            usedWidth = left;
                             fitted = string.Empty;
                             trial = string.Empty;
                         }
@@ -224,7 +224,7 @@ namespace dalreNor.Controls.fenlerenView
                             int num11 = this.AddBlock(res, fitted, left, num7, maxh, this._width - left);
                             left = num8;
                             w = this._width;
-                            num5 = num8;
+                            usedWidth = num8;
                             num7 += maxh;
                             fitted = string.Empty;
                             trial = string.Empty;
@@ -250,7 +250,7 @@ namespace dalreNor.Controls.fenlerenView
                         }
                         // A single word wider than the whole line is cut character by character
                         // until it just fills the remaining width.
-                        w = this._width - num5;
+                        w = this._width - usedWidth;
                         trial = fitted;
                         string text1 = lb[0].ToString();
                         int startIndex = 1;
@@ -314,7 +314,7 @@ namespace dalreNor.Controls.fenlerenView
                     }
                     // Remembers how wide the current run is so a later split knows how much room
                     // is left.
-                    num5 = (int) ef.Width;
+                    usedWidth = (int) ef.Width;
                     fitted = trial;
                 }
                 i++;
