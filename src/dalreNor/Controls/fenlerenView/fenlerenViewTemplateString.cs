@@ -156,7 +156,7 @@ namespace dalreNor.Controls.fenlerenView
             int usedWidth = 0;
             SizeF ef = new SizeF(0f, 0f);
             int maxh = 0;
-            int num7 = 0;
+            int top = 0;
             int num8 = 1;
             int left = num8;
             int w = this._width;
@@ -178,7 +178,7 @@ namespace dalreNor.Controls.fenlerenView
                             {
                                 maxh = (int) ef.Height;
                             }
-                            int blockid = this.AddBlock(res, fitted, left, num7, maxh, this._width - left);
+                            int blockid = this.AddBlock(res, fitted, left, top, maxh, this._width - left);
                             // A block cut by a font change is followed by more text on the same
                             // line, so it gets no vertical offset.
                             res[blockid].HOffset = 0;
@@ -221,11 +221,11 @@ namespace dalreNor.Controls.fenlerenView
                             {
                                 maxh = (int) ef.Height;
                             }
-                            int num11 = this.AddBlock(res, fitted, left, num7, maxh, this._width - left);
+                            int num11 = this.AddBlock(res, fitted, left, top, maxh, this._width - left);
                             left = num8;
                             w = this._width;
                             usedWidth = num8;
-                            num7 += maxh;
+                            top += maxh;
                             fitted = string.Empty;
                             trial = string.Empty;
                             // The loop does not advance, so the same word is measured again on the
@@ -236,7 +236,7 @@ namespace dalreNor.Controls.fenlerenView
                         // line and retry the word there.
                         if (left > num8)
                         {
-                            num7 += maxh;
+                            top += maxh;
                             left = num8;
                             w = this._width;
                             trial = string.Empty;
@@ -273,11 +273,11 @@ namespace dalreNor.Controls.fenlerenView
                                 res[j].ClientRectangle.Height = maxh;
                             }
                         }
-                        this.AddBlock(res, fitted, left, num7, maxh, this._width - left);
+                        this.AddBlock(res, fitted, left, top, maxh, this._width - left);
                         lastblockid = res.Count;
                         left = num8;
                         w = this._width;
-                        num7 += maxh;
+                        top += maxh;
                         fitted = string.Empty;
                         trial = string.Empty;
                         maxh = 0;
@@ -298,11 +298,11 @@ namespace dalreNor.Controls.fenlerenView
                         // empty and is skipped.
                         words[i] = lb.Substring(index);
                         fitted = fitted + lb.Substring(0, index);
-                        this.AddBlock(res, fitted, left, num7, maxh, this._width - left);
+                        this.AddBlock(res, fitted, left, top, maxh, this._width - left);
                         lastblockid = res.Count;
                         left = num8;
                         w = this._width;
-                        num7 += maxh;
+                        top += maxh;
                         fitted = string.Empty;
                         trial = string.Empty;
                         maxh = 0;
@@ -330,14 +330,14 @@ namespace dalreNor.Controls.fenlerenView
                         res[m].ClientRectangle.Height = maxh;
                     }
                 }
-                this.AddBlock(res, trial, left, num7, maxh, this._width - left);
+                this.AddBlock(res, trial, left, top, maxh, this._width - left);
                 trial = string.Empty;
             }
             if (maxh > 0)
             {
                 res[res.Count - 1].HOffset = maxh;
             }
-            num7 += maxh;
+            top += maxh;
             return res;
         }
     }
