@@ -157,8 +157,8 @@ namespace dalreNor.Controls.fenlerenView
             SizeF ef = new SizeF(0f, 0f);
             int maxh = 0;
             int top = 0;
-            int num8 = 1;
-            int left = num8;
+            int leftMargin = 1;
+            int left = leftMargin;
             int w = this._width;
             while (i < words.Length)
             {
@@ -222,9 +222,9 @@ namespace dalreNor.Controls.fenlerenView
                                 maxh = (int) ef.Height;
                             }
                             int num11 = this.AddBlock(res, fitted, left, top, maxh, this._width - left);
-                            left = num8;
+                            left = leftMargin;
                             w = this._width;
-                            usedWidth = num8;
+                            usedWidth = leftMargin;
                             top += maxh;
                             fitted = string.Empty;
                             trial = string.Empty;
@@ -234,10 +234,10 @@ namespace dalreNor.Controls.fenlerenView
                         }
                         // Nothing pending but the line already has earlier blocks: start a new
                         // line and retry the word there.
-                        if (left > num8)
+                        if (left > leftMargin)
                         {
                             top += maxh;
-                            left = num8;
+                            left = leftMargin;
                             w = this._width;
                             trial = string.Empty;
                             fitted = string.Empty;
@@ -275,7 +275,7 @@ namespace dalreNor.Controls.fenlerenView
                         }
                         this.AddBlock(res, fitted, left, top, maxh, this._width - left);
                         lastblockid = res.Count;
-                        left = num8;
+                        left = leftMargin;
                         w = this._width;
                         top += maxh;
                         fitted = string.Empty;
@@ -300,7 +300,7 @@ namespace dalreNor.Controls.fenlerenView
                         fitted = fitted + lb.Substring(0, index);
                         this.AddBlock(res, fitted, left, top, maxh, this._width - left);
                         lastblockid = res.Count;
-                        left = num8;
+                        left = leftMargin;
                         w = this._width;
                         top += maxh;
                         fitted = string.Empty;
