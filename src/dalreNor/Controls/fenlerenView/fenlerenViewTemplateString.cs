@@ -167,10 +167,10 @@ namespace dalreNor.Controls.fenlerenView
                 string lb = words[i].Replace("\r\n", "");
                 if (lb != string.Empty)
                 {
-                    int num14 = this.CheckTag(lb, ref fonts);
+                    int tagFont = this.CheckTag(lb, ref fonts);
                     // A recognised tag closes the current run as its own block and switches the
                     // font for what follows; the tag itself is never drawn.
-                    if (num14 != -1)
+                    if (tagFont != -1)
                     {
                         if (fitted != string.Empty)
                         {
@@ -188,8 +188,8 @@ namespace dalreNor.Controls.fenlerenView
                             fitted = string.Empty;
                             trial = string.Empty;
                         }
-                        this.DefaultFontID = num14;
-                        this.DefaultFont = fonts[num14];
+                        this.DefaultFontID = tagFont;
+                        this.DefaultFont = fonts[tagFont];
                         i++;
                         continue;
                     }
