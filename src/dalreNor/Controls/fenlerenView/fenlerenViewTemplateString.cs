@@ -154,7 +154,7 @@ namespace dalreNor.Controls.fenlerenView
             string trial = string.Empty;
             string fitted = string.Empty;
             int usedWidth = 0;
-            SizeF ef = new SizeF(0f, 0f);
+            SizeF size = new SizeF(0f, 0f);
             int maxh = 0;
             int top = 0;
             int leftMargin = 1;
@@ -174,15 +174,15 @@ namespace dalreNor.Controls.fenlerenView
                     {
                         if (fitted != string.Empty)
                         {
-                            if (ef.Height > ((float) maxh))
+                            if (size.Height > ((float) maxh))
                             {
-                                maxh = (int) ef.Height;
+                                maxh = (int) size.Height;
                             }
                             int blockid = this.AddBlock(res, fitted, left, top, maxh, this._width - left);
                             // A block cut by a font change is followed by more text on the same
                             // line, so it gets no vertical offset.
                             res[blockid].HOffset = 0;
-                            left += (int) ef.Width;
+                            left += (int) size.Width;
                             w = this._width - left;
                             usedWidth = left;
                             fitted = string.Empty;
@@ -210,16 +210,16 @@ namespace dalreNor.Controls.fenlerenView
                         lb = words[i].Replace("\r\n", "");
                     }
                     trial = trial + lb + " ";
-                    ef = this.g.MeasureString(trial, this._basefont);
+                    size = this.g.MeasureString(trial, this._basefont);
                     // Measured text no longer fits: flush what fitted, move to a new line, or
                     // split a word too long for any line.
-                    if (ef.Width > w)
+                    if (size.Width > w)
                     {
                         if (fitted != string.Empty)
                         {
-                            if (ef.Height > ((float) maxh))
+                            if (size.Height > ((float) maxh))
                             {
-                                maxh = (int) ef.Height;
+                                maxh = (int) size.Height;
                             }
                             int num11 = this.AddBlock(res, fitted, left, top, maxh, this._width - left);
                             left = leftMargin;
@@ -286,9 +286,9 @@ namespace dalreNor.Controls.fenlerenView
                     int index = words[i].IndexOf("\r\n");
                     if (index != -1)
                     {
-                        if (ef.Height > ((float) maxh))
+                        if (size.Height > ((float) maxh))
                         {
-                            maxh = (int) ef.Height;
+                            maxh = (int) size.Height;
                             for (int k = lastblockid; k < res.Count; k++)
                             {
                                 res[k].ClientRectangle.Height = maxh;
@@ -314,7 +314,7 @@ namespace dalreNor.Controls.fenlerenView
                     }
                     // Remembers how wide the current run is so a later split knows how much room
                     // is left.
-                    usedWidth = (int) ef.Width;
+                    usedWidth = (int) size.Width;
                     fitted = trial;
                 }
                 i++;
@@ -322,9 +322,9 @@ namespace dalreNor.Controls.fenlerenView
             // Flushes the last unbroken run, which no line break or overflow has emitted.
             if (trial != string.Empty)
             {
-                if (ef.Height > ((float) maxh))
+                if (size.Height > ((float) maxh))
                 {
-                    maxh = (int) ef.Height;
+                    maxh = (int) size.Height;
                     for (int m = lastblockid; m < res.Count; m++)
                     {
                         res[m].ClientRectangle.Height = maxh;
