@@ -252,12 +252,12 @@ namespace dalreNor.Controls.fenlerenView
                         // until it just fills the remaining width.
                         w = this._width - usedWidth;
                         trial = fitted;
-                        string text1 = lb[0].ToString();
+                        string piece = lb[0].ToString();
                         int startIndex = 1;
                         SizeF ef2;
-                        for (ef2 = this.g.MeasureString(text1, this._basefont); (ef2.Width < w) & (startIndex < lb.Length); ef2 = this.g.MeasureString(text1, this._basefont))
+                        for (ef2 = this.g.MeasureString(piece, this._basefont); (ef2.Width < w) & (startIndex < lb.Length); ef2 = this.g.MeasureString(piece, this._basefont))
                         {
-                            text1 = text1 + lb[startIndex];
+                            piece = piece + lb[startIndex];
                             startIndex++;
                         }
                         fitted = fitted + lb.Substring(0, startIndex);
