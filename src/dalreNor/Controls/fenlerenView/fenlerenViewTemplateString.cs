@@ -254,8 +254,8 @@ namespace dalreNor.Controls.fenlerenView
                         trial = fitted;
                         string piece = lb[0].ToString();
                         int startIndex = 1;
-                        SizeF ef2;
-                        for (ef2 = this.g.MeasureString(piece, this._basefont); (ef2.Width < w) & (startIndex < lb.Length); ef2 = this.g.MeasureString(piece, this._basefont))
+                        SizeF pieceSize;
+                        for (pieceSize = this.g.MeasureString(piece, this._basefont); (pieceSize.Width < w) & (startIndex < lb.Length); pieceSize = this.g.MeasureString(piece, this._basefont))
                         {
                             piece = piece + lb[startIndex];
                             startIndex++;
@@ -263,9 +263,9 @@ namespace dalreNor.Controls.fenlerenView
                         fitted = fitted + lb.Substring(0, startIndex);
                         // The rest of the word stays in place and is laid out on the next pass.
                         words[i] = lb.Substring(startIndex);
-                        if (ef2.Height > ((float) maxh))
+                        if (pieceSize.Height > ((float) maxh))
                         {
-                            maxh = (int) ef2.Height;
+                            maxh = (int) pieceSize.Height;
                             // A taller piece raises the line height, so every block already on
                             // this line is stretched to match.
                             for (int j = lastblockid; j < res.Count; j++)
