@@ -199,11 +199,11 @@ namespace dalreNor.Controls.fenlerenView
                         // Text after the break becomes a word of its own right after this one, so
                         // one word holds at most one line's worth and the next word keeps the space
                         // before it.
-                        string[] strArray2 = new string[words.Length + 1];
-                        Array.Copy(words, strArray2, i + 1);
-                        Array.Copy(words, i + 1, strArray2, i + 2, words.Length - i - 1);
-                        strArray2[i + 1] = words[i].Substring(count + 2);
-                        words = strArray2;
+                        string[] newWords = new string[words.Length + 1];
+                        Array.Copy(words, newWords, i + 1);
+                        Array.Copy(words, i + 1, newWords, i + 2, words.Length - i - 1);
+                        newWords[i + 1] = words[i].Substring(count + 2);
+                        words = newWords;
                         // The current word keeps its text up to the break plus the break itself,
                         // so the line-break branch further down still sees it.
                         words[i] = words[i].Substring(0, count) + "\r\n";
