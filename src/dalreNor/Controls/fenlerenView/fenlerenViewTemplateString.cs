@@ -193,8 +193,8 @@ namespace dalreNor.Controls.fenlerenView
                         i++;
                         continue;
                     }
-                    int count = words[i].IndexOf("\r\n");
-                    if ((count != -1) && (count + 2 < words[i].Length))
+                    int breakAt = words[i].IndexOf("\r\n");
+                    if ((breakAt != -1) && (breakAt + 2 < words[i].Length))
                     {
                         // Text after the break becomes a word of its own right after this one, so
                         // one word holds at most one line's worth and the next word keeps the space
@@ -202,11 +202,11 @@ namespace dalreNor.Controls.fenlerenView
                         string[] newWords = new string[words.Length + 1];
                         Array.Copy(words, newWords, i + 1);
                         Array.Copy(words, i + 1, newWords, i + 2, words.Length - i - 1);
-                        newWords[i + 1] = words[i].Substring(count + 2);
+                        newWords[i + 1] = words[i].Substring(breakAt + 2);
                         words = newWords;
                         // The current word keeps its text up to the break plus the break itself,
                         // so the line-break branch further down still sees it.
-                        words[i] = words[i].Substring(0, count) + "\r\n";
+                        words[i] = words[i].Substring(0, breakAt) + "\r\n";
                         lb = words[i].Replace("\r\n", "");
                     }
                     trial = trial + lb + " ";
