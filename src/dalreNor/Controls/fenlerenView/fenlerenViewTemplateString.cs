@@ -143,10 +143,9 @@ namespace dalreNor.Controls.fenlerenView
                 }
                 str = this.TagProcess(str);
             }
-            ImgsViewBlockCollection blocks = res;
             // Blocks from this index on belong to the current line and are resized when it grows
             // taller.
-            int lastblockid = blocks.Count;
+            int lastblockid = res.Count;
             string item = str;
             string[] words = item.Split(new char[] { ' ' });
             int num3 = words.Length;
