@@ -146,8 +146,7 @@ namespace dalreNor.Controls.fenlerenView
             // Blocks from this index on belong to the current line and are resized when it grows
             // taller.
             int lastblockid = res.Count;
-            string item = str;
-            string[] words = item.Split(new char[] { ' ' });
+            string[] words = str.Split(new char[] { ' ' });
             int num3 = words.Length;
             int i = 0;
             string trial = string.Empty;
