@@ -147,7 +147,6 @@ namespace dalreNor.Controls.fenlerenView
             // taller.
             int lastblockid = res.Count;
             string[] words = str.Split(new char[] { ' ' });
-            int num3 = words.Length;
             int i = 0;
             string trial = string.Empty;
             string fitted = string.Empty;
@@ -219,7 +218,7 @@ namespace dalreNor.Controls.fenlerenView
                             {
                                 maxh = (int) size.Height;
                             }
-                            int num11 = this.AddBlock(res, fitted, left, top, maxh, this._width - left);
+                            this.AddBlock(res, fitted, left, top, maxh, this._width - left);
                             left = leftMargin;
                             w = this._width;
                             usedWidth = leftMargin;
