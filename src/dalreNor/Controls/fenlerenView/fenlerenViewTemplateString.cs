@@ -171,7 +171,7 @@ namespace dalreNor.Controls.fenlerenView
                     {
                         if (fitted != string.Empty)
                         {
-                            if (size.Height > ((float) maxh))
+                            if (size.Height > maxh)
                             {
                                 maxh = (int) size.Height;
                             }
@@ -214,7 +214,7 @@ namespace dalreNor.Controls.fenlerenView
                     {
                         if (fitted != string.Empty)
                         {
-                            if (size.Height > ((float) maxh))
+                            if (size.Height > maxh)
                             {
                                 maxh = (int) size.Height;
                             }
@@ -260,7 +260,7 @@ namespace dalreNor.Controls.fenlerenView
                         fitted = fitted + lb.Substring(0, startIndex);
                         // The rest of the word stays in place and is laid out on the next pass.
                         words[i] = lb.Substring(startIndex);
-                        if (pieceSize.Height > ((float) maxh))
+                        if (pieceSize.Height > maxh)
                         {
                             maxh = (int) pieceSize.Height;
                             // A taller piece raises the line height, so every block already on
@@ -283,7 +283,7 @@ namespace dalreNor.Controls.fenlerenView
                     int index = words[i].IndexOf("\r\n");
                     if (index != -1)
                     {
-                        if (size.Height > ((float) maxh))
+                        if (size.Height > maxh)
                         {
                             maxh = (int) size.Height;
                             for (int k = lastblockid; k < res.Count; k++)
@@ -319,7 +319,7 @@ namespace dalreNor.Controls.fenlerenView
             // Flushes the last unbroken run, which no line break or overflow has emitted.
             if (trial != string.Empty)
             {
-                if (size.Height > ((float) maxh))
+                if (size.Height > maxh)
                 {
                     maxh = (int) size.Height;
                     for (int m = lastblockid; m < res.Count; m++)
