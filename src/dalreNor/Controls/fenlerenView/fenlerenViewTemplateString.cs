@@ -41,75 +41,75 @@ namespace dalreNor.Controls.fenlerenView
         /// </summary>
         protected int CheckTag(string word, ref fenlerenViewFontCollection fonts)
         {
-            int num = -1;
+            int fontID = -1;
             if (word == "<b>")
             {
                 if ((this._basefont.Style & FontStyle.Bold) != FontStyle.Bold)
                 {
                     // XOR sets only the bold bit, which is clear here, keeping any other base
                     // style bits.
-                    num = fonts.Add(this._basefont.Name, this._basefont.Size, this._basefont.Style ^ FontStyle.Bold);
+                    fontID = fonts.Add(this._basefont.Name, this._basefont.Size, this._basefont.Style ^ FontStyle.Bold);
                 }
-                return num;
+                return fontID;
             }
             if (word == "</b>")
             {
                 // A closing tag adds a font only when the base font already has that style.
                 if ((this._basefont.Style & FontStyle.Bold) == FontStyle.Bold)
                 {
-                    num = fonts.Add(this._basefont.Name, this._basefont.Size, this._basefont.Style ^ FontStyle.Bold);
+                    fontID = fonts.Add(this._basefont.Name, this._basefont.Size, this._basefont.Style ^ FontStyle.Bold);
                 }
-                return num;
+                return fontID;
             }
             if (word == "<i>")
             {
                 if ((this._basefont.Style & FontStyle.Italic) != FontStyle.Italic)
                 {
-                    num = fonts.Add(this._basefont.Name, this._basefont.Size, this._basefont.Style ^ FontStyle.Italic);
+                    fontID = fonts.Add(this._basefont.Name, this._basefont.Size, this._basefont.Style ^ FontStyle.Italic);
                 }
-                return num;
+                return fontID;
             }
             if (word == "</i>")
             {
                 if ((this._basefont.Style & FontStyle.Italic) == FontStyle.Italic)
                 {
-                    num = fonts.Add(this._basefont.Name, this._basefont.Size, this._basefont.Style ^ FontStyle.Italic);
+                    fontID = fonts.Add(this._basefont.Name, this._basefont.Size, this._basefont.Style ^ FontStyle.Italic);
                 }
-                return num;
+                return fontID;
             }
             if (word == "<u>")
             {
                 if ((this._basefont.Style & FontStyle.Underline) != FontStyle.Underline)
                 {
-                    num = fonts.Add(this._basefont.Name, this._basefont.Size, this._basefont.Style ^ FontStyle.Underline);
+                    fontID = fonts.Add(this._basefont.Name, this._basefont.Size, this._basefont.Style ^ FontStyle.Underline);
                 }
-                return num;
+                return fontID;
             }
             if (word == "</u>")
             {
                 if ((this._basefont.Style & FontStyle.Underline) == FontStyle.Underline)
                 {
-                    num = fonts.Add(this._basefont.Name, this._basefont.Size, this._basefont.Style ^ FontStyle.Underline);
+                    fontID = fonts.Add(this._basefont.Name, this._basefont.Size, this._basefont.Style ^ FontStyle.Underline);
                 }
-                return num;
+                return fontID;
             }
             if (word == "<s>")
             {
                 if ((this._basefont.Style & FontStyle.Strikeout) != FontStyle.Strikeout)
                 {
-                    num = fonts.Add(this._basefont.Name, this._basefont.Size, this._basefont.Style ^ FontStyle.Strikeout);
+                    fontID = fonts.Add(this._basefont.Name, this._basefont.Size, this._basefont.Style ^ FontStyle.Strikeout);
                 }
-                return num;
+                return fontID;
             }
             if (word == "</s>")
             {
                 if ((this._basefont.Style & FontStyle.Strikeout) == FontStyle.Strikeout)
                 {
-                    num = fonts.Add(this._basefont.Name, this._basefont.Size, this._basefont.Style ^ FontStyle.Strikeout);
+                    fontID = fonts.Add(this._basefont.Name, this._basefont.Size, this._basefont.Style ^ FontStyle.Strikeout);
                 }
-                return num;
+                return fontID;
             }
-            return num;
+            return fontID;
         }
 
         public override ImgsViewBlockCollection CalcModule(object[] values, ref ImgsViewBlockCollection res, ref fenlerenViewTemplateCollection templ, ref fenlerenViewFontCollection fonts)
