@@ -275,12 +275,12 @@ namespace dalreNor.Controls.fenlerenView{
 			{
 				return;
 			}
-			fenlerenViewClickData mouseClickEventData_1 = new fenlerenViewClickData();
-			mouseClickEventData_1.X = this._currentmove.X;
-			mouseClickEventData_1.Y = this._currentmove.Y;
-			mouseClickEventData_1.block = this.GetBlockAtPos(this._currentmove.X,this._currentmove.Y,ref mouseClickEventData_1.BlockID);
+			fenlerenViewClickData clickData = new fenlerenViewClickData();
+			clickData.X = this._currentmove.X;
+			clickData.Y = this._currentmove.Y;
+			clickData.block = this.GetBlockAtPos(this._currentmove.X,this._currentmove.Y,ref clickData.BlockID);
 			if (this.onmgsViewPopupMenu != null)
-				onmgsViewPopupMenu(this,mouseClickEventData_1);
+				onmgsViewPopupMenu(this,clickData);
 		}
         
 		public bool AnimationEnabled 
@@ -394,13 +394,13 @@ namespace dalreNor.Controls.fenlerenView{
 			this.timer.Enabled = true;
 
 
-			fenlerenViewClickData mouseClickEventData_1 = new fenlerenViewClickData();
-			mouseClickEventData_1.X = e.X;
-			mouseClickEventData_1.Y = e.Y;
-			mouseClickEventData_1.block = this.GetBlockAtPos(e.X,e.Y,ref mouseClickEventData_1.BlockID);
+			fenlerenViewClickData clickData = new fenlerenViewClickData();
+			clickData.X = e.X;
+			clickData.Y = e.Y;
+			clickData.block = this.GetBlockAtPos(e.X,e.Y,ref clickData.BlockID);
 
-			if (mouseClickEventData_1.block!=null && this.onmgsViewBlockClick != null)
-				onmgsViewBlockClick(this,mouseClickEventData_1);
+			if (clickData.block!=null && this.onmgsViewBlockClick != null)
+				onmgsViewBlockClick(this,clickData);
 		}
 
 		protected override void OnMouseMove(MouseEventArgs e)
