@@ -270,8 +270,8 @@ namespace dalreNor.Controls.fenlerenView{
 			{
 				return;
 			}
-			bool flag1 = this.PointInDCSize(this._currentmove.X, this._currentmove.Y, this._startmove);
-			if (!flag1)
+			bool stillInPlace = this.PointInDCSize(this._currentmove.X, this._currentmove.Y, this._startmove);
+			if (!stillInPlace)
 			{
 				return;
 			}
