@@ -451,7 +451,7 @@ namespace dalreNor.Controls.fenlerenView{
 
 			// A double tap is a release within DoubleClickTime (milliseconds) of the previous
 			// release that lands within 8 pixels of where this press began.
-			bool flag1 = ((ticksdif <= SystemInformationEx.DoubleClickTime * TimeSpan.TicksPerMillisecond) & this.PointInDCSize(e.X,e.Y,this._startmove));
+			bool doubleTap = ((ticksdif <= SystemInformationEx.DoubleClickTime * TimeSpan.TicksPerMillisecond) & this.PointInDCSize(e.X,e.Y,this._startmove));
 
 			ticksdif = this._endmove_ticks - this._long_tap_ticks;
 
@@ -462,7 +462,7 @@ namespace dalreNor.Controls.fenlerenView{
 			ed.X = e.X;
 			ed.Y = e.Y;
 			ed.block = this.GetBlockAtPos(e.X,e.Y,ref ed.BlockID);
-			if (flag1 && this.onmgsViewDoubleClick != null)
+			if (doubleTap && this.onmgsViewDoubleClick != null)
 				onmgsViewDoubleClick(this,ed);
 		}
 
