@@ -653,7 +653,7 @@ namespace dalreNor.Controls.fenlerenView{
 		{
 			for (int i = 0;i < this.paint_blocks_count ;i++) 
 			{
-				if ((object) this.out_blocks[i] == (object) block)
+				if (this.out_blocks[i] == block)
 				{
 					return true;
 				}
