@@ -908,9 +908,9 @@ namespace dalreNor.Controls.fenlerenView{
 
 		public int AddTemplate(ImgsViewTemplate tpl)
 		{
-			int num = this.templates.Add(tpl);
+			int id = this.templates.Add(tpl);
 			tpl.SetWidth(this._clientrect.Width);
-			return num;
+			return id;
 		}
 		
 
