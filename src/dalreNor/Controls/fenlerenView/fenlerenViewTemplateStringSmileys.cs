@@ -193,13 +193,13 @@ namespace dalreNor.Controls.fenlerenView {
 
                     // Выводим, если есть текст
                     // The last block, which is on this line while modleft is past the margin.
-                    int next_left = res.Count - 1;
+                    int blockid = res.Count - 1;
                     if (last_line != string.Empty) {
 
                         if (s.Height > maxh) {
                             maxh = (int)s.Height;
                         }
-                        next_left = AddBlock(res, last_line, modleft, modtop,
+                        blockid = AddBlock(res, last_line, modleft, modtop,
                             maxh, (int)(s.Width + 1));
                         modleft += (int)s.Width;
                         last_line = string.Empty;
@@ -213,7 +213,7 @@ namespace dalreNor.Controls.fenlerenView {
                     if (free_modleft < img.Width && modleft > reserved_left) {
 
                         // Перевод строки
-                        res[next_left].HOffset = maxh;
+                        res[blockid].HOffset = maxh;
                         modleft = reserved_left;
 
                         modtop += maxh;
@@ -223,7 +223,7 @@ namespace dalreNor.Controls.fenlerenView {
                     } else {
                         // на текущую строку
                         if (modleft > reserved_left) {
-                            res[next_left].HOffset = 0;
+                            res[blockid].HOffset = 0;
                         }
                     }
 
@@ -240,17 +240,17 @@ namespace dalreNor.Controls.fenlerenView {
                     }
 
                     // Добавляем картинку в коллекцию
-                    next_left = AddBlock(res, string.Empty, modleft, modtop, maxh, img.Width);
-                    res[next_left].ImageRectangle = img;
-                    res[next_left].Type = fenlerenViewBlockType.Image;
-                    res[next_left].HOffset = 0;
+                    blockid = AddBlock(res, string.Empty, modleft, modtop, maxh, img.Width);
+                    res[blockid].ImageRectangle = img;
+                    res[blockid].Type = fenlerenViewBlockType.Image;
+                    res[blockid].HOffset = 0;
                     // entered
-                    res[next_left].Text = w;
+                    res[blockid].Text = w;
                     modleft += img.Width;
 
                     // Set properties for animation
                     if (sindex != -1 && anim!=null) {
-                        SetAnimateProperties(res[next_left], anim);
+                        SetAnimateProperties(res[blockid], anim);
                     }
 
                     free_modleft = _width - modleft;
