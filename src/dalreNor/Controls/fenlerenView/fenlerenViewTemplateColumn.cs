@@ -158,16 +158,16 @@ namespace dalreNor.Controls.fenlerenView {
                         s = g.MeasureString(last_line, _basefont);
 
                         // Выводим, если есть текст
-                        int next_left = 0;
+                        int blockid = 0;
                         if (last_line != string.Empty) {
 
                             if (s.Height > maxh) {
                                 maxh = (int)s.Height;
                             }
-                            next_left = AddBlock(result, last_line, modleft, 0,
+                            blockid = AddBlock(result, last_line, modleft, 0,
                                 maxh, (int)s.Width);
-                            result[next_left].HOffset = 0;
-                            result[next_left].owner = node;
+                            result[blockid].HOffset = 0;
+                            result[blockid].owner = node;
 
                             modleft += (int)s.Width;
                             last_line = string.Empty;
@@ -187,11 +187,11 @@ namespace dalreNor.Controls.fenlerenView {
                         }
 
                         // Добавляем картинку в коллекцию
-                        next_left = AddBlock(result, w, modleft, 0, images_height, images_height);
-                        result[next_left].ImageRectangle = img;
-                        result[next_left].Type = fenlerenViewBlockType.Image;
-                        result[next_left].HOffset = 0;
-                        result[next_left].owner = node;
+                        blockid = AddBlock(result, w, modleft, 0, images_height, images_height);
+                        result[blockid].ImageRectangle = img;
+                        result[blockid].Type = fenlerenViewBlockType.Image;
+                        result[blockid].HOffset = 0;
+                        result[blockid].owner = node;
 
                         modleft += images_height + after_image_space;
                         ModWidth -= img.Width + after_image_space;
