@@ -144,7 +144,7 @@ namespace dalreNor.Controls.fenlerenView {
                             last_line = string.Empty;
                         }
 
-                        DefaultFontID = normaltag; ;
+                        DefaultFontID = normaltag;
                         DefaultFont = fonts[normaltag];
                         ic++;
 

@@ -166,7 +166,7 @@ namespace dalreNor.Controls.fenlerenView {
                         last_w = string.Empty;
                     }
 
-                    DefaultFontID = normaltag; ;
+                    DefaultFontID = normaltag;
                     DefaultFont = fonts[normaltag];
                     i++;
 
