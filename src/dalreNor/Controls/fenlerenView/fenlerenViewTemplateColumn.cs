@@ -79,12 +79,12 @@ namespace dalreNor.Controls.fenlerenView {
 
                 // Нода - значение для колонки
                 fenlerenViewTreeNode node = null;
-                string v1 = "";
+                string text = "";
                 if (values[i].GetType() == typeof(string))
-                    v1 = (string)values[i];
+                    text = (string)values[i];
                 if (values[i].GetType() == typeof(fenlerenViewTreeNode)) {
                     fenlerenViewTreeNode nd = (fenlerenViewTreeNode)values[i];
-                    v1 = v1 + nd.FullText;
+                    text = text + nd.FullText;
                     result = nd.blocks;
                     node = nd;
                     // Clearing the node's blocks and resetting sub_count makes each node be laid
@@ -96,10 +96,10 @@ namespace dalreNor.Controls.fenlerenView {
                 }
 
                 // Обработка тегов
-                v1 = TagProcess(v1);
+                text = TagProcess(text);
 
                 // Разбор элементов колонок
-                string[] parts = v1.Split(new char[] { ' ' });
+                string[] parts = text.Split(new char[] { ' ' });
                 int ic = 0;
 
                 // Позиционируем колонку
