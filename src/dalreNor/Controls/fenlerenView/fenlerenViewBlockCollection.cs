@@ -57,8 +57,7 @@ namespace dalreNor.Controls.fenlerenView
 
 		public virtual int Add(fenlerenViewBlock block) 
 		{
-			int ret = _elems.Add(block);
-			return ret;
+			return _elems.Add(block);
 		}
 
 		/// <summary>
