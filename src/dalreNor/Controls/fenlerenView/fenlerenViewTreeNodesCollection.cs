@@ -74,8 +74,8 @@ namespace dalreNor.Controls.fenlerenView
 			// Gives the number of images in the tree's image strip: the strip width divided by the
 			// first template column's image height. For example, a 160-pixel strip with 16-pixel
 			// images gives 10.
-			int width = (treeview.templates[0] as fenlerenViewTemplateColumn).ImagesHeight;
-			node.ImageLineCount = treeview.Images.Width / width;
+			int imageHeight = (treeview.templates[0] as fenlerenViewTemplateColumn).ImagesHeight;
+			node.ImageLineCount = treeview.Images.Width / imageHeight;
 			node.Nodes = this;
 
 			if (this.DisableSorting == true)
