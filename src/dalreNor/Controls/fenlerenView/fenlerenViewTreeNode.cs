@@ -195,9 +195,9 @@ namespace dalreNor.Controls.fenlerenView
                 {
                     if (Nodes[i].Level <= Level) break;
 
-                    bool b = ((Nodes[i].RVisible) && (Nodes[i].Disable) && (_collapsed == false));
+                    bool wasHidden = ((Nodes[i].RVisible) && (Nodes[i].Disable) && (_collapsed == false));
                     Nodes[i].Disable = _collapsed;
-                    if ((_collapsed == false) && ((Nodes[i].blocks.Count == 0) | (b)))
+                    if ((_collapsed == false) && ((Nodes[i].blocks.Count == 0) | (wasHidden)))
                         NeedRecalc = true;
 
                     i++;
