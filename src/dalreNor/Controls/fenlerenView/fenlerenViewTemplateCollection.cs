@@ -25,12 +25,12 @@ namespace dalreNor.Controls.fenlerenView
         /// <summary>
         /// Dodaje element do kolekcji i zwraca index
         /// </summary>
-        public int Add(ImgsViewTemplate block)
+        public int Add(ImgsViewTemplate template)
         {
             // The new id is the current count, so it collides if the indexer set a key of Count or
             // more: after this[1] = t on an empty collection, Add picks 1 and throws.
             int id = _elems.Count;
-            _elems.Add(id, block);
+            _elems.Add(id, template);
             return id;
         }
 
