@@ -141,11 +141,11 @@ namespace dalreNor.Controls.fenlerenView {
         /// <summary>
         /// Добавляет блок в коллекцию
         /// </summary>
-        /// <param name="block"></param>
+        /// <param name="item"></param>
         /// <returns>Индекс добавленного блока</returns>
-        public int Add(fenlerenViewItem block) {
+        public int Add(fenlerenViewItem item) {
             int subind = _elems.Count;
-            _elems.Add(subind, block);
+            _elems.Add(subind, item);
             return subind;
         }
 
