@@ -270,17 +270,17 @@ namespace dalreNor.Controls.fenlerenView{
 			{
 				return;
 			}
-			bool flag1 = this.PointInDCSize(this._currentmove.X, this._currentmove.Y, this._startmove);
-			if (!flag1)
+			bool stillInPlace = this.PointInDCSize(this._currentmove.X, this._currentmove.Y, this._startmove);
+			if (!stillInPlace)
 			{
 				return;
 			}
-			fenlerenViewClickData mouseClickEventData_1 = new fenlerenViewClickData();
-			mouseClickEventData_1.X = this._currentmove.X;
-			mouseClickEventData_1.Y = this._currentmove.Y;
-			mouseClickEventData_1.block = this.GetBlockAtPos(this._currentmove.X,this._currentmove.Y,ref mouseClickEventData_1.BlockID);
+			fenlerenViewClickData clickData = new fenlerenViewClickData();
+			clickData.X = this._currentmove.X;
+			clickData.Y = this._currentmove.Y;
+			clickData.block = this.GetBlockAtPos(this._currentmove.X,this._currentmove.Y,ref clickData.BlockID);
 			if (this.onmgsViewPopupMenu != null)
-				onmgsViewPopupMenu(this,mouseClickEventData_1);
+				onmgsViewPopupMenu(this,clickData);
 		}
         
 		public bool AnimationEnabled 
@@ -394,13 +394,13 @@ namespace dalreNor.Controls.fenlerenView{
 			this.timer.Enabled = true;
 
 
-			fenlerenViewClickData mouseClickEventData_1 = new fenlerenViewClickData();
-			mouseClickEventData_1.X = e.X;
-			mouseClickEventData_1.Y = e.Y;
-			mouseClickEventData_1.block = this.GetBlockAtPos(e.X,e.Y,ref mouseClickEventData_1.BlockID);
+			fenlerenViewClickData clickData = new fenlerenViewClickData();
+			clickData.X = e.X;
+			clickData.Y = e.Y;
+			clickData.block = this.GetBlockAtPos(e.X,e.Y,ref clickData.BlockID);
 
-			if (mouseClickEventData_1.block!=null && this.onmgsViewBlockClick != null)
-				onmgsViewBlockClick(this,mouseClickEventData_1);
+			if (clickData.block!=null && this.onmgsViewBlockClick != null)
+				onmgsViewBlockClick(this,clickData);
 		}
 
 		protected override void OnMouseMove(MouseEventArgs e)
@@ -451,7 +451,7 @@ namespace dalreNor.Controls.fenlerenView{
 
 			// A double tap is a release within DoubleClickTime (milliseconds) of the previous
 			// release that lands within 8 pixels of where this press began.
-			bool flag1 = ((ticksdif <= SystemInformationEx.DoubleClickTime * TimeSpan.TicksPerMillisecond) & this.PointInDCSize(e.X,e.Y,this._startmove));
+			bool doubleTap = ((ticksdif <= SystemInformationEx.DoubleClickTime * TimeSpan.TicksPerMillisecond) & this.PointInDCSize(e.X,e.Y,this._startmove));
 
 			ticksdif = this._endmove_ticks - this._long_tap_ticks;
 
@@ -462,7 +462,7 @@ namespace dalreNor.Controls.fenlerenView{
 			ed.X = e.X;
 			ed.Y = e.Y;
 			ed.block = this.GetBlockAtPos(e.X,e.Y,ref ed.BlockID);
-			if (flag1 && this.onmgsViewDoubleClick != null)
+			if (doubleTap && this.onmgsViewDoubleClick != null)
 				onmgsViewDoubleClick(this,ed);
 		}
 
@@ -653,7 +653,7 @@ namespace dalreNor.Controls.fenlerenView{
 		{
 			for (int i = 0;i < this.paint_blocks_count ;i++) 
 			{
-				if ((object) this.out_blocks[i] == (object) block)
+				if (this.out_blocks[i] == block)
 				{
 					return true;
 				}
@@ -908,9 +908,9 @@ namespace dalreNor.Controls.fenlerenView{
 
 		public int AddTemplate(ImgsViewTemplate tpl)
 		{
-			int num = this.templates.Add(tpl);
+			int id = this.templates.Add(tpl);
 			tpl.SetWidth(this._clientrect.Width);
-			return num;
+			return id;
 		}
 		
 

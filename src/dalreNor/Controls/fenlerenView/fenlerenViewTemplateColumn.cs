@@ -79,12 +79,12 @@ namespace dalreNor.Controls.fenlerenView {
 
                 // Нода - значение для колонки
                 fenlerenViewTreeNode node = null;
-                string v1 = "";
+                string text = "";
                 if (values[i].GetType() == typeof(string))
-                    v1 = (string)values[i];
+                    text = (string)values[i];
                 if (values[i].GetType() == typeof(fenlerenViewTreeNode)) {
                     fenlerenViewTreeNode nd = (fenlerenViewTreeNode)values[i];
-                    v1 = v1 + nd.FullText;
+                    text = text + nd.FullText;
                     result = nd.blocks;
                     node = nd;
                     // Clearing the node's blocks and resetting sub_count makes each node be laid
@@ -96,10 +96,10 @@ namespace dalreNor.Controls.fenlerenView {
                 }
 
                 // Обработка тегов
-                v1 = TagProcess(v1);
+                text = TagProcess(text);
 
                 // Разбор элементов колонок
-                string[] parts = v1.Split(new char[] { ' ' });
+                string[] parts = text.Split(new char[] { ' ' });
                 int ic = 0;
 
                 // Позиционируем колонку
@@ -144,7 +144,7 @@ namespace dalreNor.Controls.fenlerenView {
                             last_line = string.Empty;
                         }
 
-                        DefaultFontID = normaltag; ;
+                        DefaultFontID = normaltag;
                         DefaultFont = fonts[normaltag];
                         ic++;
 
@@ -158,16 +158,16 @@ namespace dalreNor.Controls.fenlerenView {
                         s = g.MeasureString(last_line, _basefont);
 
                         // Выводим, если есть текст
-                        int next_left = 0;
+                        int blockid = 0;
                         if (last_line != string.Empty) {
 
                             if (s.Height > maxh) {
                                 maxh = (int)s.Height;
                             }
-                            next_left = AddBlock(result, last_line, modleft, 0,
+                            blockid = AddBlock(result, last_line, modleft, 0,
                                 maxh, (int)s.Width);
-                            result[next_left].HOffset = 0;
-                            result[next_left].owner = node;
+                            result[blockid].HOffset = 0;
+                            result[blockid].owner = node;
 
                             modleft += (int)s.Width;
                             last_line = string.Empty;
@@ -187,11 +187,11 @@ namespace dalreNor.Controls.fenlerenView {
                         }
 
                         // Добавляем картинку в коллекцию
-                        next_left = AddBlock(result, w, modleft, 0, images_height, images_height);
-                        result[next_left].ImageRectangle = img;
-                        result[next_left].Type = fenlerenViewBlockType.Image;
-                        result[next_left].HOffset = 0;
-                        result[next_left].owner = node;
+                        blockid = AddBlock(result, w, modleft, 0, images_height, images_height);
+                        result[blockid].ImageRectangle = img;
+                        result[blockid].Type = fenlerenViewBlockType.Image;
+                        result[blockid].HOffset = 0;
+                        result[blockid].owner = node;
 
                         modleft += images_height + after_image_space;
                         ModWidth -= img.Width + after_image_space;

@@ -41,75 +41,75 @@ namespace dalreNor.Controls.fenlerenView
         /// </summary>
         protected int CheckTag(string word, ref fenlerenViewFontCollection fonts)
         {
-            int num = -1;
+            int fontID = -1;
             if (word == "<b>")
             {
                 if ((this._basefont.Style & FontStyle.Bold) != FontStyle.Bold)
                 {
                     // XOR sets only the bold bit, which is clear here, keeping any other base
                     // style bits.
-                    num = fonts.Add(this._basefont.Name, this._basefont.Size, this._basefont.Style ^ FontStyle.Bold);
+                    fontID = fonts.Add(this._basefont.Name, this._basefont.Size, this._basefont.Style ^ FontStyle.Bold);
                 }
-                return num;
+                return fontID;
             }
             if (word == "</b>")
             {
                 // A closing tag adds a font only when the base font already has that style.
                 if ((this._basefont.Style & FontStyle.Bold) == FontStyle.Bold)
                 {
-                    num = fonts.Add(this._basefont.Name, this._basefont.Size, this._basefont.Style ^ FontStyle.Bold);
+                    fontID = fonts.Add(this._basefont.Name, this._basefont.Size, this._basefont.Style ^ FontStyle.Bold);
                 }
-                return num;
+                return fontID;
             }
             if (word == "<i>")
             {
                 if ((this._basefont.Style & FontStyle.Italic) != FontStyle.Italic)
                 {
-                    num = fonts.Add(this._basefont.Name, this._basefont.Size, this._basefont.Style ^ FontStyle.Italic);
+                    fontID = fonts.Add(this._basefont.Name, this._basefont.Size, this._basefont.Style ^ FontStyle.Italic);
                 }
-                return num;
+                return fontID;
             }
             if (word == "</i>")
             {
                 if ((this._basefont.Style & FontStyle.Italic) == FontStyle.Italic)
                 {
-                    num = fonts.Add(this._basefont.Name, this._basefont.Size, this._basefont.Style ^ FontStyle.Italic);
+                    fontID = fonts.Add(this._basefont.Name, this._basefont.Size, this._basefont.Style ^ FontStyle.Italic);
                 }
-                return num;
+                return fontID;
             }
             if (word == "<u>")
             {
                 if ((this._basefont.Style & FontStyle.Underline) != FontStyle.Underline)
                 {
-                    num = fonts.Add(this._basefont.Name, this._basefont.Size, this._basefont.Style ^ FontStyle.Underline);
+                    fontID = fonts.Add(this._basefont.Name, this._basefont.Size, this._basefont.Style ^ FontStyle.Underline);
                 }
-                return num;
+                return fontID;
             }
             if (word == "</u>")
             {
                 if ((this._basefont.Style & FontStyle.Underline) == FontStyle.Underline)
                 {
-                    num = fonts.Add(this._basefont.Name, this._basefont.Size, this._basefont.Style ^ FontStyle.Underline);
+                    fontID = fonts.Add(this._basefont.Name, this._basefont.Size, this._basefont.Style ^ FontStyle.Underline);
                 }
-                return num;
+                return fontID;
             }
             if (word == "<s>")
             {
                 if ((this._basefont.Style & FontStyle.Strikeout) != FontStyle.Strikeout)
                 {
-                    num = fonts.Add(this._basefont.Name, this._basefont.Size, this._basefont.Style ^ FontStyle.Strikeout);
+                    fontID = fonts.Add(this._basefont.Name, this._basefont.Size, this._basefont.Style ^ FontStyle.Strikeout);
                 }
-                return num;
+                return fontID;
             }
             if (word == "</s>")
             {
                 if ((this._basefont.Style & FontStyle.Strikeout) == FontStyle.Strikeout)
                 {
-                    num = fonts.Add(this._basefont.Name, this._basefont.Size, this._basefont.Style ^ FontStyle.Strikeout);
+                    fontID = fonts.Add(this._basefont.Name, this._basefont.Size, this._basefont.Style ^ FontStyle.Strikeout);
                 }
-                return num;
+                return fontID;
             }
-            return num;
+            return fontID;
         }
 
         public override ImgsViewBlockCollection CalcModule(object[] values, ref ImgsViewBlockCollection res, ref fenlerenViewTemplateCollection templ, ref fenlerenViewFontCollection fonts)
@@ -143,22 +143,19 @@ namespace dalreNor.Controls.fenlerenView
                 }
                 str = this.TagProcess(str);
             }
-            ImgsViewBlockCollection blocks = res;
             // Blocks from this index on belong to the current line and are resized when it grows
             // taller.
-            int lastblockid = blocks.Count;
-            string item = str;
-            string[] words = item.Split(new char[] { ' ' });
-            int num3 = words.Length;
+            int lastblockid = res.Count;
+            string[] words = str.Split(new char[] { ' ' });
             int i = 0;
-            string str3 = string.Empty;
-            string s = string.Empty;
-            int num5 = 0;
-            SizeF ef = new SizeF(0f, 0f);
+            string trial = string.Empty;
+            string fitted = string.Empty;
+            int usedWidth = 0;
+            SizeF size = new SizeF(0f, 0f);
             int maxh = 0;
-            int num7 = 0;
-            int num8 = 1;
-            int left = num8;
+            int top = 0;
+            int leftMargin = 1;
+            int left = leftMargin;
             int w = this._width;
             while (i < words.Length)
             {
@@ -167,80 +164,80 @@ namespace dalreNor.Controls.fenlerenView
                 string lb = words[i].Replace("\r\n", "");
                 if (lb != string.Empty)
                 {
-                    int num14 = this.CheckTag(lb, ref fonts);
+                    int tagFont = this.CheckTag(lb, ref fonts);
                     // A recognised tag closes the current run as its own block and switches the
                     // font for what follows; the tag itself is never drawn.
-                    if (num14 != -1)
+                    if (tagFont != -1)
                     {
-                        if (s != string.Empty)
+                        if (fitted != string.Empty)
                         {
-                            if (ef.Height > ((float) maxh))
+                            if (size.Height > maxh)
                             {
-                                maxh = (int) ef.Height;
+                                maxh = (int) size.Height;
                             }
-                            int blockid = this.AddBlock(res, s, left, num7, maxh, this._width - left);
+                            int blockid = this.AddBlock(res, fitted, left, top, maxh, this._width - left);
                             // A block cut by a font change is followed by more text on the same
                             // line, so it gets no vertical offset.
                             res[blockid].HOffset = 0;
-                            left += (int) ef.Width;
+                            left += (int) size.Width;
                             w = this._width - left;
-                            num5 = left;
-                            s = string.Empty;
-                            str3 = string.Empty;
+                            usedWidth = left;
+                            fitted = string.Empty;
+                            trial = string.Empty;
                         }
-                        this.DefaultFontID = num14;
-                        this.DefaultFont = fonts[num14];
+                        this.DefaultFontID = tagFont;
+                        this.DefaultFont = fonts[tagFont];
                         i++;
                         continue;
                     }
-                    int count = words[i].IndexOf("\r\n");
-                    if ((count != -1) && (count + 2 < words[i].Length))
+                    int breakAt = words[i].IndexOf("\r\n");
+                    if ((breakAt != -1) && (breakAt + 2 < words[i].Length))
                     {
                         // Text after the break becomes a word of its own right after this one, so
                         // one word holds at most one line's worth and the next word keeps the space
                         // before it.
-                        string[] strArray2 = new string[words.Length + 1];
-                        Array.Copy(words, strArray2, i + 1);
-                        Array.Copy(words, i + 1, strArray2, i + 2, words.Length - i - 1);
-                        strArray2[i + 1] = words[i].Substring(count + 2);
-                        words = strArray2;
+                        string[] newWords = new string[words.Length + 1];
+                        Array.Copy(words, newWords, i + 1);
+                        Array.Copy(words, i + 1, newWords, i + 2, words.Length - i - 1);
+                        newWords[i + 1] = words[i].Substring(breakAt + 2);
+                        words = newWords;
                         // The current word keeps its text up to the break plus the break itself,
                         // so the line-break branch further down still sees it.
-                        words[i] = words[i].Substring(0, count) + "\r\n";
+                        words[i] = words[i].Substring(0, breakAt) + "\r\n";
                         lb = words[i].Replace("\r\n", "");
                     }
-                    str3 = str3 + lb + " ";
-                    ef = this.g.MeasureString(str3, this._basefont);
+                    trial = trial + lb + " ";
+                    size = this.g.MeasureString(trial, this._basefont);
                     // Measured text no longer fits: flush what fitted, move to a new line, or
                     // split a word too long for any line.
-                    if (ef.Width > w)
+                    if (size.Width > w)
                     {
-                        if (s != string.Empty)
+                        if (fitted != string.Empty)
                         {
-                            if (ef.Height > ((float) maxh))
+                            if (size.Height > maxh)
                             {
-                                maxh = (int) ef.Height;
+                                maxh = (int) size.Height;
                             }
-                            int num11 = this.AddBlock(res, s, left, num7, maxh, this._width - left);
-                            left = num8;
+                            this.AddBlock(res, fitted, left, top, maxh, this._width - left);
+                            left = leftMargin;
                             w = this._width;
-                            num5 = num8;
-                            num7 += maxh;
-                            s = string.Empty;
-                            str3 = string.Empty;
+                            usedWidth = leftMargin;
+                            top += maxh;
+                            fitted = string.Empty;
+                            trial = string.Empty;
                             // The loop does not advance, so the same word is measured again on the
                             // fresh line.
                             continue;
                         }
                         // Nothing pending but the line already has earlier blocks: start a new
                         // line and retry the word there.
-                        if (left > num8)
+                        if (left > leftMargin)
                         {
-                            num7 += maxh;
-                            left = num8;
+                            top += maxh;
+                            left = leftMargin;
                             w = this._width;
-                            str3 = string.Empty;
-                            s = string.Empty;
+                            trial = string.Empty;
+                            fitted = string.Empty;
                             // The last block on the finished line carries the line height as its
                             // vertical offset.
                             res[res.Count - 1].HOffset = maxh;
@@ -250,22 +247,22 @@ namespace dalreNor.Controls.fenlerenView
                         }
                         // A single word wider than the whole line is cut character by character
                         // until it just fills the remaining width.
-                        w = this._width - num5;
-                        str3 = s;
-                        string text1 = lb[0].ToString();
+                        w = this._width - usedWidth;
+                        trial = fitted;
+                        string piece = lb[0].ToString();
                         int startIndex = 1;
-                        SizeF ef2;
-                        for (ef2 = this.g.MeasureString(text1, this._basefont); (ef2.Width < w) & (startIndex < lb.Length); ef2 = this.g.MeasureString(text1, this._basefont))
+                        SizeF pieceSize;
+                        for (pieceSize = this.g.MeasureString(piece, this._basefont); (pieceSize.Width < w) & (startIndex < lb.Length); pieceSize = this.g.MeasureString(piece, this._basefont))
                         {
-                            text1 = text1 + lb[startIndex];
+                            piece = piece + lb[startIndex];
                             startIndex++;
                         }
-                        s = s + lb.Substring(0, startIndex);
+                        fitted = fitted + lb.Substring(0, startIndex);
                         // The rest of the word stays in place and is laid out on the next pass.
                         words[i] = lb.Substring(startIndex);
-                        if (ef2.Height > ((float) maxh))
+                        if (pieceSize.Height > maxh)
                         {
-                            maxh = (int) ef2.Height;
+                            maxh = (int) pieceSize.Height;
                             // A taller piece raises the line height, so every block already on
                             // this line is stretched to match.
                             for (int j = lastblockid; j < res.Count; j++)
@@ -273,22 +270,22 @@ namespace dalreNor.Controls.fenlerenView
                                 res[j].ClientRectangle.Height = maxh;
                             }
                         }
-                        this.AddBlock(res, s, left, num7, maxh, this._width - left);
+                        this.AddBlock(res, fitted, left, top, maxh, this._width - left);
                         lastblockid = res.Count;
-                        left = num8;
+                        left = leftMargin;
                         w = this._width;
-                        num7 += maxh;
-                        s = string.Empty;
-                        str3 = string.Empty;
+                        top += maxh;
+                        fitted = string.Empty;
+                        trial = string.Empty;
                         maxh = 0;
                         continue;
                     }
                     int index = words[i].IndexOf("\r\n");
                     if (index != -1)
                     {
-                        if (ef.Height > ((float) maxh))
+                        if (size.Height > maxh)
                         {
-                            maxh = (int) ef.Height;
+                            maxh = (int) size.Height;
                             for (int k = lastblockid; k < res.Count; k++)
                             {
                                 res[k].ClientRectangle.Height = maxh;
@@ -297,14 +294,14 @@ namespace dalreNor.Controls.fenlerenView
                         // Keeps the break in the word; once only it remains, the word becomes
                         // empty and is skipped.
                         words[i] = lb.Substring(index);
-                        s = s + lb.Substring(0, index);
-                        this.AddBlock(res, s, left, num7, maxh, this._width - left);
+                        fitted = fitted + lb.Substring(0, index);
+                        this.AddBlock(res, fitted, left, top, maxh, this._width - left);
                         lastblockid = res.Count;
-                        left = num8;
+                        left = leftMargin;
                         w = this._width;
-                        num7 += maxh;
-                        s = string.Empty;
-                        str3 = string.Empty;
+                        top += maxh;
+                        fitted = string.Empty;
+                        trial = string.Empty;
                         maxh = 0;
                         if (words[i] == string.Empty)
                         {
@@ -314,30 +311,30 @@ namespace dalreNor.Controls.fenlerenView
                     }
                     // Remembers how wide the current run is so a later split knows how much room
                     // is left.
-                    num5 = (int) ef.Width;
-                    s = str3;
+                    usedWidth = (int) size.Width;
+                    fitted = trial;
                 }
                 i++;
             }
             // Flushes the last unbroken run, which no line break or overflow has emitted.
-            if (str3 != string.Empty)
+            if (trial != string.Empty)
             {
-                if (ef.Height > ((float) maxh))
+                if (size.Height > maxh)
                 {
-                    maxh = (int) ef.Height;
+                    maxh = (int) size.Height;
                     for (int m = lastblockid; m < res.Count; m++)
                     {
                         res[m].ClientRectangle.Height = maxh;
                     }
                 }
-                this.AddBlock(res, str3, left, num7, maxh, this._width - left);
-                str3 = string.Empty;
+                this.AddBlock(res, trial, left, top, maxh, this._width - left);
+                trial = string.Empty;
             }
             if (maxh > 0)
             {
                 res[res.Count - 1].HOffset = maxh;
             }
-            num7 += maxh;
+            top += maxh;
             return res;
         }
     }
