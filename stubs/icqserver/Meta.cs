@@ -1,6 +1,5 @@
 // Local stand-in for the ICQ login/BOS servers, for testing callaNix on 127.0.0.1.
-// Meta service (SNAC 15/02 → 15/03): user info, offline messages and the white-pages search, in the
-// byte layout of the protocol notes, section 5.10.
+// Meta service (SNAC 15/02 → 15/03): user info, offline messages and the white-pages search.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -23,7 +22,7 @@ namespace LocalIcq
             // TLV 1 header; its length is not trusted (SearchEm counts characters, not bytes), the SNAC end is.
             if (r.W16() != 1) return;
             r.W16(); r.L16(); r.L32();
-            int type = r.L16(); r.L16(); // the request's own meta seq is not echoed (see 5.10)
+            int type = r.L16(); r.L16(); // the request's own meta seq is not echoed
             if (type == 0x3C) OfflineMessages(c, id);
             else if (type == 0x3E) c.Acc.Offline.Clear();
             else if (type == 0x7D0)

@@ -201,7 +201,7 @@ namespace LocalIcq
 
         static IEnumerable<string> Uins(Rd r) { var l = new List<string>(); while (r.Left > 0) l.Add(r.Str8()); return l; }
 
-        // ---- login (5.3) ----
+        // ---- login ----
 
         void Login(Conn c, byte[] p)
         {
@@ -289,7 +289,7 @@ namespace LocalIcq
                 .W16(1).W16(0);
         }
 
-        // ---- presence (5.5, 5.9) ----
+        // ---- presence ----
 
         Conn OnlineSession(string uin) { return bos.FirstOrDefault(s => s.Online && s.Uin == uin); }
 
@@ -349,7 +349,7 @@ namespace LocalIcq
             return new Buf().Str8(u.Uin).W16(0).W16(n).Raw(t.ToArray());
         }
 
-        // ---- messages (5.6) ----
+        // ---- messages ----
 
         void Message(Conn c, Rd r, uint id)
         {
@@ -404,7 +404,7 @@ namespace LocalIcq
             if (t != null) Snac(t, 4, sub, 0, new Buf().Raw(cookie).W16(chan).Str8(c.Uin).Raw(r.Rest()));
         }
 
-        // ---- server-side contact list (5.7, 5.8) ----
+        // ---- server-side contact list ----
 
         static Buf Roster(Account a)
         {
