@@ -25,8 +25,7 @@ namespace dalreNor.Plugins.icq
 			// Offset is relative to value; needs offset+1 inside value.
 			byte b1 = value[offset];
 			byte b2 = value[offset+1];
-			ushort w = (ushort)(b1*256+b2);
-			return w;
+			return b1*256+b2;
 		}
 
 		/// <summary>
