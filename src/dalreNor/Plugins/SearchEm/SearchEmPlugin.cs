@@ -143,8 +143,7 @@ namespace dalreNor.Plugins.SearchEm
         {
             ushort      val = bindata.ReadRWord(pck);
             ushort      hi  = bindata.ReadRWord(pck);
-            uint retVal = (uint)hi * 65536 + (uint)val;
-            return retVal;
+            return (uint)hi * 65536 + val;
         }
 
         /// <summary>
