@@ -219,10 +219,7 @@ namespace dalreNor.Plugins.SearchEm
             if (bonlsearch != false) size += 5;
 
             // Запрос на поиск
-            System.IO.MemoryStream pck = new System.IO.MemoryStream();
-            // The MemoryStream created on the line above is replaced by the FLAP stream from the
-            // client, and all further writes go into that stream.
-            pck = cl.CreateFLAP(2);
+            System.IO.MemoryStream pck = cl.CreateFLAP(2);
 
             // SNACAppend must come before the body, because the size words that follow describe
             // only what comes after the SNAC header.
