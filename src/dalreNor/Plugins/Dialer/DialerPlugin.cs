@@ -58,15 +58,13 @@ namespace dalreNor.Plugins.Dialer
                 else
                 {
                     DestinationInfoCollection coll = man.EnumDestinations();
-                    DestinationInfo tdi = new DestinationInfo();
                     // Every destination whose description equals the setting is dialed
                     // asynchronously. If none matches, nothing is dialed.
                     foreach (DestinationInfo di in coll)
                     {
                         if (di.description == _connection)
                         {
-                            tdi = di;
-                            man.Connect(tdi.guid, false, ConnectionMode.Asynchronous);
+                            man.Connect(di.guid, false, ConnectionMode.Asynchronous);
                         }
                     }
                 }
