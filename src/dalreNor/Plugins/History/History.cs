@@ -66,10 +66,7 @@ namespace dalreNor.Plugins.History
                     System.Text.Encoding.Unicode,
                     bArray);
 
-                String outString = System.Text.Encoding.Unicode.GetString(data, 0, data.Length);
-
-
-                return outString;
+                return System.Text.Encoding.Unicode.GetString(data, 0, data.Length);
             }
         }
 
