@@ -88,10 +88,7 @@ namespace dalreNor.Plugins.History
         /// </summary>
         long ReadData()
         {
-            long returnValue = 0;
             int t1, t2;
-            t2 = 0;
-            t1 = 0;
             byte b = (byte)this.indx.ReadByte();
             t1 = b * 256;
             b = (byte)this.indx.ReadByte();
@@ -100,8 +97,7 @@ namespace dalreNor.Plugins.History
             t2 = b * 256;
             b = (byte)this.indx.ReadByte();
             t2 += b;
-            returnValue = t1 * 65536 + t2;
-            return returnValue;
+            return t1 * 65536 + t2;
         }
         public void CloseHistory()
         {
