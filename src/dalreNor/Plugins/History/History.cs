@@ -88,16 +88,16 @@ namespace dalreNor.Plugins.History
         /// </summary>
         long ReadData()
         {
-            int t1, t2;
+            int hi, lo;
             byte b = (byte)this.indx.ReadByte();
-            t1 = b * 256;
+            hi = b * 256;
             b = (byte)this.indx.ReadByte();
-            t1 += b;
+            hi += b;
             b = (byte)this.indx.ReadByte();
-            t2 = b * 256;
+            lo = b * 256;
             b = (byte)this.indx.ReadByte();
-            t2 += b;
-            return t1 * 65536 + t2;
+            lo += b;
+            return hi * 65536 + lo;
         }
         public void CloseHistory()
         {
