@@ -140,12 +140,12 @@ namespace dalreNor.Plugins.History
         #region private functions
 
         /// <summary>
-        /// direct is true for incoming messages. The record goes to &lt;uin&gt;.txt, and an 8-byte
+        /// incoming is true for received messages. The record goes to &lt;uin&gt;.txt, and an 8-byte
         /// entry (start offset, byte length) goes to &lt;uin&gt;.idx.
         /// </summary>
-        private void LogMess(bool direct, ContactItem ci, string msg)
+        private void LogMess(bool incoming, ContactItem ci, string msg)
         {
-            if(direct)
+            if(incoming)
                 ConfigParser.Instance.Log("<incoming message from " + ci.uin 
                     + ", [" + msg + "]");
             else
@@ -156,7 +156,7 @@ namespace dalreNor.Plugins.History
                 return;
 
             string prefix = ">";
-            if (direct) prefix = "<";
+            if (incoming) prefix = "<";
 
             try
             {
