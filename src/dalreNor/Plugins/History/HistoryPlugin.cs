@@ -177,8 +177,7 @@ namespace dalreNor.Plugins.History
                 fs.Write(data,0,data.Length);
 
                 int sz = data.Length;
-                string _s = msg + "\r\n";
-                data = System.Text.Encoding.Unicode.GetBytes(_s);
+                data = System.Text.Encoding.Unicode.GetBytes(msg + "\r\n");
                 Byte[] syncdata = Encoding.Convert(
                     Encoding.Unicode, Encoding.GetEncoding(ConfigParser.Instance.settings_codepage), data);
                 fs.Write(syncdata, 0, syncdata.Length);
