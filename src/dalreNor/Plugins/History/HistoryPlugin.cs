@@ -74,21 +74,21 @@ namespace dalreNor.Plugins.History
                 msg.frommsg = ci;
                 msg.tomsg = ci;
                 string s = uh[i];
-                int b1 = s.IndexOf('<');
-                int b2 = s.IndexOf('>');
+                int ltpos = s.IndexOf('<');
+                int gtpos = s.IndexOf('>');
                 // Each stored line is a timestamp, then '<' for incoming or '>' for outgoing, then
                 // the message text. The first of these markers is the separator, so later ones
                 // stay inside the text.
-                if ((b1 != -1) || (b2 != -1))
+                if ((ltpos != -1) || (gtpos != -1))
                 {
                     int pos = -1;
-                    if ((b1 == -1) || (b2 == -1))
+                    if ((ltpos == -1) || (gtpos == -1))
                     {
-                        pos = (b2 == -1) ? b1 : b2;
+                        pos = (gtpos == -1) ? ltpos : gtpos;
                     }
                     else
                     {
-                        pos = b1 < b2 ? b1 : b2;
+                        pos = ltpos < gtpos ? ltpos : gtpos;
                     }
                     if (pos != -1)
                     {
