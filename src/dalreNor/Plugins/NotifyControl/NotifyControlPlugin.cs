@@ -95,16 +95,16 @@ namespace dalreNor.Plugins.NotifyControl
 			GSMenuItem gsbtn = (GSMenuItem)sender;
 			gsbtn.Checked = !gsbtn.Checked;
 			// GSMenuItem.Tag is a ulong, so the int tags set above read back without unboxing.
-			if(((ulong)(gsbtn.Tag))==1)
+			if(gsbtn.Tag==1)
 			{
 				// Saved inverted to match the "disable" meaning of the setting.
 				ConfigParser.Instance["interface_disableallnotify"] = (!gsbtn.Checked).ToString();
 			}
-			if(((ulong)(gsbtn.Tag))==2)
+			if(gsbtn.Tag==2)
 			{
 				ConfigParser.Instance["interface_disable_all_sound"] = (!gsbtn.Checked).ToString();
 			}
-			if(((ulong)(gsbtn.Tag))==3)
+			if(gsbtn.Tag==3)
 			{
 				ConfigParser.Instance["vibration_enabled"] = gsbtn.Checked.ToString();
 			}
