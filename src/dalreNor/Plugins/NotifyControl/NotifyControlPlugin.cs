@@ -92,21 +92,21 @@ namespace dalreNor.Plugins.NotifyControl
 
 		void item_Click(object sender, EventArgs e)
 		{
-			GSMenuItem gsbtn = (GSMenuItem)sender;
-			gsbtn.Checked = !gsbtn.Checked;
+			GSMenuItem item = (GSMenuItem)sender;
+			item.Checked = !item.Checked;
 			// GSMenuItem.Tag is a ulong, so the int tags set above read back without unboxing.
-			if(gsbtn.Tag==1)
+			if(item.Tag==1)
 			{
 				// Saved inverted to match the "disable" meaning of the setting.
-				ConfigParser.Instance["interface_disableallnotify"] = (!gsbtn.Checked).ToString();
+				ConfigParser.Instance["interface_disableallnotify"] = (!item.Checked).ToString();
 			}
-			if(gsbtn.Tag==2)
+			if(item.Tag==2)
 			{
-				ConfigParser.Instance["interface_disable_all_sound"] = (!gsbtn.Checked).ToString();
+				ConfigParser.Instance["interface_disable_all_sound"] = (!item.Checked).ToString();
 			}
-			if(gsbtn.Tag==3)
+			if(item.Tag==3)
 			{
-				ConfigParser.Instance["vibration_enabled"] = gsbtn.Checked.ToString();
+				ConfigParser.Instance["vibration_enabled"] = item.Checked.ToString();
 			}
 		}
 	}
