@@ -212,7 +212,7 @@ namespace dalreNor.Plugins.Smiles
 				_mainForm = Global.MainForm as gsForm;
 				_mainForm.Menu = new MainMenu();
 
-				_iPanel = (_mainForm as gsForm).iPanel;
+				_iPanel = _mainForm.iPanel;
 	
 				Global.MainToolBar.ButtonClick += new ToolBarButtonClickEventHandler(MainToolBar_ButtonClick);
 				_mainForm.tabControl.SelectedIndexChanged +=new SelectedHandler(tabControl_SelectedIndexChanged);
