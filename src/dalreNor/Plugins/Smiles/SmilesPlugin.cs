@@ -171,9 +171,7 @@ namespace dalreNor.Plugins.Smiles
 							_wasSIPEnabled = false;
 					}
 
-					fenlerenTabItem tp = _mainForm.tabControl.Selected as fenlerenTabItem;
-					object tag = tp.Tag;
-						ShowSmilesWindow();
+					ShowSmilesWindow();
 				}
 			}
 		}
