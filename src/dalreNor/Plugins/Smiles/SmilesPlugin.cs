@@ -64,7 +64,7 @@ namespace dalreNor.Plugins.Smiles
 			{
 				if (!_isShown)
 				{
-					fenlerenTabItem tp = _mainForm.tabControl.Selected as fenlerenTabItem;
+					fenlerenTabItem tp = _mainForm.tabControl.Selected;
 					// Only an exact ContactItem tag gets a picker; any other tab returns with
 					// nothing shown.
 					if (tp.Tag.GetType() != typeof(ContactItem))
@@ -127,7 +127,7 @@ namespace dalreNor.Plugins.Smiles
 			// picker's state.
 			_toolBarButton.Pushed = false;
 
-			fenlerenTabItem tp = _mainForm.tabControl.Selected as fenlerenTabItem;
+			fenlerenTabItem tp = _mainForm.tabControl.Selected;
 
 			ContactItem ci = tp.Tag as ContactItem;	// gets the selected ContactItem
 
