@@ -207,8 +207,7 @@ namespace dalreNor.Plugins.Smiles
                 {
                     try
                     {
-                        string tool = " " + smileys_def[i - 1] + " ";
-                        ci.iface.stb.Text += tool;
+                        ci.iface.stb.Text += " " + smileys_def[i - 1] + " ";
                         
                       
                         // Moves the caret to the end and scrolls, so the inserted code is visible.
