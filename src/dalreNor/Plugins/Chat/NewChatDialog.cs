@@ -18,7 +18,7 @@ namespace dalreNor.Plugins.Chat
 		{
 			control = new ChatControl();
 
-			this.smiles = smiles;;
+			this.smiles = smiles;
 		}
 
 		#region Members of ImgsChatDialogControl
