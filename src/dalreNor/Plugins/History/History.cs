@@ -66,10 +66,7 @@ namespace dalreNor.Plugins.History
                     System.Text.Encoding.Unicode,
                     bArray);
 
-                String outString = System.Text.Encoding.Unicode.GetString(data, 0, data.Length);
-
-
-                return outString;
+                return System.Text.Encoding.Unicode.GetString(data, 0, data.Length);
             }
         }
 
@@ -91,20 +88,16 @@ namespace dalreNor.Plugins.History
         /// </summary>
         long ReadData()
         {
-            long returnValue = 0;
-            int t1, t2;
-            t2 = 0;
-            t1 = 0;
+            int hi, lo;
             byte b = (byte)this.indx.ReadByte();
-            t1 = b * 256;
+            hi = b * 256;
             b = (byte)this.indx.ReadByte();
-            t1 += b;
+            hi += b;
             b = (byte)this.indx.ReadByte();
-            t2 = b * 256;
+            lo = b * 256;
             b = (byte)this.indx.ReadByte();
-            t2 += b;
-            returnValue = t1 * 65536 + t2;
-            return returnValue;
+            lo += b;
+            return hi * 65536 + lo;
         }
         public void CloseHistory()
         {

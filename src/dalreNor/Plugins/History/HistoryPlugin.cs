@@ -74,21 +74,21 @@ namespace dalreNor.Plugins.History
                 msg.frommsg = ci;
                 msg.tomsg = ci;
                 string s = uh[i];
-                int b1 = s.IndexOf('<');
-                int b2 = s.IndexOf('>');
+                int ltpos = s.IndexOf('<');
+                int gtpos = s.IndexOf('>');
                 // Each stored line is a timestamp, then '<' for incoming or '>' for outgoing, then
                 // the message text. The first of these markers is the separator, so later ones
                 // stay inside the text.
-                if ((b1 != -1) || (b2 != -1))
+                if ((ltpos != -1) || (gtpos != -1))
                 {
                     int pos = -1;
-                    if ((b1 == -1) || (b2 == -1))
+                    if ((ltpos == -1) || (gtpos == -1))
                     {
-                        pos = (b2 == -1) ? b1 : b2;
+                        pos = (gtpos == -1) ? ltpos : gtpos;
                     }
                     else
                     {
-                        pos = b1 < b2 ? b1 : b2;
+                        pos = ltpos < gtpos ? ltpos : gtpos;
                     }
                     if (pos != -1)
                     {
@@ -140,12 +140,12 @@ namespace dalreNor.Plugins.History
         #region private functions
 
         /// <summary>
-        /// direct is true for incoming messages. The record goes to &lt;uin&gt;.txt, and an 8-byte
+        /// incoming is true for received messages. The record goes to &lt;uin&gt;.txt, and an 8-byte
         /// entry (start offset, byte length) goes to &lt;uin&gt;.idx.
         /// </summary>
-        private void LogMess(bool direct, ContactItem ci, string msg)
+        private void LogMess(bool incoming, ContactItem ci, string msg)
         {
-            if(direct)
+            if(incoming)
                 ConfigParser.Instance.Log("<incoming message from " + ci.uin 
                     + ", [" + msg + "]");
             else
@@ -156,7 +156,7 @@ namespace dalreNor.Plugins.History
                 return;
 
             string prefix = ">";
-            if (direct) prefix = "<";
+            if (incoming) prefix = "<";
 
             try
             {
@@ -177,8 +177,7 @@ namespace dalreNor.Plugins.History
                 fs.Write(data,0,data.Length);
 
                 int sz = data.Length;
-                string _s = msg + "\r\n";
-                data = System.Text.Encoding.Unicode.GetBytes(_s);
+                data = System.Text.Encoding.Unicode.GetBytes(msg + "\r\n");
                 Byte[] syncdata = Encoding.Convert(
                     Encoding.Unicode, Encoding.GetEncoding(ConfigParser.Instance.settings_codepage), data);
                 fs.Write(syncdata, 0, syncdata.Length);

@@ -64,7 +64,7 @@ namespace dalreNor.Plugins.Smiles
 			{
 				if (!_isShown)
 				{
-					fenlerenTabItem tp = _mainForm.tabControl.Selected as fenlerenTabItem;
+					fenlerenTabItem tp = _mainForm.tabControl.Selected;
 					// Only an exact ContactItem tag gets a picker; any other tab returns with
 					// nothing shown.
 					if (tp.Tag.GetType() != typeof(ContactItem))
@@ -127,7 +127,7 @@ namespace dalreNor.Plugins.Smiles
 			// picker's state.
 			_toolBarButton.Pushed = false;
 
-			fenlerenTabItem tp = _mainForm.tabControl.Selected as fenlerenTabItem;
+			fenlerenTabItem tp = _mainForm.tabControl.Selected;
 
 			ContactItem ci = tp.Tag as ContactItem;	// gets the selected ContactItem
 
@@ -171,9 +171,7 @@ namespace dalreNor.Plugins.Smiles
 							_wasSIPEnabled = false;
 					}
 
-					fenlerenTabItem tp = _mainForm.tabControl.Selected as fenlerenTabItem;
-					object tag = tp.Tag;
-						ShowSmilesWindow();
+					ShowSmilesWindow();
 				}
 			}
 		}
@@ -212,7 +210,7 @@ namespace dalreNor.Plugins.Smiles
 				_mainForm = Global.MainForm as gsForm;
 				_mainForm.Menu = new MainMenu();
 
-				_iPanel = (_mainForm as gsForm).iPanel;
+				_iPanel = _mainForm.iPanel;
 	
 				Global.MainToolBar.ButtonClick += new ToolBarButtonClickEventHandler(MainToolBar_ButtonClick);
 				_mainForm.tabControl.SelectedIndexChanged +=new SelectedHandler(tabControl_SelectedIndexChanged);
